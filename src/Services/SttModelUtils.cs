@@ -1,0 +1,15 @@
+using Melvalin.Avalonia.Models;
+
+namespace Melvalin.Avalonia.Services;
+
+internal static class SttModelUtils
+{
+    /// <summary>
+    /// True for the speech models listed here: RU, KZ and UZ.
+    /// </summary>
+    public static bool IsSttModelByBalance(SttModel sttModel) =>
+        sttModel is 
+            SttModel.RU or 
+            SttModel.KZ or 
+            SttModel.UZ;
+}

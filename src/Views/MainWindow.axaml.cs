@@ -1,0 +1,61 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Controls;
+
+namespace Melvalin.Avalonia.Views;
+
+public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionOwner
+{
+    /// <summary>
+    /// Save delays; several resize or move events inside the delay produce one save.
+    /// </summary>
+    private static readonly TimeSpan WindowSizeSaveDelay = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan WindowPositionSaveDelay = TimeSpan.FromMilliseconds(400);
+    private static readonly TimeSpan QuestionInputDoubleClickDelay = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan QuestionInputFocusClearDelay = TimeSpan.FromMilliseconds(25);
+    private static readonly TimeSpan ClipboardToastVisibleDuration = TimeSpan.FromSeconds(3);
+
+    private void OnHeaderToggleAskedQuestionsClick(object? sender, RoutedEventArgs e)
+    {
+        ToggleAskedQuestionsWindowByHeader();
+    }
+
+    private void LoadNotes()
+    {
+        // Notes are shown for reading only: no editing, no keyboard focus, and a transparent caret
+        // so no cursor blinks in the text.
+        NotesEditor.IsReadOnly = true;
+        NotesEditor.Focusable = false;
+        NotesEditor.CaretBrush = global::Avalonia.Media.Brushes.Transparent;
+        NotesEditor.Text = NotesStore.Load();
+    }
+
+    private void OnCloseClick(object? sender, RoutedEventArgs e)
+    {
+        LogHelper.Log("[UserAction] Main close button clicked");
+        Close();
+    }
+
+    private void OnRestoreClick(object? sender, RoutedEventArgs e)
+    {
+        LogHelper.Log($"[UserAction] Main restore/maximize clicked. expanded={_windowBoundsMaximizer.IsExpanded}");
+        // Stop both pending saves before toggling, so a save queued earlier cannot record the
+        // maximized bounds.
+        _windowSizeSaveTimer.Stop();
+        _windowPositionSaveTimer.Stop();
+        _windowBoundsMaximizer.Toggle();
+        // Size and position are saved only after returning to normal size; the maximized bounds
+        // are never scheduled for saving here.
+        if (!_windowBoundsMaximizer.IsExpanded)
+        {
+            ScheduleWindowSizeSave();
+            ScheduleWindowPositionSave();
+        }
+
+        UpdateRestoreIcon();
+    }
+}

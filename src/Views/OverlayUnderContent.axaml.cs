@@ -1,0 +1,4 @@
+using Avalonia.Controls;
+using Avalonia.Media;
+
+namespace Melvalin.Avalonia.Views;

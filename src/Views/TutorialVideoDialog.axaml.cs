@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Melvalin.Avalonia.Services;
+
+namespace Melvalin.Avalonia.Views;
