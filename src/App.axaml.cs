@@ -12,7 +12,7 @@ using Melvalin.Avalonia.Services;
 
 namespace Melvalin.Avalonia;
 
-public class App : Application
+public partial class App : Application
 {
     private static bool _markdownExtensionsRegistered;
     private IDisposable? _windowOpenGuard;

@@ -1566,6 +1566,11 @@ internal sealed partial class FlowchartDiagramRenderer(double scale, Vector offs
         return new Rect(Map(rect.Position), rect.Size * scale);
     }
 
+    private Point Map(Point point)
+    {
+        return new Point(point.X * scale + offset.X, point.Y * scale + offset.Y);
+    }
+
     private static Point Center(FlowchartNode node)
     {
         return new Point(node.X + node.Width / 2, node.Y + node.Height / 2);

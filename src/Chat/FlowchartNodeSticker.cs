@@ -8,15 +8,6 @@ using Avalonia.Media;
 
 namespace Melvalin.Avalonia.Chat;
 
-/// <summary>Статус сфокусированной навигации по графу.</summary>
-internal enum FlowchartNodeFocusState
-{
-    None,
-    Source,
-    Target,
-    Dimmed
-}
-
 /// <summary>Вариант W/S/G: отдельный элемент внутри общего графового холста.</summary>
 internal sealed class FlowchartNodeSticker : Control
 {
@@ -30,6 +21,18 @@ internal sealed class FlowchartNodeSticker : Control
     private readonly FlowchartGraphNode _node;
     private readonly double _fontSize;
     private FlowchartNodeFocusState _focusState;
+
+    public FlowchartNodeSticker(
+        FlowchartGraphNode node,
+        double fontSize,
+        Action<FlowchartGraphNode> hoverStarted,
+        Action<FlowchartGraphNode> hoverEnded)
+    {
+        _node = node;
+        _fontSize = fontSize;
+        PointerEntered += (_, _) => hoverStarted(node);
+        PointerExited += (_, _) => hoverEnded(node);
+    }
 
     /// <summary>Возвращает идентификатор вершины тот же, что в Mermaid.</summary>
     public string NodeId => _node.Id;

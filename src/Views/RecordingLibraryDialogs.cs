@@ -91,20 +91,6 @@ namespace Melvalin.Avalonia.Views
                 RecordingVideoPlaybackState.Ended;
         }
 
-        private void SetListLoading(bool loading)
-        {
-            ListLoadingOverlay.IsVisible = loading;
-            // The empty-list overlay is always hidden here, both when loading starts and when it
-            // ends; showing it for an empty result is left to the caller after loading finishes.
-            EmptyListOverlay.IsVisible = false;
-
-            // Refresh, search and selection are locked while loading so the list cannot be changed
-            // or re-queried mid-load.
-            RefreshButton.IsEnabled = !loading;
-            SearchTextBox.IsEnabled = !loading;
-            RecordingListBox.IsEnabled = !loading;
-        }
-
         /// <summary>
         /// Builds the row template: a 30x30 icon spanning all three rows in the 36-pixel first
         /// column, then company name, a date and size line, and the file name in the second column.

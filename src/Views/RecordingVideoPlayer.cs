@@ -33,6 +33,13 @@ internal sealed partial class RecordingVideoPlayer : UserControl, IDisposable
     private int _playbackVersion;
     private bool _disposed;
 
+    public RecordingVideoPlayer()
+    {
+        InitializeComponent();
+        ApplyLocalizedText();
+        PointerPressed += VideoSurface_PointerPressed;
+    }
+
     public event Action<RecordingVideoPlaybackState>? PlaybackStateChanged;
     public event Action<VideoPlaybackProgress>? PlaybackProgressChanged;
 
