@@ -13,7 +13,7 @@ namespace Melvalin.Avalonia.Models {
         /// True only for the two people in the conversation. The assistant, translation and system
         /// roles are excluded.
         /// </summary>
-        public static bool IsUserSide(ChatRole role) {
+        public static bool IsUserSide(this ChatRole role) {
             return role is ChatRole.INTERVIEWER or ChatRole.CANDIDATE;
         }
 
