@@ -44,5 +44,16 @@ public enum OutlineIconKind
     Logout,
     List,
     PanelCollapse,
-    PanelExpand
+    PanelExpand,
+    ChevronUp,
+    ChevronDown,
+    Sparkle,
+    Question,
+    Prompt,
+    Session,
+    Headphones,
+    Output,
+    CodeReview,
+    Gap,
+    Bolt
 }

@@ -30,6 +30,8 @@ internal sealed partial class HoverActionController
     private readonly List<Button> _shotButtons = new();
     private readonly Dictionary<Button, ButtonBorderState> _originalBorders = new();
     private readonly Dictionary<Button, DateTime> _lastHoverActionAt = new();
+    private Button? _currentButton;
+    private Button? _countdownButton;
 
     private bool _answerEnabled;
     private bool _shotEnabled;

@@ -42,6 +42,31 @@ internal class BottomSegmentedActionWindow : ProtectedWindow
     public event EventHandler<BottomSegmentedActionRequestedEventArgs>? ActionRequested;
 
     /// <summary>
+    /// A borderless topmost bar split into the given regions, each a clickable segment.
+    /// </summary>
+    public BottomSegmentedActionWindow(IReadOnlyList<BottomSegmentedActionRegion> regions)
+    {
+        WindowDecorations = WindowDecorations.None;
+        ShowInTaskbar = false;
+        Topmost = true;
+        CanResize = false;
+        _palette = VelbedexThemeService.IsEnabled ? BottomActionPalette.VelbeDex() : BottomActionPalette.Orange();
+        _regions.AddRange(regions);
+        _surface = new Canvas { Background = _palette.NormalBackground };
+        for (var i = 0; i < _regions.Count; i++)
+        {
+            var segment = CreateSegment(_regions[i], drawDivider: i > 0);
+            _segments.Add(segment);
+            _surface.Children.Add(segment.Host);
+        }
+
+        Content = new Border { BorderBrush = _palette.Border, BorderThickness = new Thickness(1), Child = _surface };
+        _surface.SizeChanged += OnActionSurfaceSizeChanged;
+        KeyDown += OnKeyDown;
+        Opened += FocusOwnerOnOpen;
+    }
+
+    /// <summary>
     /// Places the action surface on the bottom working area edge.
     /// </summary>
     /// <param name="anchor">Window used to resolve the nearest monitor.</param>

@@ -2,6 +2,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Melvalin.Avalonia.Services;
 
 namespace Melvalin.Avalonia.Views;
