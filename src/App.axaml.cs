@@ -209,7 +209,7 @@ public partial class App : Application
 
     private static void StartDeferredAssistantTemplateSync(Views.MainWindow mainWindow)
     {
-        _ = SafeTask.Run(async () =>
+        SafeTask.Run(async () =>
         {
             LogHelper.Log("[Startup] Synchronizing assistant templates in background");
             var result = await new AssistantTemplateSyncService().SynchronizeAsync().ConfigureAwait(false);
@@ -231,7 +231,7 @@ public partial class App : Application
 
     private static void StartDeferredAccountStatusLoad(Views.MainWindow mainWindow)
     {
-        _ = SafeTask.Run(async () =>
+        SafeTask.Run(async () =>
         {
             // The account status load starts 300 ms after the window shows. Login telemetry waits
             // 1500 ms.
@@ -245,7 +245,7 @@ public partial class App : Application
         Views.MainWindow mainWindow,
         Task startupCompleted)
     {
-        _ = SafeTask.Run(async () =>
+        SafeTask.Run(async () =>
         {
             await Task.Delay(1500).ConfigureAwait(false);
             var result = await LoginTelemetryService.SendStartupLoginAsync(mainWindow)
@@ -302,7 +302,7 @@ public partial class App : Application
         var serverUris = ServerUriManager.BeginStartupProbe(
             AppState.Config.GetString("ApiWithUserData", ""));
 
-        _ = SafeTask.Run(async () =>
+        SafeTask.Run(async () =>
         {
             Rest.StartupServerProbeResult? result = null;
             try

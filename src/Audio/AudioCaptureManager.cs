@@ -103,7 +103,7 @@ namespace Melvalin.Avalonia.Audio
 
             // Only an interviewee on SPEAKER records loopback; the interviewer mode always takes
             // the microphone whatever the source setting.
-            if (AppState.ApplicationMode == ApplicationMode.INTERVIEWEE && _audioSource == AudioSourceType.SPEAKER)
+            if (AppState.ApplicationMode == ApplicationMode.ASSISTANT && _audioSource == AudioSourceType.SPEAKER)
             {
                 var speakerDevice = FindDevice(DataFlow.Render, _selectedSpeaker, _selectedSpeakerName, runtimeConfig.AutomaticAudioDeviceSelectionEnabled);
                 if (speakerDevice is null)
@@ -165,7 +165,7 @@ namespace Melvalin.Avalonia.Audio
                 device,
                 source,
                 new AudioCaptureClock(),
-                useTimestampedPackets: true);
+                automaticSelectionEnabled: true);
             _automaticCapture.PacketAvailable += (packet) =>
             {
                 OnDataAvailable(

@@ -29,11 +29,11 @@ internal sealed class AudioDeviceSpeechSelector : IDisposable
     private string _selectedId;
 
     /// <summary>
-    /// Only MIC and LOOPBACK are accepted; every packet must match the source given here.
+    /// Only MICROPHONE and SPEAKER are accepted; every packet must match the source given here.
     /// </summary>
     public AudioDeviceSpeechSelector(Models.AudioSourceType source, string selectedId)
     {
-        if (source is not (Models.AudioSourceType.MIC or Models.AudioSourceType.LOOPBACK))
+        if (source is not (Models.AudioSourceType.MICROPHONE or Models.AudioSourceType.SPEAKER))
             throw new ArgumentOutOfRangeException(nameof(source));
         _source = source;
         _selectedId = selectedId;

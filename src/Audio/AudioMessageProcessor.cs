@@ -147,7 +147,7 @@ internal sealed class AudioMessageProcessor
             // for an answer now, unless one is already running.
             if (AppState.RuntimeConfig.SttModel == SttModel.MULTI_LANG &&
                 _chatMessageHandler.TextFromRecognizeNow &&
-                AppState.RuntimeConfig.MultiLangModelMode is MultilLangModelMode.MULTI_LANG_GEMINI or MultilLangModelMode.MULTI_LANG_OPENAI)
+                AppState.RuntimeConfig.MultiLangModelMode is MultilLangModelMode.BY_SILENCE or MultilLangModelMode.BY_PERIOD)
             {
                 if (AppState.AnswerProcessor?.IsProcessing == true)
                 {
@@ -231,7 +231,7 @@ internal sealed class AudioMessageProcessor
                 Type = NormalizeType(type),
                 Alternatives = ExtractAlternatives(root),
                 Source = TryGetStringProperty(root, "source", out var sourceText) && Enum.TryParse<AudioSourceType>(sourceText, true, out var source)
-                    && source is (AudioSourceType.MIC or AudioSourceType.LOOPBACK)
+                    && source is (AudioSourceType.MICROPHONE or AudioSourceType.SPEAKER)
                     ? source
                     : _source,
                 SegmentId = TryGetStringProperty(root, "segmentId", out var segmentId) ? segmentId : null,

@@ -103,7 +103,7 @@ internal sealed class AutomaticAudioDeviceCapture : IAudioPacketCapture
     {
         using var enumerator = new MMDeviceEnumerator();
         var devices = enumerator.EnumerateAudioEndPoints(
-            _source == AudioSourceType.System ? DataFlow.Render : DataFlow.Capture,
+            _source == AudioSourceType.SPEAKER ? DataFlow.Render : DataFlow.Capture,
             DeviceState.Active).ToList();
 
         var activeIds = devices

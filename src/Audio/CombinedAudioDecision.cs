@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Mapping;
-using Melvalin.Avalonia.Media;
 using Melvalin.Avalonia.Services;
 using NAudio.Wave;
 

@@ -39,7 +39,7 @@ internal sealed class TimestampedWasapiCapture : IAudioPacketCapture
             _client = _device.AudioClient;
             AudioClientStreamFlags flags =
                 AudioClientStreamFlags.AutoConvertPcm | AudioClientStreamFlags.SrcDefaultQuality;
-            if (_source == AudioSourceType.Loopback)
+            if (_source == AudioSourceType.SPEAKER)
             {
                 flags |= AudioClientStreamFlags.Loopback;
             }

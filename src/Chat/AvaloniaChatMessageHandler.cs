@@ -9,6 +9,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -236,7 +237,7 @@ internal sealed class AvaloniaChatMessageHandler
             bool wasScrolledToEnd = _scrollPositionController.IsScrolledToEnd();
             if (wasScrolledToEnd && CanResumeAutoScrollAtEnd())
             {
-                _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+                _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
             }
 
             border.Child = CreateTextMessageContent(text, chatRole, left);
@@ -729,7 +730,7 @@ internal sealed class AvaloniaChatMessageHandler
         bool wasScrolledToEnd = _scrollPositionController.IsScrolledToEnd();
         if (wasScrolledToEnd && CanResumeAutoScrollAtEnd())
         {
-            _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+            _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
         }
 
         border.Child = textView;
@@ -840,7 +841,7 @@ internal sealed class AvaloniaChatMessageHandler
             bool wasScrolledToEnd = _scrollPositionController.IsScrolledToEnd();
             if (wasScrolledToEnd && CanResumeAutoScrollAtEnd())
             {
-                _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+                _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
             }
 
             border.Child = textBlock;
@@ -891,7 +892,7 @@ internal sealed class AvaloniaChatMessageHandler
             bool wasScrolledToEnd = _scrollPositionController.IsScrolledToEnd();
             if (wasScrolledToEnd && CanResumeAutoScrollAtEnd())
             {
-                _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+                _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
             }
 
             border.Child = textBlock;
@@ -1181,7 +1182,7 @@ internal sealed class AvaloniaChatMessageHandler
             _currentPartialMicMessage = null;
             UpdateSpeechTranslation(parsedMessage, true);
             if (_config.AdvisorEnabled &&
-                _config.AdvisorMode == AdvisorMode.CANDIDATE &&
+                _config.AdvisorMode == AdvisorMode.AUTO &&
                 _answerProcessor != null &&
                 questionIndex >= 0)
             {
@@ -1261,8 +1262,8 @@ internal sealed class AvaloniaChatMessageHandler
     private void RestoreRecordingStatusAfterMultilangFinal()
     {
         if (_config.SttModel != SttModel.MULTI_LANG ||
-            (_config.MultiLangModelMode != MultilLangModelMode.AUTO &&
-             _config.MultiLangModelMode != MultilLangModelMode.SWITCH))
+            (_config.MultiLangModelMode != MultilLangModelMode.BY_SILENCE &&
+             _config.MultiLangModelMode != MultilLangModelMode.BY_PERIOD))
         {
             return;
         }
@@ -1396,7 +1397,7 @@ internal sealed class AvaloniaChatMessageHandler
             _bottomFollowUserMessage = null;
             _previousMessagesHiddenForCurrentAnswer = false;
             _teleprompterStartPending = false;
-            _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+            _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
             TextFromRecognizeNow = false;
             UseKnowledgeFromRecognizeNow = null;
 
@@ -1651,7 +1652,7 @@ internal sealed class AvaloniaChatMessageHandler
         {
             if (_activeAnswerReceivers == 0 && _scrollPositionController.IsScrolledToEnd())
             {
-                _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+                _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
             }
 
             _activeAnswerReceivers++;
@@ -2289,7 +2290,7 @@ internal sealed class AvaloniaChatMessageHandler
 
     private bool ShouldAnchorAnswerStart()
     {
-        return _config.ChatDisplayDirection == ChatDisplayDirection.FROM_BOTTOM && !ShouldAutoScrollToEnd();
+        return _config.ChatDisplayDirection == ChatDisplayDirection.FROM_DOWN && !ShouldAutoScrollToEnd();
     }
 
     private bool ShouldAutoScrollToEnd()
@@ -2298,13 +2299,13 @@ internal sealed class AvaloniaChatMessageHandler
     }
 
     /// <summary>
-    /// ALL_LEFT puts all messages on the left. DEFAULT puts user-side and translations on the left.
+    /// ALL_LEFT puts all messages on the left. INTERVIEWER_LEFT puts user-side and translations on the left.
     /// INTERVIEWER_RIGHT puts only assistant messages on the left. Anything else goes right.
     /// </summary>
     private bool ShouldPlaceLeft(ChatRole role)
     {
         return _config.ChatMessagePosition == ChatMessagePosition.ALL_LEFT
-               || (_config.ChatMessagePosition == ChatMessagePosition.DEFAULT
+               || (_config.ChatMessagePosition == ChatMessagePosition.INTERVIEWER_LEFT
                    && (ChatRoleHelper.IsUserSide(role)
                        || role == ChatRole.TRANSLATE))
                || (_config.ChatMessagePosition == ChatMessagePosition.INTERVIEWER_RIGHT
@@ -2619,7 +2620,7 @@ internal sealed class AvaloniaChatMessageHandler
 
         if (resumeAutoScroll)
         {
-            _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+            _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
         }
 
         Dispatcher.UIThread.Post(() =>
@@ -2633,7 +2634,7 @@ internal sealed class AvaloniaChatMessageHandler
 
                 if (resumeAutoScroll)
                 {
-                    _scrollPositionController.ResumeAutoScroll(scrollToEnd: true);
+                    _scrollPositionController.ResumeAutoScroll(clearActiveGesture: true);
                 }
 
                 _messagesPanel.InvalidateMeasure();

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CSharpMath.Avalonia;
-using CSharpMath.Rendering.Text;
 using LiveMarkdown.Avalonia;
 using System.Text.RegularExpressions;
 

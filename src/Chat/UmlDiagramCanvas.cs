@@ -21,7 +21,7 @@ internal sealed class UmlDiagramCanvas : Control, IDiagramPanZoomView
     private Point _lastPointerPoint;
     private bool _userAdjustedView;
 
-    private ApplicationThemePalette _palette = ApplicationThemeService.GetPalette(ApplicationThemeService.LightThemeName);
+    private ApplicationThemePalette _palette = ApplicationThemeService.GetPalette(ApplicationThemeService.LightTheme);
     private double _surfaceOpacity = 1;
     private IBrush _surfaceBrush = Brushes.White;
     private IBrush _nodeBrush = Brushes.White;

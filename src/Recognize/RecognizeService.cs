@@ -156,7 +156,7 @@ namespace Melvalin.Avalonia.Recognize
                                      config,
                                      audioSourceOverride: isCombined ? AudioSourceType.SPEAKER : null,
                                      cancellationToken: default,
-                                     usesSourcePcm: SourcePcmAudioProtocol.CanUse(config, AppState.ApplicationMode))
+                                     requestSourcePcm: SourcePcmAudioProtocol.CanUse(config, AppState.ApplicationMode))
                                  .ConfigureAwait(false);
                 if (!connected)
                 {
@@ -476,7 +476,7 @@ namespace Melvalin.Avalonia.Recognize
                 recordingStatusUpdater: _recordingStatusUpdater,
                 requestAnswerWithoutUpdatingTime: _requestAnswerWithoutUpdatingTime,
                 source: source,
-                hasExternalAudioState: _recognizeClient?.UsesSourcePcm == true);
+                singleRecognitionStream: _recognizeClient?.UsesSourcePcm == true);
             _chatMessageHandler.BeginRecognitionStream(processor.RecognitionStreamId);
             processor.SetSessionController(_sessionController);
 
@@ -541,7 +541,7 @@ namespace Melvalin.Avalonia.Recognize
         {
             _audioCaptureManager = new AudioCaptureManager(
                 config: config,
-                audioSourceOverride: overrideSource);
+                overrideAudioSource: overrideSource);
             _audioCaptureManager.AudioChunkAvailable += OnPrimaryAudioChunkAvailable;
             _audioCaptureManager.Failed += OnAudioCaptureFailed;
             _audioCaptureManager.Start();
@@ -589,8 +589,8 @@ namespace Melvalin.Avalonia.Recognize
 
             var pipeline = new CombinedSttPipeline(
                 client: client,
-                disconnectedHandler: _disconnectedHandler,
-                lagMonitor: _sendQueueLagMonitor,
+                transportFailed: _disconnectedHandler,
+                sendQueueLagMonitor: _sendQueueLagMonitor,
                 captureFactory: _captureFactory);
             _combinedPipeline = pipeline;
 
@@ -856,7 +856,7 @@ namespace Melvalin.Avalonia.Recognize
                 var connected = await client.ConnectAsync(
                         config,
                         audioSourceOverride: isCombined ? AudioSourceType.SPEAKER : null,
-                        usesSourcePcm: SourcePcmAudioProtocol.CanUse(config, AppState.ApplicationMode))
+                        requestSourcePcm: SourcePcmAudioProtocol.CanUse(config, AppState.ApplicationMode))
                     .ConfigureAwait(false);
                 if (!connected)
                 {
@@ -1058,7 +1058,7 @@ namespace Melvalin.Avalonia.Recognize
                                 await _recognizeClient.SendSourceAudioAsync(
                                     _audioCaptureManager?.CurrentSource ?? AudioSourceType.SPEAKER,
                                     chunk,
-                                    endOfSource: false,
+                                    finalizeAfter: false,
                                     cancellationToken: token).ConfigureAwait(false);
                             }
                             else

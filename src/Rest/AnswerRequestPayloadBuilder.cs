@@ -38,7 +38,7 @@ internal static class AnswerRequestPayloadBuilder
         bool customApiApplies = config.UseCustomApiKey;
         // A code review counts as a screenshot request even when screenShot is false.
         bool targetedScreenshotRequest = screenShot || reviewCode;
-        bool screenshotCustomModelApplies = customApiApplies && config.CustomApiExecutionMode != CustomApiExecutionMode.ALL_AI_REQUESTS;
+        bool screenshotCustomModelApplies = customApiApplies && config.CustomApiExecutionMode != CustomApiExecutionMode.ViaServer;
 
         // Inline template data is sent only for the custom-key screenshot mode or the LLM
         // developer modes; otherwise the server resolves the template by its id.

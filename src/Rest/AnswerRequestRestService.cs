@@ -10,7 +10,9 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Channels;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 
@@ -46,9 +48,9 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable
     public async Task StreamAnswerAsync(AvaloniaChatMessageHandler chatMessageHandler, string jsonPayload,
         bool screenShot, bool reviewCode, Action<string, string> onPartialUpdate, CancellationToken cancellationToken = default)
     {
-        // In Locked mode the custom key is ignored and the request goes to the answering server as
-        // usual.
-        if (AppState.RuntimeConfig.UseCustomApiKey && AppState.RuntimeConfig.CustomApiExecutionMode != CustomApiExecutionMode.Locked)
+        // In ViaServer mode the request goes to the answering server as usual; the custom key rides
+        // in the payload's customApiConfig.
+        if (AppState.RuntimeConfig.UseCustomApiKey && AppState.RuntimeConfig.CustomApiExecutionMode != CustomApiExecutionMode.ViaServer)
         {
             // Review-code requests count as shot requests here, so they use the shot model and
             // attach the latest screenshots.
@@ -149,6 +151,57 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable
             LogHelper.Log($"Unexpected error while streaming answer: {ex.Message}");
             throw;
         }
+    }
+
+    /// <summary>
+    /// Joins the payload builder to StreamAnswerAsync: the pieces it reports are handed to the
+    /// caller in order, and a failure of the request ends the enumeration with that exception.
+    /// </summary>
+    public async IAsyncEnumerable<string> RequestAnswerStreamAsync(
+        List<ChatHistoryMessage> chatHistory,
+        string question,
+        bool manualRequest,
+        bool retryQuestion,
+        bool screenShot,
+        bool advisorRequest,
+        bool? useKnowledge,
+        bool automaticRequest,
+        bool reviewCode = false,
+        bool fromInputLine = false,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var jsonPayload = AnswerRequestPayloadBuilder.BuildPayload(
+            _templateProvider,
+            question,
+            manualRequest,
+            retryQuestion,
+            chatHistory,
+            reviewCode,
+            screenShot,
+            useKnowledge: useKnowledge,
+            fromInputLine: fromInputLine,
+            advisorRequest: advisorRequest);
+        var chunks = Channel.CreateUnbounded<string>();
+        var streaming = Task.Run(async () =>
+        {
+            try
+            {
+                await StreamAnswerAsync(null!, jsonPayload, screenShot, reviewCode,
+                    (_, chunk) => chunks.Writer.TryWrite(chunk), cancellationToken).ConfigureAwait(false);
+                chunks.Writer.TryComplete();
+            }
+            catch (Exception ex)
+            {
+                chunks.Writer.TryComplete(ex);
+            }
+        }, CancellationToken.None);
+
+        await foreach (var chunk in chunks.Reader.ReadAllAsync(CancellationToken.None).ConfigureAwait(false))
+        {
+            yield return chunk;
+        }
+
+        await streaming.ConfigureAwait(false);
     }
 
     public void Dispose() => _httpClient.Dispose();
@@ -297,7 +350,7 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable
             UiSafe.Do<object?>(() => { onPartialUpdate(accumulatedText, chunk); return null; });
         }
 
-        if (runtime.CustomApiProvider == CustomApiProvider.OpenAi)
+        if (runtime.CustomApiProvider == CustomApiProvider.OpenAI)
         {
             if (_customApiOpenAiClient is null)
             {
@@ -470,7 +523,7 @@ internal sealed class AnswerRequestRestService : IAnswerService, IDisposable
 
         try
         {
-            if (runtime.CustomApiProvider == CustomApiProvider.OpenAi)
+            if (runtime.CustomApiProvider == CustomApiProvider.OpenAI)
             {
                 _customApiOpenAiClient = new DirectOpenAiClient(proxySettings);
             }

@@ -1,4 +1,5 @@
 using Melvalin.Avalonia.Chat;
+using Melvalin.Avalonia.Models;
 
 namespace Melvalin.Avalonia.Rest;
 
@@ -18,4 +19,20 @@ internal interface IAnswerService
         Action<string, string> onPartialUpdate,
         CancellationToken cancellationToken = default
     );
+
+    /// <summary>
+    /// Builds the request from the history and question and yields the answer text piece by piece.
+    /// </summary>
+    IAsyncEnumerable<string> RequestAnswerStreamAsync(
+        List<ChatHistoryMessage> chatHistory,
+        string question,
+        bool manualRequest,
+        bool retryQuestion,
+        bool screenShot,
+        bool advisorRequest,
+        bool? useKnowledge,
+        bool automaticRequest,
+        bool reviewCode = false,
+        bool fromInputLine = false,
+        CancellationToken cancellationToken = default);
 }

@@ -141,6 +141,15 @@ internal sealed partial class AnswerProcessor : IDisposable
     }
 
     /// <summary>
+    /// Text of the answer bubble until the first piece arrives; with AI reasoning shown it is the
+    /// "thinking" placeholder.
+    /// </summary>
+    private static string BuildPlaceholderText() =>
+        (AppState.RuntimeConfig.ShowAiReasoning
+            ? Const.REQUEST_ANSWER_THINKING_PLACEHOLDER
+            : Const.REQUEST_ANSWER_PLACEHOLDER) ?? string.Empty;
+
+    /// <summary>
     /// While a multi-shot screenshot request is pending, the screenshot history size is used
     /// instead of the regular effective size.
     /// </summary>
@@ -259,9 +268,11 @@ internal sealed partial class AnswerProcessor : IDisposable
                                screenShot,
                                advisorRequest,
                                useKnowledge,
-                               automaticRequest).ConfigureAwait(false))
+                               automaticRequest,
+                               reviewCode,
+                               fromInputLine).ConfigureAwait(false))
             {
-                await UiSafe.DispatchAsync(() =>
+                await UiSafe.DoAndWaitAsync(() =>
                 {
                     // The token source is never cancelled within this method, so this check and
                     // the one after streaming only matter if cancellation is added.
@@ -336,7 +347,7 @@ internal sealed partial class AnswerProcessor : IDisposable
 
             // Flushing after the stream ends pushes text held back by throttling and closes any
             // open code fence.
-            await UiSafe.DispatchAsync(() =>
+            await UiSafe.DoAndWaitAsync(() =>
             {
                 if (currentCts.Token.IsCancellationRequested)
                 {
@@ -344,7 +355,7 @@ internal sealed partial class AnswerProcessor : IDisposable
                 }
 
                 FlushPending(state);
-                _chatMessageHandler.ScrollAnswersToEnd();
+                _chatMessageHandler.ScrollToEnd();
             }).ConfigureAwait(false);
             await _sessionHistoryPersistenceService.SaveQuestionContextAsync(chatHistory, question, finalFullText.ToString()).ConfigureAwait(false);
         }
@@ -625,7 +636,7 @@ internal sealed partial class AnswerProcessor : IDisposable
                 state.ManualRequest,
                 state.AutomaticRequest,
                 -1,
-                addToHistory: false,
+                startNewAnswer: false,
                 shot: false);
 
             state.NeedNewTextMessage = false;
@@ -640,7 +651,7 @@ internal sealed partial class AnswerProcessor : IDisposable
                 state.ManualRequest,
                 state.AutomaticRequest,
                 state.QuestionHistoryIndex,
-                addToHistory: true,
+                startNewAnswer: true,
                 shot: state.Shot);
             state.StartNewAnswerWithContent = false;
         }
@@ -651,7 +662,7 @@ internal sealed partial class AnswerProcessor : IDisposable
                 state.ManualRequest,
                 state.AutomaticRequest,
                 -1,
-                addToHistory: false,
+                startNewAnswer: false,
                 shot: false);
 
             _chatMessageHandler.UpdateMessage(

@@ -36,6 +36,16 @@ internal static class ApplicationThemeService
     public static ApplicationThemePalette GetPalette(string theme) =>
         GetPalette(theme, ApplicationAppearanceSettings.UseUnifiedColorDesign);
 
+    /// <summary>
+    /// The palette of the theme saved in the settings.
+    /// </summary>
+    public static ApplicationThemePalette GetPalette() => GetPalette(AppState.Config.GetString("Theme", LightTheme));
+
+    /// <summary>
+    /// Muted text in the current theme, for secondary lines such as empty-list notes.
+    /// </summary>
+    public static IBrush SecondaryTextBrush => CreateBrush(GetPalette().MutedForeground);
+
     internal static ApplicationThemePalette GetPalette(string theme, bool useUnifiedColorDesign)
     {
         var normalizedTheme = NormalizeTheme(theme);

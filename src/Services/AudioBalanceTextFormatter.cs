@@ -77,6 +77,11 @@ internal static class AudioBalanceTextFormatter
         return true;
     }
 
+    /// <summary>
+    /// Shown where a date or balance would be when the subscription has no limit.
+    /// </summary>
+    public static string UnlimitedBalance => "∞";
+
     [NotNull]
     public static string FormatError()
         => WithLabel(

@@ -9,12 +9,12 @@ internal static class AudioDeviceSelectionService
     public const bool DefaultEnabled = true;
 
     /// <summary>
-    /// Automatic selection is available only for the CLASSIC and MEDITOLOG domains, whatever the
+    /// Automatic selection is available only for the MELVALIN and VELBEDEX domains, whatever the
     /// config says.
     /// </summary>
     public static bool IsEnabled(Domain domain)
     {
-        return domain is Domain.CLASSIC or Domain.MEDITOLOG;
+        return domain is Domain.MELVALIN or Domain.VELBEDEX;
     }
 
     public static bool IsEnabled(JsonConfigStore store)

@@ -12,6 +12,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Geometry = Avalonia.Media.Geometry;
+using Path = Avalonia.Controls.Shapes.Path;
 using TextAlignment = Avalonia.Media.TextAlignment;
 
 namespace Melvalin.Avalonia.Services
@@ -69,6 +70,15 @@ namespace Melvalin.Avalonia.Services
         public Task HandleClickAsync()
         {
             return SwitchSourceAsync(null);
+        }
+
+        /// <summary>
+        /// Cycles the source like a click when the guard lets this activation through.
+        /// </summary>
+        public void Activate(Func<bool> canHandle)
+        {
+            if (canHandle())
+                SafeTask.FireAndForget(HandleClickAsync(), nameof(AudioSourceToggleController) + ".Activate");
         }
 
         public Task SelectSourceAsync(AudioSourceType source)

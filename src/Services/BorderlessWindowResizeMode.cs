@@ -14,8 +14,8 @@ internal static class BorderlessWindowResizeMode
         ArgumentNullException.ThrowIfNull(window);
 
         window.CanResize = enabled;
-        window.SystemDecorations = enabled
-            ? SystemDecorations.BorderOnly
-            : SystemDecorations.None;
+        window.WindowDecorations = enabled
+            ? WindowDecorations.BorderOnly
+            : WindowDecorations.None;
     }
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -32,7 +33,7 @@ namespace Melvalin.Avalonia.Services
                 CanResize = false,
                 ShowInTaskbar = false,
                 Topmost = true,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground, "#000000")
             };
             window.WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;

@@ -7,5 +7,5 @@ public interface IMultiShotRequestState
 {
     bool HasPendingMultiShotRequest { get; }
 
-    (bool wasActive, bool completedByCancel) CompleteMultiShotModeForExternalRequest();
+    (bool HasBatch, bool ReviewCode) CompleteMultiShotModeForExternalRequest();
 }

@@ -170,7 +170,7 @@ internal static class LoginTelemetryService
     {
         // Loads and persists the runtime config when it has not been loaded yet, so the login
         // payload never reads a null config.
-        return AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(persist: true);
+        return AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(true);
     }
 
     /// <summary>

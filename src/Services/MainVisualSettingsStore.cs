@@ -46,7 +46,7 @@ internal static class MainVisualSettingsStore
         config.Save();
         // Font size feeds the runtime config, so that config is rebuilt and returned instead of
         // only swapping AppState.Config.
-        return AppState.ReloadRuntimeConfig(persist: true);
+        return AppState.ReloadRuntimeConfig(true);
     }
 
     private static string NormalizeFontFamily(string? fontFamily)

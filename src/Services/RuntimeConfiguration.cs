@@ -12,7 +12,7 @@ namespace Melvalin.Avalonia.Services;
 /// methods, and CreateSecondaryMicrophoneConfig derives a microphone-only copy from an existing
 /// instance.
 /// </summary>
-internal sealed class RuntimeConfiguration
+internal sealed partial class RuntimeConfiguration
 {
     internal const string AnswerClarificationsPlacementLeft = "Left";
     internal const string AnswerClarificationsPlacementCenter = "Center";

@@ -402,7 +402,7 @@ namespace Melvalin.Avalonia.Services
                 WindowStartupLocation = owner?.IsVisible == true
                     ? WindowStartupLocation.CenterOwner
                     : WindowStartupLocation.CenterScreen,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(palette.WindowBackground, "#000000"),
                 Content = new Border
                 {

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input.Platform;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Server;
 using Melvalin.Avalonia.Views;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -284,7 +283,7 @@ internal sealed class ScreenShotService : IMultiShotRequestState
             AppState.LastScreenShotBytesBatch = AppState.LastScreenShotBytes is { Length: > 0 }
                 ? new List<byte[]> { AppState.LastScreenShotBytes }
                 : new List<byte[]>();
-            await _answerProcessor.ProcessAnswerStreamAsync(history, text, false, autoGenerateCodeText: true, reviewCode: reviewCode);
+            await _answerProcessor.ProcessAnswerStreamAsync(history, text, false, screenShot: true, reviewCode: reviewCode);
 
             await Task.Delay(TimeSpan.FromSeconds(1));
             SafeTask.FireAndForget(_owner.RefreshShotBalanceAsync, "ScreenShotService.RefreshShotBalance");

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Media;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Chat;
@@ -193,7 +194,7 @@ internal sealed class SessionController
 
             // The cached runtime configuration is used when present; otherwise it is reloaded from
             // the source, with raw values logged.
-            var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(logRawConfigValues: true);
+            var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(true);
             await UiSafe.DoAndWaitAsync(() => _chatMessageHandler.SessionInitialization.Begin(ClientDomainSettings.CurrentDomain, config.SttModel)).ConfigureAwait(false);
             LogHelper.Log($"[Session] Start flow started. " +
                           $"sttModel={config.SttModel}, recognizeMode={config.RecognizeMode}, " +

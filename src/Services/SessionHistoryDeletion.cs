@@ -16,7 +16,7 @@ internal static class SessionHistoryDeletion
             var screenshots = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var file in historyFiles)
             {
-                var document = await SessionHistoryReader.ReadAsync(file).ConfigureAwait(false);
+                var document = await SessionHistoryReader.ReadAsync([file]).ConfigureAwait(false);
                 // A file is skipped only when it holds no days and its name is not a recognised
                 // history name, so empty but correctly named files are still removed.
                 if (document.Days.Count == 0 && !LocalSessionHistoryStore.TryParseFileName(

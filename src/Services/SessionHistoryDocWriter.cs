@@ -7,10 +7,8 @@ using org.apache.poi.ddf;
 using org.apache.poi.hwpf;
 using org.apache.poi.hwpf.model;
 using org.apache.poi.hwpf.model.types;
-using org.apache.poi.hwpf.usermodel;
 using org.apache.poi.poifs.filesystem;
 using java.io;
-using java.util;
 using System.Security.Cryptography;
 using System.Text;
 

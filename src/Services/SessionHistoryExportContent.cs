@@ -9,17 +9,6 @@ using Melvalin.Avalonia.Models;
 
 namespace Melvalin.Avalonia.Services;
 
-internal enum SessionHistoryExportKind
-{
-    Title,
-    Period,
-    Company,
-    Session,
-    Message,
-    Text,
-    Screenshot
-}
-
 internal sealed record SessionHistoryExportParagraph(
     SessionHistoryExportKind Kind,
     string Text,

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO.Compression;
 using System.Reflection;
+using System.Text;
 
 namespace Melvalin.Avalonia.Services;
 

@@ -3,7 +3,6 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Services.Support;
 
 namespace Melvalin.Avalonia.Services;
 
@@ -25,4 +24,29 @@ internal interface ISessionHistoryPersistenceService
         SessionHistorySaveScope scope,
         CancellationToken cancellationToken = default
     );
+
+    /// <summary>
+    /// Called when an answer request starts.
+    /// </summary>
+    Task SaveSessionAnswerAsync(SessionHistoryAnswerSave answer);
+
+    /// <summary>
+    /// Called when the answer to question has been received in full.
+    /// </summary>
+    Task SaveQuestionContextAsync(List<ChatHistoryMessage> chatHistory, string question, string answer);
 }
+
+/// <summary>
+/// The request an answer is asked with: endpoint, model, question, where it came from and the chat
+/// context sent along.
+/// </summary>
+internal sealed record SessionHistoryAnswerSave(
+    string Url,
+    string? ModelName,
+    string Question,
+    bool FromInputLine,
+    bool AdvisorRequest,
+    bool ScreenShot,
+    bool ReviewCode,
+    List<ChatHistoryMessage> ChatHistory,
+    int QuestionIndex);

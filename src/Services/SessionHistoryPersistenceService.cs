@@ -18,6 +18,10 @@ namespace Melvalin.Avalonia.Services
         /// </summary>
         private readonly List<PendingSession> _pendingSessions = new();
         private readonly SemaphoreSlim _syncLock = new(1, 1);
+        /// <summary>
+        /// Questions asked while no session was running whose answers have not ended yet.
+        /// </summary>
+        private readonly List<string> _standaloneQuestions = new();
 
         public SessionHistoryPersistenceService(AvaloniaChatMessageHandler chatMessageHandler)
             : this(
@@ -106,6 +110,32 @@ namespace Melvalin.Avalonia.Services
             }
 
             return savedDate;
+        }
+
+        /// <summary>
+        /// Answers asked outside a running session are saved on their own once they end; answers
+        /// inside a session are saved with the whole session when it stops.
+        /// </summary>
+        public Task SaveSessionAnswerAsync(SessionHistoryAnswerSave answer)
+        {
+            if (!AppState.SessionInProgress && !AppState.SessionHistoryFinalizing)
+            {
+                lock (_standaloneQuestions)
+                    _standaloneQuestions.Add(answer.Question);
+            }
+            return Task.CompletedTask;
+        }
+
+        public async Task SaveQuestionContextAsync(List<ChatHistoryMessage> chatHistory, string question, string answer)
+        {
+            bool standalone;
+            lock (_standaloneQuestions)
+                standalone = _standaloneQuestions.Remove(question);
+            var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig();
+            if (!standalone || string.IsNullOrWhiteSpace(answer) || !config.SaveSessionHistory
+                || AppState.SessionInProgress || AppState.SessionHistoryFinalizing)
+                return;
+            await SaveAsync(SessionHistorySaveScope.StandaloneInteraction).ConfigureAwait(false);
         }
 
         public void Dispose()

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Melvalin.Avalonia.Views;
-using Melvalin.Avalonia.Extensions;
 using Melvalin.Avalonia.Models;
 
 using ApplicationWindow = Avalonia.Controls.Window;
@@ -45,7 +44,7 @@ internal static class SessionHistoryWindowService
                 return;
 
             LogHelper.Log($"[SessionHistory] Opening native session history. days={document.Days.Count}");
-            var historyWindow = new SessionHistoryWindow(document, applicationTheme: applicationTheme, initialDate: selectedDate);
+            var historyWindow = new SessionHistoryWindow(document, applicationTheme: applicationTheme, selectedDate: selectedDate);
             var parkingSession = new ExternalPageParkingSession(anchorWindow, mainWindow);
 
             _window = historyWindow;

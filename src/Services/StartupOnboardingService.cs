@@ -124,12 +124,12 @@ internal static class StartupOnboardingService
         if (result != true)
             return false;
 
-        if (modelChoiceWindow.SelectedChoice == InitialAiModelChoiceWindow.AiModelChoice.BusinessInterview)
+        if (modelChoiceWindow.SelectedChoice == InitialAiModelChoiceWindow.InitialAiModelChoice.ChatGptAuto)
             AppState.Config.SetString("AiModel", "CHAT_GPT_AUTO");
         else
         {
-            // Any choice other than BusinessInterview selects this model with effort "none".
-            // Effort is left untouched for the business choice.
+            // Any choice other than ChatGptAuto selects this model with effort "none".
+            // Effort is left untouched for the ChatGptAuto choice.
             AppState.Config.SetString("AiModel", "GROK_4_1_FAST");
             AppState.Config.SetString("AiModelEffort", "none");
         }

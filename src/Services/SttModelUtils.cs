@@ -5,11 +5,9 @@ namespace Melvalin.Avalonia.Services;
 internal static class SttModelUtils
 {
     /// <summary>
-    /// True for the speech models listed here: RU, KZ and UZ.
+    /// True for the speech models listed here: RU.
     /// </summary>
     public static bool IsSttModelByBalance(SttModel sttModel) =>
         sttModel is 
-            SttModel.RU or 
-            SttModel.KZ or 
-            SttModel.UZ;
+            SttModel.RU;
 }

@@ -13,7 +13,6 @@ using Avalonia.Markup.Xaml;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using ChatWindow.Localization;
-using ChatWindow.Services;
 
 namespace Melvalin.Avalonia.Views;
 

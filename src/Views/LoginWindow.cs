@@ -111,7 +111,7 @@ public partial class LoginWindow : ProtectedWindow
         // the windows again.
         RestoreRegistrationPageWindows();
 
-        var session = new ExternalPageParkingSession(this, ResolveMainWindow(), keepLoginParentWindowHidden: true);
+        var session = new ExternalPageParkingSession(this, ResolveMainWindow(), showReturnActions: true);
         session.Restored += (_, _) =>
         {
             // Only the session that is still current may clear the field, so a late Restored event

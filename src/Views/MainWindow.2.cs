@@ -12,16 +12,10 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Melvalin.Avalonia.Localization;
-using Melvalin.Avalonia.Markdown.Rendering;
-using Melvalin.Avalonia.Notifications;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.Views.Controls;
 using Melvalin.Avalonia.Training;
 using ChatWindow;
-using ChatWindow.ChatAgent;
-using ChatWindow.ExternalTools;
 using ChatWindow.Localization;
 
 namespace Melvalin.Avalonia.Views;
@@ -336,7 +330,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         LogHelper.Log("[MainWindow] Refreshing assistant templates from saved config");
         // forceRefresh makes the runtime config reload instead of returning a cached copy. The
         // templates, the chat handler and the combo box all receive the same instance.
-        var runtimeConfig = AppState.ReloadRuntimeConfig(forceRefresh: true);
+        var runtimeConfig = AppState.ReloadRuntimeConfig(true);
         _templateProvider?.UpdateConfig(runtimeConfig);
         _chatMessageHandler?.UpdateConfig(runtimeConfig);
         FillTemplateComboBox(runtimeConfig);

@@ -26,6 +26,7 @@ internal enum RecordingVideoPlaybackState
 {
     Empty,
     Loading,
+    Ready,
     Playing,
     Paused,
     Ended,

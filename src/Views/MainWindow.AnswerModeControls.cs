@@ -428,8 +428,8 @@ public partial class MainWindow : ProtectedWindow
     private void ToggleRecognizeMode()
     {
         var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(forceReloadFromFile: true);
-        // Two-state toggle: anything other than STANDARD becomes STANDARD.
-        var nextValue = config.RecognizeMode == RecognizeMode.STANDARD ? RecognizeMode.FAST : RecognizeMode.STANDARD;
+        // Two-state toggle: anything other than AUTO becomes AUTO.
+        var nextValue = config.RecognizeMode == RecognizeMode.AUTO ? RecognizeMode.MANUAL : RecognizeMode.AUTO;
         LogHelper.Log($"[UserAction] Toggle recognize mode. from={config.RecognizeMode}, to={nextValue}");
         AppState.Config.SetString("RecognizeMode", nextValue.ToString());
         AppState.Config.Save();
@@ -442,7 +442,7 @@ public partial class MainWindow : ProtectedWindow
     {
         var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(forceReloadFromFile: true);
         // Same two-state rule as the recognize mode.
-        var nextValue = config.AdvisorMode == AdvisorMode.STANDARD ? AdvisorMode.FAST : AdvisorMode.STANDARD;
+        var nextValue = config.AdvisorMode == AdvisorMode.ON_BUTTON ? AdvisorMode.AUTO : AdvisorMode.ON_BUTTON;
         LogHelper.Log($"[UserAction] Toggle advisor mode. from={config.AdvisorMode}, to={nextValue}");
         AppState.Config.SetString("AdvisorMode", nextValue.ToString());
         AppState.Config.Save();

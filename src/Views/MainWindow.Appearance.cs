@@ -5,10 +5,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
-using Melvalin.Avalonia.App;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.ViewModels;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,8 +28,6 @@ using NAudio.Wave;
 using Markdig;
 using System.Text.Encodings.Web;
 using System.Text.Json.Serialization;
-using HintDocument = Melvalin.Avalonia.Services.HintDocument;
-using IMessageBoxService = Melvalin.Avalonia.Services.IMessageBoxService;
 
 namespace Melvalin.Avalonia.Views
 {
@@ -457,7 +453,7 @@ namespace Melvalin.Avalonia.Views
             try
             {
                 var snapshot = await BalanceService.Instance.GetBalanceSnapshotAsync(AppState.UserId);
-                ApplyShotBalance(snapshot.ShotBalanceLimited, snapshot.ShotBalance);
+                ApplyShotBalance(snapshot.ShotBalanceLimited, snapshot.ShotBalance ?? 0);
 
                 Melvalin.Avalonia.Services.LogHelper.Log(
                     $"[AccountStatus] Usage balances loaded. audioLimited={snapshot.AudioBalanceLimited}, " +
@@ -502,7 +498,7 @@ namespace Melvalin.Avalonia.Views
         public async Task RefreshShotBalanceAsync()
         {
             var snapshot = await BalanceService.Instance.GetBalanceSnapshotAsync(AppState.UserId);
-            ApplyShotBalance(snapshot.ShotBalanceLimited, snapshot.ShotBalance);
+            ApplyShotBalance(snapshot.ShotBalanceLimited, snapshot.ShotBalance ?? 0);
         }
 
         private void ApplyFontFamily(string fontFamily)

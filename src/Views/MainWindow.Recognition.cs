@@ -9,10 +9,8 @@ using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Recognize;
-using Melvalin.Avalonia.Notifications;
 using Melvalin.Avalonia.Audio;
 using ChatWindow.Localization;
-using CodeBlock = Melvalin.Avalonia.Services.ClipboardService.CodeBlock;
 
 namespace Melvalin.Avalonia.Views;
 

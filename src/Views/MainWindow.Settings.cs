@@ -13,8 +13,6 @@ using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.Styling;
 using ChatWindow.Localization;
-using Melvalin.Avalonia.AI;
-using Melvalin.Avalonia.Platform;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Services;
 

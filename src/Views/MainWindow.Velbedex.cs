@@ -19,9 +19,7 @@ using Avalonia.Media;
 using Avalonia.Styling;
 using CSharpMath.Avalonia;
 using Melvalin.Avalonia.Controls;
-using Melvalin.Avalonia.Platform;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.Views.Icons;
 using Markdig.Extensions.TaskLists;
 
 namespace Melvalin.Avalonia.Views;

@@ -1,5 +1,4 @@
 using ChatWindow.Localization;
-using ChatWindow.Models;
 using Melvalin.Avalonia.Services;
 using Avalonia;
 using Avalonia.Automation;
@@ -28,59 +27,6 @@ namespace Melvalin.Avalonia.Views
         private static readonly Geometry ReplayIcon = Geometry.Parse("M12,5 V2 L7,7 L12,12 V9 C15.3,9 18,11.7 18,15 C18,18.3 15.3,21 12,21 C8.7,21 6,18.3 6,15 H3 C3,20 7,24 12,24 C17,24 21,20 21,15 C21,10 17,6 12,6 Z");
         private static readonly Geometry EnterFullScreenIcon = Geometry.Parse("M4,4 H10 V6 H6 V10 H4 Z M14,4 H20 V10 H18 V6 H14 Z M4,14 H6 V18 H10 V20 H4 Z M18,14 H20 V20 H14 V18 H18 Z");
         private static readonly Geometry ExitFullScreenIcon = Geometry.Parse("M4,10 H10 V4 H8 V8 H4 Z M14,4 V10 H20 V8 H16 V4 Z M4,16 H8 V20 H10 V14 H4 Z M16,20 V16 H20 V14 H14 V20 Z");
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.9.0")]
-        [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute()]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml) {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
-            global::Avalonia.Controls.INameScope nameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
-            WindowFrame = nameScope?.Find<global::Avalonia.Controls.Border>("WindowFrame");
-            WindowLayout = nameScope?.Find<global::Avalonia.Controls.Grid>("WindowLayout");
-            HeaderBar = nameScope?.Find<global::Avalonia.Controls.Grid>("HeaderBar");
-            TitleText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("TitleText");
-            FolderPathText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("FolderPathText");
-            RefreshButton = nameScope?.Find<global::Avalonia.Controls.Button>("RefreshButton");
-            RefreshButtonText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("RefreshButtonText");
-            OpenFolderButton = nameScope?.Find<global::Avalonia.Controls.Button>("OpenFolderButton");
-            OpenFolderButtonText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("OpenFolderButtonText");
-            CloseButton = nameScope?.Find<global::Avalonia.Controls.Button>("CloseButton");
-            BodyGrid = nameScope?.Find<global::Avalonia.Controls.Grid>("BodyGrid");
-            LibraryPane = nameScope?.Find<global::Avalonia.Controls.Border>("LibraryPane");
-            LibraryHeadingText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("LibraryHeadingText");
-            RecordingCountText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("RecordingCountText");
-            SearchTextBox = nameScope?.Find<global::Avalonia.Controls.TextBox>("SearchTextBox");
-            RecordingListBox = nameScope?.Find<global::Avalonia.Controls.ListBox>("RecordingListBox");
-            ListLoadingOverlay = nameScope?.Find<global::Avalonia.Controls.Border>("ListLoadingOverlay");
-            ListLoadingText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("ListLoadingText");
-            EmptyListOverlay = nameScope?.Find<global::Avalonia.Controls.Border>("EmptyListOverlay");
-            EmptyListTitleText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("EmptyListTitleText");
-            EmptyListDescriptionText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("EmptyListDescriptionText");
-            LibraryErrorText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("LibraryErrorText");
-            PaneSplitter = nameScope?.Find<global::Avalonia.Controls.GridSplitter>("PaneSplitter");
-            PlayerPane = nameScope?.Find<global::Avalonia.Controls.Grid>("PlayerPane");
-            PlayerHeading = nameScope?.Find<global::Avalonia.Controls.Grid>("PlayerHeading");
-            SelectedCompanyCaptionText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("SelectedCompanyCaptionText");
-            SelectedCompanyNameText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("SelectedCompanyNameText");
-            SelectedRecordingTitleText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("SelectedRecordingTitleText");
-            SelectedRecordingMetadataText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("SelectedRecordingMetadataText");
-            PlayerSurfaceBorder = nameScope?.Find<global::Avalonia.Controls.Border>("PlayerSurfaceBorder");
-            VideoPlayer = nameScope?.Find<Melvalin.Avalonia.Views.RecordingVideoPlayer>("VideoPlayer");
-            PlayerControlsBorder = nameScope?.Find<global::Avalonia.Controls.Border>("PlayerControlsBorder");
-            PlayPauseButton = nameScope?.Find<global::Avalonia.Controls.Button>("PlayPauseButton");
-            PlayPausePath = nameScope?.Find<global::Avalonia.Controls.Shapes.Path>("PlayPausePath");
-            RestartButton = nameScope?.Find<global::Avalonia.Controls.Button>("RestartButton");
-            PlaybackSlider = nameScope?.Find<global::Avalonia.Controls.Slider>("PlaybackSlider");
-            PlaybackTimeText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("PlaybackTimeText");
-            VolumeControlPanel = nameScope?.Find<global::Avalonia.Controls.StackPanel>("VolumeControlPanel");
-            VolumeSlider = nameScope?.Find<global::Avalonia.Controls.Slider>("VolumeSlider");
-            VolumePercentText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("VolumePercentText");
-            FullScreenButton = nameScope?.Find<global::Avalonia.Controls.Button>("FullScreenButton");
-            FullScreenPath = nameScope?.Find<global::Avalonia.Controls.Shapes.Path>("FullScreenPath");
-            KeyboardHintText = nameScope?.Find<global::Avalonia.Controls.TextBlock>("KeyboardHintText");
-        }
 
         private void CloseButton_OnClick(object? sender, RoutedEventArgs e)
         {

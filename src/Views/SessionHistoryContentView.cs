@@ -148,7 +148,7 @@ internal sealed class SessionHistoryRichContentView : StackPanel
         double fontSize,
         ApplicationThemePalette themePalette)
     {
-        if (segment.Kind == SessionHistoryContentSegmentKind.Text)
+        if (segment.Kind == SessionHistoryContentKind.Markdown)
             return new MarkdownChatMessageView(segment.Text, foreground, fontSize);
 
         var language = ResolveLanguage(segment);
@@ -159,7 +159,7 @@ internal sealed class SessionHistoryRichContentView : StackPanel
         // Diagram detection runs before the math check, so a block that looks like a diagram is
         // drawn as one even if its language tag would mark it as math.
         if (IsDiagram(segment.Text, language, out var diagramLanguage))
-            return new UmlDiagramBlockView(segment.Text, diagramLanguage, fontSize, selectedCodeTheme, themePalette: themePalette);
+            return new UmlDiagramBlockView(segment.Text, diagramLanguage, fontSize, selectedCodeTheme, applicationPaletteOverride: themePalette);
 
         if (CodeBlockParser.IsMathLanguage(language))
         {

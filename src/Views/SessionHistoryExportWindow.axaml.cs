@@ -11,6 +11,7 @@ using global::Avalonia;
 using global::Avalonia.Controls;
 using global::Avalonia.Controls.Primitives;
 using global::Avalonia.Input;
+using global::Avalonia.Input.Platform;
 using global::Avalonia.Interactivity;
 using global::Avalonia.Layout;
 using global::Avalonia.Media;
@@ -82,6 +83,33 @@ public partial class SessionHistoryExportWindow : ProtectedWindow
             DateOnly.FromDateTime(DateTime.Today),
             null)
     {
+    }
+
+    /// <summary>
+    /// Opens on the period step with the day selected in the history window as the range.
+    /// </summary>
+    internal SessionHistoryExportWindow(
+        SessionHistoryDocument document,
+        DateOnly selectedDate,
+        ThemeVariant? requestedThemeVariant)
+    {
+        _sessions = document.Sessions.ToArray();
+        _periodSessions = [];
+        InitializeComponent();
+        // The dialog is a window of its own, so it gets the history window's brushes for the same
+        // light or dark variant.
+        SessionHistoryThemeService.Apply(this, requestedThemeVariant == ThemeVariant.Dark ? "Dark" : "Light");
+        ApplyTranslations();
+        CloseExportButton.Click += CloseClicked;
+        KeyDown += HandleKeyDown;
+        FormatPicker.SelectionChanged += HandleFormatChanged;
+        SelectAllButton.Click += SelectAllClicked;
+        SelectNoneButton.Click += SelectNoneClicked;
+        BackButton.Click += BackClicked;
+        ContinueButton.Click += ContinueClicked;
+        ConfigureRangeCalendar(selectedDate);
+        SetRange(selectedDate, selectedDate, true);
+        ShowStep();
     }
 
     /// <summary>

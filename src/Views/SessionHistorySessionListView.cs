@@ -116,8 +116,9 @@ public partial class SessionHistorySessionListView : UserControl
         };
         // Follows the enclosing button's foreground, so style classes on the button also recolor
         // the time text.
-        timeText.Bind(TextBlock.ForegroundProperty, new Binding("Foreground", BindingMode.Default)
+        timeText.Bind(TextBlock.ForegroundProperty, new Binding("Foreground")
         {
+            Mode = BindingMode.Default,
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(Button)
@@ -152,6 +153,27 @@ public partial class SessionHistorySessionListView : UserControl
             Classes = { "history-session-row" },
             Child = row
         };
+    }
+
+    /// <summary>
+    /// Marks the rows of the selected date, or only the selected session when one is chosen, and
+    /// optionally scrolls the first marked row into view.
+    /// </summary>
+    private void UpdateSelection(bool scrollIntoView)
+    {
+        Border? first = null;
+        foreach (var ((date, sessionIndex), row) in _buttons)
+        {
+            var selected = date == _selectedDate
+                && (_selectedSessionIndex is null || _selectedSessionIndex == sessionIndex);
+            SetClass(row, "selected", selected);
+            if (row.Child is DockPanel { Children: [_, Button selectButton] })
+                SetClass(selectButton, "selected", selected);
+            if (selected && (first is null || SessionsPanel.Children.IndexOf(row) < SessionsPanel.Children.IndexOf(first)))
+                first = row;
+        }
+        if (scrollIntoView)
+            first?.BringIntoView();
     }
 
     private static void SetClass(Control control, string className, bool enabled)

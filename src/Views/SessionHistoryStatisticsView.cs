@@ -13,6 +13,7 @@ internal sealed partial class SessionHistoryStatisticsView : Border
     /// Declared in this file but used throughout: _actionButton is assigned in the constructor and
     /// must exist before ShowStatistics runs at its end.
     /// </summary>
+    private readonly Button _actionButton;
     private readonly StackPanel _contentPanel;
     private readonly SelectableTextBlock _emptyDescription;
     private readonly SelectableTextBlock _errorText;

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -502,6 +503,22 @@ public partial class SessionHistoryWindow : ProtectedWindow
 			HistoryActions.HorizontalAlignment = wide ? HorizontalAlignment.Left : HorizontalAlignment.Center;
 			HistoryTextTools.HorizontalAlignment = wide ? HorizontalAlignment.Right : HorizontalAlignment.Center;
 		};
+	}
+
+	private void WireEvents()
+	{
+		PreviousDayButton.Click += PreviousDayButtonOnClick;
+		NextDayButton.Click += NextDayButtonOnClick;
+		HistoryFontSizeDecreaseButton.Click += HistoryFontSizeDecreaseButtonOnClick;
+		HistoryFontSizeIncreaseButton.Click += HistoryFontSizeIncreaseButtonOnClick;
+		HistoryFontSizeSlider.ValueChanged += HistoryFontSizeSliderValueChanged;
+		CalendarView.DateSelected += CalendarViewOnDateSelected;
+		SessionListView.SessionSelected += SessionListViewOnSessionSelected;
+		SessionListView.CopyRequested += CopySession;
+		CloseScreenshotButton.Click += CloseScreenshotButtonOnClick;
+		ExpandedScreenshotImage.PointerPressed += ExpandedScreenshotImageOnPointerPressed;
+		ScreenshotOverlay.PointerPressed += ScreenshotOverlayOnPointerPressed;
+		KeyDown += WindowOnKeyDown;
 	}
 
 	private void WireDeleteHistory()

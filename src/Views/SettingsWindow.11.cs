@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Avalonia.Platform.Storage;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Models.Ocr;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using System;

@@ -84,7 +84,7 @@ public partial class SettingsWindow : ProtectedWindow
     private void ShowTeleprompterPreview()
     {
         TeleprompterManager.Disabled = false;
-        TeleprompterManager.UpdateText(GetTeleprompterPreviewText(), onShow: false, incrementalScroll: false, forceRender: true);
+        TeleprompterManager.UpdateText(GetTeleprompterPreviewText(), clear: true, start: false, instant: true);
         TeleprompterManager.SetCloseOnOutsideClick(false);
         TeleprompterManager.SetRepeatMode(true);
     }
@@ -241,7 +241,7 @@ public partial class SettingsWindow : ProtectedWindow
         HorizontalAlignment = HorizontalAlignment.Stretch
     };
 
-    private static TextBlock SectionTitle(string text, double fontSize)
+    private static TextBlock SectionTitle(string text, double fontSize = 14)
     {
         TextBlock title = new()
         {
@@ -436,7 +436,7 @@ public partial class SettingsWindow : ProtectedWindow
         });
     }
 
-    private CheckBox AddCheckBox(Panel parent, string key, string text, bool defaultValue, double left = 0)
+    private CheckBox AddCheckBox(Panel parent, string key, string text, bool defaultValue = false, double left = 0)
     {
         CheckBox checkBox = CheckRow(key, text, defaultValue, left);
         parent.Children.Add(checkBox);

@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Melvalin.Avalonia.Assets;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
@@ -617,36 +616,6 @@ public partial class SettingsWindow : ProtectedWindow {
         };
 
         return gestureText;
-    }
-
-    /// <summary>
-    /// The delete button clears the same action and box that were passed in, so it has to be paired
-    /// with the text box of its own row.
-    /// </summary>
-    private Button CreateHotkeyClearButton(
-        HotkeyActionConfig action,
-        TextBox gestureText,
-        IReadOnlyList<HotkeyActionConfig> actions) {
-        Button deleteButton =
-            new() {
-                Content = " " + Const.TRASH_CAN_ICON + "  ",
-                MinWidth = 40,
-                MinHeight = 32,
-                Padding = new Thickness(5),
-                VerticalAlignment = VerticalAlignment.Center
-            };
-
-        ToolTip.SetTip(
-            deleteButton,
-            Tr("hotkeys_clear_hotkey_assignment_tooltip"));
-
-        deleteButton.Click +=
-            (_, _) => ClearHotkeyAction(
-                action,
-                gestureText,
-                actions);
-
-        return deleteButton;
     }
 
     private void InitializeRecordingLibrarySection(

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Platform.Windows;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using AvaloniaEdit.Document;
@@ -23,6 +22,9 @@ namespace Melvalin.Avalonia.Views;
 public partial class SettingsWindow : ProtectedWindow
 {
     private sealed partial class sc {
+        public KnowledgeFilesResponse? response;
+        public SettingsWindow dxf;
+
         /// <summary>
         /// Rebuilds the knowledge-file list from the last server response. A null or failed
         /// response leaves the panel exactly as it was, so stale rows stay visible until a
@@ -122,6 +124,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private sealed partial class SessionHistoryHandlers {
         public SettingsWindow owner;
+        public Button historyButton;
 
         internal object UpdateHistoryButtonText() => historyButton.Content = T("Открыть историю");
 
@@ -135,6 +138,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private sealed partial class ScreenshotFolderHandlers {
         public SelectableTextBlock folderPath;
+        public Button openFolderButton;
         public SettingsWindow owner;
 
         internal string UpdateFolderPathText() => folderPath.Text = ScreenshotFileStore.DirectoryPath;
@@ -328,6 +332,7 @@ public partial class SettingsWindow : ProtectedWindow
 
     private sealed partial class IconButtonUpdater {
         public string pathData;
+        public Button button;
 
         internal void UpdateIcon()
         {

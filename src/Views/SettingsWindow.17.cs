@@ -213,7 +213,7 @@ public partial class SettingsWindow : ProtectedWindow
             MinHeight = 360,
             ShowInTaskbar = false,
             Topmost = Topmost,
-            SystemDecorations = SystemDecorations.None,
+            WindowDecorations = WindowDecorations.None,
             Background = ApplicationThemeService.CreateBrush(palette.WindowBackground, "#000000"),
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = new Border

@@ -5,6 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Melvalin.Avalonia.Audio;
 using Melvalin.Avalonia.Controls;
+using SelectionChangedEventArgs = Avalonia.Controls.SelectionChangedEventArgs;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using System;
@@ -493,21 +494,4 @@ public partial class SettingsWindow : ProtectedWindow
         return _telegramInputBox.Text = string.Empty;
     }
 
-    private void UpdateTelegramControls()
-    {
-        if (_telegramInputBox is null || _telegramConnectButton is null || _telegramApprovalIcon is null)
-            return;
-        // The approved state holds only while the text box still matches the linked name, ignoring
-        // case. Editing the name drops the tick.
-        bool approved = _serverTelegramApproved && string.Equals(_telegramInputBox.Text, _serverTelegram, StringComparison.OrdinalIgnoreCase);
-        _telegramApprovalIcon.Text = approved ? "✓" : "✖";
-        _telegramApprovalIcon.Foreground = approved ? Brushes.Green : Brushes.Red;
-        _telegramConnectButton.Content = approved ? Tr("telegram_disconnect") : _telegramCooldownSeconds > 0 ? Tf("telegram_connect_retry", _telegramCooldownSeconds) : Tr("telegram_connect");
-        // During the cooldown only disconnecting is allowed. The countdown text is shown while the
-        // count is above zero.
-        _telegramConnectButton.IsEnabled = _telegramCooldownSeconds == 0 || approved;
-        // The name can't be edited while linked, so the user must disconnect before entering
-        // another name.
-        _telegramInputBox.IsEnabled = !approved;
-    }
 }

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using static Melvalin.Avalonia.Views.MainTextInputHelper;
 
 namespace Melvalin.Avalonia.Views;
 

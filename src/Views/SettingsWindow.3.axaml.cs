@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -14,7 +15,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Melvalin.Avalonia.Services;
-using Melvalin.Core.Models;
 using Avalonia.Threading;
 
 namespace Melvalin.Avalonia.Views;
@@ -45,7 +45,7 @@ public partial class SettingsWindow
         CanResize = false;
         // With no system decorations there is no native title bar, so closing goes through
         // CloseButton and the header bar stands in for the caption.
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // Fully transparent white (alpha 00), so the Blur transparency hint shows through any area

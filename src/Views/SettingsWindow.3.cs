@@ -7,7 +7,6 @@ using Avalonia.Media;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.ViewModels;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

@@ -9,10 +9,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Models;
-using Melvalin.Avalonia.Runtime;
 using Melvalin.Avalonia.Services;
-using Melvalin.Core;
-using Melvalin.Core.Services;
 using NAudio.CoreAudioApi;
 
 namespace Melvalin.Avalonia.Views;

@@ -11,7 +11,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using System.Net;
 using LiveMarkdown.Avalonia;
-using Melvalin.Inference.Common;
 using Melvalin.Avalonia.Rest;
 using System.Linq;
 using System;
@@ -146,7 +145,7 @@ public partial class SettingsWindow : ProtectedWindow
     /// </summary>
     private static void BindToTemplate(AvaloniaObject target, AvaloniaProperty property, AvaloniaProperty source)
     {
-        IBinding binding = new TemplateBinding(source);
+        BindingBase binding = new TemplateBinding(source);
         target.Bind(property, binding);
     }
 }

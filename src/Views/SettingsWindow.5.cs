@@ -9,7 +9,6 @@ using Avalonia.Threading;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Services;
-using Melvalin.Avalonia.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Melvalin.Avalonia.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using System.Diagnostics;

@@ -101,10 +101,8 @@ public partial class SettingsWindow : ProtectedWindow
 	private const string ChevronRightPathData = "M8.59,16.59L13.17,12L8.59,7.41L10,6L16,12L10,18L8.59,16.59Z";
 	private const string ChevronDownPathData = "M7.41,8.59L12,13.17L16.59,8.59L18,10L12,16L6,10L7.41,8.59Z";
 
-	private readonly JsonConfigStore _config;
 	private readonly Dictionary<string, Control> _panels = new();
 	private readonly Dictionary<string, Func<Control>> _panelFactories = new();
-	private readonly List<Func<string>> _saveActions = new();
 	private readonly string _initialTheme;
 	private readonly bool _initialWindowTakesFocus;
 	private readonly CancellationTokenSource _windowLifetimeCancellation = new();

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using ChatWindow.Localization;
-using ChatWindow.Models;
 namespace Melvalin.Avalonia.Views;
 public partial class StartupAiModelsNoticeWindow : ProtectedWindow
 {

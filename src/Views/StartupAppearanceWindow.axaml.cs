@@ -95,7 +95,7 @@ public partial class StartupAppearanceWindow : ProtectedWindow
         ApplicationThemeService.ApplyFromConfig(AppState.Config);
     }
 
-    private void ComboBox_SelectionChanged(object? sender, Avalonia.Controls.SelectionChangedEventArgs e)
+    private void ComboBox_SelectionChanged(object? sender, global::Avalonia.Controls.SelectionChangedEventArgs e)
     {
         ApplySelectedSettings();
     }

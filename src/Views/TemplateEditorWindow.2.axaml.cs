@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -10,7 +11,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using ChatWindow.Localization;
-using Melvalin.Avalonia.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 using System;
@@ -245,7 +245,7 @@ namespace Melvalin.Avalonia.Views
                 CanResize = false,
                 ShowInTaskbar = false,
                 Topmost = Topmost,
-                SystemDecorations = SystemDecorations.None,
+                WindowDecorations = WindowDecorations.None,
                 Background = ApplicationThemeService.CreateBrush(pal.WindowBackground),
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Content = new Border

@@ -214,7 +214,7 @@ namespace Melvalin.Avalonia.Views
             UpdateRecognizedTranslationMode();
         }
 
-        private void OnSonioxTranslationLanguageGotFocus(object sender, GotFocusEventArgs eventArgs)
+        private void OnSonioxTranslationLanguageGotFocus(object sender, FocusChangedEventArgs eventArgs)
         {
             ReopenSonioxLanguageSuggestions();
         }
@@ -246,24 +246,5 @@ namespace Melvalin.Avalonia.Views
             }
         }
 
-        private bool UpdateServerPromptCounters()
-        {
-            var descriptionOverLimit = UpdatePromptCounter(DescriptionCounterText, DescriptionTextBox.Text);
-            var shotOverLimit = UpdatePromptCounter(ShotPromptCounterText, ShotPromptTextBox.Text);
-            var reviewOverLimit = UpdatePromptCounter(ReviewPromptCounterText, ReviewPromptTextBox.Text);
-            var anyOverLimit = descriptionOverLimit || shotOverLimit || reviewOverLimit;
-            PromptLengthErrorText.IsVisible = anyOverLimit;
-            if (anyOverLimit)
-            {
-                // When several prompts are too long, only the first is named, in the order
-                // description, shot, review.
-                var labelKey = descriptionOverLimit ? "templates_prompt_title" : shotOverLimit ? "templates_shot_prompt" : "templates_review_prompt";
-                PromptLengthErrorText.Text = Tf("templates_prompt_too_long", Tr(labelKey), ServerPromptLimit);
-            }
-            // Save stays disabled while any prompt is over the limit or a save, delete or CV
-            // generation is running, so a second request cannot start while one is in flight.
-            SaveButton.IsEnabled = !anyOverLimit && !_serverBusy && !_generatingServerCv;
-            return !anyOverLimit;
-        }
     }
 }

@@ -105,15 +105,6 @@ internal partial class TemplateEditorWindow : ProtectedWindow
         return form;
     }
 
-    private async Task<bool> ConfirmDeleteAsync()
-    {
-        var dialog = new ConfirmationDialogWindow();
-        // The dialog's own result is ignored; the answer is read from Confirmed, so closing the
-        // dialog any other way counts as whatever Confirmed holds.
-        await dialog.ShowDialog<bool?>(this);
-        return dialog.Confirmed;
-    }
-
     private static TemplateModel CreateDefaultTemplate()
     {
         var sourceLanguage = GetDefaultSourceLanguage();

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
+using Melvalin.Avalonia;
 using Melvalin.Avalonia.Services;
 
 namespace ChatWindow.Localization;

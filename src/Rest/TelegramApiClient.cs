@@ -1,0 +1,18 @@
+using System.Net.Http;
+
+namespace Melvalin.Avalonia.Rest;
+
+/// <summary>
+/// Reads the Telegram account linked to the user and whether the link was confirmed.
+/// </summary>
+internal sealed class TelegramApiClient
+{
+    private sealed record TelegramResponse(string? Telegram, bool Approved);
+
+    public async Task<(string Telegram, bool Approved)> GetTelegramAsync(string userId)
+    {
+        var response = await BackendRequest.SendAsync<TelegramResponse>(
+            HttpMethod.Get, "/api/telegram" + BackendRequest.Query(("userId", userId))).ConfigureAwait(false);
+        return (response?.Telegram ?? string.Empty, response?.Approved == true);
+    }
+}
