@@ -1,0 +1,74 @@
+using System.Net.Http.Json;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class BackendClientTests
+{
+    private static async Task<RegisterResponse> SignUpAsync(string email)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        Assert.True(registered.Success, registered.Message);
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        return registered;
+    }
+
+    [Fact]
+    public async Task StartupProbe_FindsTheConfiguredServerAndItsConfig()
+    {
+        await using var backend = await Backend.StartAsync();
+        var result = await StartupServerProbe.FindAvailableServerAsync(ServerUriManager.BeginStartupProbe(backend.Url));
+        Assert.NotNull(result);
+        Assert.Equal(backend.Url, result!.ServerUri);
+        Assert.Equal(1, ServerUriManager.HostsCount);
+        Assert.StartsWith("ws://127.0.0.1:", ServerUriManager.GetWebSocketSttServerUri(backend.Url));
+    }
+
+    [Fact]
+    public async Task SignIn_RegisteredUserLogsInAndAWrongPasswordGetsTheServersMessage()
+    {
+        await using var backend = await Backend.StartAsync();
+        var registered = await SignUpAsync("login@test.dev");
+        var auth = new AuthApiService();
+
+        var ok = await auth.LoginAsync("login@test.dev", "secret1");
+        Assert.True(ok.Success);
+        Assert.Equal(registered.UserId, ok.UserId);
+        Assert.True(JwtTokenHelper.IsTokenValid(ok.Token));
+
+        var wrong = await auth.LoginAsync("login@test.dev", "nope12");
+        Assert.False(wrong.Success);
+        Assert.False(string.IsNullOrWhiteSpace(wrong.ErrorMessage + wrong.Message));
+    }
+
+    [Fact]
+    public async Task ModelList_ComesFromTheBackend()
+    {
+        await using var backend = await Backend.StartAsync();
+        var user = await SignUpAsync("models@test.dev");
+        var models = await new AiModelsApiService().GetAnswerModelsAsync(user.UserId, "en");
+        Assert.NotEmpty(models);
+        Assert.Contains(models, model => model.SupportsShots);
+    }
+
+    [Fact]
+    public async Task BillingGate_RefusesAnUnpaidAccountUntilBalanceIsGranted()
+    {
+        await using var backend = await Backend.StartAsync();
+        var user = await SignUpAsync("billing@test.dev");
+        Assert.False(await BalanceService.Instance.CanStartSession(user.UserId));
+        await SubscriptionService.RefreshSubscriptionsAsync(user.UserId);
+        Assert.False(SubscriptionService.IsSubscriptionExists(user.UserId, Melvalin.Avalonia.Models.SubscriptionType.COMPLEX));
+
+        // Only a test's own call on the stand-in's test path grants anything.
+        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
+            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        Assert.True(await BalanceService.Instance.CanStartSession(user.UserId));
+        await SubscriptionService.RefreshSubscriptionsAsync(user.UserId);
+        Assert.True(SubscriptionService.IsSubscriptionExists(user.UserId, Melvalin.Avalonia.Models.SubscriptionType.COMPLEX));
+    }
+}

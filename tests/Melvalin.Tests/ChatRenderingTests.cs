@@ -1,0 +1,42 @@
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Avalonia.Headless.XUnit;
+using Melvalin.Avalonia.Chat;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class ChatRenderingTests
+{
+    private const string Flowchart = """
+        graph TD
+          A[Start] --> B{Ready?}
+          B -->|yes| C[Answer]
+          B -->|no| D[Wait]
+        """;
+
+    [AvaloniaFact]
+    public void MermaidFlowchart_IsDrawnWithANodePerStepAndHoverHighlightsItsEdges()
+    {
+        var model = UmlDiagramParser.Parse(Flowchart, "mermaid");
+        var view = new FlowchartGraphView();
+        var window = new Window { Content = view, Width = 600, Height = 400 };
+        window.Show();
+        view.Update(model);
+
+        Assert.True(view.HasRenderableDiagram);
+        var panel = Assert.Single(view.GetVisualDescendants().OfType<AvaloniaGraphControl.GraphPanel>());
+        var stickers = panel.Children.OfType<FlowchartNodeSticker>().ToList();
+        Assert.Equal(new[] { "A", "B", "C", "D" }, stickers.Select(s => s.NodeId).OrderBy(id => id));
+        var connections = panel.Children.OfType<AvaloniaGraphControl.Connection>().ToList();
+        Assert.Equal(3, connections.Count);
+
+        // Hovering B lights its two outgoing edges, and the edge from A is dimmed.
+        var b = stickers.Single(s => s.NodeId == "B");
+        b.RaiseEvent(new PointerEventArgs(InputElement.PointerEnteredEvent, b, new Pointer(1, PointerType.Mouse, true), window, default, 0, KeyModifiers.None));
+        string From(AvaloniaGraphControl.Connection c) => ((FlowchartGraphEdge)c.DataContext!).From;
+        var fromA = connections.Single(c => From(c) == "A").Brush;
+        Assert.All(connections.Where(c => From(c) == "B"), c => Assert.NotEqual(fromA, c.Brush));
+    }
+}
