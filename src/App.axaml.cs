@@ -236,7 +236,7 @@ public partial class App : Application
             // The account status load starts 300 ms after the window shows. Login telemetry waits
             // 1500 ms.
             await Task.Delay(300).ConfigureAwait(false);
-            await mainWindow.LoadAccountStatusAsync(force: true).ConfigureAwait(false);
+            await mainWindow.LoadAccountStatusAsync(showStartupSubscriptionMessage: true).ConfigureAwait(false);
         }, "Startup account status");
     }
 

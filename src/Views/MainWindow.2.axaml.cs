@@ -268,14 +268,6 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     }
 
 
-    private void UpdateResizeControlsState()
-    {
-        // Resize is hidden in phantom-window mode and Restore hidden while cursor protection is
-        // on.
-        ResizeButton.IsVisible = !_phantomWindowEnabled;
-        RestoreButton.IsVisible = !_mouseCursorProtectionEnabled;
-    }
-
     private void EnableNotesEditing()
     {
         DisableMouseCursorProtectionForNotesEditing();
@@ -362,7 +354,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     /// </summary>
     private void InvisibleAreaText_OnPointerPressed()
     {
-        FocusManager?.ClearFocus();
+        FocusManager?.Focus(null);
         var wasFocusable = QuestionInputTextBox.Focusable;
         QuestionInputTextBox.Focusable = false;
         if (wasFocusable)
@@ -421,15 +413,6 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     private void SessionNameButton_OnClick(object? sender, RoutedEventArgs e)
         => SafeTask.FireAndForget(EditSessionNameAsync, "MainWindow.EditSessionName");
 
-
-    private void UpdateSessionNameButton()
-    {
-        SessionNameButton.IsVisible = MainFormVisibilityPolicy.IsSessionNameButtonEnabled(AppState.Config);
-        // Blank or whitespace-only names show the empty caption instead of a formatted name.
-        SessionNameButtonText.Text = string.IsNullOrWhiteSpace(SessionNameService.CurrentName)
-            ? TranslationManager.GetUiTranslation("session_name_button_empty")
-            : TranslationManager.FormatUi("session_name_button_format", SessionNameService.CurrentName);
-    }
 
     private void OnMessagesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
@@ -496,13 +479,5 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         AppState.Config.SetBool(VelbedexToolbarVisibleKey, _velbedexToolbarVisibleOverride.Value);
         AppState.Config.Save();
         UpdateVelbedexToolbarVisibility(Bounds.Height > 0 ? Bounds.Height : Height);
-    }
-
-    private void UpdateVelbedexToolbarToggleAppearance()
-    {
-        VelbedexToolbarToggleIcon.Kind = VelbedexToolbarPanel.IsVisible
-            ? OutlineIconKind.ChevronUp
-            : OutlineIconKind.ChevronDown;
-        AutomationProperties.SetName(VelbedexToolbarToggleButton, GetVelbedexToolbarToggleDescription());
     }
 }

@@ -366,7 +366,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         settings.ShowPopupHints = PopupHintVisibilityPolicy.IsEnabled(AppState.Config);
         _currentVisualSettings = settings;
         _popupHintController.SetEnabled(settings.ShowPopupHints);
-        settings.ShowQuestionInputLine = MainFormVisibilityPolicy.EnsureQuestionInputEnabled(AppState.Config);
+        settings.ShowQuestionInputLine = MainFormVisibilityPolicy.EnsureQuestionInputEnabled(AppState.Config, saveWhenChanged: true);
         ApplicationThemeService.ApplyFromConfig(AppState.Config);
         ApplyMainTextRenderingMode(settings.TextRenderingMode, settings.Theme);
         RefreshSwitchTabGesture();

@@ -17,7 +17,7 @@ namespace Melvalin.Avalonia.Views
 {
     public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionOwner
     {
-        private void AttachShotButtonHandlers(Button button, string reviewCode, bool pasteFromClipboard)
+        private void AttachShotButtonHandlers(Button button, bool reviewCode, bool pasteFromClipboard)
         {
             // Both the clipboard path and the screenshot path hide the resize hint first so it
             // cannot stay over the captured area or the busy button.
@@ -296,39 +296,6 @@ namespace Melvalin.Avalonia.Views
             // The icon has no text, so the accessible name is set explicitly for screen readers.
             AutomationProperties.SetName(HeaderTabSwitchButton, accessibleName);
             HeaderTabSwitchButton.IsVisible = true;
-        }
-
-        private async Task ShowVelbedexMenuAsync(Point point, Action copyMessage)
-        {
-            VelbedexMenuWindow menu = new VelbedexMenuWindow();
-            AudioSourceToggleController audioController = new AudioSourceToggleController(_currentLanguage);
-            // Items are added in this order, and this order is the order passed to the radial
-            // menu.
-            List<RadialMenuItem> items = new List<RadialMenuItem>();
-            menu.Opened += OnVelbedexTabSwitchMenuOpened;
-            menu.Closed += OnVelbedexTabSwitchMenuClosed;
-            // The model list is rebuilt after the popup border is moved into the detail view, so
-            // it shows current options and selection.
-            AddVelbedexTabSwitchMenuItem(items, QuestionInputAiModelButton, MenuText("Модель ИИ", "AI model"), OutlineIconKind.Sparkle, delegate { menu.ShowDetail(MenuText("Модель ИИ", "AI model"), QuestionInputAiModelPopupBorder, null, new Size(920, 520)); RebuildAnswerModelMenu(_answerModelOptions, _selectedAnswerModelOption); });
-            AddVelbedexTabSwitchMenuItem(items, QuestionInputAiModelEffortComboBox, MenuText("Уровень мышления", "Thinking level"), OutlineIconKind.Question, delegate { menu.ShowDetail(MenuText("Уровень мышления", "Thinking level"), QuestionInputAiModelEffortComboBox, 260); });
-            AddVelbedexTabSwitchMenuItem(items, TemplateComboBox, MenuText("Промпт", "Prompt"), OutlineIconKind.Prompt, delegate { menu.ShowDetail(MenuText("Промпт", "Prompt"), TemplateComboBox, 320); });
-            AddVelbedexTabSwitchMenuItem(items, SessionNameButton, MenuText("Сессия", "Session"), OutlineIconKind.Session, delegate { CompleteVelbedexMenu(menu, SessionNameButton); });
-            // A new AudioSourcePicker is created for each detail view, sharing the controller made
-            // for this menu.
-            AddVelbedexTabSwitchMenuItem(items, AudioSourceComboBox, MenuText("Источник звука", "Audio source"), OutlineIconKind.Headphones, delegate { menu.ShowDetail(MenuText("Источник звука", "Audio source"), new AudioSourcePicker(audioController, _currentLanguage), 260, new Size(316, 380)); });
-            AddVelbedexTabSwitchMenuItem(items, MiniAskedQuestionsToggleButton, MenuText("Вопросы", "Questions"), OutlineIconKind.Question, delegate { CompleteVelbedexMenu(menu, MiniAskedQuestionsToggleButton); });
-            AddVelbedexTabSwitchMenuItem(items, AnswerModePopupButton, MenuText("Режим ответов", "Answer mode"), OutlineIconKind.Output, delegate { menu.ShowDetail(MenuText("Режим ответов", "Answer mode"), AnswerModePopup.Child); });
-            AddVelbedexTabSwitchMenuItem(items, MiniShowHistoryButton, MenuText("История", "History"), OutlineIconKind.History, delegate { CompleteVelbedexMenu(menu, MiniShowHistoryButton); });
-            AddVelbedexTabSwitchMenuItem(items, HeaderTabSwitchButton, MenuText("Вкладки", "Tabs"), OutlineIconKind.Output, delegate { CompleteVelbedexMenu(menu, HeaderTabSwitchButton); });
-            // Right-clicking code review adds a multishot capture instead of clicking the button;
-            // it runs after the menu completes.
-            AddVelbedexTabSwitchMenuItem(items, MiniCodeReviewButton, MenuText("Ревью кода", "Code review"), OutlineIconKind.CodeReview, delegate { CompleteVelbedexMenu(menu, MiniCodeReviewButton); }, delegate { menu.Complete(delegate { SafeTask.FireAndForget(AddMultishotByRightClickAsync(MiniCodeReviewButton, reviewCode: true), "MainWindow.CodeReviewMenuMultishot"); }); });
-            AddVelbedexTabSwitchMenuItem(items, MiniPasteFromClipboardButton, MenuText("Вставить", "Paste"), OutlineIconKind.Clipboard, delegate { CompleteVelbedexMenu(menu, MiniPasteFromClipboardButton); });
-            AddVelbedexTabSwitchMenuItem(items, MiniUpdateButton, MenuText("Пробелы", "Gaps"), OutlineIconKind.Gap, delegate { CompleteVelbedexMenu(menu, MiniUpdateButton); });
-            // This item runs the caller's copyMessage action rather than clicking a button.
-            AddVelbedexTabSwitchMenuItem(items, MiniShotsCountButton, MenuText("Снимки", "Captures"), OutlineIconKind.Bolt, delegate { menu.Complete(copyMessage); });
-            // ConfigureAwait(true) keeps the continuation on the UI thread.
-            await menu.ShowCenteredAsync(this, items).ConfigureAwait(true);
         }
 
         private void AddVelbedexTabSwitchMenuItem(List<RadialMenuItem> items, Control control, string label, OutlineIconKind icon, Action action, Action rightClick = null)

@@ -307,7 +307,7 @@ namespace Melvalin.Avalonia.Views
 
             try
             {
-                RuntimeConfig config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(true);
+                RuntimeConfiguration config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(true);
                 // The device probe runs off the UI thread. Duplicate warning texts are shown only
                 // once.
                 IReadOnlyList<string> warnings = await Task.Run(config.GetAudioDeviceAvailabilityWarnings);

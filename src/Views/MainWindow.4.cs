@@ -204,18 +204,6 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         await AddMultishotByRightClickAsync(button, reviewCode);
     }
 
-    private async Task AddMultishotByRightClickAsync(Button button, bool reviewCode)
-    {
-        if (_screenShotService == null)
-        {
-            return;
-        }
-
-        HideResizeHint();
-        LogHelper.Log($"[UserAction] Add multishot by right click. reviewCode={reviewCode}");
-        await _screenShotService.AddMultishotCaptureAsync(button, reviewCode);
-    }
-
     private void WireHoverButtons()
     {
         _hoverActionController?.RegisterAnswerButton(PrimaryActionButton);
@@ -330,7 +318,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         recordingStatusController.AddView(
             MiniRecordingStatusPanel,
             MiniRecordingSecondsTextBlock,
-            allowTakeFocus: !UsesVelbedexLayout);
+            includePrefix: !UsesVelbedexLayout);
         _recordingStatusController = recordingStatusController;
         _chatMessageHandler.SetRecordingStatusUpdater(
             text => recordingStatusController.ShowRecordingStatus(text)
@@ -349,8 +337,8 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         _sessionController.AddStartView(
             MiniToggleStartButton,
             MiniToggleStartIcon,
-            allowTakeFocus: true,
-            iconBrush: UsesVelbedexLayout ? Brushes.White : null);
+            usesIconGeometry: true,
+            indicatorBrush: UsesVelbedexLayout ? Brushes.White : null);
         _audioSourceToggleController = new AudioSourceToggleController(
             ToggleAudioSourceButton,
             () => _recognizeService);

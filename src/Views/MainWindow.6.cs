@@ -9,7 +9,30 @@ namespace Melvalin.Avalonia.Views;
 
 public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionOwner
 {
-    private readonly record struct SubscriptionAccountStatus(bool? HasActiveSubscription, DateTime? EndDate, bool AutoRenewalEnabled);
+    private sealed record SubscriptionAccountStatus(bool? HasActiveSubscription, DateTime? EndDate, bool AutoRenewalEnabled)
+    {
+        public SubscriptionAccountStatus(AccountStatusIndicatorState State, long? StatusDate, string FormattedEndDate, bool TrialEligible, bool TrialActive, bool TrialEnded, int TrialDaysRemaining)
+            : this(State == AccountStatusIndicatorState.Active, StatusDate is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime : null, false)
+        {
+            this.State = State;
+            this.FormattedEndDate = FormattedEndDate;
+            this.TrialActive = TrialActive;
+            this.TrialDaysRemaining = TrialDaysRemaining;
+        }
+
+        public AccountStatusIndicatorState State { get; init; }
+        public string FormattedEndDate { get; init; } = string.Empty;
+        public bool TrialActive { get; init; }
+        public int TrialDaysRemaining { get; init; }
+        public bool HasActiveExpiry => HasActiveSubscription == true && EndDate.HasValue;
+
+        public static implicit operator SubscriptionAccountStatus(SubscriptionStatus status) =>
+            new(status.State == AccountStatusIndicatorState.Active, status.StatusDate, false)
+            {
+                State = status.State,
+                FormattedEndDate = status.FormattedEndDate
+            };
+    }
 
     private sealed record AnswerModelComboOption(string AiModel, string Description, IReadOnlyList<string> Efforts, bool SupportsShots, AiModelQualityRangeDto? ArtificialAnalysis)
     {

@@ -347,7 +347,7 @@ public partial class MainWindow : ProtectedWindow
         }
 
         LogHelper.Log("[UserAction] Primary answer request started from current chat");
-        await _chatMessageHandler.ProcessAnswerAsync(updateLastMessageTime: true, useKnowledge: null);
+        await _chatMessageHandler.ProcessAnswerAsync(manualRequest: true, useKnowledge: null);
     }
 
     private async Task KnowledgeActionButtonOnClick()
@@ -373,7 +373,7 @@ public partial class MainWindow : ProtectedWindow
         }
 
         LogHelper.Log("[UserAction] Knowledge answer request started from current chat");
-        await _chatMessageHandler.ProcessAnswerAsync(updateLastMessageTime: true, useKnowledge: true);
+        await _chatMessageHandler.ProcessAnswerAsync(manualRequest: true, useKnowledge: true);
     }
 
     private async Task RecognizeMultilangNowAsync(bool? useKnowledge)
@@ -422,7 +422,7 @@ public partial class MainWindow : ProtectedWindow
             _chatMessageHandler.UseKnowledgeFromRecognizeNow = null;
         }
 
-        return UiSafe.Do(() => _chatMessageHandler.ProcessAnswerAsync(updateLastMessageTime: true, useKnowledge: useKnowledge), default(DispatcherPriority), static () => Task.CompletedTask);
+        return UiSafe.Do(() => _chatMessageHandler.ProcessAnswerAsync(manualRequest: true, useKnowledge: useKnowledge), default(DispatcherPriority), static () => Task.CompletedTask);
     }
 
     private void ToggleRecognizeMode()

@@ -128,7 +128,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     private ScreenShotService? _screenShotService;
     private ScreenRecordingService? _screenRecordingService;
     private CpuUsageHeaderIndicator? _cpuUsageHeaderIndicator;
-    private MainTabKind _selectedMainTab = MainTabKind.Ai;
+    private MainTabKind _selectedMainTab = MainTabKind.Chat;
     private bool _miniInterfaceMode;
     private bool _notesEditing;
     private bool _skipNextNotesLostFocusForContextMenu;
@@ -138,7 +138,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     private bool _startupNoSubscriptionMessageShown;
     private bool _startupSubscriptionRemainingMessageShown;
     private HoverActionController? _hoverActionController;
-    private readonly ProtectedComboBoxController _protectedComboBoxController = new();
+    private readonly ProtectedComboBoxController _protectedComboBoxController;
     private readonly PopupHintController _popupHintController;
     private readonly TrainingHighlightAnimator _trainingHighlightAnimator;
     private Control? _activeDiagramPanningControl;
