@@ -3,7 +3,7 @@ using System.Net.Http;
 namespace Melvalin.Avalonia.Rest;
 
 /// <summary>
-/// Reads the Telegram account linked to the user and whether the link was confirmed.
+/// Reads and sets the Telegram account linked to the user and whether the link was confirmed.
 /// </summary>
 internal sealed class TelegramApiClient
 {
@@ -15,4 +15,11 @@ internal sealed class TelegramApiClient
             HttpMethod.Get, "/api/telegram" + BackendRequest.Query(("userId", userId))).ConfigureAwait(false);
         return (response?.Telegram ?? string.Empty, response?.Approved == true);
     }
+
+    /// <summary>
+    /// Links the Telegram nickname to the account (empty unlinks); the link is approved once the
+    /// user writes to the bot from that account.
+    /// </summary>
+    public Task SetTelegramAsync(string userId, string telegram) =>
+        BackendRequest.SendAsync(HttpMethod.Post, "/api/telegram", new { userId, telegram });
 }

@@ -303,6 +303,22 @@ public partial class MainWindow
 
     private void InitializeHotkeys() => _localHotkeys = HotkeysConfigStore.Load().ToList();
 
+    private void ReloadHotkeys(IReadOnlyList<HotkeyActionConfig> actions)
+    {
+        _localHotkeys = actions.ToList();
+        RefreshSwitchTabGesture(actions);
+    }
+
+    /// <summary>
+    /// Windows only: takes capture protection off the main window until the app restarts.
+    /// </summary>
+    internal bool DisableInvisibilityUntilRestart()
+    {
+        var removed = OperatingSystem.IsWindows() && ScreenCaptureProtection.TryRemove(this);
+        RefreshInvisibilityDisabledVisualState();
+        return removed;
+    }
+
     private void ReloadHotkeys()
     {
         InitializeHotkeys();

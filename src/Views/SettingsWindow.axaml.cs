@@ -125,7 +125,7 @@ namespace Melvalin.Avalonia.Views
             }
 
             // Bottom utility actions.
-            if (ClientDomainSettings.CurrentDomain == Domain.SPARRING)
+            if (ClientDomainSettings.CurrentDomain == Domain.MELVALIN)
             {
                 AddNavButton("Tutorials", "🎬", "nav_tutorials", 6, OpenTutorialsAsync);
             }

@@ -318,6 +318,7 @@ public static class StubServer
         });
 
         app.MapGet("/api/telegram", (string userId) => Results.Json(new { telegram = s.Account(userId).Telegram.Name, approved = s.Account(userId).Telegram.Approved }));
+        app.MapPost("/api/telegram", (TelegramLink link) => { s.Account(link.UserId).Telegram = (link.Telegram ?? "", false); return Results.Ok(); });
         app.MapPost("/api/problem-report", (JsonObject body) =>
         {
             var message = (string?)body["message"] ?? "";
@@ -379,3 +380,5 @@ public static class SubscriptionCipher
         return Convert.ToBase64String([.. iv, .. aes.EncryptCbc(Encoding.UTF8.GetBytes(plain), iv)]);
     }
 }
+
+public sealed record TelegramLink(string UserId, string? Telegram);

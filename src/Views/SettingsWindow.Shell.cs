@@ -1,0 +1,342 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Threading;
+using ChatWindow.Localization;
+using Melvalin.Avalonia.Audio;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+
+namespace Melvalin.Avalonia.Views;
+
+/// <summary>
+/// The settings window's construction (the shell is built in code by BuildLayout), its named
+/// controls, the pages that had no builder, and the small helpers the pages share.
+/// </summary>
+public partial class SettingsWindow
+{
+    private readonly Dictionary<string, Button> _navButtons = new();
+    private Button _knowledgeUploadButton = null!;
+    private Button _telegramConnectButton = null!;
+    private Button _buyMultilangButton = null!;
+
+    public SettingsWindow()
+    {
+        _config = JsonConfigStore.Load();
+        _initialTheme = _config.GetString("Theme", ApplicationThemeService.LightTheme);
+        _initialWindowTakesFocus = _config.GetWindowTakesFocus() ?? true;
+        _initialHideInTaskManager = _config.GetBool("HideInTaskManager", false);
+        _paymentApiService = new PaymentApiService();
+        ApplicationThemeService.ApplyFromConfig(_config);
+        BuildLayout();
+        SettingsLayoutGrid = this.FindControl<Grid>("SettingsLayoutGrid")!;
+        NavPanel = this.FindControl<StackPanel>("NavPanel")!;
+        SettingsContentGrid = this.FindControl<Grid>("SettingsContentGrid")!;
+        SettingsFooterPanel = this.FindControl<StackPanel>("SettingsFooterPanel")!;
+        ContentHost = this.FindControl<ContentControl>("ContentHost")!;
+        UiUserIdTextBox = this.FindControl<TextBox>("UiUserIdTextBox")!;
+        AppVersionTextBlock = this.FindControl<TextBlock>("AppVersionTextBlock")!;
+        CancelButton = this.FindControl<Button>("CancelButton")!;
+        OkButton = this.FindControl<Button>("OkButton")!;
+        this.FindControl<Button>("CloseButton")!.Click += Close_Click;
+        CancelButton.Click += Cancel_Click;
+        OkButton.Click += Ok_Click;
+        UiSafe.Do(this, () => Title = Tr("settings_window_title"));
+        PopulateAppVersionTextBlock();
+        PopulateUiUserIdTextBox();
+        InitializeVelbedexLayout();
+        RegisterPanelFactories();
+        BuildNavigation();
+        ShowPanel("General");
+        AudioDeviceSelectionService.AutomaticallySelected += OnAutomaticAudioDeviceSelected;
+        Closing += SettingsWindow_Closing;
+        Closed += SettingsWindow_Closed;
+    }
+
+    private Grid SettingsLayoutGrid { get; }
+    private StackPanel NavPanel { get; }
+    private Grid SettingsContentGrid { get; }
+    private StackPanel SettingsFooterPanel { get; }
+    private ContentControl ContentHost { get; }
+    private TextBox UiUserIdTextBox { get; }
+    private TextBlock AppVersionTextBlock { get; }
+    private Button CancelButton { get; }
+    private Button OkButton { get; }
+
+    /// <summary>
+    /// True after OK saved the settings, false after Cancel or closing.
+    /// </summary>
+    public bool? Result { get; private set; }
+
+    /// <summary>
+    /// Set when a saved change affects the main window's look, so it re-reads its settings.
+    /// </summary>
+    public bool MainVisualSettingsSaved { get; private set; }
+
+    public event Action<string>? MainFontFamilyChanged;
+    internal event Action<JsonConfigStore>? MainChromeColorsChanged;
+    internal event Action<ChatBackgroundColorsPayload>? ChatBackgroundColorsChanged;
+    internal Action<IReadOnlyList<HotkeyActionConfig>>? HotkeysChanged { get; set; }
+
+    private void CloseWithResult(bool result)
+    {
+        Result = result;
+        Close();
+    }
+
+    private void CancelAndClose() => CloseWithResult(false);
+
+    internal void FitToOwnerScreen(MainWindow owner) => DialogScreenPlacement.FitToOwnerScreen(this, owner);
+
+    /// <summary>
+    /// Sizes from the layout are multiplied by the interface scale setting.
+    /// </summary>
+    private double Scale(int value) => value * Math.Clamp(_config.GetDouble("UiScale", 1), 0.5, 3);
+
+    private List<HotkeyActionConfig> GetHotkeyActions() => _config.GetHotkeyActions();
+
+    private static bool CheckBoxValue(CheckBox checkBox) => checkBox.IsChecked == true;
+
+    private Control? CreatePanel(string tag) => _panelFactories.TryGetValue(tag, out var factory) ? factory() : null;
+
+    private Control ColorHeader() => SectionTitle(Tr("appearance_colors"), 14);
+
+    private static Control BuildHeaderIconTemplate(Button button, INameScope nameScope) =>
+        new global::Avalonia.Controls.Presenters.ContentPresenter { [!global::Avalonia.Controls.Presenters.ContentPresenter.ContentProperty] = button[!ContentControl.ContentProperty] };
+
+    // ----- Pages that had no builder -----
+
+    private Control BuildGeneralPanel()
+    {
+        StackPanel panel = Section(Tr("nav_general"));
+        panel.Children.Add(LabeledControl(Tr("settings_language"), BoundStringCombo("Language", new[] { "ru", "en" }, TranslationManager.GetCurrentLanguageTag())));
+        AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true);
+        AddCheckBox(panel, "ShowPopupHints", Tr("settings_show_popup_hints"), true);
+        AddCheckBox(panel, "WindowTakesFocus", Tr("settings_window_takes_focus"), true);
+        AddCheckBox(panel, "TextChromePluginEnabled", Tr("settings_chrome_plugin"));
+        AddCheckBox(panel, "SessionHistoryEnabled", Tr("settings_session_history"), true);
+        return panel;
+    }
+
+    /// <summary>
+    /// Windows only: hiding the app from captures and Task Manager.
+    /// </summary>
+    private Control BuildStealthPanel()
+    {
+        StackPanel panel = Section(Tr("nav_stealth"));
+        AddCheckBox(panel, "HideInTaskManager", Tr("settings_hide_in_task_manager"));
+        AddCheckBox(panel, "AutoChangeStealthMouseCursor", Tr("settings_mouse_cursor_protection"), true);
+        return panel;
+    }
+
+    private Control BuildAudioPanel()
+    {
+        StackPanel panel = Section(Tr("nav_audio"));
+        _audioSourceCombo = BoundStringCombo("AudioSourceType", Enum.GetNames<AudioSourceType>(), nameof(AudioSourceType.SPEAKER_AND_MICROPHONE));
+        panel.Children.Add(LabeledControl(Tr("settings_audio_source"), _audioSourceCombo));
+        _speakerCombo = BoundAudioDeviceCombo("SpeakerSource", "SpeakerSourceName", NAudio.CoreAudioApi.DataFlow.Render, string.Empty);
+        panel.Children.Add(LabeledControl(Tr("settings_speaker"), _speakerCombo));
+        _microphoneCombo = BoundAudioDeviceCombo("MicrophoneSource", "MicrophoneSourceName", NAudio.CoreAudioApi.DataFlow.Capture, string.Empty);
+        panel.Children.Add(LabeledControl(Tr("settings_microphone"), _microphoneCombo));
+        _automaticAudioDeviceSelectionCheckBox = AddCheckBox(panel, "AutomaticAudioDeviceSelection", Tr("settings_automatic_audio_device"));
+        _speakerPriorityCheckBox = AddCheckBox(panel, "SpeakerPriorityWhenBothVoices", Tr("settings_speaker_priority"));
+        UpdateSpeakerPriorityVisibility();
+        return panel;
+    }
+
+    private Control BuildHotkeysPanel()
+    {
+        StackPanel panel = Section(Tr("nav_hotkeys"));
+        panel.Children.Add(BuildInterviewRecordingHotkeyRow());
+        var aiModelHotkeysButton = new Button { Margin = new Thickness(0, 10, 0, 0) };
+        InitializeAiModelHotkeysButton(aiModelHotkeysButton);
+        panel.Children.Add(aiModelHotkeysButton);
+        return panel;
+    }
+
+    private Control BuildHotkeyProtectionPanel()
+    {
+        StackPanel panel = Section(Tr("nav_advisor"));
+        panel.Children.Add(BuildAdvisorSettingsFrame());
+        return panel;
+    }
+
+    /// <summary>
+    /// Speaker priority matters only when both sources are recorded.
+    /// </summary>
+    private void UpdateSpeakerPriorityVisibility()
+    {
+        if (_speakerPriorityCheckBox is null || _audioSourceCombo is null)
+            return;
+        _speakerPriorityCheckBox.IsVisible = string.Equals(_audioSourceCombo.SelectedItem as string, nameof(AudioSourceType.SPEAKER_AND_MICROPHONE), StringComparison.Ordinal);
+    }
+
+    private void OnAutomaticAudioDeviceSelected(AudioDeviceSelection selection) =>
+        Dispatcher.UIThread.Post(() => _panels.Remove("Audio"));
+
+    // ----- Window focus, stealth and invisibility -----
+
+    private void ApplyMacOsPlatformStateVisibility()
+    {
+    }
+
+    private void ApplyWindowTakesFocusLive(bool takesFocus)
+    {
+        _windowTakesFocusChangedLive = true;
+        _config.SetBool("WindowTakesFocus", takesFocus);
+        (Owner as MainWindow)?.ApplyWindowTakesFocusSetting(takesFocus);
+    }
+
+    private void RollbackWindowTakesFocusLiveChangeIfCanceled()
+    {
+        if (_windowTakesFocusChangedLive && Result != true)
+            (Owner as MainWindow)?.ApplyWindowTakesFocusSetting(_initialWindowTakesFocus);
+    }
+
+    private void DisposeStealthIconPreview()
+    {
+        _stealthIconPreviewBitmap?.Dispose();
+        _stealthIconPreviewBitmap = null;
+    }
+
+    private MainWindow ResolveMainWindowForInvisibilityDisable() => Owner as MainWindow ?? null!;
+
+    // ----- Prompts and confirmations -----
+
+    private async Task<bool> ConfirmAsync(string title, string message) =>
+        await OwnedDialogHelper.ShowDialogAsync<bool?>(MessageDialogWindow.CreateConfirmationWithText(title, message), this) == true;
+
+    /// <summary>
+    /// Asks for one line of text; null when cancelled.
+    /// </summary>
+    private async Task<string?> PromptTextAsync(string title, string label, string initialValue = "")
+    {
+        var input = new TextBox { Text = initialValue, Width = 300 };
+        var ok = new Button { Content = Tr("ok"), IsDefault = true, Width = 90 };
+        var cancel = new Button { Content = Tr("cancel"), IsCancel = true, Width = 90 };
+        var dialog = new Window
+        {
+            Title = title,
+            SizeToContent = SizeToContent.WidthAndHeight,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
+            CanResize = false,
+            Content = new StackPanel
+            {
+                Margin = new Thickness(14),
+                Spacing = 8,
+                Children =
+                {
+                    new TextBlock { Text = label, TextWrapping = TextWrapping.Wrap, MaxWidth = 300 },
+                    input,
+                    new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Spacing = 8, Children = { cancel, ok } }
+                }
+            }
+        };
+        ok.Click += (_, _) => dialog.Close(input.Text?.Trim());
+        cancel.Click += (_, _) => dialog.Close(null);
+        var text = await dialog.ShowDialog<string?>(this);
+        return string.IsNullOrWhiteSpace(text) ? null : text;
+    }
+
+    // ----- Support and Telegram -----
+
+    /// <summary>
+    /// The support page lets the user write to support from the app (problem report window) or
+    /// open the account's support page in the browser.
+    /// </summary>
+    private async Task OpenAccountSupportAsync()
+    {
+        var report = new ProblemReportWindow();
+        await OwnedDialogHelper.ShowDialogAsync<bool?>(report, this);
+    }
+
+    /// <summary>
+    /// Links the Telegram nickname typed on the page to the account, or unlinks it.
+    /// </summary>
+    private async Task ConnectOrDisconnectTelegramAsync()
+    {
+        _telegramConnectButton.IsEnabled = false;
+        try
+        {
+            var (linked, _) = await _telegramApiClient.GetTelegramAsync(AppState.UserId);
+            var typed = _telegramInputBox?.Text?.Trim() ?? string.Empty;
+            // The same nickname as linked means disconnect; anything else links the typed one.
+            var connect = !string.Equals(linked, typed, StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(linked);
+            await _telegramApiClient.SetTelegramAsync(AppState.UserId, connect ? typed : string.Empty);
+            _telegramInitialized = false;
+            await InitializeTelegramPanelAsync();
+        }
+        catch (Exception ex)
+        {
+            LogHelper.Log($"[Telegram] Link failed: {ex.Message}", ex);
+        }
+        finally
+        {
+            _telegramConnectButton.IsEnabled = true;
+        }
+    }
+
+    // ----- Knowledge base -----
+
+    private void ApplyKnowledgeSettingsState() => UpdateKnowledgeControls();
+
+    /// <summary>
+    /// Files are uploaded as soon as they are picked, so none wait locally.
+    /// </summary>
+    private static long GetDeferredKnowledgeTotalSizeBytes() => 0;
+
+    private static void RenderDeferredKnowledgeFiles()
+    {
+    }
+
+    private sealed record KnowledgeFileListItem(Border Container);
+
+    /// <summary>
+    /// A row for one uploaded file: name, size and a delete button.
+    /// </summary>
+    private KnowledgeFileListItem CreateFileListItem(KnowledgeFileInfo file)
+    {
+        var delete = new Button { Content = Tr("delete"), Margin = new Thickness(8, 0, 0, 0) };
+        delete.Click += async (_, _) => await DeleteKnowledgeFileAsync(file.Id);
+        var row = new DockPanel();
+        DockPanel.SetDock(delete, Dock.Right);
+        row.Children.Add(delete);
+        row.Children.Add(new TextBlock { Text = $"{file.Filename} ({FormatFileSize(file.DataSizeBytes)})", TextTrimming = TextTrimming.CharacterEllipsis });
+        return new KnowledgeFileListItem(new Border { Padding = new Thickness(4), Child = row });
+    }
+
+    private string ToKnowledgeStatusText(KnowledgeStatusResponse status) => Tr(status.Status switch
+    {
+        "IN_PROGRESS" => "knowledge_status_in_progress",
+        "FINISHED" => "knowledge_status_finished",
+        "ERROR" => "knowledge_status_error",
+        _ => "knowledge_status_not_found"
+    });
+
+    /// <summary>
+    /// "1.5 MB", "12 KB" or "300 B".
+    /// </summary>
+    private static string FormatFileSize(long bytes) => bytes switch
+    {
+        >= 1024 * 1024 => $"{bytes / 1024d / 1024d:0.#} MB",
+        >= 1024 => $"{bytes / 1024d:0.#} KB",
+        _ => $"{bytes} B"
+    };
+}
+
+/// <summary>
+/// The chat colours the appearance page changed, for the main window to apply at once.
+/// </summary>
+internal sealed class ChatBackgroundColorsPayload(JsonConfigStore config)
+{
+    public JsonConfigStore Config { get; } = config;
+}
+
+/// <summary>
+/// One of the Windows executable looks (name and icon) the stealth page offers.
+/// </summary>
+internal sealed record WindowsAppVariant(string Id, string DisplayName, string? IconPath);
