@@ -34,7 +34,7 @@ public sealed class ChatRenderingTests
 
         // Hovering B lights its two outgoing edges, and the edge from A is dimmed.
         var b = stickers.Single(s => s.NodeId == "B");
-        b.RaiseEvent(new PointerEventArgs(InputElement.PointerEnteredEvent, b, new Pointer(1, PointerType.Mouse, true), window, default, 0, KeyModifiers.None));
+        b.RaiseEvent(new PointerEventArgs(InputElement.PointerEnteredEvent, b, new Pointer(1, PointerType.Mouse, true), window, default, 0, new PointerPointProperties(), KeyModifiers.None));
         string From(AvaloniaGraphControl.Connection c) => ((FlowchartGraphEdge)c.DataContext!).From;
         var fromA = connections.Single(c => From(c) == "A").Brush;
         Assert.All(connections.Where(c => From(c) == "B"), c => Assert.NotEqual(fromA, c.Brush));

@@ -36,9 +36,11 @@ public sealed class CoreTests
     [Fact]
     public void InterfaceLanguage_LoadsItsTranslationFile()
     {
-        TranslationManager.Initialize("en");
+        // The interface language follows the Language setting.
+        AppState.RuntimeConfig = null;
+        AppState.Config.SetString("Language", "en");
         var english = TranslationManager.GetUiTranslation("login");
-        TranslationManager.Initialize("ru");
+        AppState.Config.SetString("Language", "ru");
         var russian = TranslationManager.GetUiTranslation("login");
         Assert.NotEqual("login", english);
         Assert.NotEqual(english, russian);

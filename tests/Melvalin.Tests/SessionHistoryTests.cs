@@ -33,10 +33,11 @@ public sealed class SessionHistoryTests
     }
 
     [Theory]
-    [InlineData(SessionHistoryExportFormat.Pdf)]
-    [InlineData(SessionHistoryExportFormat.Txt)]
-    public async Task Export_HoldsTheQuestionsAndAnswers(SessionHistoryExportFormat format)
+    [InlineData("Pdf")]
+    [InlineData("Txt")]
+    public async Task Export_HoldsTheQuestionsAndAnswers(string formatName)
     {
+        var format = Enum.Parse<SessionHistoryExportFormat>(formatName);
         var document = await SavedSessionsAsync();
         var paragraphs = SessionHistoryExportContent.Build(new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31), document.Sessions, russian: false);
         var file = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}.{format}");

@@ -6,7 +6,7 @@ using Melvalin.ServerStub;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
 
-[assembly: Avalonia.Headless.XUnit.AvaloniaTestApplication(typeof(Melvalin.Tests.TestAppBuilder))]
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Melvalin.Tests.TestAppBuilder))]
 // The app keeps its settings, user and session in process-wide state, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
