@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Xunit;
@@ -70,5 +71,39 @@ public sealed class BackendClientTests
         Assert.True(await BalanceService.Instance.CanStartSession(user.UserId));
         await SubscriptionService.RefreshSubscriptionsAsync(user.UserId);
         Assert.True(SubscriptionService.IsSubscriptionExists(user.UserId, Melvalin.Avalonia.Models.SubscriptionType.COMPLEX));
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task TypedQuestion_GetsAStreamedAnswerBuiltFromTheQuestion()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignUpAsync("answers@test.dev");
+        AppState.ReloadRuntimeConfig(true);
+        using var service = new AnswerRequestRestService(new RuntimeTemplateProvider(AppState.RuntimeConfig!));
+        var pieces = new List<string>();
+        await foreach (var piece in service.RequestAnswerStreamAsync(new List<ChatHistoryMessage>(), "What is a semaphore?",
+                           manualRequest: true, retryQuestion: false, screenShot: false, advisorRequest: false,
+                           useKnowledge: null, automaticRequest: false, fromInputLine: true))
+            pieces.Add(piece);
+
+        Assert.True(pieces.Count > 1, "the answer arrives in several pieces");
+        Assert.Contains("semaphore", string.Concat(pieces));
+    }
+
+    [Fact]
+    public async Task Templates_SavedOnTheAccountComeBackOnTheNextSync()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignUpAsync("templates@test.dev");
+        var sync = new AssistantTemplateSyncService();
+        var saved = await sync.SaveTemplateAsync(new TemplateModel { Name = "Backend interview", Description = "Go and SQL" });
+        Assert.NotNull(saved.Template.Id);
+
+        var snapshot = await sync.SynchronizeAsync();
+        Assert.True(snapshot.LoadedFromServer);
+        Assert.Contains(snapshot.Templates, template => template.Name == "Backend interview");
+
+        var afterDelete = await sync.DeleteTemplateAsync(saved.Template.Id!.Value);
+        Assert.DoesNotContain(afterDelete.Templates, template => template.Name == "Backend interview");
     }
 }
