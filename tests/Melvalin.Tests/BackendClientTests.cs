@@ -106,4 +106,18 @@ public sealed class BackendClientTests
         var afterDelete = await sync.DeleteTemplateAsync(saved.Template.Id!.Value);
         Assert.DoesNotContain(afterDelete.Templates, template => template.Name == "Backend interview");
     }
+
+    [Fact]
+    public async Task TemplateSync_ARefusedSessionFallsBackToTheCacheAndAsksToSignInAgain()
+    {
+        await using var backend = await Backend.StartAsync();
+        var registered = await SignUpAsync("refused@test.dev");
+        // Same claims, broken signature: the client still thinks the token is valid, the server refuses it.
+        var token = registered.Token![..^2] + (registered.Token.EndsWith("AA") ? "BB" : "AA");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "refused@test.dev", Token = token });
+
+        var snapshot = await new AssistantTemplateSyncService().SynchronizeAsync();
+        Assert.False(snapshot.LoadedFromServer);
+        Assert.Equal(new SessionExpiredException().Message, snapshot.UserFacingErrorMessage);
+    }
 }
