@@ -1,4 +1,8 @@
 using System.Net.Http.Json;
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using Melvalin.Avalonia.Views;
+using NAudio.Wave;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
@@ -119,5 +123,43 @@ public sealed class BackendClientTests
         var snapshot = await new AssistantTemplateSyncService().SynchronizeAsync();
         Assert.False(snapshot.LoadedFromServer);
         Assert.Equal(new SessionExpiredException().Message, snapshot.UserFacingErrorMessage);
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task ListeningSession_StartedFromTheMainWindowShowsTheRecognizedSpeakerPhrase()
+    {
+        await using var backend = await Backend.StartAsync();
+        var user = await SignUpAsync("listen@test.dev");
+        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
+            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        // Speaker: 0.6 s of a loud tone; microphone: silence.
+        foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })
+        {
+            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
+            for (var n = 0; n < 16000; n++)
+                writer.WriteSample(n < 9600 ? (float)(amplitude * Math.Sin(n * 0.2) / 32768) : 0f);
+        }
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        try
+        {
+            AppState.ReloadRuntimeConfig(true);
+            var window = new MainWindow();
+            window.Show();
+            window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            string Chat() => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
+                .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text));
+            for (var waited = 0; waited < 100 && !Chat().Contains("sound-"); waited++)
+                await Task.Delay(200);
+
+            Assert.True(AppState.SessionInProgress);
+            Assert.Matches(@"sound-\d+ms", Chat());
+            window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+        }
     }
 }
