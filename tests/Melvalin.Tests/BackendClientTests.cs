@@ -143,6 +143,9 @@ public sealed class BackendClientTests
         Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
         try
         {
+            var config = JsonConfigStore.Load();
+            config.SetInt("AudioSourceType", (int)Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE);
+            config.Save();
             AppState.ReloadRuntimeConfig(true);
             var window = new MainWindow();
             window.Show();
@@ -154,6 +157,10 @@ public sealed class BackendClientTests
 
             Assert.True(AppState.SessionInProgress);
             Assert.Matches(@"sound-\d+ms", Chat());
+            // A session on both sources cannot leave them.
+            window.FindControl<Button>("ToggleAudioSourceButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            await Task.Delay(300);
+            Assert.Equal(Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE, AppState.ReloadRuntimeConfig(true).AudioSourceType);
             window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             window.Close();
         }

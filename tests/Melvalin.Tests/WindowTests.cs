@@ -41,4 +41,17 @@ public sealed class WindowTests
         window.FindControl<Button>("CancelButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.False(window.Result);
     }
+
+    [AvaloniaFact]
+    public async Task AudioSourceButton_WhileIdleCyclesAndSavesTheSource()
+    {
+        var before = AppState.ReloadRuntimeConfig(true).AudioSourceType;
+        var window = new MainWindow();
+        window.Show();
+        window.FindControl<Button>("ToggleAudioSourceButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await Task.Delay(300);
+
+        Assert.NotEqual(before, AppState.ReloadRuntimeConfig(true).AudioSourceType);
+        window.Close();
+    }
 }
