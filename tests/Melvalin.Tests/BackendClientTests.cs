@@ -162,6 +162,9 @@ public sealed class BackendClientTests
             await Task.Delay(300);
             Assert.Equal(Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE, AppState.ReloadRuntimeConfig(true).AudioSourceType);
             window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            for (var waited = 0; waited < 50 && AppState.SessionInProgress; waited++)
+                await Task.Delay(100);
+            Assert.False(AppState.SessionInProgress);
             window.Close();
         }
         finally
