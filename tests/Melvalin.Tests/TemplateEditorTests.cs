@@ -1,0 +1,66 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class TemplateEditorTests
+{
+    private static async Task SignInAsync(string email)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public async Task Editor_RefusesAnEmptyNameThenSavesToTheAccountAndTheMainWindowComboShowsIt()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync("editor@test.dev");
+        var editor = new TemplateEditorWindow(null, new AssistantTemplateSyncService());
+        editor.Show();
+
+        Click(editor.SaveButton);
+        Assert.True(editor.ErrorBorder.IsVisible);
+        Assert.Equal(TranslationManager.GetUiTranslation("templates_name_required"), editor.ErrorText.Text);
+
+        editor.NameTextBox.Text = "System design";
+        editor.DescriptionTextBox.Text = "Distributed systems interview";
+        Click(editor.SaveButton);
+        for (var waited = 0; waited < 50 && editor.ServerSnapshot == null; waited++)
+            await Task.Delay(100);
+        Assert.NotNull(editor.ResultTemplate?.Id);
+
+        var snapshot = await new AssistantTemplateSyncService().SynchronizeAsync();
+        Assert.Contains(snapshot.Templates, template => template.Name == "System design");
+        var window = new MainWindow();
+        window.Show();
+        window.RefreshAssistantTemplatesFromSavedConfig();
+        Assert.Contains("System design", window.FindControl<ComboBox>("TemplateComboBox")!.Items.Select(item => item?.ToString()));
+        window.Close();
+    }
+
+    [Fact]
+    public async Task CvSummary_FillsTheDescriptionFromTheUploadedFileAndAnOversizedFileIsRefused()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync("cv@test.dev");
+        var api = new AssistantTemplateApiService();
+
+        var summary = await api.GenerateDescriptionFromCvAsync("cv.pdf", new MemoryStream("%PDF-1.4 candidate"u8.ToArray()), "en", CancellationToken.None);
+        Assert.Contains("cv.pdf", summary);
+        Assert.Contains("PDF", summary);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() =>
+            api.GenerateDescriptionFromCvAsync("big.pdf", new MemoryStream(new byte[6 * 1024 * 1024]), "en", CancellationToken.None));
+    }
+}
