@@ -1,0 +1,90 @@
+using System.Diagnostics;
+using System.Net.Http.Json;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using NAudio.Wave;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class ScreenRecordingTests
+{
+    /// <summary>
+    /// An X display of its own for ffmpeg's x11grab, the size of the headless screen; Xvfb picks a
+    /// free display number and writes it to its standard output.
+    /// </summary>
+    private static (Process Xvfb, string Display) StartXvfb()
+    {
+        var xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1920x1280x24 -nolisten tcp")
+            { UseShellExecute = false, RedirectStandardOutput = true })!;
+        return (xvfb, ":" + xvfb.StandardOutput.ReadLine());
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task InterviewRecording_StartsWithTheSessionAndSavesTheCompanysMp4WhenItStops()
+    {
+        await using var backend = await Backend.StartAsync();
+        var user = await new AuthApiService().RegisterAsync("recording@test.dev", "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = user.UserId, Email = "recording@test.dev", Token = user.Token });
+        AppState.UserId = user.UserId;
+        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
+            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        foreach (var name in new[] { "speaker-1.wav", "mic-1.wav" })
+            using (var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1)))
+                writer.Write(new byte[32000], 0, 32000);
+        var output = Directory.CreateTempSubdirectory("melvalin-recordings").FullName;
+        var config = JsonConfigStore.Load();
+        config.SetList("InterviewRecordingTemplates", new[]
+        {
+            new InterviewRecordingTemplateModel { Name = "Interview", AutoStartRecording = true, FrameRate = 10, OutputDirectory = output }
+        });
+        config.Save();
+        AppState.ReloadRuntimeConfig(true);
+        SessionNameService.SetCurrentName("Acme");
+        var (xvfb, display) = StartXvfb();
+        var previousDisplay = Environment.GetEnvironmentVariable("DISPLAY");
+        Environment.SetEnvironmentVariable("DISPLAY", display);
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        try
+        {
+            var window = new MainWindow();
+            window.Show();
+            var start = window.FindControl<Button>("ToggleStartButton")!;
+            start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            for (var waited = 0; waited < 100 && !Directory.EnumerateFiles(output).Any(); waited++)
+                await Task.Delay(100);
+            await Task.Delay(1500);
+            start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // The program says in the chat when the recording is saved.
+            var saved = TranslationManager.GetUiTranslation("interview_recording_saved");
+            bool Saved() => window.FindControl<StackPanel>("MessagesPanel")!.GetVisualDescendants()
+                .OfType<TextBlock>().Any(block => Equals(block.Tag, saved));
+            for (var waited = 0; waited < 200 && !Saved(); waited++)
+                await Task.Delay(100);
+            Assert.True(Saved());
+            window.Close();
+
+            var recording = new FileInfo(Assert.Single(Directory.GetFiles(output)));
+            Assert.Matches(@"^Acme_\d{2}_\d{2}_\d{4}_\d{2}_\d{2}_\d{2}\.mp4$", recording.Name);
+            Assert.True(recording.Length > 0);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", previousDisplay);
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            config.SetList("InterviewRecordingTemplates", Array.Empty<InterviewRecordingTemplateModel>());
+            config.Save();
+            // SIGTERM, so Xvfb removes its lock file and socket.
+            Process.Start("kill", xvfb.Id.ToString())!.WaitForExit();
+            xvfb.WaitForExit();
+        }
+    }
+}
