@@ -29,6 +29,23 @@ public sealed class ListeningAnswerTests
         return registered.UserId;
     }
 
+    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType"];
+
+    /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
+    private static Action KeepSettings()
+    {
+        var config = JsonConfigStore.Load();
+        var before = SettingKeys.Select(key => (key, config.GetString(key, ""))).ToList();
+        return () =>
+        {
+            var after = JsonConfigStore.Load();
+            foreach (var (key, value) in before)
+                after.SetString(key, value);
+            after.Save();
+            AppState.ReloadRuntimeConfig(true);
+        };
+    }
+
     private static MainWindow OpenMainWindow(params (string Key, string Value)[] settings)
     {
         var config = JsonConfigStore.Load();
@@ -58,6 +75,7 @@ public sealed class ListeningAnswerTests
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "auto@test.dev");
+        var restore = KeepSettings();
         var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("SttModel", nameof(SttModel.MULTI_LANG_STREAM)));
         var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
             .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
@@ -75,6 +93,7 @@ public sealed class ListeningAnswerTests
         await Task.Delay(1500);
         Assert.DoesNotContain(AnswerMark, Chat(window));
         window.Close();
+        restore();
     }
 
     [AvaloniaFact]
@@ -91,6 +110,7 @@ public sealed class ListeningAnswerTests
                 writer.WriteSample((float)(amplitude * Math.Sin(n * 0.2) / 32768));
         }
         Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        var restore = KeepSettings();
         try
         {
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
@@ -109,6 +129,7 @@ public sealed class ListeningAnswerTests
         finally
         {
             Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
         }
     }
 }
