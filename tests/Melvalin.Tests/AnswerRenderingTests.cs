@@ -1,0 +1,90 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Avalonia;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Chat;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class AnswerRenderingTests
+{
+    private const string Question = """
+        Show it: a mutex guards the counter, so $n^2$ steps stay ordered:
+
+        $$
+        \frac{a}{b} = c
+        $$
+
+        ```csharp
+        lock (_gate) { counter++; }
+        ```
+
+        ```mermaid
+        graph TD
+          A[Start] --> B{Ready?}
+          B -->|yes| C[Answer]
+          B -->|no| D[Wait]
+        ```
+
+        ```plantuml
+        @startuml
+        class Account {
+          +Balance : decimal
+          +Deposit(amount)
+        }
+        class Owner
+        Owner --> Account
+        @enduml
+        ```
+        """;
+
+    [AvaloniaFact]
+    public async Task Answer_RendersCodeMathFlowchartAndUmlAndARightClickCopiesItsText()
+    {
+        await using var backend = await Backend.StartAsync();
+        var registered = await new AuthApiService().RegisterAsync("render@test.dev", "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "render@test.dev", Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        AppState.ReloadRuntimeConfig(true);
+        var window = new MainWindow();
+        window.Show();
+        var messages = window.FindControl<StackPanel>("MessagesPanel")!;
+
+        // The stand-in's answer repeats the question, so the answer holds each kind of block.
+        window.FindControl<TextBox>("QuestionInputTextBox")!.Text = Question;
+        window.FindControl<Button>("PrimaryActionButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (var waited = 0; waited < 100 && !messages.GetVisualDescendants().OfType<UmlDiagramBlockView>().Any(); waited++)
+            await Task.Delay(100);
+        await Task.Delay(1000);
+        Dispatcher.UIThread.RunJobs();
+
+        var views = messages.GetVisualDescendants().ToList();
+        Assert.Contains(views, view => view is RaTeX.Avalonia.FormulaControl);
+        Assert.Contains(views.OfType<FlowchartGraphView>(), view => view.HasRenderableDiagram);
+        var uml = Assert.Single(views.OfType<UmlDiagramBlockView>(), view => view.RawText.Contains("Account"));
+        Assert.Contains(uml.GetVisualDescendants().OfType<UmlDiagramCanvas>(), canvas => canvas.HasRenderableDiagram && canvas.IsEffectivelyVisible);
+        var code = Assert.Single(views.OfType<CodeBlockView>(), view => view.RawText.Contains("counter++"));
+
+        var answer = code.FindAncestorOfType<Border>(includeSelf: false)!;
+        answer.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
+        var point = answer.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(point, MouseButton.Right);
+        window.MouseUp(point, MouseButton.Right);
+        for (var waited = 0; waited < 20 && !window.FindControl<Control>("ClipboardToast")!.IsVisible; waited++)
+            await Task.Delay(100);
+        var copied = await window.Clipboard!.TryGetTextAsync();
+        Assert.True(copied?.Contains("counter++") == true, copied);
+        Assert.True(window.FindControl<Control>("ClipboardToast")!.IsVisible);
+        window.Close();
+    }
+}
