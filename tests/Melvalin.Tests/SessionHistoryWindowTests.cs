@@ -1,0 +1,144 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class SessionHistoryWindowTests
+{
+    private static readonly DateOnly Day = new(2026, 4, 7);
+
+    /// <summary>Saves one session to the local history the program reads.</summary>
+    private static void SaveSession(string company, string question)
+    {
+        LocalSessionHistoryStore.Save(Day, Guid.NewGuid(), new SessionHistorySession(
+            "2026-04-07 14:00:00", "2026-04-07 14:30:00",
+            new List<SessionHistoryEntry>
+            {
+                new(SessionHistorySpeaker.Interviewer, question, null, new DateTime(2026, 4, 7, 14, 1, 0)),
+                new(SessionHistorySpeaker.Candidate, "I take the locks in one fixed order.", null, new DateTime(2026, 4, 7, 14, 1, 3)),
+                new(SessionHistorySpeaker.Ai, "Use a lock order and keep the critical section short.", null, new DateTime(2026, 4, 7, 14, 1, 4))
+            },
+            company));
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
+    {
+        for (var waited = 0; waited < 100 && probe() is null; waited++)
+            await Task.Delay(100);
+        return probe() ?? throw new TimeoutException(typeof(T).Name);
+    }
+
+    /// <summary>Opens the history from Settings, as the user does, and selects the company.</summary>
+    private static async Task<SessionHistoryWindow> OpenFromSettingsAsync(string company)
+    {
+        SessionHistoryWindow? opened = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<SessionHistoryWindow>((window, _) => opened = window);
+        var settings = new SettingsWindow();
+        settings.Show();
+        Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => button.Tag is "ShareSessions"));
+        var history = await WaitForAsync(() => opened);
+        history.Closed += (_, _) => settings.Close();
+        Click(history.FindControl<StackPanel>("CompaniesPanel")!.Children.OfType<Button>().Single(button => button.Tag as string == company));
+        return history;
+    }
+
+    private static SessionHistoryDocument ReadHistory(string? directory = null) =>
+        SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles(directory)).GetAwaiter().GetResult();
+
+    [AvaloniaFact]
+    public async Task Settings_OpensTheHistoryWindowListingASavedSession()
+    {
+        SaveSession("Globex", "How do you avoid a deadlock?");
+        var history = await OpenFromSettingsAsync("Globex");
+
+        var list = history.FindControl<SessionHistorySessionListView>("SessionListView")!;
+        Assert.Contains(list.DisplayedSessionTimes, time => time.Contains("14:00"));
+        Assert.Equal("2026-04-07", history.FindControl<TextBlock>("SelectedDateText")!.Text);
+        Assert.Contains("Интервьюер", string.Join(" ", history.FindControl<StackPanel>("HistoryPanel")!
+            .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text)));
+        history.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task DeleteAll_ConfirmedInTheWindowRemovesTheSavedSessions()
+    {
+        SaveSession("Initech", "What is a race condition?");
+        var history = await OpenFromSettingsAsync("Initech");
+        MessageDialogWindow? confirmation = null;
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<MessageDialogWindow>((window, _) => confirmation = window);
+
+        Click(history.FindControl<Button>("DeleteHistoryButton")!);
+        Click((await WaitForAsync(() => confirmation)).FindControl<Button>("OkButton")!);
+        var list = history.FindControl<SessionHistorySessionListView>("SessionListView")!;
+        for (var waited = 0; waited < 50 && list.ItemCount > 0; waited++)
+            await Task.Delay(100);
+
+        Assert.Equal(0, list.ItemCount);
+        Assert.Empty(LocalSessionHistoryStore.FindFiles());
+        Assert.False(history.FindControl<Button>("DeleteHistoryButton")!.IsEnabled);
+        history.Close();
+    }
+
+    [Fact]
+    public async Task DocExport_WritesADocumentHoldingTheSessionText()
+    {
+        SaveSession("Umbrella", "Why is a volatile field not enough?");
+        var sessions = ReadHistory().Sessions.Where(reference => reference.Session.SessionName == "Umbrella").ToArray();
+        var file = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}.doc");
+        SessionHistoryFileWriter.Write(file, true, output => SessionHistoryExportWriter.Write(
+            output, SessionHistoryExportFormat.Doc, SessionHistoryExportContent.Build(Day, Day, sessions, russian: false)));
+
+        Assert.True(File.Exists(file));
+        var document = await File.ReadAllTextAsync(file);
+        // The visible body comes before the stored entries of the compound file.
+        var body = document[..document.IndexOf(@"{\*\poifsentry", StringComparison.Ordinal)];
+        Assert.Contains("Why is a volatile field not enough?", body);
+        Assert.Contains("I take the locks in one fixed order.", body);
+    }
+
+    [Fact]
+    public void Archive_ExportedAndImportedIntoAnEmptyHistoryBringsTheSessionBack()
+    {
+        SaveSession("Hooli", "How does a thread pool size itself?");
+        var sessions = ReadHistory().Sessions.Where(reference => reference.Session.SessionName == "Hooli").ToArray();
+        using var archive = new MemoryStream();
+        Assert.Equal(0, SessionHistoryTransferArchive.Export(archive, sessions));
+
+        var emptyHistory = Directory.CreateTempSubdirectory().FullName;
+        archive.Position = 0;
+        var imported = SessionHistoryTransferArchive.Import(archive, [], emptyHistory, Directory.CreateTempSubdirectory().FullName);
+
+        Assert.Equal(1, imported);
+        var session = Assert.Single(ReadHistory(emptyHistory).Sessions);
+        Assert.Equal(Day, session.Date);
+        Assert.Equal("Hooli", session.Session.SessionName);
+        Assert.Equal(sessions[0].Session.Entries.Select(entry => entry.Text), session.Session.Entries.Select(entry => entry.Text));
+    }
+
+    [AvaloniaFact]
+    public async Task Statistics_RequestedInTheWindowAreComputedByTheServerFromTheDay()
+    {
+        await using var backend = await Backend.StartAsync();
+        SaveSession("Pied Piper", "How would you shard a user table?");
+        var history = await OpenFromSettingsAsync("Pied Piper");
+        var card = history.FindControl<StackPanel>("HistoryPanel")!.Children.OfType<SessionHistoryStatisticsView>().Single();
+
+        Click(card.GetVisualDescendants().OfType<Button>().First());
+        var statistics = await WaitForAsync(() => card.Statistics);
+
+        var improvement = Assert.Single(statistics.Improvements);
+        Assert.Equal("How would you shard a user table?", improvement.Question);
+        Assert.Equal("I take the locks in one fixed order.", improvement.CandidateAnswer);
+        Assert.Equal(100, statistics.Evaluation.Communication.Score);
+        history.Close();
+    }
+}
