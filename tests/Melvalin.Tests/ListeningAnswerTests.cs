@@ -29,7 +29,7 @@ public sealed class ListeningAnswerTests
         return registered.UserId;
     }
 
-    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType"];
+    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE"];
 
     /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
     private static Action KeepSettings()
@@ -60,12 +60,27 @@ public sealed class ListeningAnswerTests
 
     private static string Chat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
         .GetVisualDescendants().OfType<TextBlock>()
-        .Select(block => block.Text ?? string.Concat(block.Inlines?.OfType<global::Avalonia.Controls.Documents.Run>().Select(run => run.Text) ?? [])));
+        .Select(block => block.Text is { Length: > 0 } text ? text
+            // Text with links keeps its raw text in Tag and shows it as runs.
+            : block.Tag as string ?? string.Concat(block.Inlines?.OfType<global::Avalonia.Controls.Documents.Run>().Select(run => run.Text) ?? [])));
 
     private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
     {
         for (var waited = 0; waited < tries && !condition(); waited++)
             await Task.Delay(200);
+    }
+
+    /// <summary>A WAV folder as the audio devices: the speaker's tone, then silence; a silent microphone.</summary>
+    private static void UseAudioDevices(int toneSamples, int totalSamples)
+    {
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })
+        {
+            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
+            for (var n = 0; n < totalSamples; n++)
+                writer.WriteSample(n < toneSamples ? (float)(amplitude * Math.Sin(n * 0.2) / 32768) : 0f);
+        }
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
     }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -101,15 +116,8 @@ public sealed class ListeningAnswerTests
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "now@test.dev");
-        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
         // The speaker talks without a pause for 20 s, so only "recognize now" ends the phrase.
-        foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })
-        {
-            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
-            for (var n = 0; n < 16000 * 20; n++)
-                writer.WriteSample((float)(amplitude * Math.Sin(n * 0.2) / 32768));
-        }
-        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        UseAudioDevices(toneSamples: 16000 * 20, totalSamples: 16000 * 20);
         var restore = KeepSettings();
         try
         {
@@ -131,5 +139,52 @@ public sealed class ListeningAnswerTests
             Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
             restore();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task ManualMultiLanguageRecording_IsRecognizedWhenStoppedAndAnswered()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "manual@test.dev");
+        UseAudioDevices(toneSamples: 9600, totalSamples: 16000 * 3);
+        var restore = KeepSettings();
+        try
+        {
+            var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
+                ("MULTILANG_MODEL_MODE", nameof(MultilLangModelMode.MANUAL)), ("AudioSourceType", nameof(AudioSourceType.SPEAKER)));
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => AppState.SessionInProgress, 50);
+            await Task.Delay(1500);
+            // Nothing is sent while recording; stopping uploads the clip.
+            Assert.DoesNotContain("sound-", Chat(window));
+
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => Chat(window).Contains(AnswerMark));
+            Assert.Matches(@"sound-\d+ms", Chat(window));
+            Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Start_WithoutPaidBalanceIsRefusedWithTheCodesMessage()
+    {
+        await using var backend = await Backend.StartAsync();
+        var registered = await new AuthApiService().RegisterAsync("unpaid@test.dev", "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "unpaid@test.dev", Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        var window = OpenMainWindow();
+        Click(window.FindControl<Button>("ToggleStartButton")!);
+        var refused = ChatWindow.Localization.TranslationManager.GetUiTranslation("session_start_zero_balance");
+        await WaitForAsync(() => Chat(window).Contains(refused), 50);
+
+        Assert.Contains(refused, Chat(window));
+        Assert.False(AppState.SessionInProgress);
+        window.Close();
     }
 }
