@@ -29,7 +29,7 @@ public sealed class ListeningAnswerTests
         return registered.UserId;
     }
 
-    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE"];
+    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName"];
 
     /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
     private static Action KeepSettings()
@@ -186,5 +186,37 @@ public sealed class ListeningAnswerTests
         Assert.Contains(refused, Chat(window));
         Assert.False(AppState.SessionInProgress);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AudioSettings_ListTheDevicesOfTheWavFolderAndOkSavesTheChosenMicrophone()
+    {
+        UseAudioDevices(toneSamples: 0, totalSamples: 1600);
+        var devices = Environment.GetEnvironmentVariable("MELVALIN_AUDIO_DEVICES")!;
+        File.Copy(Path.Combine(devices, "mic-1.wav"), Path.Combine(devices, "mic-2.wav"));
+        var restore = KeepSettings();
+        try
+        {
+            var settings = new SettingsWindow();
+            settings.Show();
+            var audio = settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => button.Tag is "Audio");
+            Click(audio);
+            var combos = settings.FindControl<ContentControl>("ContentHost")!.GetVisualDescendants().OfType<ComboBox>().ToList();
+            string Items(ComboBox combo) => string.Join(" ", combo.Items.Select(item => item?.ToString()));
+            var speakers = Assert.Single(combos, combo => Items(combo).Contains("speaker-1"));
+            var microphones = Assert.Single(combos, combo => Items(combo).Contains("mic-1"));
+            Assert.DoesNotContain("mic-", Items(speakers));
+            Assert.Equal(2, microphones.ItemCount);
+
+            microphones.SelectedIndex = 1;
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Task.Delay(300);
+            Assert.Contains("mic-2", JsonConfigStore.Load().GetString("MicrophoneSourceName"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
     }
 }
