@@ -29,7 +29,7 @@ public sealed class ListeningAnswerTests
         return registered.UserId;
     }
 
-    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName"];
+    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName", "SpeakerSource", "SpeakerSourceName"];
 
     /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
     private static Action KeepSettings()
@@ -212,6 +212,32 @@ public sealed class ListeningAnswerTests
             Click(settings.FindControl<Button>("OkButton")!);
             await Task.Delay(300);
             Assert.Contains("mic-2", JsonConfigStore.Load().GetString("MicrophoneSourceName"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task StartupDeviceCheck_WarnsInTheChatOnlyWhenADeviceIsMissing()
+    {
+        var warning = ChatWindow.Localization.TranslationManager.GetUiTranslation("error_voice_recognition");
+        var window = OpenMainWindow(("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE)));
+        await WaitForAsync(() => Chat(window).Contains(warning), 25);
+        Assert.Contains(warning, Chat(window));
+        window.Close();
+
+        UseAudioDevices(toneSamples: 0, totalSamples: 1600);
+        var restore = KeepSettings();
+        try
+        {
+            // No device chosen yet: the first of each direction is taken.
+            window = OpenMainWindow(("SpeakerSource", ""), ("SpeakerSourceName", ""), ("MicrophoneSource", ""), ("MicrophoneSourceName", ""));
+            await Task.Delay(1500);
+            Assert.DoesNotContain(warning, Chat(window));
+            window.Close();
         }
         finally
         {
