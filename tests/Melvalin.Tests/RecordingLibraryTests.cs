@@ -1,0 +1,189 @@
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using Avalonia;
+using Avalonia.VisualTree;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Training;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class RecordingLibraryTests
+{
+    /// <summary>A test-pattern mp4 named as the program names a company's recording.</summary>
+    private static string MakeRecording(string folder, string company, DateTime recordedAt, int seconds)
+    {
+        var path = Path.Combine(folder, $"{company}_{recordedAt:dd_MM_yyyy_HH_mm_ss}.mp4");
+        Process.Start(new ProcessStartInfo("ffmpeg",
+            $"-v error -f lavfi -i testsrc=size=64x48:rate=10:duration={seconds} -pix_fmt yuv420p \"{path}\"") { UseShellExecute = false })!
+            .WaitForExit();
+        File.SetLastWriteTime(path, recordedAt);
+        return path;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task WaitUntil(Func<bool> condition)
+    {
+        for (var waited = 0; waited < 100 && !condition(); waited++)
+            await Task.Delay(100);
+        Assert.True(condition());
+    }
+
+    /// <summary>
+    /// Opens the library the way the user does: Settings, the interview recording page, the folder
+    /// typed in, then the library button.
+    /// </summary>
+    private static async Task<(SettingsWindow Settings, RecordingLibraryWindow Library)> OpenLibraryAsync(string folder)
+    {
+        var settings = new SettingsWindow();
+        settings.Show();
+        Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "InterviewRecording")));
+        var page = settings.FindControl<ContentControl>("ContentHost")!;
+        page.GetVisualDescendants().OfType<TextBox>()
+            .Single(box => box.Text == InterviewRecordingTemplateModel.GetDefaultOutputDirectory()).Text = folder;
+        Click(page.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("recording-library-action")));
+        await WaitUntil(() => settings.OwnedWindows.OfType<RecordingLibraryWindow>().Any());
+        return (settings, settings.OwnedWindows.OfType<RecordingLibraryWindow>().Single());
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task Library_ListsTheFolderRecordingsWithCompanyAndTime_AndTheSearchFiltersThem()
+    {
+        var folder = Directory.CreateTempSubdirectory("melvalin-library").FullName;
+        MakeRecording(folder, "Acme", new DateTime(2026, 3, 5, 14, 30, 0), 1);
+        MakeRecording(folder, "Globex", new DateTime(2026, 3, 6, 10, 0, 0), 1);
+        var (settings, library) = await OpenLibraryAsync(folder);
+        var list = library.FindControl<ListBox>("RecordingListBox")!;
+        await WaitUntil(() => list.ItemCount == 2);
+
+        string[] RowTexts() => list.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? "").ToArray();
+        await WaitUntil(() => RowTexts().Contains("Globex"));
+        Assert.Contains("Acme", RowTexts());
+        Assert.Contains(new DateTime(2026, 3, 6, 10, 0, 0).ToString("g"), RowTexts());
+        // Newest first, and shown in the player heading.
+        Assert.Equal("Globex", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
+
+        library.FindControl<TextBox>("SearchTextBox")!.Text = "acm";
+        await WaitUntil(() => list.ItemCount == 1);
+        Assert.Equal("Acme", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
+        library.FindControl<TextBox>("SearchTextBox")!.Text = "nobody";
+        await WaitUntil(() => list.ItemCount == 0);
+        Assert.True(library.FindControl<Border>("EmptyListOverlay")!.IsVisible);
+
+        library.Close();
+        settings.Close();
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task Player_PlaysSeeksPausesSkipsAndOpensTheFolder()
+    {
+        var folder = Directory.CreateTempSubdirectory("melvalin-player").FullName;
+        MakeRecording(folder, "Initech", DateTime.Now, 20);
+        var (settings, library) = await OpenLibraryAsync(folder);
+        var player = library.FindControl<RecordingVideoPlayer>("VideoPlayer")!;
+        var slider = library.FindControl<Slider>("PlaybackSlider")!;
+
+        // Frames arrive and change.
+        await WaitUntil(() => player.State == RecordingVideoPlaybackState.Playing);
+        var image = player.FindControl<Image>("VideoImage")!;
+        byte[] Pixels()
+        {
+            var bitmap = (WriteableBitmap)image.Source!;
+            using var buffer = bitmap.Lock();
+            var bytes = new byte[buffer.RowBytes * buffer.Size.Height];
+            System.Runtime.InteropServices.Marshal.Copy(buffer.Address, bytes, 0, bytes.Length);
+            return bytes;
+        }
+        var first = Pixels();
+        await WaitUntil(() => !Pixels().SequenceEqual(first));
+        await WaitUntil(() => slider.Value > 0);
+
+        // Dragging the seek slider moves playback there.
+        Assert.True(slider.IsEnabled);
+        slider.Value = 0.5;
+        await WaitUntil(() => player.Progress.Position >= TimeSpan.FromSeconds(10) && slider.Value >= 0.5);
+        // Right and Left skip five seconds.
+        library.KeyPressQwerty(PhysicalKey.ArrowRight, RawInputModifiers.None);
+        await WaitUntil(() => player.Progress.Position >= TimeSpan.FromSeconds(15));
+        library.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
+        await WaitUntil(() => player.Progress.Position < TimeSpan.FromSeconds(13));
+        // Space pauses: the position stays.
+        library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        Assert.Equal(RecordingVideoPlaybackState.Paused, player.State);
+        await Task.Delay(300);
+        var paused = player.Progress.Position;
+        await Task.Delay(700);
+        Assert.Equal(paused, player.Progress.Position);
+        library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        await WaitUntil(() => player.Progress.Position > paused);
+
+        // Open folder hands the folder to the desktop's opener.
+        var bin = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            Click(library.FindControl<Button>("OpenFolderButton")!);
+            await WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == folder);
+            Assert.False(library.FindControl<TextBlock>("LibraryErrorText")!.IsVisible);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        library.Close();
+        settings.Close();
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task Tour_FromItsButtonStepsThroughItsTextsAndRingsEachControlItNames()
+    {
+        AppState.ReloadRuntimeConfig(true);
+        var main = new MainWindow();
+        main.Show();
+        Click(main.FindControl<Button>("TrainingButton")!);
+        await WaitUntil(() => main.OwnedWindows.OfType<TrainingWindow>().Any());
+        var tour = main.OwnedWindows.OfType<TrainingWindow>().Single();
+        var text = tour.FindControl<TextBlock>("StepTextBlock")!;
+        var next = tour.FindControl<Button>("NextButton")!;
+        var ring = main.FindControl<Border>("TrainingHighlightOverlay")!;
+        var content = main.FindControl<Grid>("ContentPanel")!;
+        string Shown() => text.Inlines is { Count: > 0 } runs ? string.Concat(runs.OfType<global::Avalonia.Controls.Documents.Run>().Select(run => run.Text)) : text.Text ?? "";
+
+        var steps = TrainingSteps.GetSteps();
+        foreach (var step in steps)
+        {
+            var translation = TranslationManager.GetUiTranslation(step.TextKey);
+            await WaitUntil(() => Shown().StartsWith(translation.Split('{')[0], StringComparison.Ordinal));
+            Assert.DoesNotContain("{", Shown());
+            if (main.FindControl<Control>(step.TargetButtonId!) is { IsEffectivelyVisible: true } target)
+            {
+                // The ring sits over the named control.
+                var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), content)!.Value;
+                await WaitUntil(() => ring.IsVisible && new Rect(ring.Margin.Left, ring.Margin.Top, ring.Width, ring.Height).Contains(centre));
+            }
+
+            Assert.Equal(TranslationManager.GetUiTranslation(step == steps[^1] ? "intro_ok" : "training_next_button"), next.Content);
+            Click(next);
+        }
+
+        await WaitUntil(() => !tour.IsVisible);
+        Assert.False(ring.IsVisible);
+        main.Close();
+    }
+}
