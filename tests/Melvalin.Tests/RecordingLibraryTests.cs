@@ -61,9 +61,12 @@ public sealed class RecordingLibraryTests
         var folder = Directory.CreateTempSubdirectory("melvalin-library").FullName;
         MakeRecording(folder, "Acme", new DateTime(2026, 3, 5, 14, 30, 0), 1);
         MakeRecording(folder, "Globex", new DateTime(2026, 3, 6, 10, 0, 0), 1);
+        var broken = Path.Combine(folder, "Umbrella_01_03_2026_09_00_00.mp4");
+        File.WriteAllText(broken, "not a video");
+        File.SetLastWriteTime(broken, new DateTime(2026, 3, 1, 9, 0, 0));
         var (settings, library) = await OpenLibraryAsync(folder);
         var list = library.FindControl<ListBox>("RecordingListBox")!;
-        await WaitUntil(() => list.ItemCount == 2);
+        await WaitUntil(() => list.ItemCount == 3);
 
         string[] RowTexts() => list.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? "").ToArray();
         await WaitUntil(() => RowTexts().Contains("Globex"));
@@ -78,6 +81,15 @@ public sealed class RecordingLibraryTests
         library.FindControl<TextBox>("SearchTextBox")!.Text = "nobody";
         await WaitUntil(() => list.ItemCount == 0);
         Assert.True(library.FindControl<Border>("EmptyListOverlay")!.IsVisible);
+
+        // Picking a file that is no video shows the player's failure, not frames.
+        library.FindControl<TextBox>("SearchTextBox")!.Text = "";
+        await WaitUntil(() => list.ItemCount == 3);
+        list.SelectedIndex = 2;
+        Assert.Equal("Umbrella", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
+        var player = library.FindControl<RecordingVideoPlayer>("VideoPlayer")!;
+        Assert.Equal(RecordingVideoPlaybackState.Failed, player.State);
+        Assert.True(player.FindControl<Border>("FailureOverlay")!.IsVisible);
 
         library.Close();
         settings.Close();
@@ -116,6 +128,11 @@ public sealed class RecordingLibraryTests
         await WaitUntil(() => player.Progress.Position >= TimeSpan.FromSeconds(15));
         library.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
         await WaitUntil(() => player.Progress.Position < TimeSpan.FromSeconds(13));
+        // A space typed in the search box is text, not a pause.
+        library.FindControl<TextBox>("SearchTextBox")!.Focus();
+        library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
+        Assert.Equal(RecordingVideoPlaybackState.Playing, player.State);
+        Assert.True(library.FindControl<ListBox>("RecordingListBox")!.ContainerFromIndex(0)!.Focus());
         // Space pauses: the position stays.
         library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
         Assert.Equal(RecordingVideoPlaybackState.Paused, player.State);
@@ -134,9 +151,12 @@ public sealed class RecordingLibraryTests
         if (!OperatingSystem.IsWindows())
             File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try
         {
+            Environment.SetEnvironmentVariable("PATH", Directory.CreateTempSubdirectory("melvalin-empty").FullName);
+            Click(library.FindControl<Button>("OpenFolderButton")!);
+            Assert.True(library.FindControl<TextBlock>("LibraryErrorText")!.IsVisible);
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             Click(library.FindControl<Button>("OpenFolderButton")!);
             await WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == folder);
             Assert.False(library.FindControl<TextBlock>("LibraryErrorText")!.IsVisible);
@@ -159,6 +179,11 @@ public sealed class RecordingLibraryTests
         Click(main.FindControl<Button>("TrainingButton")!);
         await WaitUntil(() => main.OwnedWindows.OfType<TrainingWindow>().Any());
         var tour = main.OwnedWindows.OfType<TrainingWindow>().Single();
+        // A second click brings the open tour forward instead of starting another.
+        Click(main.FindControl<Button>("TrainingButton")!);
+        await Task.Delay(200);
+        Assert.Single(main.OwnedWindows.OfType<TrainingWindow>());
+        var answerModes = main.FindControl<global::Avalonia.Controls.Primitives.Popup>("AnswerModePopup")!;
         var text = tour.FindControl<TextBlock>("StepTextBlock")!;
         var next = tour.FindControl<Button>("NextButton")!;
         var ring = main.FindControl<Border>("TrainingHighlightOverlay")!;
@@ -178,6 +203,8 @@ public sealed class RecordingLibraryTests
                 await WaitUntil(() => ring.IsVisible && new Rect(ring.Margin.Left, ring.Margin.Top, ring.Width, ring.Height).Contains(centre));
             }
 
+            // The answer-mode step opens its popup; the next step closes it again.
+            Assert.Equal(step.TargetButtonId == "AnswerModeHeaderButton", answerModes.IsOpen);
             Assert.Equal(TranslationManager.GetUiTranslation(step == steps[^1] ? "intro_ok" : "training_next_button"), next.Content);
             Click(next);
         }
