@@ -79,7 +79,6 @@ public partial class MainWindow
         MiniAskedQuestionsToggleButton.Click += OnHeaderToggleAskedQuestionsClick;
         ShowHistoryButton.Click += ShowHistoryButton_Click;
         MiniShowHistoryButton.Click += ShowHistoryButton_Click;
-        SessionNameButton.Click += SessionNameButton_OnClick;
         UpdateButton.Click += UpdateButton_OnOnClick;
         MiniUpdateButton.Click += UpdateButtonHeader_OnOnClick;
         SettingsButton.Click += SettingsButton_OnOnClick;
@@ -101,10 +100,9 @@ public partial class MainWindow
         AnswerHistoryLatestButton.Click += ReturnLatestAnswerButton_OnOnClick;
         PrimaryActionButton.Click += PrimaryActionButton_OnOnClick;
         KnowledgeActionButton.Click += KnowledgeActionButton_OnOnClick;
-        QuestionInputAiModelButton.Click += QuestionInputAiModelButton_OnOnClick;
-        QuestionInputAiModelStatisticsButton.Click += AiModelStatisticsButton_OnOnClick;
         NotesEditor.LostFocus += NotesEditor_OnOnLostFocus;
         NotesEditor.AddHandler(PointerPressedEvent, NotesEditorOnPointerPressed, RoutingStrategies.Tunnel);
+        WireShotButtons();
     }
 
     // ----- Question input -----
@@ -214,7 +212,6 @@ public partial class MainWindow
         var text = new TextBlock { Text = clarification.Title, FontSize = 11 };
         var button = new Button
         {
-            Content = new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Child = text },
             Tag = clarification.PromptText,
             Margin = new Thickness(2),
             DataContext = new AnswerClarificationButtonState(clarification.Title, clarification.PromptText, restingOpacity, text)

@@ -1,0 +1,281 @@
+using System.Net.Http.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Media.Imaging;
+using Avalonia.Threading;
+using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class MainWindowCommandTests
+{
+    private const string AnswerMark = "Answer of the backend stand-in";
+
+    private static async Task<string> SignInAsync(Backend backend, string email, bool shots = false)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        if (shots)
+            (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
+                new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 })).EnsureSuccessStatusCode();
+        return registered.UserId;
+    }
+
+    /// <summary>Opens the main window with the given settings; the returned action puts them back.</summary>
+    private static (MainWindow Window, Action Restore) Open(params (string Key, string Value)[] settings)
+    {
+        var config = JsonConfigStore.Load();
+        var before = settings.Select(s => (s.Key, Value: config.GetString(s.Key, "\0"))).ToList();
+        foreach (var (key, value) in settings)
+            config.SetString(key, value);
+        config.Save();
+        AppState.ReloadRuntimeConfig(true);
+        var window = new MainWindow();
+        window.Show();
+        return (window, () =>
+        {
+            var after = JsonConfigStore.Load();
+            foreach (var (key, value) in before)
+                after.SetString(key, value == "\0" ? null : value);
+            after.Save();
+            AppState.ReloadRuntimeConfig(true);
+        });
+    }
+
+    private static IEnumerable<string> Texts(Visual root) => root.GetVisualDescendants().OfType<TextBlock>()
+        .Select(block => block.Inlines is { Count: > 0 } inlines ? Text(inlines) : block.Text ?? "");
+
+    private static string Text(IEnumerable<global::Avalonia.Controls.Documents.Inline> inlines) => string.Concat(inlines.Select(inline => inline switch
+    {
+        global::Avalonia.Controls.Documents.Run run => run.Text,
+        global::Avalonia.Controls.Documents.Span span => Text(span.Inlines),
+        _ => " "
+    }));
+
+    /// <summary>The text of the chat's shown messages (or of all of them).</summary>
+    private static string Chat(MainWindow window, bool hiddenToo = false) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
+        .Children.Where(child => hiddenToo || child.IsVisible).SelectMany(Texts));
+
+    private static int Answers(MainWindow window) => System.Text.RegularExpressions.Regex.Count(Chat(window, hiddenToo: true), AnswerMark);
+
+    private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
+    {
+        for (var waited = 0; waited < tries && !condition(); waited++)
+        {
+            await Task.Delay(100);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task AskAsync(MainWindow window, string question)
+    {
+        var before = Answers(window);
+        window.FindControl<TextBox>("QuestionInputTextBox")!.Text = question;
+        Click(window.FindControl<Button>("PrimaryActionButton")!);
+        await WaitForAsync(() => Answers(window) > before && !AppState.AnswerProcessor.IsProcessing);
+    }
+
+    [AvaloniaFact]
+    public async Task ModelPopup_ListsTheServersModelsAndSavesTheChoice()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "model-popup@test.dev");
+        var (window, restore) = Open(("AiModel", "GPT_4_1"), ("AiModelEffort", ""));
+        var button = window.FindControl<Button>("QuestionInputAiModelButton")!;
+        await WaitForAsync(() => button.IsEnabled);
+
+        Click(button);
+        var popup = window.FindControl<Popup>("QuestionInputAiModelPopup")!;
+        Assert.True(popup.IsOpen);
+        var models = window.FindControl<Grid>("QuestionInputAiModelGroupsPanel")!.GetLogicalDescendants().OfType<Button>()
+            .Where(model => model.Classes.Contains("answer-model-choice")).ToList();
+        Assert.Equal(4, models.Count);
+        Click(models.Single(model => model.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text?.Contains("Claude") == true)));
+
+        Assert.False(popup.IsOpen);
+        Assert.Equal("CLAUDE_SONNET_4", AppState.RuntimeConfig!.AiModel);
+        Assert.Equal("CLAUDE_SONNET_4", JsonConfigStore.Load().GetString("AiModel", ""));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task ClarificationButton_AsksItsPromptAboutTheLastAnswer()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "clarify@test.dev");
+        // The settings page stores the clarifications; these are the code's own defaults.
+        var config = JsonConfigStore.Load();
+        config.SetList("AnswerClarifications", AnswerClarificationModel.CreateDefaults());
+        config.Save();
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_DOWN"));
+        try
+        {
+            await AskAsync(window, "What is a mutex?");
+            var clarification = window.FindControl<WrapPanel>("AnswerClarificationsPanel")!.Children.OfType<Button>().First();
+            var prompt = (string)clarification.Tag!;
+            Click(clarification);
+            await WaitForAsync(() => Answers(window) == 2 && !AppState.AnswerProcessor.IsProcessing);
+
+            Assert.Contains("Question: " + prompt, Chat(window));
+            Assert.Equal(2, Answers(window));
+        }
+        finally
+        {
+            window.Close();
+            config = JsonConfigStore.Load();
+            config.SetString("AnswerClarifications", null);
+            config.Save();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AnswerPaging_GoesBackAndForthAndClearChatEmptiesIt()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "paging@test.dev");
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_TOP"));
+        await AskAsync(window, "What is a mutex?");
+        await AskAsync(window, "What is a semaphore?");
+        var back = window.FindControl<Button>("AnswerHistoryBackButton")!;
+        var forward = window.FindControl<Button>("AnswerHistoryForwardButton")!;
+        Assert.DoesNotContain("mutex", Chat(window));
+
+        Click(back);
+        Assert.Contains("mutex", Chat(window));
+        Assert.DoesNotContain("semaphore", Chat(window));
+        Assert.True(forward.IsEnabled);
+        Click(forward);
+        Assert.Contains("semaphore", Chat(window));
+        Assert.DoesNotContain("mutex", Chat(window));
+
+        Click(window.FindControl<Button>("ClearChatButton")!);
+        Assert.Empty(window.FindControl<StackPanel>("MessagesPanel")!.Children);
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task SessionNameButton_SetsTheNameAndShowsIt()
+    {
+        var (window, restore) = Open(("ShowSessionNameButton", "true"));
+        Click(window.FindControl<Button>("SessionNameButton")!);
+        await WaitForAsync(() => window.OwnedWindows.OfType<SessionNameWindow>().Any(), 20);
+        var dialog = Assert.Single(window.OwnedWindows.OfType<SessionNameWindow>());
+
+        dialog.FindControl<TextBox>("SessionNameTextBox")!.Text = "Acme backend interview";
+        Click(dialog.FindControl<Button>("OkButton")!);
+        await WaitForAsync(() => !dialog.IsVisible, 20);
+
+        Assert.Equal("Acme backend interview", SessionNameService.CurrentName);
+        Assert.Contains("Acme backend interview", window.FindControl<TextBlock>("SessionNameButtonText")!.Text);
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public void NotesTab_KeepsTypedNotesAcrossARestart()
+    {
+        var before = NotesStore.Load();
+        var (window, restore) = Open();
+        var tabButton = window.FindControl<Button>("HeaderTabSwitchButton")!;
+        Click(tabButton);
+        var notes = window.FindControl<TextBox>("NotesEditor")!;
+        Assert.True(window.FindControl<Grid>("NotesPanel")!.IsVisible);
+        Assert.False(notes.IsReadOnly);
+        notes.Text = "Ask about the on-call rota";
+        Click(tabButton);
+        window.Close();
+
+        var reopened = new MainWindow();
+        reopened.Show();
+        Assert.Equal("Ask about the on-call rota", reopened.FindControl<TextBox>("NotesEditor")!.Text);
+        reopened.Close();
+        NotesStore.Save(before);
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task PasteButton_SendsClipboardTextAsAShotAndScreenshotSaysWindowsOnly()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "paste@test.dev", shots: true);
+        AppState.IsAuthenticated = true;
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_DOWN"));
+        await window.LoadAccountStatusAsync();
+
+        await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
+        Click(window.FindControl<Button>("PasteFromClipboardButton")!);
+        await WaitForAsync(() => Chat(window).Contains("Text of the shot"));
+        Assert.Contains("Text of the shot (27 characters): def add(a, b): return a + b", Chat(window));
+
+        var screenshot = window.FindControl<Button>("ScreenshotButton")!;
+        await WaitForAsync(() => screenshot.IsEnabled, 30);
+        Click(screenshot);
+        await WaitForAsync(() => Chat(window).Contains("Windows"), 30);
+        Assert.Contains("Скриншоты поддерживаются только на Windows.", Chat(window));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task AskedQuestionsWindow_ListsTheQuestionsAndChoosingOneJumpsToIt()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "asked@test.dev");
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_TOP"), ("ShowAskedQuestionsWindow", "false"));
+        await AskAsync(window, "What is a mutex?");
+        await AskAsync(window, "What is a semaphore?");
+
+        Click(window.FindControl<Button>("AskedQuestionsToggleButton")!);
+        var asked = Assert.Single(window.OwnedWindows.OfType<AskedQuestionsWindow>());
+        Assert.True(asked.IsVisible);
+        var questions = asked.GetLogicalDescendants().OfType<Button>().Where(button => button.Tag is int).ToList();
+        Assert.Equal(2, questions.Count);
+        var mutex = Assert.Single(questions, button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "What is a mutex?"));
+        Assert.Contains(questions, button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "What is a semaphore?"));
+
+        Click(mutex);
+        Assert.Contains("mutex", Chat(window));
+        Assert.DoesNotContain("semaphore", Chat(window));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public void WindowChrome_TransparencySliderFadesTheSurfaceAndResizeButtonTogglesResizing()
+    {
+        var (window, restore) = Open(("WindowOpacity", "1"));
+        window.FindControl<Slider>("HeaderTransparencySlider")!.Value = 0.5;
+        Dispatcher.UIThread.RunJobs();
+
+        var surface = (global::Avalonia.Media.ISolidColorBrush)window.FindControl<Border>("MainFrameBorder")!.Background!;
+        Assert.Equal(0.5, surface.Opacity * surface.Color.A / 255, 2);
+        Assert.Equal(0.5, JsonConfigStore.Load().GetDouble("WindowOpacity", 1), 3);
+
+        var resize = window.FindControl<Button>("ResizeButton")!;
+        Assert.False(window.CanResize);
+        Click(resize);
+        Assert.True(window.CanResize);
+        Click(resize);
+        Assert.False(window.CanResize);
+        window.Close();
+        restore();
+    }
+}
