@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
-using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
@@ -212,7 +211,7 @@ public sealed class MainWindowCommandTests
     }
 
     [AvaloniaFact]
-    public async Task PasteButton_SendsClipboardTextAsAShotAndScreenshotSaysWindowsOnly()
+    public async Task ShotButtons_ClipboardTextIsAnsweredAsAShotAnImageAloneIsNotSentAndScreenshotSaysWindowsOnly()
     {
         await using var backend = await Backend.StartAsync();
         await SignInAsync(backend, "paste@test.dev", shots: true);
@@ -227,9 +226,39 @@ public sealed class MainWindowCommandTests
 
         var screenshot = window.FindControl<Button>("ScreenshotButton")!;
         await WaitForAsync(() => screenshot.IsEnabled, 30);
+
+        // The paste reads text only: an image alone on the clipboard gets the code's "clipboard empty" message, no request.
+        using (var image = new WriteableBitmap(new PixelSize(64, 48), new Vector(96, 96)))
+            await window.Clipboard!.SetBitmapAsync(image);
+        Click(window.FindControl<Button>("PasteFromClipboardButton")!);
+        await WaitForAsync(() => screenshot.IsEnabled && Chat(window).Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty")), 30);
+        Assert.Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty"), Chat(window));
+        Assert.Equal(1, Answers(window));
+
         Click(screenshot);
         await WaitForAsync(() => Chat(window).Contains("Windows"), 30);
         Assert.Contains("Скриншоты поддерживаются только на Windows.", Chat(window));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task ShotButtons_WithoutShotBalanceAreDisabledAndSendNothing()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync(backend, "unpaid-shot@test.dev");
+        AppState.IsAuthenticated = true;
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_DOWN"));
+        await window.LoadAccountStatusAsync();
+        var paste = window.FindControl<Button>("PasteFromClipboardButton")!;
+        Assert.Equal("0", window.FindControl<TextBlock>("ShotBalanceText")!.Text);
+        Assert.False(paste.IsEnabled);
+        Assert.False(window.FindControl<Button>("ScreenshotButton")!.IsEnabled);
+
+        await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
+        Click(paste);
+        await Task.Delay(1500);
+        Assert.Equal(0, Answers(window));
         window.Close();
         restore();
     }
