@@ -202,6 +202,13 @@ public sealed class RecordingLibraryTests
                 var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), content)!.Value;
                 await WaitUntil(() => ring.IsVisible && new Rect(ring.Margin.Left, ring.Margin.Top, ring.Width, ring.Height).Contains(centre));
             }
+            // Every control the tour names is ringed, also those it names by another id; the
+            // clarification buttons show only after an answer.
+            if (step.TargetButtonId != "AnswerClarificationsPanel")
+            {
+                await WaitUntil(() => ring.IsVisible);
+                Assert.True(ring.IsVisible, step.TargetButtonId);
+            }
 
             // The answer-mode step opens its popup; the next step closes it again.
             Assert.Equal(step.TargetButtonId == "AnswerModeHeaderButton", answerModes.IsOpen);
