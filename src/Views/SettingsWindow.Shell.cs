@@ -31,6 +31,8 @@ public partial class SettingsWindow
         _initialWindowTakesFocus = _config.GetWindowTakesFocus() ?? true;
         _initialHideInTaskManager = _config.GetBool("HideInTaskManager", false);
         _paymentApiService = new PaymentApiService();
+        _knowledgeApiService = new KnowledgeApiService();
+        _telegramApiClient = new TelegramApiClient();
         ApplicationThemeService.ApplyFromConfig(_config);
         BuildLayout();
         SettingsLayoutGrid = this.FindControl<Grid>("SettingsLayoutGrid")!;
@@ -262,11 +264,13 @@ public partial class SettingsWindow
         _telegramConnectButton.IsEnabled = false;
         try
         {
-            var (linked, _) = await _telegramApiClient.GetTelegramAsync(AppState.UserId);
+            var (linked, approved) = await _telegramApiClient.GetTelegramAsync(AppState.UserId);
             var typed = _telegramInputBox?.Text?.Trim() ?? string.Empty;
-            // The same nickname as linked means disconnect; anything else links the typed one.
-            var connect = !string.Equals(linked, typed, StringComparison.OrdinalIgnoreCase) || string.IsNullOrEmpty(linked);
+            // The approved nickname (the button reads Disconnect) unlinks; anything else links the typed one.
+            var connect = !approved || !string.Equals(linked, typed, StringComparison.OrdinalIgnoreCase);
             await _telegramApiClient.SetTelegramAsync(AppState.UserId, connect ? typed : string.Empty);
+            if (connect)
+                StartTelegramCooldown();
             _telegramInitialized = false;
             await InitializeTelegramPanelAsync();
         }
@@ -276,7 +280,7 @@ public partial class SettingsWindow
         }
         finally
         {
-            _telegramConnectButton.IsEnabled = true;
+            UpdateTelegramControls();
         }
     }
 
