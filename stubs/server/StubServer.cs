@@ -28,6 +28,7 @@ public sealed class StubAccount
     public Dictionary<string, long> Balances { get; } = new() { ["RU"] = 0, ["MULTI_LANG"] = 0, ["MULTI_LANG_STREAM"] = 0 };
     public long ShotBalance { get; set; }
     public string? PaymentStatus { get; set; }
+    public bool PaysByCoupon { get; set; }
     public int KnowledgeRequests { get; set; }
     public (DateTime Start, string SttModel)? OpenBillingSession { get; set; }
     public (long Actual, long Billed) LastBilling { get; set; }
@@ -89,7 +90,7 @@ public sealed class StubState
 
 public sealed record AuthRequest(string? Email, string? Password);
 public sealed record TestBilling(string? SubscriptionType, int? Days, long? BalanceSeconds, long? ShotBalance,
-    string? PaymentStatus, int? KnowledgeRequests);
+    string? PaymentStatus, int? KnowledgeRequests, bool? PaysByCoupon);
 public sealed record TestVersion(string VersionId, string? Description);
 
 public static class StubServer
@@ -99,8 +100,9 @@ public static class StubServer
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        var app = builder.Build();
         var s = new StubState();
+        builder.Services.AddSingleton(s); // tests read what the stand-in stored (reports)
+        var app = builder.Build();
         app.UseWebSockets();
         MapAccount(app, s);
         MapTemplatesAndBilling(app, s);
@@ -248,6 +250,15 @@ public static class StubServer
             if (t.ShotBalance is { } shots) a.ShotBalance = shots;
             if (t.PaymentStatus is { } status) a.PaymentStatus = status;
             if (t.KnowledgeRequests is { } kr) a.KnowledgeRequests = kr;
+            if (t.PaysByCoupon is { } byCoupon) a.PaysByCoupon = byCoupon;
+            return Results.Ok();
+        });
+        // Test-only: the user confirms the linked Telegram name by writing to the bot.
+        app.MapPost("/test/telegram/{userId}", (string userId) =>
+        {
+            var a = s.Account(userId);
+            if (a.Telegram.Name.Length == 0) return Results.Json(new { message = "No Telegram name is linked." }, statusCode: 409);
+            a.Telegram = (a.Telegram.Name, true);
             return Results.Ok();
         });
         app.MapPost("/test/versions", (TestVersion v) => { lock (s.Versions) s.Versions.Add((v.VersionId, v.Description ?? "")); return Results.Ok(); });
@@ -263,7 +274,8 @@ public static class StubServer
             screenShotHistorySizes = new Dictionary<string, int> { ["MULTI_LANG_STREAM"] = 4 }
         }));
 
-        app.MapGet("/api/payment/type", () => Results.Json(new { coupon = false, message = (string?)null }));
+        // Coupons come only from the real billing, so every coupon is unknown here.
+        app.MapGet("/api/payment/type", (string userId) => Results.Json(new { coupon = s.Account(userId).PaysByCoupon, message = (string?)null }));
         app.MapPost("/api/payment/coupon", (JsonObject b) => Results.Json(new { success = false, message = $"Unknown coupon {(string?)b["coupon"]}." }));
         app.MapGet("/api/payment/link", (HttpContext ctx, string userId, string? lang) =>
         {
