@@ -145,6 +145,7 @@ public sealed class BackendClientTests
         {
             var config = JsonConfigStore.Load();
             config.SetInt("AudioSourceType", (int)Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE);
+            TestEnvironment.ForgetAudioDevices(config);
             config.Save();
             AppState.ReloadRuntimeConfig(true);
             var window = new MainWindow();

@@ -49,6 +49,7 @@ public sealed class ListeningAnswerTests
     private static MainWindow OpenMainWindow(params (string Key, string Value)[] settings)
     {
         var config = JsonConfigStore.Load();
+        TestEnvironment.ForgetAudioDevices(config);
         foreach (var (key, value) in settings)
             config.SetString(key, value);
         config.Save();
@@ -234,7 +235,7 @@ public sealed class ListeningAnswerTests
         try
         {
             // No device chosen yet: the first of each direction is taken.
-            window = OpenMainWindow(("SpeakerSource", ""), ("SpeakerSourceName", ""), ("MicrophoneSource", ""), ("MicrophoneSourceName", ""));
+            window = OpenMainWindow();
             await Task.Delay(1500);
             Assert.DoesNotContain(warning, Chat(window));
             window.Close();

@@ -42,6 +42,8 @@ public sealed class ScreenRecordingTests
                 writer.Write(new byte[32000], 0, 32000);
         var output = Directory.CreateTempSubdirectory("melvalin-recordings").FullName;
         var config = JsonConfigStore.Load();
+        config.SetString("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE));
+        TestEnvironment.ForgetAudioDevices(config);
         config.SetList("InterviewRecordingTemplates", new[]
         {
             new InterviewRecordingTemplateModel { Name = "Interview", AutoStartRecording = true, FrameRate = 10, OutputDirectory = output }

@@ -53,6 +53,16 @@ public sealed class Backend : IAsyncDisposable
 internal static class TestEnvironment
 {
     /// <summary>
+    /// Forgets the chosen audio devices, which name the WAV files of an earlier test's folder, so
+    /// the first device of each direction is taken.
+    /// </summary>
+    internal static void ForgetAudioDevices(JsonConfigStore config)
+    {
+        foreach (var key in new[] { "SpeakerSource", "SpeakerSourceName", "MicrophoneSource", "MicrophoneSourceName" })
+            config.SetString(key, "");
+    }
+
+    /// <summary>
     /// User data (signed-in user, notes, history) goes to a fresh folder, not the real profile.
     /// </summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
