@@ -377,6 +377,7 @@ namespace Melvalin.Avalonia.Views
             }
 
             _availableUpdateVersions = result.AvailableVersions;
+            UiSafe.Do(this, ShowUpdateButtons);
             ShowUpdateAnnouncement(_availableUpdateVersions);
             _updateCheckService.MarkUpdatesShown(_availableUpdateVersions);
         }

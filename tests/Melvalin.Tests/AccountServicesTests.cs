@@ -193,6 +193,12 @@ public sealed class AccountServicesTests
         string Chat() => TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
         await UntilAsync(() => Chat().Contains("99.1.0"));
         Assert.Contains("Faster answers", Chat());
+        // The update button shows and opens the update dialog for the announced version.
+        var update = window.FindControl<Button>("UpdateButton")!;
+        Assert.True(update.IsEffectivelyVisible);
+        update.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        await UntilAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().Any());
+        window.OwnedWindows.OfType<UpdateInfoWindow>().Single().Close();
         window.Close();
 
         Assert.False((await new UpdateCheckService().CheckForUpdatesAsync()).ShouldShow);
