@@ -31,6 +31,7 @@ public partial class SettingsWindow
         _initialWindowTakesFocus = _config.GetWindowTakesFocus() ?? true;
         _initialHideInTaskManager = _config.GetBool("HideInTaskManager", false);
         _paymentApiService = new PaymentApiService();
+        _telegramApiClient = new TelegramApiClient();
         ApplicationThemeService.ApplyFromConfig(_config);
         BuildLayout();
         SettingsLayoutGrid = this.FindControl<Grid>("SettingsLayoutGrid")!;
@@ -97,7 +98,20 @@ public partial class SettingsWindow
     /// </summary>
     private double Scale(int value) => value * Math.Clamp(_config.GetDouble("UiScale", 1), 0.5, 3);
 
-    private List<HotkeyActionConfig> GetHotkeyActions() => _config.GetHotkeyActions();
+    /// <summary>
+    /// One list for every hotkey row of the window, written to the config on OK.
+    /// </summary>
+    private List<HotkeyActionConfig> GetHotkeyActions()
+    {
+        if (!_hotkeysSaveRegistered)
+        {
+            _hotkeysSaveRegistered = true;
+            _hotkeyActions = _config.GetHotkeyActions();
+            Register(() => _config.SetHotkeyActions(_hotkeyActions));
+        }
+
+        return _hotkeyActions;
+    }
 
     private static bool CheckBoxValue(CheckBox checkBox) => checkBox.IsChecked == true;
 

@@ -1,0 +1,196 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using ChatWindow.Localization;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class SettingsPagesTests
+{
+    private static void Log(string s) => File.AppendAllText("/tmp/h5scratch/log.txt", s + "\n");
+
+    private static async Task<string> SignUpAsync(string email)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        Assert.True(registered.Success, registered.Message);
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        return registered.UserId;
+    }
+
+    /// <summary>config.json as it was before a test, put back when it ends.</summary>
+    private static Action KeepConfig()
+    {
+        var path = JsonConfigStore.ConfigPath;
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        return () =>
+        {
+            if (before is null) File.Delete(path);
+            else File.WriteAllText(path, before);
+            AppState.Config = JsonConfigStore.Load();
+            AppState.ReloadRuntimeConfig(true);
+        };
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static async Task Settle(int milliseconds = 300)
+    {
+        Dispatcher.UIThread.RunJobs();
+        await Task.Delay(milliseconds);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Opens Settings with the main window's settings button, as the user does.</summary>
+    private static async Task<SettingsWindow> OpenSettingsAsync(MainWindow main)
+    {
+        Click(main.FindControl<Button>("SettingsButton")!);
+        await Settle();
+        return main.OwnedWindows.OfType<SettingsWindow>().Single();
+    }
+
+    private static Control Page(SettingsWindow settings, string tag)
+    {
+        Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, tag)));
+        Dispatcher.UIThread.RunJobs();
+        return (Control)settings.FindControl<ContentControl>("ContentHost")!.Content!;
+    }
+
+    /// <summary>The control of type T in the row that the label names.</summary>
+    private static T Field<T>(Control page, string label) where T : Control
+    {
+        var text = page.GetLogicalDescendants().OfType<TextBlock>().First(block => block.Text == label);
+        return ((ILogical)text).GetLogicalParent()!.GetLogicalDescendants().OfType<T>().First();
+    }
+
+    private static void Pick(ComboBox combo, string shown) =>
+        combo.SelectedItem = combo.Items.Cast<object>().Single(item => item.ToString() == shown);
+
+    private static string Ui(string russian) => TranslationManager.TranslateUiText(russian);
+
+    private static string Tr(string key) => TranslationManager.GetUiTranslation(key);
+
+    /// <summary>A main window over the given settings, with Settings opened from it.</summary>
+    private static async Task<(MainWindow Main, SettingsWindow Settings)> OpenAsync(params (string Key, object Value)[] preset)
+    {
+        var config = JsonConfigStore.Load();
+        foreach (var (key, value) in preset)
+        {
+            if (value is bool flag) config.SetBool(key, flag);
+            else if (value is int number) config.SetInt(key, number);
+            else config.SetString(key, (string)value);
+        }
+        config.Save();
+        AppState.Config = config;
+        AppState.ReloadRuntimeConfig(true);
+        var main = new MainWindow();
+        main.Show();
+        return (main, await OpenSettingsAsync(main));
+    }
+
+    private static readonly (string Key, object Value)[] Before =
+    [
+        ("Theme", "Light"), ("Language", "ru"), ("FontSize", 16), ("TelePrompterEnabled", true), ("TelePrompterScrollSpeed", 70),
+        ("ShotMonitorIndex", 1), ("AiModel", "GPT_4_1"), ("SttModel", "MULTI_LANG_STREAM")
+    ];
+
+    /// <summary>Changes a value on each of several pages, as a user does.</summary>
+    private static async Task ChangePagesAsync(SettingsWindow settings, string folder)
+    {
+        // The teleprompter page writes its sliders at once (the code says so), so it goes first.
+        Field<Slider>(Page(settings, "Teleprompter"), Tr("teleprompter_speed")).Value = 120;
+
+        var appearance = Page(settings, "Appearance");
+        Pick(Field<ComboBox>(appearance, Ui("Тема")), Tr("theme_dark"));
+        Field<Slider>(appearance, Ui("Размер шрифта чата:")).Value = 20;
+        Field<Slider>(appearance, Ui("Прозрачность окна:")).Value = 0.8;
+
+        Pick(Field<ComboBox>(Page(settings, "General"), Tr("settings_language")), "en");
+
+        var models = Page(settings, "AiModels");
+        await Settle(800);
+        Pick(Field<ComboBox>(models, Ui("Модель:")), "O3_MINI");
+        Pick(Field<ComboBox>(models, Ui("Мышление:")), Tr("thinking_high"));
+
+        var stt = Page(settings, "SttModel");
+        Pick(Field<ComboBox>(stt, Tr("stt_model_label")), Tr("stt_model_multilang"));
+        Pick(Field<ComboBox>(stt, Tr("stt_mode_label")), Ui("По тишине"));
+        Field<TextBox>(stt, Tr("stt_silence_label")).Text = "900";
+
+        var hotkey = Field<TextBox>(Page(settings, "Hotkeys"), Tr("hotkeys_hotkey") + ": " + Tr("hotkey_toggle_interview_recording"));
+        hotkey.Focus();
+        settings.KeyPress(Key.F9, RawInputModifiers.Control, PhysicalKey.F9, null);
+
+        Pick(Field<ComboBox>(Page(settings, "ShotMonitor"), Ui("Монитор:")), Tr("monitor_primary"));
+
+        Field<TextBox>(Page(settings, "InterviewRecording"), Tr("interview_recording_output_folder")).Text = folder;
+
+        var telegram = Page(settings, "Telegram");
+        await Settle();
+        var nickname = Field<TextBox>(telegram, Tr("telegram_label"));
+        nickname.Text = "@settings_nick";
+        Click(((ILogical)nickname).GetLogicalParent()!.GetLogicalChildren().OfType<Button>().Single());
+        await Settle();
+    }
+
+    private static string SavedHotkey(JsonConfigStore config) =>
+        config.GetHotkeyActions().SingleOrDefault(action => action.Id == "ToggleInterviewRecording")?.Gesture ?? "";
+
+    private static string SavedFolder(JsonConfigStore config) =>
+        config.GetList<InterviewRecordingTemplateModel>("InterviewRecordingTemplates").FirstOrDefault()?.OutputDirectory ?? "";
+
+    [AvaloniaFact]
+    public async Task Ok_WritesTheChangedPagesToConfigAndTheMainWindowAppliesThemeAndFontSize()
+    {
+        var restore = KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            var userId = await SignUpAsync("settings-ok@test.dev");
+            var (main, settings) = await OpenAsync(Before);
+            var folder = Path.Combine(Path.GetTempPath(), "melvalin-recordings-ok");
+
+            await ChangePagesAsync(settings, folder);
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle(500);
+
+            Assert.True(settings.Result);
+            var saved = JsonConfigStore.Load();
+            Assert.Equal("Dark", saved.GetString("Theme"));
+            Assert.Equal(20, saved.GetInt("FontSize", 0));
+            Assert.Equal(0.8, saved.GetDouble("WindowOpacity", 0), 3);
+            Assert.Equal("en", saved.GetString("Language"));
+            Assert.Equal("O3_MINI", saved.GetString("AiModel"));
+            Assert.Equal("high", saved.GetString("AiModelEffort"));
+            Assert.Equal("MULTI_LANG", saved.GetString("SttModel"));
+            Assert.Equal("BY_SILENCE", saved.GetString("MULTILANG_MODEL_MODE"));
+            Assert.Equal(900, saved.GetInt("MULTILANG_MODEL_SILENCE_MSEC", 0));
+            Assert.Equal("Ctrl+F9", SavedHotkey(saved));
+            Assert.Equal(0, saved.GetInt("ShotMonitorIndex", -1));
+            Assert.Equal(120, saved.GetInt("TelePrompterScrollSpeed", 0));
+            Assert.Equal(folder, SavedFolder(saved));
+            // The nickname is linked on the server by the page's connect button.
+            Assert.Equal("@settings_nick", (await new TelegramApiClient().GetTelegramAsync(userId)).Telegram);
+
+            // The main window takes the new theme and chat font size as soon as Settings closes.
+            Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
+            Assert.Equal(20, main.CurrentChatFontSize);
+            Assert.Equal(20, main.FindControl<TextBox>("QuestionInputTextBox")!.FontSize);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+}
