@@ -487,6 +487,7 @@ public partial class SettingsWindow : ProtectedWindow
         // The local user state is cleared before closing, so nothing that runs during shutdown
         // sees the old user. With a classic desktop lifetime the whole app shuts down. Otherwise
         // only the owner window is closed.
+        var owner = Owner as Window;
         CloseWithResult(false);
 
         if (global::Avalonia.Application.Current?.ApplicationLifetime is global::Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
@@ -495,7 +496,7 @@ public partial class SettingsWindow : ProtectedWindow
             return;
         }
 
-        (Owner as Window)?.Close();
+        owner?.Close();
     }
 
     private Control BuildShotMonitorPanel()

@@ -17,8 +17,6 @@ namespace Melvalin.Tests;
 
 public sealed class SettingsPagesTests
 {
-    private static void Log(string s) => File.AppendAllText("/tmp/h5scratch/log.txt", s + "\n");
-
     private static async Task<string> SignUpAsync(string email)
     {
         var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
@@ -39,6 +37,7 @@ public sealed class SettingsPagesTests
             else File.WriteAllText(path, before);
             AppState.Config = JsonConfigStore.Load();
             AppState.ReloadRuntimeConfig(true);
+            ApplicationThemeService.ApplyFromConfig(AppState.Config);
         };
     }
 
@@ -69,8 +68,8 @@ public sealed class SettingsPagesTests
     /// <summary>The control of type T in the row that the label names.</summary>
     private static T Field<T>(Control page, string label) where T : Control
     {
-        var text = page.GetLogicalDescendants().OfType<TextBlock>().First(block => block.Text == label);
-        return ((ILogical)text).GetLogicalParent()!.GetLogicalDescendants().OfType<T>().First();
+        return page.GetLogicalDescendants().OfType<TextBlock>().Where(block => block.Text == label)
+            .SelectMany(block => ((ILogical)block).GetLogicalParent()!.GetLogicalDescendants().OfType<T>()).First();
     }
 
     private static void Pick(ComboBox combo, string shown) =>
@@ -186,6 +185,189 @@ public sealed class SettingsPagesTests
             Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
             Assert.Equal(20, main.CurrentChatFontSize);
             Assert.Equal(20, main.FindControl<TextBox>("QuestionInputTextBox")!.FontSize);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Cancel_LosesTheChangedPagesButKeepsWhatThePagesSaveAtOnce()
+    {
+        var restore = KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-cancel@test.dev");
+            var (main, settings) = await OpenAsync(Before);
+
+            await ChangePagesAsync(settings, Path.Combine(Path.GetTempPath(), "melvalin-recordings-cancel"));
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await Settle();
+
+            Assert.False(settings.Result);
+            var saved = JsonConfigStore.Load();
+            Assert.Equal("Light", saved.GetString("Theme"));
+            Assert.Equal("ru", saved.GetString("Language"));
+            Assert.Equal("GPT_4_1", saved.GetString("AiModel"));
+            Assert.Equal("MULTI_LANG_STREAM", saved.GetString("SttModel"));
+            Assert.Equal(600, saved.GetInt("MULTILANG_MODEL_SILENCE_MSEC", 600));
+            Assert.Equal("", SavedHotkey(saved));
+            Assert.Equal(1, saved.GetInt("ShotMonitorIndex", -1));
+            Assert.Equal("", SavedFolder(saved));
+            // Font size, window transparency and the teleprompter sliders are saved as they move.
+            Assert.Equal(20, saved.GetInt("FontSize", 0));
+            Assert.Equal(0.8, saved.GetDouble("WindowOpacity", 0), 3);
+            Assert.Equal(120, saved.GetInt("TelePrompterScrollSpeed", 0));
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task EveryNavigationEntry_OpensItsPageOrItsWindow()
+    {
+        var restore = KeepConfig();
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-nav@test.dev");
+            var (main, settings) = await OpenAsync();
+            var content = settings.FindControl<ContentControl>("ContentHost")!;
+            var entries = settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>()
+                .Where(button => button.Tag is not ("Logout" or "Templates")).ToList();
+            var pages = new HashSet<object>();
+            foreach (var entry in entries)
+            {
+                opened.Clear();
+                Click(entry);
+                await Settle(400);
+                // A page entry shows its own page; the others (history, tutorials, support,
+                // personal account) open a window.
+                if (entry.Classes.Contains("selected"))
+                    Assert.True(pages.Add(content.Content!), (string)entry.Tag!);
+                else
+                    Assert.True(opened.Count > 0, (string)entry.Tag!);
+                foreach (var window in opened.Where(window => window.IsVisible))
+                    window.Close();
+                await Settle(100);
+            }
+
+            // The templates entry opens the template editor, and Settings closes after it.
+            opened.Clear();
+            Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "Templates")));
+            await Settle();
+            opened.OfType<AssistantTemplatesWindow>().Single().Close();
+            await Settle();
+            Assert.False(settings.IsVisible);
+            Assert.False(settings.Result);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CustomApiKeyMode_WithAnEmptyKeyIsRefusedWithTheMissingFieldNamed()
+    {
+        var restore = KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-custom-api@test.dev");
+            var (main, settings) = await OpenAsync(("UseCustomApiKey", false), ("CustomApiKey", ""));
+            var models = Page(settings, "AiModels");
+            models.GetLogicalDescendants().OfType<CheckBox>()
+                .Single(box => Equals(box.Content, Ui("Использовать собственный API ключ для ответов и шотов"))).IsChecked = true;
+            Field<TextBox>(models, Ui("Модель:")).Text = "my-model";
+            Page(settings, "General");
+
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle();
+
+            Assert.Null(settings.Result);
+            Assert.Equal(Ui("Заполните: ") + Tr("api_key").TrimEnd(':'), settings.FindControl<TextBox>("UiUserIdTextBox")!.Text);
+            Assert.Same(models, settings.FindControl<ContentControl>("ContentHost")!.Content);
+            Assert.False(JsonConfigStore.Load().GetBool("UseCustomApiKey", false));
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Logout_ClearsTheSignedInUserAndTheNextStartAsksToSignIn()
+    {
+        var restore = KeepConfig();
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-logout@test.dev");
+            var (main, settings) = await OpenAsync();
+
+            Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "Logout")));
+            await Settle(500);
+
+            Assert.Null(UserInfoStore.LoadUserInfo());
+            Assert.Equal("", AppState.UserId);
+            Assert.False(settings.Result);
+            Assert.False(main.IsVisible);
+            // Without a desktop lifetime the owner window closes; the app's start-up gate then
+            // finds no user and shows the sign-in window.
+            opened.Clear();
+            var signedIn = AuthStartupService.EnsureAuthenticatedAsync();
+            await Settle();
+            opened.OfType<LoginWindow>().Single().Close();
+            Assert.False(await signedIn);
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task StealthAndHotkeyProtectionPages_SaveTheirValuesAndWindowsOnlyActionsStayWindowsOnly()
+    {
+        var restore = KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-stealth@test.dev");
+            var (main, settings) = await OpenAsync(("RecognizeMode", "MANUAL"), ("AdvisorMode", "ON_BUTTON"));
+            var tags = settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Select(button => (string)button.Tag!).ToList();
+            // The stealth page is offered on Windows only.
+            Assert.Equal(OperatingSystem.IsWindows(), tags.Contains("Stealth"));
+
+            var protection = Page(settings, "Advisor");
+            Pick(Field<ComboBox>(protection, Ui("Генерация ответов для фраз из динамика:")), Ui("Автоматически"));
+            Pick(Field<ComboBox>(protection, Ui("Генерация ответов для фраз из микрофона:")), Ui("Автоматически"));
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle();
+
+            Assert.True(settings.Result);
+            var saved = JsonConfigStore.Load();
+            Assert.Equal("AUTO", saved.GetString("RecognizeMode"));
+            Assert.Equal("AUTO", saved.GetString("AdvisorMode"));
+            if (!OperatingSystem.IsWindows())
+            {
+                var executable = Path.Combine(AppContext.BaseDirectory, "melvalin.dll");
+                Assert.Contains("Windows", Assert.Throws<InvalidOperationException>(() => WindowsExecutableIconPatcher.Patch(executable, [0, 0, 1, 0])).Message);
+                Assert.Contains("Windows", Assert.Throws<InvalidOperationException>(() => WindowsExecutableMetadataPatcher.Patch(executable, "Notes")).Message);
+            }
             main.Close();
         }
         finally
