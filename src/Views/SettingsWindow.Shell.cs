@@ -127,7 +127,7 @@ public partial class SettingsWindow
     private Control BuildGeneralPanel()
     {
         StackPanel panel = Section(Tr("nav_general"));
-        panel.Children.Add(LabeledControl(Tr("settings_language"), BoundStringCombo("Language", new[] { "ru", "en" }, TranslationManager.GetCurrentLanguageTag())));
+        AddCombo(panel, "Language", Tr("settings_language"), new[] { new Option("ru", "ru"), new Option("en", "en") }, TranslationManager.GetCurrentLanguageTag());
         AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true);
         AddCheckBox(panel, "ShowPopupHints", Tr("settings_show_popup_hints"), true);
         AddCheckBox(panel, "WindowTakesFocus", Tr("settings_window_takes_focus"), true);

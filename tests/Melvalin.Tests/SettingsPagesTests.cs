@@ -156,6 +156,9 @@ public sealed class SettingsPagesTests
         {
             await using var backend = await Backend.StartAsync();
             var userId = await SignUpAsync("settings-ok@test.dev");
+            var templates = JsonConfigStore.Load();
+            templates.SetList("Templates", new[] { new TemplateModel { Name = "Interview", TranslationLanguage = "ru" } });
+            templates.Save();
             var (main, settings) = await OpenAsync(Before);
             var folder = Path.Combine(Path.GetTempPath(), "melvalin-recordings-ok");
 
@@ -169,6 +172,8 @@ public sealed class SettingsPagesTests
             Assert.Equal(20, saved.GetInt("FontSize", 0));
             Assert.Equal(0.8, saved.GetDouble("WindowOpacity", 0), 3);
             Assert.Equal("en", saved.GetString("Language"));
+            // A template translating into the old interface language follows the new one.
+            Assert.Equal("en", saved.GetList<TemplateModel>("Templates").Single().TranslationLanguage);
             Assert.Equal("O3_MINI", saved.GetString("AiModel"));
             Assert.Equal("high", saved.GetString("AiModelEffort"));
             Assert.Equal("MULTI_LANG", saved.GetString("SttModel"));
