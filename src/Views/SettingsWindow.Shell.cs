@@ -99,7 +99,20 @@ public partial class SettingsWindow
     /// </summary>
     private double Scale(int value) => value * Math.Clamp(_config.GetDouble("UiScale", 1), 0.5, 3);
 
-    private List<HotkeyActionConfig> GetHotkeyActions() => _config.GetHotkeyActions();
+    /// <summary>
+    /// One list for every hotkey row of the window, written to the config on OK.
+    /// </summary>
+    private List<HotkeyActionConfig> GetHotkeyActions()
+    {
+        if (!_hotkeysSaveRegistered)
+        {
+            _hotkeysSaveRegistered = true;
+            _hotkeyActions = _config.GetHotkeyActions();
+            Register(() => _config.SetHotkeyActions(_hotkeyActions));
+        }
+
+        return _hotkeyActions;
+    }
 
     private static bool CheckBoxValue(CheckBox checkBox) => checkBox.IsChecked == true;
 
@@ -115,7 +128,7 @@ public partial class SettingsWindow
     private Control BuildGeneralPanel()
     {
         StackPanel panel = Section(Tr("nav_general"));
-        panel.Children.Add(LabeledControl(Tr("settings_language"), BoundStringCombo("Language", new[] { "ru", "en" }, TranslationManager.GetCurrentLanguageTag())));
+        AddCombo(panel, "Language", Tr("settings_language"), new[] { new Option("ru", "ru"), new Option("en", "en") }, TranslationManager.GetCurrentLanguageTag());
         AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true);
         AddCheckBox(panel, "ShowPopupHints", Tr("settings_show_popup_hints"), true);
         AddCheckBox(panel, "WindowTakesFocus", Tr("settings_window_takes_focus"), true);

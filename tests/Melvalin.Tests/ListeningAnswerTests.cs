@@ -224,8 +224,9 @@ public sealed class ListeningAnswerTests
     [AvaloniaFact]
     public async Task StartupDeviceCheck_WarnsInTheChatOnlyWhenADeviceIsMissing()
     {
-        var warning = ChatWindow.Localization.TranslationManager.GetUiTranslation("error_voice_recognition");
         var window = OpenMainWindow(("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE)));
+        // Read in the language the window took from the settings.
+        var warning = ChatWindow.Localization.TranslationManager.GetUiTranslation("error_voice_recognition");
         await WaitForAsync(() => Chat(window).Contains(warning), 25);
         Assert.Contains(warning, Chat(window));
         window.Close();

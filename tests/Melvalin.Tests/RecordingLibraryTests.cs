@@ -44,6 +44,10 @@ public sealed class RecordingLibraryTests
     /// </summary>
     private static async Task<(SettingsWindow Settings, RecordingLibraryWindow Library)> OpenLibraryAsync(string folder)
     {
+        // No recording template yet, so the page shows the default folder.
+        var config = Melvalin.Avalonia.Services.JsonConfigStore.Load();
+        config.SetList("InterviewRecordingTemplates", Array.Empty<InterviewRecordingTemplateModel>());
+        config.Save();
         var settings = new SettingsWindow();
         settings.Show();
         Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "InterviewRecording")));
