@@ -94,12 +94,17 @@ public sealed class MainWindowCommandTests
     {
         await using var backend = await Backend.StartAsync();
         await SignInAsync(backend, "model-popup@test.dev");
+        // A load an earlier test left running against its stopped server ends empty; wait for this server's list.
+        var language = AppState.ReloadRuntimeConfig(true).Language;
+        for (var tries = 0; tries < 50 && (await AiModelsCache.EnsureLoadedAsync(AppState.UserId, language)).AnswerModels.Count == 0; tries++)
+            await Task.Delay(200);
         var (window, restore) = Open(("AiModel", "GPT_4_1"), ("AiModelEffort", ""));
         var button = window.FindControl<Button>("QuestionInputAiModelButton")!;
         await WaitForAsync(() => button.IsEnabled);
 
         Click(button);
         var popup = window.FindControl<Popup>("QuestionInputAiModelPopup")!;
+        await WaitForAsync(() => popup.IsOpen);
         Assert.True(popup.IsOpen);
         var models = window.FindControl<Grid>("QuestionInputAiModelGroupsPanel")!.GetLogicalDescendants().OfType<Button>()
             .Where(model => model.Classes.Contains("answer-model-choice")).ToList();
