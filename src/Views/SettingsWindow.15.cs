@@ -119,7 +119,7 @@ public partial class SettingsWindow : ProtectedWindow {
     private async Task ShowAiModelHotkeysWindowAsync() {
         // This list is shared by the hotkey text box, the add handler and the model loader, and
         // their handlers change it in place.
-        List<HotkeyActionConfig> actions = _config.GetHotkeyActions();
+        List<HotkeyActionConfig> actions = GetHotkeyActions();
         // The draft collects the gesture from the text box and the Id from the two combos before
         // Add is pressed.
         HotkeyActionConfig draftAction = new();

@@ -199,6 +199,40 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task AiModelHotkeysDialog_AHotkeyItAddsSurvivesTheWindowsOk()
+    {
+        var restore = KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-model-hotkey@test.dev");
+            var (main, settings) = await OpenAsync(Before);
+            var hotkeys = Page(settings, "Hotkeys");
+            // A page row has read the hotkey list before the dialog opens.
+            Click(hotkeys.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Горячие клавиши для ИИ моделей")));
+            await Settle(800);
+            var dialog = settings.OwnedWindows.Single(window => window.Title == Ui("Горячие клавиши для ИИ моделей"));
+            var model = dialog.GetLogicalDescendants().OfType<ComboBox>().First();
+            model.SelectedIndex = 0;
+            await Settle();
+            dialog.GetLogicalDescendants().OfType<TextBox>().First().Focus();
+            dialog.KeyPress(Key.F8, RawInputModifiers.Control, PhysicalKey.F8, null);
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Добавить")));
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Закрыть")));
+            await Settle();
+
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle();
+            Assert.Contains(JsonConfigStore.Load().GetHotkeyActions(), action => action.Gesture == "Ctrl+F8");
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Cancel_LosesTheChangedPagesButKeepsWhatThePagesSaveAtOnce()
     {
         var restore = KeepConfig();
