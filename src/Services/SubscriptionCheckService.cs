@@ -8,7 +8,7 @@ namespace Melvalin.Avalonia.Services;
 /// </summary>
 internal static class SubscriptionCheckService
 {
-    private static bool _loaded;
+    private static string? _loadedUserId;
 
     /// <summary>
     /// useCache reuses subscriptions already loaded; endDateSelector formats the end date.
@@ -16,10 +16,10 @@ internal static class SubscriptionCheckService
     public static async Task<T> GetSubscriptionAccountStatusAsync<T>(bool useCache, Func<DateTime, string>? endDateSelector)
         where T : SubscriptionStatus, new()
     {
-        if (!useCache || !_loaded)
+        if (!useCache || _loadedUserId != AppState.UserId)
         {
             await SubscriptionService.RefreshSubscriptionsAsync(AppState.UserId).ConfigureAwait(false);
-            _loaded = true;
+            _loadedUserId = AppState.UserId;
         }
 
         var subscription = SubscriptionService.GetSubscriptionByType(SubscriptionType.COMPLEX);

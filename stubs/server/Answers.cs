@@ -55,8 +55,15 @@ public static partial class Answers
         try { req = (await JsonNode.ParseAsync(ctx.Request.Body)) as JsonObject; }
         catch (JsonException) { req = null; }
         if (req is null) { ctx.Response.StatusCode = 400; return; }
+        if (KeylessCustomApi(req) is { } refusal) { await refusal.ExecuteAsync(ctx); return; }
         await StreamTextAsync(ctx, Compose(req, ImagesOf(req), s));
     }
+
+    /// <summary>A request in the user's own key mode (customApiConfig) without a key cannot reach the provider.</summary>
+    private static IResult? KeylessCustomApi(JsonObject req) =>
+        req["customApiConfig"] is JsonObject c && string.IsNullOrWhiteSpace((string?)c["apiKey"])
+            ? Results.Json(new { message = $"No API key for the custom provider {(string?)c["provider"]}." }, statusCode: 400)
+            : null;
 
     private static async Task StreamMultipartRequestAsync(HttpContext ctx, StubState s)
     {
@@ -68,6 +75,7 @@ public static partial class Answers
             : form["requestDto"].ToString();
         try { req = JsonNode.Parse(dto) as JsonObject; } catch (JsonException) { }
         if (req is null) { ctx.Response.StatusCode = 400; return; }
+        if (KeylessCustomApi(req) is { } refusal) { await refusal.ExecuteAsync(ctx); return; }
         var images = ImagesOf(req);
         foreach (var f in form.Files.GetFiles("screenshots"))
         {
@@ -100,9 +108,13 @@ public static partial class Answers
         var automatic = !shot && !Flag("manualRequest") && !Flag("fromInputLine") && !Flag("retryQuestion") && !Flag("reviewCode") && !Flag("advisorRequest");
         if (automatic && !IsQuestion(text)) return "NOQ";
 
-        var model = (string?)req[shot ? "shotAiModel" : "aiModel"] ?? "?";
-        var effort = (string?)req[shot ? "shotAiModelEffort" : "aiModelEffort"];
+        // With the user's own key (customApiConfig) the answer comes from that provider's model.
+        var custom = req["customApiConfig"] as JsonObject;
+        var model = (string?)(custom ?? req)[custom is null ? (shot ? "shotAiModel" : "aiModel") : (shot ? "shotAiModelName" : "aiModelName")] ?? "?";
+        var effort = (string?)(custom ?? req)[custom is null ? (shot ? "shotAiModelEffort" : "aiModelEffort") : "aiModelEffort"];
         var sb = new StringBuilder("### Answer of the backend stand-in\n\n");
+        if (custom is not null && (string?)custom["apiKey"] is { } key)
+            sb.Append($"**Provider:** {(string?)custom["provider"]} with the user's key …{key[Math.Max(0, key.Length - 4)..]}\n\n");
         if (text != "[SCREENSHOT_IMAGE]")
             sb.Append(shot ? $"**Text of the shot** ({text.Length} characters): {FirstLine(text)}\n\n" : $"**Question:** {text}\n\n");
         sb.Append($"**Model:** `{model}` (effort: {(string.IsNullOrEmpty(effort) ? "default" : effort)})\n\n");

@@ -34,6 +34,8 @@ public sealed class StubAccount
     public (long Actual, long Billed) LastBilling { get; set; }
     public List<(long Id, string Name, byte[] Data)> KnowledgeFiles { get; } = new();
     public (string Name, bool Approved) Telegram { get; set; } = ("", false);
+    /// <summary>End of the expired subscription whose restore offer the user has answered.</summary>
+    public DateTime? RestoreAnsweredFor { get; set; }
 }
 
 public sealed class StubState
@@ -46,7 +48,7 @@ public sealed class StubState
     public ConcurrentDictionary<string, List<JsonObject>> Templates { get; } = new();
     public ConcurrentDictionary<string, byte[]> Uploads { get; } = new();
     public ConcurrentQueue<(string UserId, string Message)> Reports { get; } = new();
-    public List<(string VersionId, string Description)> Versions { get; } = new();
+    public List<(string VersionId, string Description, bool Mandatory)> Versions { get; } = new();
     public ConcurrentDictionary<Guid, SttConnection> SttConnections { get; } = new();
     private long _nextId;
     public long NextId() => Interlocked.Increment(ref _nextId);
@@ -91,7 +93,9 @@ public sealed class StubState
 public sealed record AuthRequest(string? Email, string? Password);
 public sealed record TestBilling(string? SubscriptionType, int? Days, long? BalanceSeconds, long? ShotBalance,
     string? PaymentStatus, int? KnowledgeRequests, bool? PaysByCoupon);
-public sealed record TestVersion(string VersionId, string? Description);
+public sealed record TestVersion(string VersionId, string? Description, bool? Mandatory);
+public sealed record LoginReport(string? UserId, string? AppVersion);
+public sealed record RestoreChoice(string? UserId, bool OkClicked);
 
 public static class StubServer
 {
@@ -148,9 +152,36 @@ public static class StubServer
             : Results.Json(new { success = false, message = $"No account is registered for {r.Email}." }));
 
         // Telemetry: the client reads plain text from /doLogin and /checkExpireRestore.
-        app.MapPost("/doLogin", () => Results.Text("OK"));
-        app.MapGet("/checkExpireRestore", () => Results.Text(""));
-        app.MapPost("/expireRestoreAgree", () => Results.Ok());
+        // A client older than a mandatory version (test path /test/versions) must update first.
+        app.MapPost("/doLogin", (LoginReport r) =>
+        {
+            string? required;
+            lock (s.Versions)
+                required = Version.TryParse(r.AppVersion, out var cur)
+                    ? s.Versions.Where(v => v.Mandatory && Version.TryParse(v.VersionId, out var mv) && mv > cur).Select(v => v.VersionId).MaxBy(Version.Parse)
+                    : null;
+            return Results.Text(required is null ? "OK" : $"[UPDATE] Version {required} is required: please install it to go on.");
+        });
+        // An account whose COMPLEX subscription has ended (and none is active) is offered a restore once.
+        DateTime? RestorableEnd(string userId)
+        {
+            var a = s.Account(userId);
+            var now = DateTime.UtcNow.AddHours(3);
+            var ended = a.Subscriptions.Where(x => x.Type == "COMPLEX").Select(x => x.EndMoscow).DefaultIfEmpty().Max();
+            return ended == default || ended > now || ended == a.RestoreAnsweredFor ? null : ended;
+        }
+        app.MapGet("/checkExpireRestore", (string userId) => Results.Text(RestorableEnd(userId) is { } end
+            ? $"Your subscription ended on {end:dd.MM.yyyy}. Restore access for {RestoreDays} days?" : ""));
+        app.MapPost("/expireRestoreAgree", (RestoreChoice c) =>
+        {
+            if (RestorableEnd(c.UserId ?? "") is not { } end)
+                return Results.Ok(); // no offer is open: nothing to restore
+            var a = s.Account(c.UserId!);
+            a.RestoreAnsweredFor = end;
+            if (c.OkClicked)
+                a.Subscriptions.Add(("COMPLEX", DateTime.UtcNow.AddHours(3).AddDays(RestoreDays)));
+            return Results.Ok();
+        });
         app.MapPost("/doLogout", () => Results.Text("OK"));
         app.MapPost("/api/client-error", () => Results.Ok());
 
@@ -163,6 +194,8 @@ public static class StubServer
             new { aiModel = "GEMINI_2_5_FLASH", description = "Gemini 2.5 Flash", efforts = Array.Empty<string>(), maxTemplateSize = 0, supportsShots = true, artificialAnalysis = (object?)null },
         }));
     }
+
+    private const int RestoreDays = 3;
 
     private static byte[] Hash(string password, byte[] salt) =>
         Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
@@ -261,7 +294,7 @@ public static class StubServer
             a.Telegram = (a.Telegram.Name, true);
             return Results.Ok();
         });
-        app.MapPost("/test/versions", (TestVersion v) => { lock (s.Versions) s.Versions.Add((v.VersionId, v.Description ?? "")); return Results.Ok(); });
+        app.MapPost("/test/versions", (TestVersion v) => { lock (s.Versions) s.Versions.Add((v.VersionId, v.Description ?? "", v.Mandatory ?? false)); return Results.Ok(); });
     }
 
     private static void MapServices(WebApplication app, StubState s)
@@ -340,7 +373,7 @@ public static class StubServer
         });
         app.MapGet("/api/client-versions", (string? version) =>
         {
-            List<(string VersionId, string Description)> newer;
+            List<(string VersionId, string Description, bool Mandatory)> newer;
             lock (s.Versions)
                 newer = s.Versions.Where(v => !Version.TryParse(version, out var cur) || !Version.TryParse(v.VersionId, out var nv) || nv > cur).ToList();
             return Results.Json(new { newVersionAvailable = newer.Count > 0, availableVersions = newer.Select(v => new { versionId = v.VersionId, description = v.Description }) });
