@@ -83,6 +83,7 @@ public partial class MainWindow
         MiniUpdateButton.Click += UpdateButtonHeader_OnOnClick;
         SettingsButton.Click += SettingsButton_OnOnClick;
         TrainingButton.Click += TrainingButton_OnOnClick;
+        HelpButton.Click += HelpButton_OnOnClick;
         ResizeButton.Click += ResizeButton_OnOnClick;
         RestoreButton.Click += OnRestoreClick;
         CloseButton.Click += OnCloseClick;

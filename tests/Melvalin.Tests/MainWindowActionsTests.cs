@@ -1,0 +1,226 @@
+using System.Net.Http.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
+using Melvalin.Avalonia.Rest;
+using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
+using Xunit;
+
+namespace Melvalin.Tests;
+
+public sealed class MainWindowActionsTests
+{
+    /// <summary>Opens the main window after the given settings are saved; the returned action puts the settings file back.</summary>
+    private static (MainWindow Window, Action Restore) Open(Action<JsonConfigStore> settings)
+    {
+        var before = File.Exists(JsonConfigStore.ConfigPath) ? File.ReadAllText(JsonConfigStore.ConfigPath) : null;
+        var config = JsonConfigStore.Load();
+        settings(config);
+        config.Save();
+        AppState.ReloadRuntimeConfig(true);
+        var window = new MainWindow();
+        window.Show();
+        return (window, () =>
+        {
+            if (before == null)
+                File.Delete(JsonConfigStore.ConfigPath);
+            else
+                File.WriteAllText(JsonConfigStore.ConfigPath, before);
+            AppState.ReloadRuntimeConfig(true);
+        });
+    }
+
+    private static async Task SignInWithShotsAsync(Backend backend, string email)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        AppState.IsAuthenticated = true;
+        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
+            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 })).EnsureSuccessStatusCode();
+    }
+
+    private static string Chat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
+        .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Inlines is { Count: > 0 } inlines ? Text(inlines) : block.Text));
+
+    private static string Text(IEnumerable<global::Avalonia.Controls.Documents.Inline> inlines) => string.Concat(inlines.Select(inline => inline switch
+    {
+        global::Avalonia.Controls.Documents.Run run => run.Text,
+        global::Avalonia.Controls.Documents.Span span => Text(span.Inlines),
+        _ => " "
+    }));
+
+    private static async Task WaitForAsync(Func<bool> condition, int tries = 50)
+    {
+        for (var waited = 0; waited < tries && !condition(); waited++)
+        {
+            await Task.Delay(100);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void LocalHotkeys_TheListsModelGestureSwitchesTheModelAndAltWSwitchesToNotes()
+    {
+        var (window, restore) = Open(config =>
+        {
+            config.SetString("AiModel", "GPT_4_1");
+            config.SetHotkeyActions([new HotkeyActionConfig(AiModelHotkeyActions.CreateActionId("CLAUDE_SONNET_4"),
+                AiModelHotkeyActions.Category, AiModelHotkeyActions.CreateDisplayName("CLAUDE_SONNET_4"), "Ctrl+M")]);
+        });
+        try
+        {
+            window.StartDeferredStartupServices();
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+            Assert.Equal("CLAUDE_SONNET_4", AppState.RuntimeConfig!.AiModel);
+            Assert.Equal("CLAUDE_SONNET_4", JsonConfigStore.Load().GetString("AiModel", ""));
+
+            // No SwitchTab entry in the list: the code's default Alt+W switches to the notes tab and back.
+            window.KeyPress(Key.W, RawInputModifiers.Alt, PhysicalKey.W, "w");
+            Assert.True(window.FindControl<Grid>("NotesPanel")!.IsVisible);
+            window.KeyPress(Key.W, RawInputModifiers.Alt, PhysicalKey.W, "w");
+            Assert.False(window.FindControl<Grid>("NotesPanel")!.IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CodeReview_RightClickStartsMultishotWhichTakesOnlyScreenImagesAndTheirCaptureIsWindowsOnly()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "multishot@test.dev");
+        var (window, restore) = Open(config => config.SetString("ChatDisplayDirection", "FROM_DOWN"));
+        try
+        {
+            await window.LoadAccountStatusAsync();
+            var codeReview = window.FindControl<Button>("CodeReviewButton")!;
+            await WaitForAsync(() => codeReview.IsEnabled);
+
+            Click(codeReview);
+            await WaitForAsync(() => Chat(window).Contains("Windows"));
+            Assert.Contains("Ошибка обработки шота: Скриншоты поддерживаются только на Windows.", Chat(window));
+
+            var point = codeReview.TranslatePoint(new Point(4, 4), window)!.Value;
+            window.MouseDown(point, MouseButton.Right);
+            window.MouseUp(point, MouseButton.Right);
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"));
+            Assert.Contains("Включен режим мультишотов в одном запросе", Chat(window));
+
+            // A clipboard text shot is not queued: the multishot guard takes only screen images, and nothing is sent.
+            await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
+            Click(window.FindControl<Button>("PasteFromClipboardButton")!);
+            await WaitForAsync(() => Chat(window).Contains("только изображения"));
+            Assert.Contains("В режиме мультишотов можно добавлять только изображения.", Chat(window));
+            Assert.DoesNotContain("Text of the shot", Chat(window));
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public void WindowButtons_RestoreFillsTheWorkingAreaAndBackCloseClosesAndTopmostFollowsItsSetting()
+    {
+        var (window, restore) = Open(config => config.SetBool("IsTopMost", false));
+        try
+        {
+            Assert.False(window.Topmost);
+            var size = window.Bounds.Size;
+            var screen = window.Screens.Primary!;
+            var restoreButton = window.FindControl<Button>("RestoreButton")!;
+
+            Click(restoreButton);
+            Assert.Equal(screen.WorkingArea.Width / screen.Scaling, window.Width);
+            Assert.Equal(screen.WorkingArea.Height / screen.Scaling, window.Height);
+            Click(restoreButton);
+            Assert.Equal(size.Width, window.Width);
+            Assert.Equal(size.Height, window.Height);
+
+            var closed = false;
+            window.Closed += (_, _) => closed = true;
+            Click(window.FindControl<Button>("CloseButton")!);
+            Assert.True(closed);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+
+        (window, restore) = Open(config => config.SetBool("IsTopMost", true));
+        Assert.True(window.Topmost);
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task HelpButton_AfterConfirmingHandsTheInstructionsPageToTheOpener()
+    {
+        await using var backend = await Backend.StartAsync();
+        var bin = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
+        var opened = Path.Combine(bin, "opened.txt");
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            Click(window.FindControl<Button>("HelpButton")!);
+            await WaitForAsync(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any(), 20);
+            Click(Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>()).FindControl<Button>("OkButton")!);
+            await WaitForAsync(() => File.Exists(opened));
+
+            Assert.StartsWith(backend.Url + "/instructions", File.ReadAllText(opened).Trim());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task CpuBadge_ShowsItsReadingWhenItsSettingIsOn()
+    {
+        var (window, restore) = Open(config => config.SetBool("ShowCpuUsage", true));
+        try
+        {
+            Assert.True(window.FindControl<Border>("CpuUsagePanel")!.IsVisible);
+            await WaitForAsync(() => false, 15);
+            // Processor times are read from Windows only; elsewhere the badge keeps the code's unknown reading.
+            Assert.Equal("--%", window.FindControl<TextBlock>("CpuUsageText")!.Text);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+
+        (window, restore) = Open(config => config.SetBool("ShowCpuUsage", false));
+        Assert.False(window.FindControl<Border>("CpuUsagePanel")!.IsVisible);
+        window.Close();
+        restore();
+    }
+}
