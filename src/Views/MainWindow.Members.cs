@@ -88,8 +88,6 @@ public partial class MainWindow
         RestoreButton.Click += OnRestoreClick;
         CloseButton.Click += OnCloseClick;
         HeaderTabSwitchButton.Click += NotesTabButton_OnOnClick;
-        VelbedexToolbarToggleButton.Click += VelbedexToolbarToggleButton_OnClick;
-        VelbedexToolbarScrollViewer.PointerWheelChanged += VelbedexToolbar_OnPointerWheelChanged;
         SpeakerRequestModeButton.Click += RecognizeModeButton_OnClick;
         MicrophoneRequestModeButton.Click += AdvisorModeButton_OnClick;
         SpeakerRequestModePopupButton.Click += RecognizeModeButton_OnOnClick;
