@@ -83,12 +83,11 @@ public partial class MainWindow
         MiniUpdateButton.Click += UpdateButtonHeader_OnOnClick;
         SettingsButton.Click += SettingsButton_OnOnClick;
         TrainingButton.Click += TrainingButton_OnOnClick;
+        HelpButton.Click += HelpButton_OnOnClick;
         ResizeButton.Click += ResizeButton_OnOnClick;
         RestoreButton.Click += OnRestoreClick;
         CloseButton.Click += OnCloseClick;
         HeaderTabSwitchButton.Click += NotesTabButton_OnOnClick;
-        VelbedexToolbarToggleButton.Click += VelbedexToolbarToggleButton_OnClick;
-        VelbedexToolbarScrollViewer.PointerWheelChanged += VelbedexToolbar_OnPointerWheelChanged;
         SpeakerRequestModeButton.Click += RecognizeModeButton_OnClick;
         MicrophoneRequestModeButton.Click += AdvisorModeButton_OnClick;
         SpeakerRequestModePopupButton.Click += RecognizeModeButton_OnOnClick;
