@@ -89,6 +89,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             QuestionInputAiModelPopup.VerticalOffset = 5;
             InitializeVelbedexWorkspace();
             InitializeVelbedexToolbarToggle();
+            WireVelbedexToolbarHints();
         }
         private void ApplyVelbedexCompactHeaderChrome()
         {

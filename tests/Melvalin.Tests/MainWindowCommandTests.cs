@@ -33,23 +33,27 @@ public sealed class MainWindowCommandTests
         return registered.UserId;
     }
 
-    /// <summary>Opens the main window with the given settings; the returned action puts them back.</summary>
-    private static (MainWindow Window, Action Restore) Open(params (string Key, string Value)[] settings)
+    /// <summary>Opens the main window with the given settings; the returned action puts the settings file back.</summary>
+    private static (MainWindow Window, Action Restore) Open(params (string Key, object Value)[] settings)
     {
+        var path = JsonConfigStore.ConfigPath;
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
         var config = JsonConfigStore.Load();
-        var before = settings.Select(s => (s.Key, Value: config.GetString(s.Key, "\0"))).ToList();
         foreach (var (key, value) in settings)
-            config.SetString(key, value);
+        {
+            if (value is bool flag) config.SetBool(key, flag);
+            else if (value is double number) config.SetDouble(key, number);
+            else config.SetString(key, (string)value);
+        }
         config.Save();
         AppState.ReloadRuntimeConfig(true);
         var window = new MainWindow();
         window.Show();
         return (window, () =>
         {
-            var after = JsonConfigStore.Load();
-            foreach (var (key, value) in before)
-                after.SetString(key, value == "\0" ? null : value);
-            after.Save();
+            if (before is null) File.Delete(path);
+            else File.WriteAllText(path, before);
+            AppState.Config = JsonConfigStore.Load();
             AppState.ReloadRuntimeConfig(true);
         });
     }
@@ -178,7 +182,7 @@ public sealed class MainWindowCommandTests
     [AvaloniaFact]
     public async Task SessionNameButton_SetsTheNameAndShowsIt()
     {
-        var (window, restore) = Open(("ShowSessionNameButton", "true"));
+        var (window, restore) = Open(("ShowSessionNameButton", true));
         Click(window.FindControl<Button>("SessionNameButton")!);
         await WaitForAsync(() => window.OwnedWindows.OfType<SessionNameWindow>().Any(), 20);
         var dialog = Assert.Single(window.OwnedWindows.OfType<SessionNameWindow>());
@@ -273,7 +277,7 @@ public sealed class MainWindowCommandTests
     {
         await using var backend = await Backend.StartAsync();
         await SignInAsync(backend, "asked@test.dev");
-        var (window, restore) = Open(("ChatDisplayDirection", "FROM_TOP"), ("ShowAskedQuestionsWindow", "false"));
+        var (window, restore) = Open(("ChatDisplayDirection", "FROM_TOP"), ("ShowAskedQuestionsWindow", false));
         await AskAsync(window, "What is a mutex?");
         await AskAsync(window, "What is a semaphore?");
 
@@ -295,7 +299,7 @@ public sealed class MainWindowCommandTests
     [AvaloniaFact]
     public void WindowChrome_TransparencySliderFadesTheSurfaceAndResizeButtonTogglesResizing()
     {
-        var (window, restore) = Open(("WindowOpacity", "1"));
+        var (window, restore) = Open(("WindowOpacity", 1.0));
         window.FindControl<Slider>("HeaderTransparencySlider")!.Value = 0.5;
         Dispatcher.UIThread.RunJobs();
 
