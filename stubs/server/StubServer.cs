@@ -50,7 +50,8 @@ public sealed class StubState
     public ConcurrentQueue<(string UserId, string Message)> Reports { get; } = new();
     public List<(string VersionId, string Description, bool Mandatory)> Versions { get; } = new();
     public ConcurrentDictionary<Guid, SttConnection> SttConnections { get; } = new();
-    private long _nextId;
+    // Shared by every stand-in of the process, so ids stay unique when tests start one after another.
+    private static long _nextId;
     public long NextId() => Interlocked.Increment(ref _nextId);
     public StubAccount Account(string userId) => Accounts.GetOrAdd(userId, _ => new StubAccount());
 

@@ -20,14 +20,7 @@ namespace Melvalin.Tests;
 /// </summary>
 public sealed class AccountServicesTests
 {
-    private static async Task<string> SignUpAsync(string email)
-    {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        Assert.True(registered.Success, registered.Message);
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
-        return registered.UserId!;
-    }
+    private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
@@ -61,8 +54,7 @@ public sealed class AccountServicesTests
     /// <summary>
     /// Shown text, also of blocks with links (their raw text is kept in Tag).
     /// </summary>
-    private static string TextOf(global::Avalonia.Visual root) => string.Join(" ", root.GetVisualDescendants().OfType<TextBlock>()
-        .Select(block => block.Tag as string ?? block.Text));
+    private static string TextOf(global::Avalonia.Visual root) => TestUi.TextOf(root);
 
     private static IEnumerable<T> PageControls<T>(Window window) =>
         window.FindControl<ContentControl>("ContentHost")!.GetVisualDescendants().OfType<T>();

@@ -25,12 +25,9 @@ public sealed class AccountStartTests
 {
     private static async Task<string> SignUpAsync(Backend backend, string email, int? paidDays = null)
     {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        Assert.True(registered.Success, registered.Message);
+        var registered = await Backend.SignUpAsync(email);
         if (paidDays is { } days)
-            (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
-                new { subscriptionType = "COMPLEX", days })).EnsureSuccessStatusCode();
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+            await backend.GrantAsync(registered.UserId!, new { subscriptionType = "COMPLEX", days });
         // The start-up gate takes the stored user, as the app does before opening the main window.
         Assert.True(await AuthStartupService.EnsureAuthenticatedAsync());
         return registered.UserId;
@@ -54,8 +51,7 @@ public sealed class AccountStartTests
         return owner.OwnedWindows.OfType<T>().First(window => window.IsVisible);
     }
 
-    private static string TextOf(Visual root) => string.Join(" ", root.GetVisualDescendants().OfType<TextBlock>()
-        .Select(block => block.Inlines is { Count: > 0 } ? string.Concat(block.Inlines.OfType<global::Avalonia.Controls.Documents.Run>().Select(run => run.Text)) : block.Text));
+    private static string TextOf(Visual root) => TestUi.TextOf(root);
 
     private static string Ui(string russian) => TranslationManager.TranslateUiText(russian);
 

@@ -51,9 +51,7 @@ public sealed class AnswerRenderingTests
     public async Task Answer_RendersCodeMathFlowchartAndUmlAndARightClickCopiesItsText()
     {
         await using var backend = await Backend.StartAsync();
-        var registered = await new AuthApiService().RegisterAsync("render@test.dev", "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "render@test.dev", Token = registered.Token });
-        AppState.UserId = registered.UserId;
+        await Backend.SignUpAsync("render@test.dev");
         AppState.ReloadRuntimeConfig(true);
         var window = new MainWindow();
         window.Show();

@@ -13,15 +13,6 @@ namespace Melvalin.Tests;
 
 public sealed class BackendClientTests
 {
-    private static async Task<RegisterResponse> SignUpAsync(string email)
-    {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        Assert.True(registered.Success, registered.Message);
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
-        return registered;
-    }
-
     [Fact]
     public async Task StartupProbe_FindsTheConfiguredServerAndItsConfig()
     {
@@ -37,7 +28,7 @@ public sealed class BackendClientTests
     public async Task SignIn_RegisteredUserLogsInAndAWrongPasswordGetsTheServersMessage()
     {
         await using var backend = await Backend.StartAsync();
-        var registered = await SignUpAsync("login@test.dev");
+        var registered = await Backend.SignUpAsync("login@test.dev");
         var auth = new AuthApiService();
 
         var ok = await auth.LoginAsync("login@test.dev", "secret1");
@@ -54,7 +45,7 @@ public sealed class BackendClientTests
     public async Task ModelList_ComesFromTheBackend()
     {
         await using var backend = await Backend.StartAsync();
-        var user = await SignUpAsync("models@test.dev");
+        var user = await Backend.SignUpAsync("models@test.dev");
         var models = await new AiModelsApiService().GetAnswerModelsAsync(user.UserId, "en");
         Assert.NotEmpty(models);
         Assert.Contains(models, model => model.SupportsShots);
@@ -64,14 +55,13 @@ public sealed class BackendClientTests
     public async Task BillingGate_RefusesAnUnpaidAccountUntilBalanceIsGranted()
     {
         await using var backend = await Backend.StartAsync();
-        var user = await SignUpAsync("billing@test.dev");
+        var user = await Backend.SignUpAsync("billing@test.dev");
         Assert.False(await BalanceService.Instance.CanStartSession(user.UserId));
         await SubscriptionService.RefreshSubscriptionsAsync(user.UserId);
         Assert.False(SubscriptionService.IsSubscriptionExists(user.UserId, Melvalin.Avalonia.Models.SubscriptionType.COMPLEX));
 
         // Only a test's own call on the stand-in's test path grants anything.
-        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
-            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        await backend.GrantAsync(user.UserId);
         Assert.True(await BalanceService.Instance.CanStartSession(user.UserId));
         await SubscriptionService.RefreshSubscriptionsAsync(user.UserId);
         Assert.True(SubscriptionService.IsSubscriptionExists(user.UserId, Melvalin.Avalonia.Models.SubscriptionType.COMPLEX));
@@ -81,7 +71,7 @@ public sealed class BackendClientTests
     public async Task TypedQuestion_GetsAStreamedAnswerBuiltFromTheQuestion()
     {
         await using var backend = await Backend.StartAsync();
-        await SignUpAsync("answers@test.dev");
+        await Backend.SignUpAsync("answers@test.dev");
         AppState.ReloadRuntimeConfig(true);
         using var service = new AnswerRequestRestService(new RuntimeTemplateProvider(AppState.RuntimeConfig!));
         var pieces = new List<string>();
@@ -98,7 +88,7 @@ public sealed class BackendClientTests
     public async Task Templates_SavedOnTheAccountComeBackOnTheNextSync()
     {
         await using var backend = await Backend.StartAsync();
-        await SignUpAsync("templates@test.dev");
+        await Backend.SignUpAsync("templates@test.dev");
         var sync = new AssistantTemplateSyncService();
         var saved = await sync.SaveTemplateAsync(new TemplateModel { Name = "Backend interview", Description = "Go and SQL" });
         Assert.NotNull(saved.Template.Id);
@@ -115,7 +105,7 @@ public sealed class BackendClientTests
     public async Task TemplateSync_ARefusedSessionFallsBackToTheCacheAndAsksToSignInAgain()
     {
         await using var backend = await Backend.StartAsync();
-        var registered = await SignUpAsync("refused@test.dev");
+        var registered = await Backend.SignUpAsync("refused@test.dev");
         // Same claims, broken signature: the client still thinks the token is valid, the server refuses it.
         var token = registered.Token![..^2] + (registered.Token.EndsWith("AA") ? "BB" : "AA");
         UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "refused@test.dev", Token = token });
@@ -129,9 +119,8 @@ public sealed class BackendClientTests
     public async Task ListeningSession_StartedFromTheMainWindowShowsTheRecognizedSpeakerPhrase()
     {
         await using var backend = await Backend.StartAsync();
-        var user = await SignUpAsync("listen@test.dev");
-        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
-            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        var user = await Backend.SignUpAsync("listen@test.dev");
+        await backend.GrantAsync(user.UserId);
         var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
         // Speaker: 0.6 s of a loud tone; microphone: silence.
         foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })

@@ -21,12 +21,9 @@ public sealed class ListeningAnswerTests
 
     private static async Task<string> SignInWithBalanceAsync(Backend backend, string email)
     {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
-        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
-            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
-        return registered.UserId;
+        var userId = (await Backend.SignUpAsync(email)).UserId!;
+        await backend.GrantAsync(userId);
+        return userId;
     }
 
     private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName", "SpeakerSource", "SpeakerSourceName"];
@@ -59,11 +56,7 @@ public sealed class ListeningAnswerTests
         return window;
     }
 
-    private static string Chat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-        .GetVisualDescendants().OfType<TextBlock>()
-        .Select(block => block.Text is { Length: > 0 } text ? text
-            // Text with links keeps its raw text in Tag and shows it as runs.
-            : block.Tag as string ?? string.Concat(block.Inlines?.OfType<global::Avalonia.Controls.Documents.Run>().Select(run => run.Text) ?? [])));
+    private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
 
     private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
     {
@@ -176,9 +169,7 @@ public sealed class ListeningAnswerTests
     public async Task Start_WithoutPaidBalanceIsRefusedWithTheCodesMessage()
     {
         await using var backend = await Backend.StartAsync();
-        var registered = await new AuthApiService().RegisterAsync("unpaid@test.dev", "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = "unpaid@test.dev", Token = registered.Token });
-        AppState.UserId = registered.UserId;
+        await Backend.SignUpAsync("unpaid@test.dev");
         var window = OpenMainWindow();
         Click(window.FindControl<Button>("ToggleStartButton")!);
         var refused = ChatWindow.Localization.TranslationManager.GetUiTranslation("session_start_zero_balance");

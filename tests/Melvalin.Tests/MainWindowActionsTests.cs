@@ -49,15 +49,7 @@ public sealed class MainWindowActionsTests
             new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 })).EnsureSuccessStatusCode();
     }
 
-    private static string Chat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-        .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Inlines is { Count: > 0 } inlines ? Text(inlines) : block.Text));
-
-    private static string Text(IEnumerable<global::Avalonia.Controls.Documents.Inline> inlines) => string.Concat(inlines.Select(inline => inline switch
-    {
-        global::Avalonia.Controls.Documents.Run run => run.Text,
-        global::Avalonia.Controls.Documents.Span span => Text(span.Inlines),
-        _ => " "
-    }));
+    private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
 
     private static async Task WaitForAsync(Func<bool> condition, int tries = 50)
     {

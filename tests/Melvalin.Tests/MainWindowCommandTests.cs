@@ -24,13 +24,10 @@ public sealed class MainWindowCommandTests
 
     private static async Task<string> SignInAsync(Backend backend, string email, bool shots = false)
     {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
+        var userId = (await Backend.SignUpAsync(email)).UserId!;
         if (shots)
-            (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
-                new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 })).EnsureSuccessStatusCode();
-        return registered.UserId;
+            await backend.GrantAsync(userId, new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 });
+        return userId;
     }
 
     /// <summary>Opens the main window with the given settings; the returned action puts the settings file back.</summary>
@@ -58,19 +55,10 @@ public sealed class MainWindowCommandTests
         });
     }
 
-    private static IEnumerable<string> Texts(Visual root) => root.GetVisualDescendants().OfType<TextBlock>()
-        .Select(block => block.Inlines is { Count: > 0 } inlines ? Text(inlines) : block.Text ?? "");
-
-    private static string Text(IEnumerable<global::Avalonia.Controls.Documents.Inline> inlines) => string.Concat(inlines.Select(inline => inline switch
-    {
-        global::Avalonia.Controls.Documents.Run run => run.Text,
-        global::Avalonia.Controls.Documents.Span span => Text(span.Inlines),
-        _ => " "
-    }));
 
     /// <summary>The text of the chat's shown messages (or of all of them).</summary>
     private static string Chat(MainWindow window, bool hiddenToo = false) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-        .Children.Where(child => hiddenToo || child.IsVisible).SelectMany(Texts));
+        .Children.Where(child => hiddenToo || child.IsVisible).Select(TestUi.TextOf));
 
     private static int Answers(MainWindow window) => System.Text.RegularExpressions.Regex.Count(Chat(window, hiddenToo: true), AnswerMark);
 

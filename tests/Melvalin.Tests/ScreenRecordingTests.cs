@@ -31,11 +31,7 @@ public sealed class ScreenRecordingTests
     public async Task InterviewRecording_StartsWithTheSessionAndSavesTheCompanysMp4WhenItStops()
     {
         await using var backend = await Backend.StartAsync();
-        var user = await new AuthApiService().RegisterAsync("recording@test.dev", "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = user.UserId, Email = "recording@test.dev", Token = user.Token });
-        AppState.UserId = user.UserId;
-        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{user.UserId}",
-            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 })).EnsureSuccessStatusCode();
+        await backend.GrantAsync((await Backend.SignUpAsync("recording@test.dev")).UserId!);
         var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
         foreach (var name in new[] { "speaker-1.wav", "mic-1.wav" })
             using (var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1)))

@@ -17,14 +17,7 @@ namespace Melvalin.Tests;
 
 public sealed class SettingsPagesTests
 {
-    private static async Task<string> SignUpAsync(string email)
-    {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        Assert.True(registered.Success, registered.Message);
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
-        return registered.UserId;
-    }
+    private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
 
     /// <summary>config.json as it was before a test, put back when it ends.</summary>
     private static Action KeepConfig()

@@ -12,12 +12,7 @@ namespace Melvalin.Tests;
 
 public sealed class TemplateEditorTests
 {
-    private static async Task SignInAsync(string email)
-    {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
-    }
+    private static Task SignInAsync(string email) => Backend.SignUpAsync(email);
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 

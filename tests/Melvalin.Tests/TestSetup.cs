@@ -1,6 +1,11 @@
+using System.Net.Http.Json;
 using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Melvalin.Avalonia;
+using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.ServerStub;
 using Microsoft.AspNetCore.Builder;
@@ -43,6 +48,23 @@ public sealed class Backend : IAsyncDisposable
         return new Backend(app, url);
     }
 
+    /// <summary>
+    /// Registers an account and keeps it as the signed-in user, as the sign-in window does.
+    /// </summary>
+    internal static async Task<RegisterResponse> SignUpAsync(string email)
+    {
+        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
+        Assert.True(registered.Success, registered.Message);
+        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
+        AppState.UserId = registered.UserId;
+        return registered;
+    }
+
+    /// <summary>Grants billing through the stand-in's test-only path (a 30-day subscription and 10 minutes by default).</summary>
+    internal async Task GrantAsync(string userId, object? billing = null) =>
+        (await Http.PostAsJsonAsync($"{Url}/test/billing/{userId}", billing ?? new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 }))
+        .EnsureSuccessStatusCode();
+
     public async ValueTask DisposeAsync()
     {
         Http.Dispose();
@@ -73,4 +95,21 @@ internal static class TestEnvironment
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         Environment.SetEnvironmentVariable("HOME", folder);
     }
+}
+
+internal static class TestUi
+{
+    /// <summary>
+    /// The shown text below a control: a text block's text, or the raw text that a block with
+    /// links keeps in its Tag, or its runs.
+    /// </summary>
+    internal static string TextOf(Visual root) => string.Join(" ", root.GetVisualDescendants().OfType<TextBlock>()
+        .Select(block => block.Text is { Length: > 0 } text ? text : block.Tag as string ?? InlinesText(block.Inlines ?? [])));
+
+    internal static string InlinesText(IEnumerable<Inline> inlines) => string.Concat(inlines.Select(inline => inline switch
+    {
+        Run run => run.Text,
+        Span span => InlinesText(span.Inlines),
+        _ => " "
+    }));
 }
