@@ -142,12 +142,7 @@ public sealed class AccountStartTests
     {
         await using var backend = await Backend.StartAsync();
         await SignUpAsync(backend, "lk@test.dev");
-        var bin = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
-        var opened = Path.Combine(bin, "opened.txt");
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (bin, opened) = TestUi.RecordingOpener();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
         try

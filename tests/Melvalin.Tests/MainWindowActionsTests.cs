@@ -19,34 +19,13 @@ namespace Melvalin.Tests;
 
 public sealed class MainWindowActionsTests
 {
-    /// <summary>Opens the main window after the given settings are saved; the returned action puts the settings file back.</summary>
-    private static (MainWindow Window, Action Restore) Open(Action<JsonConfigStore> settings)
-    {
-        var before = File.Exists(JsonConfigStore.ConfigPath) ? File.ReadAllText(JsonConfigStore.ConfigPath) : null;
-        var config = JsonConfigStore.Load();
-        settings(config);
-        config.Save();
-        AppState.ReloadRuntimeConfig(true);
-        var window = new MainWindow();
-        window.Show();
-        return (window, () =>
-        {
-            if (before == null)
-                File.Delete(JsonConfigStore.ConfigPath);
-            else
-                File.WriteAllText(JsonConfigStore.ConfigPath, before);
-            AppState.ReloadRuntimeConfig(true);
-        });
-    }
+    private static (MainWindow Window, Action Restore) Open(Action<JsonConfigStore> settings) => TestUi.OpenMainWindow(settings);
 
     private static async Task SignInWithShotsAsync(Backend backend, string email)
     {
-        var registered = await new AuthApiService().RegisterAsync(email, "secret1", "secret1");
-        UserInfoStore.SaveUserInfo(new UserInfo { UserId = registered.UserId, Email = email, Token = registered.Token });
-        AppState.UserId = registered.UserId;
+        var registered = await Backend.SignUpAsync(email);
         AppState.IsAuthenticated = true;
-        (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{registered.UserId}",
-            new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 })).EnsureSuccessStatusCode();
+        await backend.GrantAsync(registered.UserId!, new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 });
     }
 
     private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
@@ -167,12 +146,7 @@ public sealed class MainWindowActionsTests
     public async Task HelpButton_AfterConfirmingHandsTheInstructionsPageToTheOpener()
     {
         await using var backend = await Backend.StartAsync();
-        var bin = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
-        var opened = Path.Combine(bin, "opened.txt");
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (bin, opened) = TestUi.RecordingOpener();
         var path = Environment.GetEnvironmentVariable("PATH");
         var (window, restore) = Open(_ => { });
         try

@@ -33,25 +33,14 @@ public sealed class MainWindowCommandTests
     /// <summary>Opens the main window with the given settings; the returned action puts the settings file back.</summary>
     private static (MainWindow Window, Action Restore) Open(params (string Key, object Value)[] settings)
     {
-        var path = JsonConfigStore.ConfigPath;
-        var before = File.Exists(path) ? File.ReadAllText(path) : null;
-        var config = JsonConfigStore.Load();
-        foreach (var (key, value) in settings)
+        return TestUi.OpenMainWindow(config =>
         {
-            if (value is bool flag) config.SetBool(key, flag);
-            else if (value is double number) config.SetDouble(key, number);
-            else config.SetString(key, (string)value);
-        }
-        config.Save();
-        AppState.ReloadRuntimeConfig(true);
-        var window = new MainWindow();
-        window.Show();
-        return (window, () =>
-        {
-            if (before is null) File.Delete(path);
-            else File.WriteAllText(path, before);
-            AppState.Config = JsonConfigStore.Load();
-            AppState.ReloadRuntimeConfig(true);
+            foreach (var (key, value) in settings)
+            {
+                if (value is bool flag) config.SetBool(key, flag);
+                else if (value is double number) config.SetDouble(key, number);
+                else config.SetString(key, (string)value);
+            }
         });
     }
 

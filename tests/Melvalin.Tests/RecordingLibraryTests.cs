@@ -148,12 +148,7 @@ public sealed class RecordingLibraryTests
         await WaitUntil(() => player.Progress.Position > paused);
 
         // Open folder hands the folder to the desktop's opener.
-        var bin = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
-        var opened = Path.Combine(bin, "opened.txt");
-        var opener = Path.Combine(bin, "xdg-open");
-        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var (bin, opened) = TestUi.RecordingOpener();
         var path = Environment.GetEnvironmentVariable("PATH");
         try
         {

@@ -7,6 +7,7 @@ using Avalonia.VisualTree;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
+using Melvalin.Avalonia.Views;
 using Melvalin.ServerStub;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -112,4 +113,43 @@ internal static class TestUi
         Span span => InlinesText(span.Inlines),
         _ => " "
     }));
+
+    /// <summary>
+    /// A stand-in for the desktop's opener (xdg-open) in a folder of its own: it writes the address
+    /// it is given to the file Opened. Put the folder first on PATH to use it.
+    /// </summary>
+    internal static (string Folder, string Opened) RecordingOpener()
+    {
+        var folder = Directory.CreateTempSubdirectory("melvalin-opener").FullName;
+        var opened = Path.Combine(folder, "opened.txt");
+        var opener = Path.Combine(folder, "xdg-open");
+        File.WriteAllText(opener, $"#!/bin/sh\necho \"$1\" > \"{opened}\"\n");
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        return (folder, opened);
+    }
+
+    /// <summary>
+    /// Opens the main window after the given settings are saved; the returned action puts the
+    /// settings file back.
+    /// </summary>
+    internal static (MainWindow Window, Action Restore) OpenMainWindow(Action<JsonConfigStore> settings)
+    {
+        var before = File.Exists(JsonConfigStore.ConfigPath) ? File.ReadAllText(JsonConfigStore.ConfigPath) : null;
+        var config = JsonConfigStore.Load();
+        settings(config);
+        config.Save();
+        AppState.ReloadRuntimeConfig(true);
+        var window = new MainWindow();
+        window.Show();
+        return (window, () =>
+        {
+            if (before == null)
+                File.Delete(JsonConfigStore.ConfigPath);
+            else
+                File.WriteAllText(JsonConfigStore.ConfigPath, before);
+            AppState.Config = JsonConfigStore.Load();
+            AppState.ReloadRuntimeConfig(true);
+        });
+    }
 }
