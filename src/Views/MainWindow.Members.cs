@@ -103,6 +103,7 @@ public partial class MainWindow
         NotesEditor.LostFocus += NotesEditor_OnOnLostFocus;
         NotesEditor.AddHandler(PointerPressedEvent, NotesEditorOnPointerPressed, RoutingStrategies.Tunnel);
         WireShotButtons();
+        WireHoverButtons();
     }
 
     // ----- Question input -----

@@ -143,6 +143,31 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnlyWhenItIsOn()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "hover@test.dev");
+        foreach (var enabled in new[] { false, true })
+        {
+            var (window, restore) = Open(config => config.SetBool("HoverShotEnabled", enabled));
+            try
+            {
+                await window.LoadAccountStatusAsync();
+                await window.Clipboard!.SetTextAsync("SELECT 1 FROM dual");
+                var paste = window.FindControl<Button>("PasteFromClipboardButton")!;
+                window.MouseMove(paste.TranslatePoint(new Point(paste.Bounds.Width / 2, paste.Bounds.Height / 2), window)!.Value);
+                await WaitForAsync(() => Chat(window).Contains("Text of the shot"), 30);
+                Assert.Equal(enabled, Chat(window).Contains("Text of the shot"));
+            }
+            finally
+            {
+                window.Close();
+                restore();
+            }
+        }
+    }
+
+    [AvaloniaFact]
     public async Task HelpButton_AfterConfirmingHandsTheInstructionsPageToTheOpener()
     {
         await using var backend = await Backend.StartAsync();
