@@ -73,8 +73,8 @@ public partial class MainWindow
         MiniToggleStartButton.Click += MiniToggleStartButton_OnClick;
         ToggleAudioSourceButton.Click += ToggleAudioSourceButton_OnOnClick;
         MiniToggleAudioSourceButton.Click += MiniToggleAudioSourceButton_OnOnClick;
-        AnswerModeHeaderButton.Click += (_, _) => AnswerModePopup.IsOpen = !AnswerModePopup.IsOpen;
-        MiniAnswerModeHeaderButton.Click += (_, _) => AnswerModePopup.IsOpen = !AnswerModePopup.IsOpen;
+        WireAnswerModeHeaderButton(AnswerModeHeaderButton);
+        WireAnswerModeHeaderButton(MiniAnswerModeHeaderButton);
         AskedQuestionsToggleButton.Click += OnHeaderToggleAskedQuestionsClick;
         MiniAskedQuestionsToggleButton.Click += OnHeaderToggleAskedQuestionsClick;
         ShowHistoryButton.Click += ShowHistoryButton_Click;

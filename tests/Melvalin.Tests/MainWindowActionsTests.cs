@@ -168,6 +168,34 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public void AnswerModePopup_OpensFromTheHeaderSwitchesTheModeAndAClickOnTheHeaderClosesIt()
+    {
+        var (window, restore) = Open(config => config.SetString("RecognizeMode", nameof(RecognizeMode.MANUAL)));
+        try
+        {
+            var header = window.FindControl<Button>("AnswerModeHeaderButton")!;
+            var popup = window.FindControl<global::Avalonia.Controls.Primitives.Popup>("AnswerModePopup")!;
+            Click(header);
+            Assert.True(popup.IsOpen);
+
+            Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
+            Assert.Equal(RecognizeMode.AUTO, AppState.ReloadRuntimeConfig(true).RecognizeMode);
+
+            // The press on the header while the popup is open closes it; the click does not reopen it.
+            var point = header.TranslatePoint(new Point(3, 3), window)!.Value;
+            window.MouseDown(point, MouseButton.Left);
+            window.MouseUp(point, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(popup.IsOpen);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task HelpButton_AfterConfirmingHandsTheInstructionsPageToTheOpener()
     {
         await using var backend = await Backend.StartAsync();
