@@ -116,19 +116,28 @@ public sealed class BackendClientTests
     }
 
     [global::Avalonia.Headless.XUnit.AvaloniaFact]
-    public async Task ListeningSession_StartedFromTheMainWindowShowsTheRecognizedSpeakerPhrase()
+    public async Task ListeningSession_StartedFromTheMainWindowShowsTheSpeakersAndTheMicrophonesPhrases()
     {
         await using var backend = await Backend.StartAsync();
         var user = await Backend.SignUpAsync("listen@test.dev");
         await backend.GrantAsync(user.UserId);
         var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
-        // Speaker: 0.6 s of a loud tone; microphone: silence.
-        foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })
+        // Microphone: a spoken word; speaker: a spoken question after it (the app picks the source
+        // that has a voice).
+        string Speak(string name, string text)
         {
-            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
-            for (var n = 0; n < 16000; n++)
-                writer.WriteSample(n < 9600 ? (float)(amplitude * Math.Sin(n * 0.2) / 32768) : 0f);
+            var path = Path.Combine(devices, name);
+            System.Diagnostics.Process.Start("espeak-ng", ["-w", path, text])!.WaitForExit();
+            return path;
         }
+        Speak("mic-1.wav", "yes");
+        using (var spoken = new WaveFileReader(Speak("spoken.wav", "what is a mutex")))
+        using (var writer = new WaveFileWriter(Path.Combine(devices, "speaker-1.wav"), spoken.WaveFormat))
+        {
+            writer.Write(new byte[spoken.WaveFormat.AverageBytesPerSecond * 3 / 2 / 2 * 2], 0, spoken.WaveFormat.AverageBytesPerSecond * 3 / 2 / 2 * 2);
+            spoken.CopyTo(writer);
+        }
+        File.Delete(Path.Combine(devices, "spoken.wav"));
         Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
         try
         {
@@ -146,7 +155,14 @@ public sealed class BackendClientTests
                 await Task.Delay(200);
 
             Assert.True(AppState.SessionInProgress);
-            Assert.Matches(@"sound-\d+ms", Chat());
+            // The microphone's phrase and then the speaker's each get their own message.
+            Border[] Phrases() => window.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<Border>()
+                .Where(message => TestUi.TextOf(message).Contains("sound-")).ToArray();
+            for (var waited = 0; waited < 50 && Phrases().Length < 2; waited++)
+                await Task.Delay(200);
+            Assert.Equal(2, Phrases().Length);
+            // The candidate's and the interviewer's messages are told apart by their colours.
+            Assert.NotEqual(Phrases()[0].Background?.ToString(), Phrases()[1].Background?.ToString());
             // A session on both sources cannot leave them.
             window.FindControl<Button>("ToggleAudioSourceButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
             await Task.Delay(300);
