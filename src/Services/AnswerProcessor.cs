@@ -231,6 +231,7 @@ internal sealed partial class AnswerProcessor : IDisposable
 
             var state = new AnswerState { QuestionHistoryIndex = currentQuestionIndex };
 
+            _chatMessageHandler.BeginAnswerReception();
             Border messageControl = _chatMessageHandler.BeginAnswerMessage(
                 BuildPlaceholderText(),
                 manualRequest,
@@ -375,6 +376,7 @@ internal sealed partial class AnswerProcessor : IDisposable
                 Interlocked.Decrement(ref _activeNormalAnswerCount);
                 _normalAnswerSemaphore.Release();
             }
+            _chatMessageHandler.FinishAnswerReception();
             currentCts?.Dispose();
         }
     }

@@ -26,7 +26,7 @@ public sealed class ListeningAnswerTests
         return userId;
     }
 
-    private static readonly string[] SettingKeys = ["RecognizeMode", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName", "SpeakerSource", "SpeakerSourceName"];
+    private static readonly string[] SettingKeys = ["RecognizeMode", "ChatDisplayDirection", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName", "SpeakerSource", "SpeakerSourceName"];
 
     /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
     private static Action KeepSettings()
@@ -58,6 +58,9 @@ public sealed class ListeningAnswerTests
 
     private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
 
+    private static string ShownChat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
+        .Children.Where(message => message.IsVisible).Select(TestUi.TextOf));
+
     private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
     {
         for (var waited = 0; waited < tries && !condition(); waited++)
@@ -85,13 +88,18 @@ public sealed class ListeningAnswerTests
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "auto@test.dev");
         var restore = KeepSettings();
-        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("SttModel", nameof(SttModel.MULTI_LANG_STREAM)));
+        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("SttModel", nameof(SttModel.MULTI_LANG_STREAM)), ("ChatDisplayDirection", "FROM_TOP"));
         var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
             .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
 
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
         await WaitForAsync(() => Chat(window).Contains(AnswerMark));
         Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
+        // A remark that is no question gets no answer, and the last answer stays shown.
+        chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["Thanks, good."] });
+        await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && ShownChat(window).Contains("Thanks"), 25);
+        await Task.Delay(500);
+        Assert.Contains(AnswerMark, ShownChat(window));
         window.Close();
 
         window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)));
