@@ -156,6 +156,9 @@ public static class StubServer
         // A client older than a mandatory version (test path /test/versions) must update first.
         app.MapPost("/doLogin", (LoginReport r) =>
         {
+            // A saved session of a user this server does not know is sent back to sign-in.
+            if (r.UserId is null || !s.UsersById.ContainsKey(r.UserId))
+                return Results.Text("[UPDATE] User not found. Please sign in again.");
             string? required;
             lock (s.Versions)
                 required = Version.TryParse(r.AppVersion, out var cur)

@@ -87,6 +87,21 @@ public sealed class AccountStartTests
     }
 
     [global::Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task AfterSignIn_ASavedSessionTheServerRejectsSendsTheStartBackToSignIn()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignUpAsync(backend, "kicked@test.dev");
+        var window = new MainWindow();
+        window.Show();
+        Assert.Equal(StartupLoginResult.Continue, await LoginTelemetryService.SendStartupLoginAsync(window));
+
+        // The saved user has no account on this server (as after the account was deleted).
+        AppState.UserId = "u-gone";
+        Assert.Equal(StartupLoginResult.AuthenticationRequired, await LoginTelemetryService.SendStartupLoginAsync(window));
+        window.Close();
+    }
+
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task AfterSignIn_AnEndedSubscriptionIsOfferedARestoreWhichYesGrantsOnce()
     {
         await using var backend = await Backend.StartAsync();

@@ -67,7 +67,7 @@ public sealed class ServerStubTests : IAsyncLifetime
     [Fact]
     public async Task Telemetry_AnswersAsTheClientExpects()
     {
-        Assert.Equal("OK", await (await _http.PostAsJsonAsync(_base + "/doLogin", new { userId = "u" })).Content.ReadAsStringAsync());
+        Assert.Equal("[UPDATE] User not found. Please sign in again.", await (await _http.PostAsJsonAsync(_base + "/doLogin", new { userId = "u" })).Content.ReadAsStringAsync());
         Assert.Equal("", await _http.GetStringAsync(_base + "/checkExpireRestore?userId=u"));
         foreach (var path in new[] { "/expireRestoreAgree", "/doLogout", "/api/client-error" })
             Assert.True((await _http.PostAsJsonAsync(_base + path, new { userId = "u" })).IsSuccessStatusCode, path);
