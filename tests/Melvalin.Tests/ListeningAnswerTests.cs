@@ -26,23 +26,6 @@ public sealed class ListeningAnswerTests
         return userId;
     }
 
-    private static readonly string[] SettingKeys = ["RecognizeMode", "ChatDisplayDirection", "SttModel", "AudioSourceType", "MULTILANG_MODEL_MODE", "MicrophoneSource", "MicrophoneSourceName", "SpeakerSource", "SpeakerSourceName"];
-
-    /// <summary>The answer settings as they were before a test, put back when it ends.</summary>
-    private static Action KeepSettings()
-    {
-        var config = JsonConfigStore.Load();
-        var before = SettingKeys.Select(key => (key, config.GetString(key, ""))).ToList();
-        return () =>
-        {
-            var after = JsonConfigStore.Load();
-            foreach (var (key, value) in before)
-                after.SetString(key, value);
-            after.Save();
-            AppState.ReloadRuntimeConfig(true);
-        };
-    }
-
     private static MainWindow OpenMainWindow(params (string Key, string Value)[] settings)
     {
         var config = JsonConfigStore.Load();
@@ -87,7 +70,7 @@ public sealed class ListeningAnswerTests
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "auto@test.dev");
-        var restore = KeepSettings();
+        var restore = TestUi.KeepConfig();
         var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("SttModel", nameof(SttModel.MULTI_LANG_STREAM)), ("ChatDisplayDirection", "FROM_TOP"));
         var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
             .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
@@ -120,7 +103,7 @@ public sealed class ListeningAnswerTests
         await SignInWithBalanceAsync(backend, "now@test.dev");
         // The speaker talks without a pause for 20 s, so only "recognize now" ends the phrase.
         UseAudioDevices(toneSamples: 16000 * 20, totalSamples: 16000 * 20);
-        var restore = KeepSettings();
+        var restore = TestUi.KeepConfig();
         try
         {
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
@@ -149,7 +132,7 @@ public sealed class ListeningAnswerTests
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "manual@test.dev");
         UseAudioDevices(toneSamples: 9600, totalSamples: 16000 * 3);
-        var restore = KeepSettings();
+        var restore = TestUi.KeepConfig();
         try
         {
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
@@ -194,7 +177,7 @@ public sealed class ListeningAnswerTests
         UseAudioDevices(toneSamples: 0, totalSamples: 1600);
         var devices = Environment.GetEnvironmentVariable("MELVALIN_AUDIO_DEVICES")!;
         File.Copy(Path.Combine(devices, "mic-1.wav"), Path.Combine(devices, "mic-2.wav"));
-        var restore = KeepSettings();
+        var restore = TestUi.KeepConfig();
         try
         {
             var settings = new SettingsWindow();
@@ -231,7 +214,7 @@ public sealed class ListeningAnswerTests
         window.Close();
 
         UseAudioDevices(toneSamples: 0, totalSamples: 1600);
-        var restore = KeepSettings();
+        var restore = TestUi.KeepConfig();
         try
         {
             // No device chosen yet: the first of each direction is taken.

@@ -19,21 +19,6 @@ public sealed class SettingsPagesTests
 {
     private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
 
-    /// <summary>config.json as it was before a test, put back when it ends.</summary>
-    private static Action KeepConfig()
-    {
-        var path = JsonConfigStore.ConfigPath;
-        var before = File.Exists(path) ? File.ReadAllText(path) : null;
-        return () =>
-        {
-            if (before is null) File.Delete(path);
-            else File.WriteAllText(path, before);
-            AppState.Config = JsonConfigStore.Load();
-            AppState.ReloadRuntimeConfig(true);
-            ApplicationThemeService.ApplyFromConfig(AppState.Config);
-        };
-    }
-
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static async Task Settle(int milliseconds = 300)
@@ -144,7 +129,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task Ok_WritesTheChangedPagesToConfigAndTheMainWindowAppliesThemeAndFontSize()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         try
         {
             await using var backend = await Backend.StartAsync();
@@ -194,7 +179,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task AiModelHotkeysDialog_AHotkeyItAddsSurvivesTheWindowsOk()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         try
         {
             await using var backend = await Backend.StartAsync();
@@ -228,7 +213,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task Cancel_LosesTheChangedPagesButKeepsWhatThePagesSaveAtOnce()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         try
         {
             await using var backend = await Backend.StartAsync();
@@ -264,7 +249,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task EveryNavigationEntry_OpensItsPageOrItsWindow()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         var opened = new List<Window>();
         using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
         try
@@ -311,7 +296,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task CustomApiKeyMode_WithAnEmptyKeyIsRefusedWithTheMissingFieldNamed()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         try
         {
             await using var backend = await Backend.StartAsync();
@@ -341,7 +326,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task Logout_ClearsTheSignedInUserAndTheNextStartAsksToSignIn()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         var opened = new List<Window>();
         using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
         try
@@ -374,7 +359,7 @@ public sealed class SettingsPagesTests
     [AvaloniaFact]
     public async Task StealthAndHotkeyProtectionPages_SaveTheirValuesAndWindowsOnlyActionsStayWindowsOnly()
     {
-        var restore = KeepConfig();
+        var restore = TestUi.KeepConfig();
         try
         {
             await using var backend = await Backend.StartAsync();

@@ -135,21 +135,28 @@ internal static class TestUi
     /// </summary>
     internal static (MainWindow Window, Action Restore) OpenMainWindow(Action<JsonConfigStore> settings)
     {
-        var before = File.Exists(JsonConfigStore.ConfigPath) ? File.ReadAllText(JsonConfigStore.ConfigPath) : null;
+        var restore = KeepConfig();
         var config = JsonConfigStore.Load();
         settings(config);
         config.Save();
         AppState.ReloadRuntimeConfig(true);
         var window = new MainWindow();
         window.Show();
-        return (window, () =>
+        return (window, restore);
+    }
+
+    /// <summary>config.json as it was before a test, put back when it ends.</summary>
+    internal static Action KeepConfig()
+    {
+        var path = JsonConfigStore.ConfigPath;
+        var before = File.Exists(path) ? File.ReadAllText(path) : null;
+        return () =>
         {
-            if (before == null)
-                File.Delete(JsonConfigStore.ConfigPath);
-            else
-                File.WriteAllText(JsonConfigStore.ConfigPath, before);
+            if (before is null) File.Delete(path);
+            else File.WriteAllText(path, before);
             AppState.Config = JsonConfigStore.Load();
             AppState.ReloadRuntimeConfig(true);
-        });
+            ApplicationThemeService.ApplyFromConfig(AppState.Config);
+        };
     }
 }
