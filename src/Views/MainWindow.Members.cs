@@ -494,7 +494,7 @@ public partial class MainWindow
 
     internal void ShowTrainingHighlight(string? targetButtonId)
     {
-        if (targetButtonId == null || FindTrainingTarget(targetButtonId) is not { IsEffectivelyVisible: true } target)
+        if (targetButtonId == null || this.FindControl<Control>(targetButtonId) is not { IsEffectivelyVisible: true } target)
             return;
         var origin = target.TranslatePoint(new Point(0, 0), ContentPanel);
         if (origin is { } point)
@@ -503,24 +503,10 @@ public partial class MainWindow
 
     internal void HideTrainingHighlight() => _trainingHighlightAnimator.Hide();
 
-    /// <summary>
-    /// The tour names some controls by the ids of its steps, which differ from the window's names.
-    /// </summary>
-    private Control? FindTrainingTarget(string targetButtonId) => this.FindControl<Control>(targetButtonId switch
-    {
-        "ShotContainerHost" => nameof(HelperButtonsPanel),
-        "WindowControlButtons" => nameof(WindowButtonsPanel),
-        "ClearContextBtn" => nameof(ClearContextButton),
-        "ClearChatBtn" => nameof(ClearChatButton),
-        "ScrollToBottomBtn" => nameof(ScrollToBottomButton),
-        "QuestionInputAiModelComboBox" => nameof(QuestionInputAiModelButton),
-        _ => targetButtonId
-    });
-
     internal bool TryGetTrainingTargetScreenRect(string targetButtonId, out PixelRect bounds)
     {
         bounds = default;
-        if (FindTrainingTarget(targetButtonId) is not { IsEffectivelyVisible: true } target)
+        if (this.FindControl<Control>(targetButtonId) is not { IsEffectivelyVisible: true } target)
             return false;
         var topLeft = target.PointToScreen(new Point(0, 0));
         var bottomRight = target.PointToScreen(new Point(target.Bounds.Width, target.Bounds.Height));
