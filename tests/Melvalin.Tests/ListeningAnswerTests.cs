@@ -76,7 +76,8 @@ public sealed class ListeningAnswerTests
             .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
 
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
-        await WaitForAsync(() => Chat(window).Contains(AnswerMark));
+        // The answer streams to its end (its code block comes last) before the remark is heard.
+        await WaitForAsync(() => Chat(window).Contains("4 mutex") && !AppState.AnswerProcessor!.IsProcessing);
         Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
         // A remark that is no question gets no answer, and the last answer stays shown.
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["Thanks, good."] });
