@@ -341,6 +341,7 @@ public partial class MainWindow
             config.SetAiModel(selection.AiModel, selection.AiModelEffort);
             AppState.Config.SetString("AiModel", selection.AiModel);
             AppState.Config.SetString("AiModelEffort", selection.AiModelEffort);
+            AiModelSelectionSettings.EnsureShotCapableSelection(config, AppState.Config, BuildCurrentAnswerModelDtos());
             AppState.Config.Save();
             FillAnswerModelPicker(config);
             ShowAnswerModelChangeToastIfEnabled(selection.AiModel, selection.AiModelEffort);
