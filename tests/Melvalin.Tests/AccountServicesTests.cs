@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
@@ -12,6 +11,8 @@ using Melvalin.ServerStub;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 /// <summary>
@@ -22,27 +23,6 @@ public sealed class AccountServicesTests
 {
     private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
 
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task<T> DialogOfAsync<T>(Window owner) where T : Window
-    {
-        for (var waited = 0; waited < 100; waited++)
-        {
-            if (owner.OwnedWindows.OfType<T>().FirstOrDefault(window => window.IsVisible) is { } dialog)
-                return dialog;
-            await Task.Delay(50);
-        }
-
-        throw new TimeoutException($"No {typeof(T).Name} was opened.");
-    }
-
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; waited < 100 && !condition(); waited++)
-            await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     private static SettingsWindow OpenSettingsOn(string page)
     {
         var settings = new SettingsWindow();
@@ -50,11 +30,6 @@ public sealed class AccountServicesTests
         Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => (string?)button.Tag == page));
         return settings;
     }
-
-    /// <summary>
-    /// Shown text, also of blocks with links (their raw text is kept in Tag).
-    /// </summary>
-    private static string TextOf(global::Avalonia.Visual root) => TestUi.TextOf(root);
 
     private static IEnumerable<T> PageControls<T>(Window window) =>
         window.FindControl<ContentControl>("ContentHost")!.GetVisualDescendants().OfType<T>();
@@ -75,7 +50,7 @@ public sealed class AccountServicesTests
         Assert.Contains(TranslationManager.TranslateUiText("Не удалось применить купон."), TextOf(refusal));
         refusal.Close();
 
-        await UntilAsync(() => PageControls<TextBlock>(settings).Any(block => block.Text == TranslationManager.TranslateUiText("Купон не применен")));
+        await UntilAsync(() => PageControls<TextBlock>(settings).Any(block => block.Text == TranslationManager.TranslateUiText("Купон не применен")), 50);
         await SubscriptionService.RefreshSubscriptionsAsync(userId);
         Assert.False(SubscriptionService.IsSubscriptionExists(userId, SubscriptionType.COMPLEX));
         Assert.False(await BalanceService.Instance.CanStartSession(userId));
@@ -116,7 +91,7 @@ public sealed class AccountServicesTests
         {
             var settings = OpenSettingsOn("Telegram");
             var name = PageControls<TextBox>(settings).Single();
-            await UntilAsync(() => name.Text == linked); // the page has loaded the account's link
+            await UntilAsync(() => name.Text == linked, 50); // the page has loaded the account's link
             return (settings, name, PageControls<Button>(settings).Single(button => button.Width == 160));
         }
         var cooldown = TranslationManager.FormatUi("telegram_connect_retry", 30);
@@ -125,7 +100,7 @@ public sealed class AccountServicesTests
         var (settings, name, button) = await OpenPageShowingAsync("@old_name");
         name.Text = "@melva_user";
         Click(button);
-        await UntilAsync(() => (string?)button.Content == cooldown);
+        await UntilAsync(() => (string?)button.Content == cooldown, 50);
         Assert.False(button.IsEnabled); // another link waits for the cooldown
         Assert.Equal(("@melva_user", false), await Linked());
         settings.Close();
@@ -134,15 +109,15 @@ public sealed class AccountServicesTests
         (settings, _, button) = await OpenPageShowingAsync("@melva_user");
         Assert.Equal(TranslationManager.GetUiTranslation("telegram_connect"), button.Content);
         Click(button);
-        await UntilAsync(() => (string?)button.Content == cooldown);
+        await UntilAsync(() => (string?)button.Content == cooldown, 50);
         Assert.Equal(("@melva_user", false), await Linked());
         settings.Close();
 
         (await backend.Http.PostAsync($"{backend.Url}/test/telegram/{userId}", null)).EnsureSuccessStatusCode();
         (settings, _, button) = await OpenPageShowingAsync("@melva_user");
-        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_disconnect"));
+        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_disconnect"), 50);
         Click(button);
-        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_connect"));
+        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_connect"), 50);
         Assert.Equal(("", false), await Linked());
         settings.Close();
     }
@@ -164,7 +139,7 @@ public sealed class AccountServicesTests
 
         report.FindControl<TextBox>("ReportTextBox")!.Text = "  The answer stops after the first line.  ";
         Click(report.FindControl<Button>("SendButton")!);
-        await UntilAsync(() => !report.IsVisible);
+        await UntilAsync(() => !report.IsVisible, 50);
         Assert.Equal((userId, "The answer stops after the first line."), Assert.Single(stored));
         settings.Close();
     }
@@ -182,14 +157,13 @@ public sealed class AccountServicesTests
         AppState.ReloadRuntimeConfig(true);
         var window = new MainWindow();
         window.Show();
-        string Chat() => TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
-        await UntilAsync(() => Chat().Contains("99.1.0"));
-        Assert.Contains("Faster answers", Chat());
+        await UntilAsync(() => Chat(window).Contains("99.1.0"), 50);
+        Assert.Contains("Faster answers", Chat(window));
         // The update button shows and opens the update dialog for the announced version.
         var update = window.FindControl<Button>("UpdateButton")!;
         Assert.True(update.IsEffectivelyVisible);
-        update.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        await UntilAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().Any());
+        Click(update);
+        await UntilAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().Any(), 50);
         window.OwnedWindows.OfType<UpdateInfoWindow>().Single().Close();
         window.Close();
 

@@ -2,9 +2,7 @@ using System.Net.Http.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
@@ -13,6 +11,8 @@ using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -32,26 +32,6 @@ public sealed class AccountStartTests
         Assert.True(await AuthStartupService.EnsureAuthenticatedAsync());
         return registered.UserId;
     }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task UntilAsync(Func<bool> condition)
-    {
-        for (var waited = 0; waited < 100 && !condition(); waited++)
-        {
-            await Task.Delay(50);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(condition());
-    }
-
-    private static async Task<T> DialogOfAsync<T>(Window owner) where T : Window
-    {
-        await UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(window => window.IsVisible));
-        return owner.OwnedWindows.OfType<T>().First(window => window.IsVisible);
-    }
-
-    private static string TextOf(Visual root) => TestUi.TextOf(root);
 
     private static string Ui(string russian) => TranslationManager.TranslateUiText(russian);
 
@@ -74,12 +54,12 @@ public sealed class AccountStartTests
 
         email.Text = "nobody@test.dev";
         Click(send);
-        await UntilAsync(() => dialog.FindControl<Border>("ErrorBorder")!.IsVisible);
+        await UntilAsync(() => dialog.FindControl<Border>("ErrorBorder")!.IsVisible, 50);
         Assert.Equal("No account is registered for nobody@test.dev.", dialog.FindControl<TextBlock>("ErrorText")!.Text);
 
         email.Text = " forgot@test.dev ";
         Click(send);
-        await UntilAsync(() => dialog.FindControl<Border>("SuccessBorder")!.IsVisible);
+        await UntilAsync(() => dialog.FindControl<Border>("SuccessBorder")!.IsVisible, 50);
         Assert.Equal("A password reset link was sent to forgot@test.dev.", dialog.FindControl<TextBlock>("SuccessText")!.Text);
         Assert.False(send.IsEnabled); // the form locks after a sent link
         dialog.Close();
@@ -113,7 +93,7 @@ public sealed class AccountStartTests
         var offer = await DialogOfAsync<MessageDialogWindow>(window);
         Assert.Contains("Restore access for 3 days?", TextOf(offer));
         Click(offer.FindControl<Button>("OkButton")!);
-        await UntilAsync(() => !offer.IsVisible);
+        await UntilAsync(() => !offer.IsVisible, 50);
 
         var restored = false;
         for (var tries = 0; tries < 50 && !restored; tries++, await Task.Delay(100))
@@ -140,7 +120,7 @@ public sealed class AccountStartTests
         window.Show();
         await window.LoadAccountStatusAsync(showStartupSubscriptionMessage: true);
         Assert.Equal(Tr("account_status_inactive"), window.FindControl<TextBlock>("ResetDateText")!.Text);
-        Assert.Contains(Tr("startup_no_active_subscription_chat_message"), TextOf(window.FindControl<StackPanel>("MessagesPanel")!));
+        Assert.Contains(Tr("startup_no_active_subscription_chat_message"), Chat(window));
         window.Close();
 
         // Another account signs in, granted 30 days: its own status is shown, not the first one's.
@@ -165,7 +145,7 @@ public sealed class AccountStartTests
             var settings = new SettingsWindow();
             settings.Show();
             Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => (string?)button.Tag == "PersonalAccount"));
-            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0);
+            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
 
             var language = Uri.EscapeDataString(AppState.Config.GetString("Language", "ru"));
             Assert.Matches($"^{System.Text.RegularExpressions.Regex.Escape($"{backend.Url}/lk?server={Uri.EscapeDataString(backend.Url)}&lang={language}&ticket=")}[0-9A-F]{{32}}$",
@@ -204,15 +184,14 @@ public sealed class AccountStartTests
             Field<TextBox>("Модель:").Text = "gpt-4o-mini";
             Field<TextBox>("Объем контекста (сообщения):").Text = "10";
             Click(settings.FindControl<Button>("OkButton")!);
-            await UntilAsync(() => settings.Result == true);
+            await UntilAsync(() => settings.Result == true, 50);
             Assert.Equal(CustomApiExecutionMode.ViaServer, AppState.ReloadRuntimeConfig(true).CustomApiExecutionMode);
 
             main.FindControl<TextBox>("QuestionInputTextBox")!.Text = "What is a mutex?";
             Click(main.FindControl<Button>("PrimaryActionButton")!);
-            string Chat() => TextOf(main.FindControl<StackPanel>("MessagesPanel")!);
-            await UntilAsync(() => Chat().Contains("gpt-4o-mini"));
-            Assert.Contains("OpenAI with the user's key …9876", Chat());
-            Assert.Contains("What is a mutex?", Chat());
+            await UntilAsync(() => Chat(main).Contains("gpt-4o-mini"), 50);
+            Assert.Contains("OpenAI with the user's key …9876", Chat(main));
+            Assert.Contains("What is a mutex?", Chat(main));
             main.Close();
         }
         finally

@@ -13,6 +13,8 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 public sealed class AnswerRenderingTests
@@ -59,9 +61,8 @@ public sealed class AnswerRenderingTests
 
         // The stand-in's answer repeats the question, so the answer holds each kind of block.
         window.FindControl<TextBox>("QuestionInputTextBox")!.Text = Question;
-        window.FindControl<Button>("PrimaryActionButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-        for (var waited = 0; waited < 100 && !messages.GetVisualDescendants().OfType<UmlDiagramBlockView>().Any(); waited++)
-            await Task.Delay(100);
+        Click(window.FindControl<Button>("PrimaryActionButton")!);
+        await WaitForAsync(() => messages.GetVisualDescendants().OfType<UmlDiagramBlockView>().Any());
         await Task.Delay(1000);
         Dispatcher.UIThread.RunJobs();
 
@@ -78,8 +79,7 @@ public sealed class AnswerRenderingTests
         var point = answer.TranslatePoint(new Point(5, 5), window)!.Value;
         window.MouseDown(point, MouseButton.Right);
         window.MouseUp(point, MouseButton.Right);
-        for (var waited = 0; waited < 20 && !window.FindControl<Control>("ClipboardToast")!.IsVisible; waited++)
-            await Task.Delay(100);
+        await WaitForAsync(() => window.FindControl<Control>("ClipboardToast")!.IsVisible, 20);
         var copied = await window.Clipboard!.TryGetTextAsync();
         Assert.True(copied?.Contains("counter++") == true, copied);
         Assert.True(window.FindControl<Control>("ClipboardToast")!.IsVisible);

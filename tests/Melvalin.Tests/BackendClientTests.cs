@@ -9,6 +9,8 @@ using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 public sealed class BackendClientTests
@@ -148,28 +150,23 @@ public sealed class BackendClientTests
             AppState.ReloadRuntimeConfig(true);
             var window = new MainWindow();
             window.Show();
-            window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            string Chat() => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-                .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text));
-            for (var waited = 0; waited < 100 && !Chat().Contains("sound-"); waited++)
-                await Task.Delay(200);
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => Chat(window).Contains("sound-"), 200);
 
             Assert.True(AppState.SessionInProgress);
             // The microphone's phrase and then the speaker's each get their own message.
             Border[] Phrases() => window.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<Border>()
                 .Where(message => TestUi.TextOf(message).Contains("sound-")).ToArray();
-            for (var waited = 0; waited < 50 && Phrases().Length < 2; waited++)
-                await Task.Delay(200);
+            await WaitForAsync(() => Phrases().Length >= 2);
             Assert.Equal(2, Phrases().Length);
             // The candidate's and the interviewer's messages are told apart by their colours.
             Assert.NotEqual(Phrases()[0].Background?.ToString(), Phrases()[1].Background?.ToString());
             // A session on both sources cannot leave them.
-            window.FindControl<Button>("ToggleAudioSourceButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Click(window.FindControl<Button>("ToggleAudioSourceButton")!);
             await Task.Delay(300);
             Assert.Equal(Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE, AppState.ReloadRuntimeConfig(true).AudioSourceType);
-            window.FindControl<Button>("ToggleStartButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
-            for (var waited = 0; waited < 50 && AppState.SessionInProgress; waited++)
-                await Task.Delay(100);
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => !AppState.SessionInProgress, 50);
             Assert.False(AppState.SessionInProgress);
             window.Close();
         }

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Chat;
@@ -12,6 +11,8 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using NAudio.Wave;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -39,17 +40,6 @@ public sealed class ListeningAnswerTests
         return window;
     }
 
-    private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
-
-    private static string ShownChat(MainWindow window) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-        .Children.Where(message => message.IsVisible).Select(TestUi.TextOf));
-
-    private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
-    {
-        for (var waited = 0; waited < tries && !condition(); waited++)
-            await Task.Delay(200);
-    }
-
     /// <summary>A WAV folder as the audio devices: the speaker's tone, then silence; a silent microphone.</summary>
     private static void UseAudioDevices(int toneSamples, int totalSamples)
     {
@@ -63,8 +53,6 @@ public sealed class ListeningAnswerTests
         Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
     }
 
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     [AvaloniaFact]
     public async Task AutoMode_AnswersTheInterviewersQuestionAndManualModeWaitsForTheButton()
     {
@@ -77,20 +65,20 @@ public sealed class ListeningAnswerTests
 
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
         // The answer streams to its end (its code block comes last) before the remark is heard.
-        await WaitForAsync(() => Chat(window).Contains("4 mutex") && !AppState.AnswerProcessor!.IsProcessing);
+        await WaitForAsync(() => Chat(window).Contains("4 mutex") && !AppState.AnswerProcessor!.IsProcessing, 200);
         Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
         // A remark that is no question gets no answer, and the last answer stays shown.
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["Thanks, good."] });
-        await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && ShownChat(window).Contains("Thanks"), 25);
+        await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && Chat(window, shownOnly: true).Contains("Thanks"), 50);
         await Task.Delay(500);
-        Assert.Contains(AnswerMark, ShownChat(window));
+        Assert.Contains(AnswerMark, Chat(window, shownOnly: true));
         window.Close();
 
         window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)));
         chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
             .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
-        await WaitForAsync(() => Chat(window).Contains("deadlock"));
+        await WaitForAsync(() => Chat(window).Contains("deadlock"), 200);
         await Task.Delay(1500);
         Assert.DoesNotContain(AnswerMark, Chat(window));
         window.Close();
@@ -110,14 +98,14 @@ public sealed class ListeningAnswerTests
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
                 ("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE)));
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => Chat(window).Contains("sound-"));
+            await WaitForAsync(() => Chat(window).Contains("sound-"), 200);
             Assert.DoesNotContain(AnswerMark, Chat(window));
 
             Click(window.FindControl<Button>("PrimaryActionButton")!);
-            await WaitForAsync(() => Chat(window).Contains(AnswerMark));
+            await WaitForAsync(() => Chat(window).Contains(AnswerMark), 200);
             Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress, 50);
+            await WaitForAsync(() => !AppState.SessionInProgress, 100);
             window.Close();
         }
         finally
@@ -139,13 +127,13 @@ public sealed class ListeningAnswerTests
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("SttModel", nameof(SttModel.MULTI_LANG)),
                 ("MULTILANG_MODEL_MODE", nameof(MultilLangModelMode.MANUAL)), ("AudioSourceType", nameof(AudioSourceType.SPEAKER)));
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => AppState.SessionInProgress, 50);
+            await WaitForAsync(() => AppState.SessionInProgress, 100);
             await Task.Delay(1500);
             // Nothing is sent while recording; stopping uploads the clip.
             Assert.DoesNotContain("sound-", Chat(window));
 
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => Chat(window).Contains(AnswerMark));
+            await WaitForAsync(() => Chat(window).Contains(AnswerMark), 200);
             Assert.Matches(@"sound-\d+ms", Chat(window));
             Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
             window.Close();
@@ -165,7 +153,7 @@ public sealed class ListeningAnswerTests
         var window = OpenMainWindow();
         Click(window.FindControl<Button>("ToggleStartButton")!);
         var refused = ChatWindow.Localization.TranslationManager.GetUiTranslation("session_start_zero_balance");
-        await WaitForAsync(() => Chat(window).Contains(refused), 50);
+        await WaitForAsync(() => Chat(window).Contains(refused), 100);
 
         Assert.Contains(refused, Chat(window));
         Assert.False(AppState.SessionInProgress);
@@ -210,7 +198,7 @@ public sealed class ListeningAnswerTests
         var window = OpenMainWindow(("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE)));
         // Read in the language the window took from the settings.
         var warning = ChatWindow.Localization.TranslationManager.GetUiTranslation("error_voice_recognition");
-        await WaitForAsync(() => Chat(window).Contains(warning), 25);
+        await WaitForAsync(() => Chat(window).Contains(warning), 50);
         Assert.Contains(warning, Chat(window));
         window.Close();
 

@@ -5,7 +5,6 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Melvalin.Avalonia;
@@ -14,6 +13,8 @@ using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -27,19 +28,6 @@ public sealed class MainWindowActionsTests
         AppState.IsAuthenticated = true;
         await backend.GrantAsync(registered.UserId!, new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 });
     }
-
-    private static string Chat(MainWindow window) => TestUi.TextOf(window.FindControl<StackPanel>("MessagesPanel")!);
-
-    private static async Task WaitForAsync(Func<bool> condition, int tries = 50)
-    {
-        for (var waited = 0; waited < tries && !condition(); waited++)
-        {
-            await Task.Delay(100);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public void LocalHotkeys_TheListsModelGestureSwitchesTheModelAndAltWSwitchesToNotes()
@@ -81,22 +69,22 @@ public sealed class MainWindowActionsTests
         {
             await window.LoadAccountStatusAsync();
             var codeReview = window.FindControl<Button>("CodeReviewButton")!;
-            await WaitForAsync(() => codeReview.IsEnabled);
+            await WaitForAsync(() => codeReview.IsEnabled, 50);
 
             Click(codeReview);
-            await WaitForAsync(() => Chat(window).Contains("Windows"));
+            await WaitForAsync(() => Chat(window).Contains("Windows"), 50);
             Assert.Contains("Ошибка обработки шота: Скриншоты поддерживаются только на Windows.", Chat(window));
 
             var point = codeReview.TranslatePoint(new Point(4, 4), window)!.Value;
             window.MouseDown(point, MouseButton.Right);
             window.MouseUp(point, MouseButton.Right);
-            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"));
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"), 50);
             Assert.Contains("Включен режим мультишотов в одном запросе", Chat(window));
 
             // A clipboard text shot is not queued: the multishot guard takes only screen images, and nothing is sent.
             await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
             Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-            await WaitForAsync(() => Chat(window).Contains("только изображения"));
+            await WaitForAsync(() => Chat(window).Contains("только изображения"), 50);
             Assert.Contains("В режиме мультишотов можно добавлять только изображения.", Chat(window));
             Assert.DoesNotContain("Text of the shot", Chat(window));
         }
@@ -208,7 +196,7 @@ public sealed class MainWindowActionsTests
             Click(window.FindControl<Button>("HelpButton")!);
             await WaitForAsync(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any(), 20);
             Click(Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>()).FindControl<Button>("OkButton")!);
-            await WaitForAsync(() => File.Exists(opened));
+            await WaitForAsync(() => File.Exists(opened), 50);
 
             Assert.StartsWith(backend.Url + "/instructions", File.ReadAllText(opened).Trim());
         }

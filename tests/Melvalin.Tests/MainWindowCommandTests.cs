@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input.Platform;
-using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.LogicalTree;
@@ -15,6 +14,8 @@ using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -45,22 +46,7 @@ public sealed class MainWindowCommandTests
     }
 
 
-    /// <summary>The text of the chat's shown messages (or of all of them).</summary>
-    private static string Chat(MainWindow window, bool hiddenToo = false) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
-        .Children.Where(child => hiddenToo || child.IsVisible).Select(TestUi.TextOf));
-
-    private static int Answers(MainWindow window) => System.Text.RegularExpressions.Regex.Count(Chat(window, hiddenToo: true), AnswerMark);
-
-    private static async Task WaitForAsync(Func<bool> condition, int tries = 100)
-    {
-        for (var waited = 0; waited < tries && !condition(); waited++)
-        {
-            await Task.Delay(100);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    private static int Answers(MainWindow window) => System.Text.RegularExpressions.Regex.Count(Chat(window), AnswerMark);
 
     private static async Task AskAsync(MainWindow window, string question)
     {
@@ -117,7 +103,7 @@ public sealed class MainWindowCommandTests
             Click(clarification);
             await WaitForAsync(() => Answers(window) == 2 && !AppState.AnswerProcessor.IsProcessing);
 
-            Assert.Contains("Question: " + prompt, Chat(window));
+            Assert.Contains("Question: " + prompt, Chat(window, shownOnly: true));
             Assert.Equal(2, Answers(window));
         }
         finally
@@ -140,15 +126,15 @@ public sealed class MainWindowCommandTests
         await AskAsync(window, "What is a semaphore?");
         var back = window.FindControl<Button>("AnswerHistoryBackButton")!;
         var forward = window.FindControl<Button>("AnswerHistoryForwardButton")!;
-        Assert.DoesNotContain("mutex", Chat(window));
+        Assert.DoesNotContain("mutex", Chat(window, shownOnly: true));
 
         Click(back);
-        Assert.Contains("mutex", Chat(window));
-        Assert.DoesNotContain("semaphore", Chat(window));
+        Assert.Contains("mutex", Chat(window, shownOnly: true));
+        Assert.DoesNotContain("semaphore", Chat(window, shownOnly: true));
         Assert.True(forward.IsEnabled);
         Click(forward);
-        Assert.Contains("semaphore", Chat(window));
-        Assert.DoesNotContain("mutex", Chat(window));
+        Assert.Contains("semaphore", Chat(window, shownOnly: true));
+        Assert.DoesNotContain("mutex", Chat(window, shownOnly: true));
 
         Click(window.FindControl<Button>("ClearChatButton")!);
         Assert.Empty(window.FindControl<StackPanel>("MessagesPanel")!.Children);
@@ -207,8 +193,8 @@ public sealed class MainWindowCommandTests
 
         await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
         Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-        await WaitForAsync(() => Chat(window).Contains("Text of the shot"));
-        Assert.Contains("Text of the shot (27 characters): def add(a, b): return a + b", Chat(window));
+        await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Text of the shot"));
+        Assert.Contains("Text of the shot (27 characters): def add(a, b): return a + b", Chat(window, shownOnly: true));
 
         var screenshot = window.FindControl<Button>("ScreenshotButton")!;
         await WaitForAsync(() => screenshot.IsEnabled, 30);
@@ -217,13 +203,13 @@ public sealed class MainWindowCommandTests
         using (var image = new WriteableBitmap(new PixelSize(64, 48), new Vector(96, 96)))
             await window.Clipboard!.SetBitmapAsync(image);
         Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-        await WaitForAsync(() => screenshot.IsEnabled && Chat(window).Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty")), 30);
-        Assert.Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty"), Chat(window));
+        await WaitForAsync(() => screenshot.IsEnabled && Chat(window, shownOnly: true).Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty")), 30);
+        Assert.Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty"), Chat(window, shownOnly: true));
         Assert.Equal(1, Answers(window));
 
         Click(screenshot);
-        await WaitForAsync(() => Chat(window).Contains("Windows"), 30);
-        Assert.Contains("Скриншоты поддерживаются только на Windows.", Chat(window));
+        await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Windows"), 30);
+        Assert.Contains("Скриншоты поддерживаются только на Windows.", Chat(window, shownOnly: true));
         window.Close();
         restore();
     }
@@ -267,8 +253,8 @@ public sealed class MainWindowCommandTests
         Assert.Contains(questions, button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "What is a semaphore?"));
 
         Click(mutex);
-        Assert.Contains("mutex", Chat(window));
-        Assert.DoesNotContain("semaphore", Chat(window));
+        Assert.Contains("mutex", Chat(window, shownOnly: true));
+        Assert.DoesNotContain("semaphore", Chat(window, shownOnly: true));
         window.Close();
         restore();
     }

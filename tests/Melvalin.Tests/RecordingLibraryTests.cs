@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia;
 using Avalonia.VisualTree;
@@ -13,6 +12,8 @@ using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Training;
 using Melvalin.Avalonia.Views;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -27,15 +28,6 @@ public sealed class RecordingLibraryTests
             .WaitForExit();
         File.SetLastWriteTime(path, recordedAt);
         return path;
-    }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        for (var waited = 0; waited < 100 && !condition(); waited++)
-            await Task.Delay(100);
-        Assert.True(condition());
     }
 
     /// <summary>
@@ -55,7 +47,7 @@ public sealed class RecordingLibraryTests
         page.GetVisualDescendants().OfType<TextBox>()
             .Single(box => box.Text == InterviewRecordingTemplateModel.GetDefaultOutputDirectory()).Text = folder;
         Click(page.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("recording-library-action")));
-        await WaitUntil(() => settings.OwnedWindows.OfType<RecordingLibraryWindow>().Any());
+        await UntilAsync(() => settings.OwnedWindows.OfType<RecordingLibraryWindow>().Any());
         return (settings, settings.OwnedWindows.OfType<RecordingLibraryWindow>().Single());
     }
 
@@ -70,25 +62,25 @@ public sealed class RecordingLibraryTests
         File.SetLastWriteTime(broken, new DateTime(2026, 3, 1, 9, 0, 0));
         var (settings, library) = await OpenLibraryAsync(folder);
         var list = library.FindControl<ListBox>("RecordingListBox")!;
-        await WaitUntil(() => list.ItemCount == 3);
+        await UntilAsync(() => list.ItemCount == 3);
 
         string[] RowTexts() => list.GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text ?? "").ToArray();
-        await WaitUntil(() => RowTexts().Contains("Globex"));
+        await UntilAsync(() => RowTexts().Contains("Globex"));
         Assert.Contains("Acme", RowTexts());
         Assert.Contains(new DateTime(2026, 3, 6, 10, 0, 0).ToString("g"), RowTexts());
         // Newest first, and shown in the player heading.
         Assert.Equal("Globex", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
 
         library.FindControl<TextBox>("SearchTextBox")!.Text = "acm";
-        await WaitUntil(() => list.ItemCount == 1);
+        await UntilAsync(() => list.ItemCount == 1);
         Assert.Equal("Acme", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
         library.FindControl<TextBox>("SearchTextBox")!.Text = "nobody";
-        await WaitUntil(() => list.ItemCount == 0);
+        await UntilAsync(() => list.ItemCount == 0);
         Assert.True(library.FindControl<Border>("EmptyListOverlay")!.IsVisible);
 
         // Picking a file that is no video shows the player's failure, not frames.
         library.FindControl<TextBox>("SearchTextBox")!.Text = "";
-        await WaitUntil(() => list.ItemCount == 3);
+        await UntilAsync(() => list.ItemCount == 3);
         list.SelectedIndex = 2;
         Assert.Equal("Umbrella", library.FindControl<TextBlock>("SelectedCompanyNameText")!.Text);
         var player = library.FindControl<RecordingVideoPlayer>("VideoPlayer")!;
@@ -109,7 +101,7 @@ public sealed class RecordingLibraryTests
         var slider = library.FindControl<Slider>("PlaybackSlider")!;
 
         // Frames arrive and change.
-        await WaitUntil(() => player.State == RecordingVideoPlaybackState.Playing);
+        await UntilAsync(() => player.State == RecordingVideoPlaybackState.Playing);
         var image = player.FindControl<Image>("VideoImage")!;
         byte[] Pixels()
         {
@@ -120,18 +112,18 @@ public sealed class RecordingLibraryTests
             return bytes;
         }
         var first = Pixels();
-        await WaitUntil(() => !Pixels().SequenceEqual(first));
-        await WaitUntil(() => slider.Value > 0);
+        await UntilAsync(() => !Pixels().SequenceEqual(first));
+        await UntilAsync(() => slider.Value > 0);
 
         // Dragging the seek slider moves playback there.
         Assert.True(slider.IsEnabled);
         slider.Value = 0.5;
-        await WaitUntil(() => player.Progress.Position >= TimeSpan.FromSeconds(10) && slider.Value >= 0.5);
+        await UntilAsync(() => player.Progress.Position >= TimeSpan.FromSeconds(10) && slider.Value >= 0.5);
         // Right and Left skip five seconds.
         library.KeyPressQwerty(PhysicalKey.ArrowRight, RawInputModifiers.None);
-        await WaitUntil(() => player.Progress.Position >= TimeSpan.FromSeconds(15));
+        await UntilAsync(() => player.Progress.Position >= TimeSpan.FromSeconds(15));
         library.KeyPressQwerty(PhysicalKey.ArrowLeft, RawInputModifiers.None);
-        await WaitUntil(() => player.Progress.Position < TimeSpan.FromSeconds(13));
+        await UntilAsync(() => player.Progress.Position < TimeSpan.FromSeconds(13));
         // A space typed in the search box is text, not a pause.
         library.FindControl<TextBox>("SearchTextBox")!.Focus();
         library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
@@ -145,7 +137,7 @@ public sealed class RecordingLibraryTests
         await Task.Delay(700);
         Assert.Equal(paused, player.Progress.Position);
         library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
-        await WaitUntil(() => player.Progress.Position > paused);
+        await UntilAsync(() => player.Progress.Position > paused);
 
         // Open folder hands the folder to the desktop's opener.
         var (bin, opened) = TestUi.RecordingOpener();
@@ -157,7 +149,7 @@ public sealed class RecordingLibraryTests
             Assert.True(library.FindControl<TextBlock>("LibraryErrorText")!.IsVisible);
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             Click(library.FindControl<Button>("OpenFolderButton")!);
-            await WaitUntil(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == folder);
+            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == folder);
             Assert.False(library.FindControl<TextBlock>("LibraryErrorText")!.IsVisible);
         }
         finally
@@ -176,7 +168,7 @@ public sealed class RecordingLibraryTests
         var main = new MainWindow();
         main.Show();
         Click(main.FindControl<Button>("TrainingButton")!);
-        await WaitUntil(() => main.OwnedWindows.OfType<TrainingWindow>().Any());
+        await UntilAsync(() => main.OwnedWindows.OfType<TrainingWindow>().Any());
         var tour = main.OwnedWindows.OfType<TrainingWindow>().Single();
         // A second click brings the open tour forward instead of starting another.
         Click(main.FindControl<Button>("TrainingButton")!);
@@ -193,19 +185,19 @@ public sealed class RecordingLibraryTests
         foreach (var step in steps)
         {
             var translation = TranslationManager.GetUiTranslation(step.TextKey);
-            await WaitUntil(() => Shown().StartsWith(translation.Split('{')[0], StringComparison.Ordinal));
+            await UntilAsync(() => Shown().StartsWith(translation.Split('{')[0], StringComparison.Ordinal));
             Assert.DoesNotContain("{", Shown());
             if (main.FindControl<Control>(step.TargetButtonId!) is { IsEffectivelyVisible: true } target)
             {
                 // The ring sits over the named control.
                 var centre = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), content)!.Value;
-                await WaitUntil(() => ring.IsVisible && new Rect(ring.Margin.Left, ring.Margin.Top, ring.Width, ring.Height).Contains(centre));
+                await UntilAsync(() => ring.IsVisible && new Rect(ring.Margin.Left, ring.Margin.Top, ring.Width, ring.Height).Contains(centre));
             }
             // Every control the tour names is ringed, also those it names by another id; the
             // clarification buttons show only after an answer.
             if (step.TargetButtonId != "AnswerClarificationsPanel")
             {
-                await WaitUntil(() => ring.IsVisible);
+                await UntilAsync(() => ring.IsVisible);
                 Assert.True(ring.IsVisible, step.TargetButtonId);
             }
 
@@ -215,7 +207,7 @@ public sealed class RecordingLibraryTests
             Click(next);
         }
 
-        await WaitUntil(() => !tour.IsVisible);
+        await UntilAsync(() => !tour.IsVisible);
         Assert.False(ring.IsVisible);
         main.Close();
     }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
@@ -11,6 +10,8 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using NAudio.Wave;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -56,18 +57,15 @@ public sealed class ScreenRecordingTests
             var window = new MainWindow();
             window.Show();
             var start = window.FindControl<Button>("ToggleStartButton")!;
-            start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            for (var waited = 0; waited < 100 && !Directory.EnumerateFiles(output).Any(); waited++)
-                await Task.Delay(100);
+            Click(start);
+            await WaitForAsync(() => Directory.EnumerateFiles(output).Any());
             await Task.Delay(1500);
-            start.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Click(start);
             // The program says in the chat when the recording is saved.
             var saved = TranslationManager.GetUiTranslation("interview_recording_saved");
             bool Saved() => window.FindControl<StackPanel>("MessagesPanel")!.GetVisualDescendants()
                 .OfType<TextBlock>().Any(block => Equals(block.Tag, saved));
-            for (var waited = 0; waited < 200 && !Saved(); waited++)
-                await Task.Delay(100);
-            Assert.True(Saved());
+            await UntilAsync(Saved, 200);
             window.Close();
 
             var recording = new FileInfo(Assert.Single(Directory.GetFiles(output)));

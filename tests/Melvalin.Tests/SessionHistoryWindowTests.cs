@@ -1,12 +1,13 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
+
+using static Melvalin.Tests.TestUi;
 
 namespace Melvalin.Tests;
 
@@ -51,8 +52,6 @@ public sealed class SessionHistoryWindowTests
         archive.Position = 0;
         return archive;
     }
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
     {
@@ -103,8 +102,7 @@ public sealed class SessionHistoryWindowTests
         Click(history.FindControl<Button>("DeleteHistoryButton")!);
         Click((await WaitForAsync(() => confirmation)).FindControl<Button>("OkButton")!);
         var list = history.FindControl<SessionHistorySessionListView>("SessionListView")!;
-        for (var waited = 0; waited < 50 && list.ItemCount > 0; waited++)
-            await Task.Delay(100);
+        await TestUi.WaitForAsync(() => list.ItemCount == 0, 50);
 
         Assert.Equal(0, list.ItemCount);
         Assert.Empty(LocalSessionHistoryStore.FindFiles());

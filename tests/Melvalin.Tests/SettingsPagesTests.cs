@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ChatWindow.Localization;
@@ -13,13 +12,13 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 public sealed class SettingsPagesTests
 {
     private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     private static async Task Settle(int milliseconds = 300)
     {

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Rest;
@@ -8,13 +7,13 @@ using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 public sealed class TemplateEditorTests
 {
     private static Task SignInAsync(string email) => Backend.SignUpAsync(email);
-
-    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     [AvaloniaFact]
     public async Task Editor_RefusesAnEmptyNameThenSavesToTheAccountAndTheMainWindowComboShowsIt()
@@ -31,8 +30,7 @@ public sealed class TemplateEditorTests
         editor.NameTextBox.Text = "System design";
         editor.DescriptionTextBox.Text = "Distributed systems interview";
         Click(editor.SaveButton);
-        for (var waited = 0; waited < 50 && editor.ServerSnapshot == null; waited++)
-            await Task.Delay(100);
+        await WaitForAsync(() => editor.ServerSnapshot != null, 50);
         Assert.NotNull(editor.ResultTemplate?.Id);
 
         var snapshot = await new AssistantTemplateSyncService().SynchronizeAsync();

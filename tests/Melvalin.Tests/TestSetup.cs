@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Rest;
@@ -100,6 +102,36 @@ internal static class TestEnvironment
 
 internal static class TestUi
 {
+    internal static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>
+    /// Polls the condition every delay, running the UI thread's queued jobs in between, until it
+    /// holds or the tries run out; returns whether it holds.
+    /// </summary>
+    internal static async Task<bool> WaitForAsync(Func<bool> condition, int tries = 100, int delayMs = 100)
+    {
+        for (var waited = 0; waited < tries && !condition(); waited++)
+        {
+            await Task.Delay(delayMs);
+            Dispatcher.UIThread.RunJobs();
+        }
+        return condition();
+    }
+
+    /// <summary>As WaitForAsync, and the condition must then hold.</summary>
+    internal static async Task UntilAsync(Func<bool> condition, int tries = 100) => Assert.True(await WaitForAsync(condition, tries));
+
+    /// <summary>The dialog of the type that the owner shows, once it is visible.</summary>
+    internal static async Task<T> DialogOfAsync<T>(Window owner) where T : Window
+    {
+        await UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(window => window.IsVisible), 50);
+        return owner.OwnedWindows.OfType<T>().First(window => window.IsVisible);
+    }
+
+    /// <summary>The text of the chat's messages, or of the shown ones only.</summary>
+    internal static string Chat(MainWindow window, bool shownOnly = false) => string.Join(" ", window.FindControl<StackPanel>("MessagesPanel")!
+        .Children.Where(child => !shownOnly || child.IsVisible).Select(TextOf));
+
     /// <summary>
     /// The shown text below a control: a text block's text, or the raw text that a block with
     /// links keeps in its Tag, or its runs.

@@ -5,6 +5,8 @@ using Melvalin.Avalonia;
 using Melvalin.Avalonia.Views;
 using Xunit;
 
+using static Melvalin.Tests.TestUi;
+
 namespace Melvalin.Tests;
 
 public sealed class WindowTests
@@ -33,12 +35,12 @@ public sealed class WindowTests
         Assert.NotEmpty(pages);
         foreach (var page in pages)
         {
-            page.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+            Click(page);
             Assert.NotNull(content.Content);
             Assert.Contains("selected", page.Classes);
         }
 
-        window.FindControl<Button>("CancelButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Click(window.FindControl<Button>("CancelButton")!);
         Assert.False(window.Result);
     }
 
@@ -48,7 +50,7 @@ public sealed class WindowTests
         var before = AppState.ReloadRuntimeConfig(true).AudioSourceType;
         var window = new MainWindow();
         window.Show();
-        window.FindControl<Button>("ToggleAudioSourceButton")!.RaiseEvent(new global::Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Click(window.FindControl<Button>("ToggleAudioSourceButton")!);
         await Task.Delay(300);
 
         Assert.NotEqual(before, AppState.ReloadRuntimeConfig(true).AudioSourceType);
