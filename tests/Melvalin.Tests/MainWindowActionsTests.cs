@@ -26,7 +26,7 @@ public sealed class MainWindowActionsTests
     {
         var registered = await Backend.SignUpAsync(email);
         AppState.IsAuthenticated = true;
-        await backend.GrantAsync(registered.UserId!, new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 });
+        await backend.GrantAsync(registered.UserId!, Backend.WithShots);
     }
 
     [AvaloniaFact]

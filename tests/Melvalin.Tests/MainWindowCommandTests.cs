@@ -27,7 +27,7 @@ public sealed class MainWindowCommandTests
     {
         var userId = (await Backend.SignUpAsync(email)).UserId!;
         if (shots)
-            await backend.GrantAsync(userId, new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 });
+            await backend.GrantAsync(userId, Backend.WithShots);
         return userId;
     }
 
@@ -44,7 +44,6 @@ public sealed class MainWindowCommandTests
             }
         });
     }
-
 
     private static int Answers(MainWindow window) => System.Text.RegularExpressions.Regex.Count(Chat(window), AnswerMark);
 

@@ -63,6 +63,9 @@ public sealed class Backend : IAsyncDisposable
         return registered;
     }
 
+    /// <summary>The default grant with ten shots as well.</summary>
+    internal static readonly object WithShots = new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600, shotBalance = 10 };
+
     /// <summary>Grants billing through the stand-in's test-only path (a 30-day subscription and 10 minutes by default).</summary>
     internal async Task GrantAsync(string userId, object? billing = null) =>
         (await Http.PostAsJsonAsync($"{Url}/test/billing/{userId}", billing ?? new { subscriptionType = "COMPLEX", days = 30, balanceSeconds = 600 }))
