@@ -41,6 +41,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
             InitializeVelbedexIcons();
             SettingsButton.IsVisible = false;
+            VelbedexBrandButton.Click += SettingsButton_OnOnClick;
             MoveControlToBorder(MiniToggleStartButton, VelbedexStartSurface);
             MoveControlToBorder(MiniScreenshotButton, VelbedexScreenshotSurface);
             Control[] contextControls =
