@@ -86,6 +86,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             QuestionInputRow.ColumnDefinitions = new ColumnDefinitions("*");
             Grid.SetColumn(QuestionInputTextBox, 0);
             Grid.SetColumn(QuestionCounterText, 0);
+            QuestionCounterText.HorizontalAlignment = HorizontalAlignment.Right;
             QuestionInputAiModelPopup.Placement = PlacementMode.Bottom;
             QuestionInputAiModelPopup.VerticalOffset = 5;
             InitializeVelbedexWorkspace();

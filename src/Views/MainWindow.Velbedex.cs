@@ -117,7 +117,7 @@ public partial class MainWindow
         HeaderTabSwitchButton.Padding = new(0);
         SessionNameButton.Margin = new(0);
         BottomPanel.Background = Brushes.Transparent;
-        BottomPanel.RowDefinitions = new("Auto,Auto");
+        BottomPanel.RowDefinitions = new("Auto,Auto,Auto,Auto");
         BottomPanel.RowSpacing = 2;
         QuestionInputRow.Margin = new(8, 3, 8, 0);
         QuestionInputTextBox.Background = Brushes.Transparent;
