@@ -318,7 +318,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
                 // header itself currently allows.
                 if (control?.IsVisible != true || control.IsEnabled != true)
                     return;
-                items.Add(VelbedexMenuWindow.CreateMenuItem(control, fallback, fallbackIcon, action, secondaryAction));
+                items.Add(VelbedexMenuWindow.CreateMenuItem(control, fallback, fallbackIcon, () => menu.Complete(action), secondaryAction == null ? null : () => menu.Complete(secondaryAction)));
             }
 
             addControl(QuestionInputAiModelButton, MenuText("Модель ИИ", "AI model"), OutlineIconKind.Brain, () => QuestionInputAiModelPopup.IsOpen = !QuestionInputAiModelPopup.IsOpen);
@@ -326,8 +326,8 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             addControl(TemplateComboBox, MenuText("Промпт", "Prompt"), OutlineIconKind.Clipboard, () => TemplateComboBox.IsDropDownOpen = true);
             addControl(SessionNameButton, MenuText("Компания", "Company"), OutlineIconKind.Building, () => CompanyPromptEditor.Activate());
             if (MiniToggleAudioSourceButton.IsVisible && _audioSourceToggleController is { } audioController)
-                items.Add(new RadialMenuItem(MenuText("Источник звука", "Audio source"), OutlineIconKind.Volume, () => audioController.Activate(SilenceDetectionService.CanHandleFirstEvent), true));
-            addControl(MiniAskedQuestionsToggleButton, MenuText("Заданные вопросы", "Asked questions"), OutlineIconKind.Clipboard, () => AskedQuestionsPopup.IsOpen = !AskedQuestionsPopup.IsOpen);
+                items.Add(new RadialMenuItem(MenuText("Источник звука", "Audio source"), OutlineIconKind.Volume, () => menu.Complete(() => audioController.Activate(SilenceDetectionService.CanHandleFirstEvent)), true));
+            addControl(MiniAskedQuestionsToggleButton, MenuText("Заданные вопросы", "Asked questions"), OutlineIconKind.Clipboard, ToggleAskedQuestionsWindowByHeader);
             addControl(MiniAnswerModeHeaderButton, MenuText("Режим ответов", "Answer mode"), OutlineIconKind.Brain, () => AnswerModePopup.IsOpen = !AnswerModePopup.IsOpen);
             addControl(MiniShowHistoryButton, MenuText("История сессии", "Session history"), OutlineIconKind.History, () => ShowHistoryButton_Click(MiniShowHistoryButton, new RoutedEventArgs()));
             addControl(HeaderTabSwitchButton, MenuText(_selectedMainTab == MainTabKind.Notes ? "Чат" : "Заметки", _selectedMainTab == MainTabKind.Notes ? "Chat" : "Notes"), OutlineIconKind.Scroll, () => SelectMainTab(_selectedMainTab == MainTabKind.Notes ? MainTabKind.Chat : MainTabKind.Notes));
@@ -336,7 +336,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             addControl(MiniUpdateButton, MenuText("Обновление", "Update"), OutlineIconKind.Download, () => _ = StartUpdatePipelineAsync());
             // Copy is always listed; the last argument passes whether a message was found under
             // the click.
-            items.Add(new RadialMenuItem(MenuText("Копировать", "Copy message"), OutlineIconKind.Copy, () => copyMessage?.Invoke(), copyMessage != null));
+            items.Add(new RadialMenuItem(MenuText("Копировать", "Copy message"), OutlineIconKind.Copy, () => menu.Complete(() => copyMessage?.Invoke()), copyMessage != null));
 
             return items;
         }
