@@ -642,9 +642,10 @@ public partial class MainWindow
 
     private void ApplyVelbedexSessionButtonState()
     {
+        RefreshSessionToggleState();
         VelbedexStartSurface.Background = AppState.SessionInProgress
             ? ApplicationThemeService.CreateBrush(ApplicationThemeService.GetPalette().Accent)
-            : Brushes.Transparent;
+            : this.FindResource("VelbedexAccentSurfaceBrush") as IBrush;
     }
 
     internal void EnsureVirtualCursorEnabledForRegionShotIfConfigured() => _virtualCursorEnabledForRegionShot = _mouseCursorProtectionEnabled;
