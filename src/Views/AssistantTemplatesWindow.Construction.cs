@@ -1,3 +1,4 @@
+using ChatWindow.Localization;
 using Melvalin.Avalonia.Services;
 
 namespace Melvalin.Avalonia.Views;
@@ -11,6 +12,7 @@ internal sealed partial class AssistantTemplatesWindow
     {
         _syncService = syncService ?? new AssistantTemplateSyncService();
         InitializeComponent();
+        TranslationManager.ApplyTranslations(this);
         ApplyLocalization();
         HeaderBar.PointerPressed += HeaderBar_PointerPressed;
         CloseButton.Click += CloseButton_Click;
