@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
+using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Services;
 
@@ -40,6 +41,7 @@ internal partial class TemplateEditorWindow
         _template = CloneTemplate(template) ?? CreateServerTemplate();
         _serverService = syncService ?? new AssistantTemplateSyncService();
         InitializeComponent();
+        TranslationManager.ApplyTranslations(this);
         SetTitle();
         InitializeServerEditor();
         InitializeRecognizedTranslation();
@@ -70,6 +72,7 @@ internal partial class TemplateEditorWindow
         SourceLanguageTextBox.Text = template.SourceLanguage;
         TranslationLanguageTextBox.Text = template.TranslationLanguage;
         AnswerTypeComboBox.SelectedIndex = template.AnswerType == TemplateAnswerType.LONG ? 0 : 1;
+        QuestionModeComboBox.SelectedIndex = template.QuestionAnswerMode == TemplateQuestionAnswerMode.LAST_QUESTION ? 1 : 0;
         ResetAudioLanguages(template.AudioLanguages, useDefaultsWhenEmpty: !_isEdit);
         FillRecognizedTranslation(template);
     }

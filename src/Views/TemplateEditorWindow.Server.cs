@@ -55,6 +55,11 @@ internal partial class TemplateEditorWindow
             DescriptionTextBox.Height = 200;
             DescriptionTextBox.Watermark = Tr("templates_main_placeholder");
             QuestionModePanel.IsVisible = true;
+            AnswerTypeComboBox.ItemsSource = new[]
+            {
+                Tr("templates_answer_standard"),
+                Tr("templates_answer_short")
+            };
             QuestionModeComboBox.ItemsSource = new[]
             {
                 QuestionModeLabel(TemplateQuestionAnswerMode.ALL_UNANSWERED),
@@ -84,6 +89,7 @@ internal partial class TemplateEditorWindow
             CancelButton.IsCancel = true;
         });
 
+        DescriptionTextBox.TextChanged += (_, _) => UpdateServerPromptCounters();
         ShotPromptTextBox.TextChanged += (_, _) => UpdateServerPromptCounters();
         ReviewPromptTextBox.TextChanged += (_, _) => UpdateServerPromptCounters();
         AudioLanguageTextBox.KeyDown += (_, e) =>

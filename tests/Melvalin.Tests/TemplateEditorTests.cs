@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
+using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
@@ -40,6 +41,44 @@ public sealed class TemplateEditorTests
         window.RefreshAssistantTemplatesFromSavedConfig();
         Assert.Contains("System design", window.FindControl<ComboBox>("TemplateComboBox")!.Items.Select(item => item?.ToString()));
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Editor_AnEditedLastQuestionPromptKeepsItsModeAndSavesTheChosenAnswerLength()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInAsync("mode@test.dev");
+        var sync = new AssistantTemplateSyncService();
+        var saved = (await sync.SaveTemplateAsync(new TemplateModel
+        {
+            Name = "Last question",
+            AnswerType = TemplateAnswerType.LONG,
+            QuestionAnswerMode = TemplateQuestionAnswerMode.LAST_QUESTION
+        })).Template;
+        var editor = new TemplateEditorWindow(saved, sync);
+        editor.Show();
+
+        editor.AnswerTypeComboBox.SelectedItem = editor.AnswerTypeComboBox.Items[1];
+        Click(editor.SaveButton);
+        await WaitForAsync(() => editor.ServerSnapshot != null, 50);
+
+        var template = editor.ResultTemplate!;
+        Assert.Equal(TemplateQuestionAnswerMode.LAST_QUESTION, template.QuestionAnswerMode);
+        Assert.Equal(TemplateAnswerType.SHORT, template.AnswerType);
+    }
+
+    [AvaloniaFact]
+    public async Task Editor_TheMainPromptCounterFollowsTypingAndItsLimitDisablesSave()
+    {
+        var editor = new TemplateEditorWindow(null, new AssistantTemplateSyncService());
+        editor.Show();
+
+        editor.DescriptionTextBox.Text = "Backend role";
+        await UntilAsync(() => editor.DescriptionCounterText.Text == TranslationManager.FormatUi("templates_prompt_counter", 12, 20000));
+        Assert.True(editor.SaveButton.IsEnabled);
+        editor.DescriptionTextBox.Text = new string('x', 20001);
+        await UntilAsync(() => !editor.SaveButton.IsEnabled);
+        editor.Close();
     }
 
     [Fact]
