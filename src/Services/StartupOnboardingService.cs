@@ -20,7 +20,7 @@ internal static class StartupOnboardingService
     {
         AppState.Config = JsonConfigStore.Load();
         // The language is initialized here, and initialized again in
-        // PrepareFirstStartLanguageDefaults if it was blank on first start.
+        // PrepareFirstStartLanguageDefaults if it was missing or blank on first start.
         TranslationManager.Initialize(AppState.Config.GetString("Language", TranslationManager.DetectSystemLanguage()));
         PrepareFirstStartLanguageDefaults();
         if (TemplateUtils.SyncForeignInterviewDefaultsToCurrentLanguage(AppState.Config))
@@ -76,9 +76,9 @@ internal static class StartupOnboardingService
         if (!AppState.Config.GetBool("FirstStart", false))
             return;
 
-        // A saved language that is blank or whitespace is replaced with the detected system
-        // language and persisted.
-        var language = AppState.Config.GetString("Language", TranslationManager.DetectSystemLanguage());
+        // A missing saved language, or one that is blank or whitespace, is replaced with the
+        // detected system language and persisted.
+        var language = AppState.Config.GetString("Language");
         if (string.IsNullOrWhiteSpace(language))
         {
             language = TranslationManager.DetectSystemLanguage();
