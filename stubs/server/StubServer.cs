@@ -24,7 +24,13 @@ public sealed class StubUser(string id, string email, byte[] salt, byte[] hash, 
 /// <summary>What the billing stand-in knows of one user; everything is unpaid until a test grants it.</summary>
 public sealed class StubAccount
 {
+    /// <summary>One entry per subscription type: a new grant or a restore replaces the entry of its type.</summary>
     public List<(string Type, DateTime EndMoscow)> Subscriptions { get; } = new();
+    public void SetSubscription(string type, DateTime endMoscow)
+    {
+        Subscriptions.RemoveAll(x => x.Type == type);
+        Subscriptions.Add((type, endMoscow));
+    }
     public Dictionary<string, long> Balances { get; } = new() { ["RU"] = 0, ["MULTI_LANG"] = 0, ["MULTI_LANG_STREAM"] = 0 };
     public long ShotBalance { get; set; }
     public string? PaymentStatus { get; set; }
@@ -183,7 +189,7 @@ public static class StubServer
             var a = s.Account(c.UserId!);
             a.RestoreAnsweredFor = end;
             if (c.OkClicked)
-                a.Subscriptions.Add(("COMPLEX", DateTime.UtcNow.AddHours(3).AddDays(RestoreDays)));
+                a.SetSubscription("COMPLEX", DateTime.UtcNow.AddHours(3).AddDays(RestoreDays));
             return Results.Ok();
         });
         app.MapPost("/doLogout", () => Results.Text("OK"));
@@ -281,7 +287,7 @@ public static class StubServer
         {
             var a = s.Account(userId);
             if (t.SubscriptionType is { } type)
-                a.Subscriptions.Add((type, DateTime.UtcNow.AddHours(3).AddDays(t.Days ?? 30)));
+                a.SetSubscription(type, DateTime.UtcNow.AddHours(3).AddDays(t.Days ?? 30));
             if (t.BalanceSeconds is { } secs)
                 foreach (var k in a.Balances.Keys.ToList()) a.Balances[k] = secs;
             if (t.ShotBalance is { } shots) a.ShotBalance = shots;
