@@ -347,6 +347,13 @@ internal static class LoginTelemetryService
             }
 
             await SendExpireRestoreChoiceAsync(userId, ok.Value).ConfigureAwait(false);
+            // After OK the main window's status, loaded before the offer, is loaded again from the
+            // refreshed subscriptions so it shows the restored one.
+            if (ok.Value && mainWindow != null)
+            {
+                await SubscriptionService.RefreshSubscriptionsAsync(userId).ConfigureAwait(false);
+                await mainWindow.LoadAccountStatusAsync().ConfigureAwait(false);
+            }
         }
         catch (Exception ex)
         {
