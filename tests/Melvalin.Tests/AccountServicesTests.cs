@@ -170,6 +170,29 @@ public sealed class AccountServicesTests
         Assert.False((await new UpdateCheckService().CheckForUpdatesAsync()).ShouldShow);
     }
 
+    [Fact]
+    public async Task FirstStart_WithNoLanguageSavesTheDetectedOneForTheSignInAndTheMainWindow()
+    {
+        var restore = KeepConfig();
+        var language = TranslationManager.GetCurrentLanguageTag();
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(JsonConfigStore.ConfigPath)!);
+            File.WriteAllText(JsonConfigStore.ConfigPath, """{"FirstStart":true}""");
+            await StartupOnboardingService.PrepareStartupAsync();
+
+            var detected = TranslationManager.DetectSystemLanguage();
+            Assert.Equal(detected, JsonConfigStore.Load().GetString("Language", "none"));
+            Assert.Equal(detected, TranslationManager.GetCurrentLanguageTag()); // the sign-in window's
+            Assert.Equal(detected, AppState.ReloadRuntimeConfig(true).Language); // the main window's
+        }
+        finally
+        {
+            restore();
+            TranslationManager.Initialize(language);
+        }
+    }
+
     [global::Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task FirstStart_OffersTheOnboardingDialogsOnceAndNotAfterTheyWereDismissed()
     {

@@ -85,9 +85,12 @@ public sealed class AccountStartTests
     public async Task AfterSignIn_AnEndedSubscriptionIsOfferedARestoreWhichYesGrantsOnce()
     {
         await using var backend = await Backend.StartAsync();
-        var userId = await SignUpAsync(backend, "restore@test.dev", paidDays: -2);
+        await SignUpAsync(backend, "restore@test.dev", paidDays: -2);
         var window = new MainWindow();
         window.Show();
+        await window.LoadAccountStatusAsync(showStartupSubscriptionMessage: true);
+        var status = window.FindControl<TextBlock>("ResetDateText")!;
+        Assert.Equal(Tr("account_status_inactive"), status.Text);
 
         Assert.Equal(StartupLoginResult.Continue, await LoginTelemetryService.SendStartupLoginAsync(window));
         var offer = await DialogOfAsync<MessageDialogWindow>(window);
@@ -95,13 +98,8 @@ public sealed class AccountStartTests
         Click(offer.FindControl<Button>("OkButton")!);
         await UntilAsync(() => !offer.IsVisible, 50);
 
-        var restored = false;
-        for (var tries = 0; tries < 50 && !restored; tries++, await Task.Delay(100))
-        {
-            await SubscriptionService.RefreshSubscriptionsAsync(userId);
-            restored = SubscriptionService.IsSubscriptionExists(userId, SubscriptionType.COMPLEX);
-        }
-        Assert.True(restored);
+        // The main window shows the restored subscription with its new end date.
+        await UntilAsync(() => status.Text == $"{Tr("account_status_active")}: {DateTime.Now.AddDays(3):dd MMMM yyyy}", 50);
 
         // The next sign-in finds an active subscription and offers nothing.
         Assert.Equal(StartupLoginResult.Continue, await LoginTelemetryService.SendStartupLoginAsync(window));
@@ -119,7 +117,9 @@ public sealed class AccountStartTests
         var window = new MainWindow();
         window.Show();
         await window.LoadAccountStatusAsync(showStartupSubscriptionMessage: true);
-        Assert.Equal(Tr("account_status_inactive"), window.FindControl<TextBlock>("ResetDateText")!.Text);
+        var status = window.FindControl<TextBlock>("ResetDateText")!;
+        Assert.Equal(Tr("account_status_inactive"), status.Text);
+        Assert.True(status.IsEffectivelyVisible);
         Assert.Contains(Tr("startup_no_active_subscription_chat_message"), Chat(window));
         window.Close();
 
