@@ -1,6 +1,8 @@
 // Stand-in for the Melvalin product's backend: its speech recognition is not rebuilt. The stand-in
-// measures the received 16 kHz 16-bit mono PCM and names each stretch of sound above a level with its
-// length ("sound-340ms"), so silence gives no text and every result comes from the audio.
+// measures the received 16 kHz 16-bit mono PCM: partial results name each stretch of sound above a
+// level with its length ("sound-340ms"), and when a phrase ends after a pause its audio goes to
+// Debian's pocketsphinx (packages pocketsphinx, pocketsphinx-en-us) for the phrase's words.
+using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -8,7 +10,7 @@ using System.Text.Json.Nodes;
 
 namespace Melvalin.ServerStub;
 
-/// <summary>Turns PCM into one word per stretch of sound; a phrase ends after a pause.</summary>
+/// <summary>Turns PCM into one word per stretch of sound while it is heard; a phrase ends after a pause with the words pocketsphinx hears in it.</summary>
 public sealed class SoundWords(int phraseSilenceMs)
 {
     private const int FrameBytes = 640; // 20 ms of 16 kHz 16-bit mono
@@ -16,6 +18,7 @@ public sealed class SoundWords(int phraseSilenceMs)
     private const int WordGapMs = 120, MinWordMs = 60, PartialEveryMs = 200;
     private readonly byte[] _frame = new byte[FrameBytes];
     private readonly List<int> _words = new();
+    private readonly MemoryStream _phrase = new(); // the phrase's audio, from its first sound on
     private int _fill, _wordMs, _gapMs, _quietMs, _partialAtMs;
     private bool _inWord;
 
@@ -37,7 +40,10 @@ public sealed class SoundWords(int phraseSilenceMs)
     {
         double sum = 0;
         for (var i = 0; i < FrameBytes; i += 2) { double v = (short)(_frame[i] | _frame[i + 1] << 8); sum += v * v; }
-        if (Math.Sqrt(sum / (FrameBytes / 2)) >= Level)
+        var loud = Math.Sqrt(sum / (FrameBytes / 2)) >= Level;
+        if (loud || _inWord || _words.Count > 0) _phrase.Write(_frame);
+        else _phrase.SetLength(0); // a blip too short to be a word is no part of the next phrase
+        if (loud)
         {
             if (!_inWord) { _inWord = true; _wordMs = _partialAtMs = 0; }
             _wordMs += 20 + _gapMs;
@@ -62,13 +68,33 @@ public sealed class SoundWords(int phraseSilenceMs)
         _gapMs = 0;
     }
 
-    /// <summary>Ends the phrase now: its text, or null when nothing was heard.</summary>
+    /// <summary>Ends the phrase now: its words, the stretches of sound when pocketsphinx hears no words, or null when nothing was heard.</summary>
     public string? Flush()
     {
         EndWord();
-        var text = _words.Count == 0 ? null : Text();
+        var text = _words.Count == 0 ? null : Recognize(_phrase.ToArray()) is { Length: > 0 } words ? words : Text();
         _words.Clear();
+        _phrase.SetLength(0);
         return text;
+    }
+
+    /// <summary>The words that pocketsphinx_continuous hears in 16 kHz 16-bit mono PCM, written to a WAV file for it.</summary>
+    private static string Recognize(byte[] pcm)
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF"u8); w.Write(36 + pcm.Length); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
+                w.Write(16000); w.Write(32000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(pcm.Length); w.Write(pcm);
+            }
+            using var sphinx = Process.Start(new ProcessStartInfo("pocketsphinx_continuous", ["-infile", path, "-logfn", "/dev/null"]) { RedirectStandardOutput = true })!;
+            var lines = sphinx.StandardOutput.ReadToEnd();
+            sphinx.WaitForExit();
+            return string.Join(" ", lines.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        }
+        finally { File.Delete(path); }
     }
 
     private string Text() => string.Join(" ", _words.Append(_inWord ? _wordMs : 0).Where(ms => ms > 0).Select(ms => $"sound-{ms}ms"));
