@@ -53,6 +53,10 @@ public sealed class StubState
     // Shared by every stand-in of the process, so ids stay unique when tests start one after another.
     private static long _nextId;
     public long NextId() => Interlocked.Increment(ref _nextId);
+    /// <summary>Differs with each start, so that a user id kept from an earlier run names no account of this one.</summary>
+    public string RunId { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(4)).ToLowerInvariant();
+    /// <summary>Sign-in tickets of the site's pages (POST /api/account/web-ticket): ticket to user id.</summary>
+    public ConcurrentDictionary<string, string> Tickets { get; } = new();
     public StubAccount Account(string userId) => Accounts.GetOrAdd(userId, _ => new StubAccount());
 
     public string IssueToken(string userId)
@@ -114,6 +118,7 @@ public static class StubServer
         MapServices(app, s);
         Answers.Map(app, s);
         Stt.Map(app, s);
+        MapSite(app, s);
         return app;
     }
 
@@ -130,16 +135,9 @@ public static class StubServer
     {
         app.MapPost("/api/auth/register", (AuthRequest r) =>
         {
-            var email = r.Email?.Trim() ?? "";
-            if (!email.Contains('@') || string.IsNullOrEmpty(r.Password))
-                return Results.Json(new { success = false, message = "E-mail and password are required." });
-            var salt = RandomNumberGenerator.GetBytes(16);
-            var number = s.UsersById.Count + 1;
-            var user = new StubUser($"u-{s.NextId()}", email, salt, Hash(r.Password, salt), number);
-            if (!s.UsersByEmail.TryAdd(email, user))
-                return Results.Json(new { success = false, message = $"{email} is already registered." });
-            s.UsersById[user.Id] = user;
-            return Results.Json(new { success = true, message = "Registered.", email, userId = user.Id, token = s.IssueToken(user.Id) });
+            var (user, message) = Register(s, r.Email, r.Password);
+            return user is null ? Results.Json(new { success = false, message })
+                : Results.Json(new { success = true, message, email = user.Email, userId = user.Id, token = s.IssueToken(user.Id) });
         });
         app.MapPost("/api/auth/login", (AuthRequest r) =>
         {
@@ -187,7 +185,14 @@ public static class StubServer
             return Results.Ok();
         });
         app.MapPost("/doLogout", () => Results.Text("OK"));
-        app.MapPost("/api/client-error", () => Results.Ok());
+        // A crash report goes to the stand-in's log: its user, version and the first lines of its message (the client appends its log).
+        app.MapPost("/api/client-error", (JsonObject body) =>
+        {
+            var lines = ((string?)body["message"] ?? "").Split('\n');
+            Console.WriteLine($"[client-error] user {(string?)body["userId"]}, version {(string?)body["appVersion"]} ({(string?)body["source"]}), {lines.Length} line(s):\n  "
+                + string.Join("\n  ", lines.Take(12).Select(l => l.TrimEnd())));
+            return Results.Ok();
+        });
 
         app.MapGet("/ai-models/v4", () => Results.Json(new object[]
         {
@@ -200,6 +205,21 @@ public static class StubServer
     }
 
     private const int RestoreDays = 3;
+
+    /// <summary>The sign-up rule of /api/auth/register and of the site's /register form: the user, or null and why not.</summary>
+    private static (StubUser? User, string Message) Register(StubState s, string? email, string? password)
+    {
+        email = email?.Trim() ?? "";
+        if (!email.Contains('@') || string.IsNullOrEmpty(password))
+            return (null, "E-mail and password are required.");
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var number = s.UsersById.Count + 1;
+        var user = new StubUser($"u-{s.RunId}-{s.NextId()}", email, salt, Hash(password, salt), number);
+        if (!s.UsersByEmail.TryAdd(email, user))
+            return (null, $"{email} is already registered.");
+        s.UsersById[user.Id] = user;
+        return (user, "Registered.");
+    }
 
     private static byte[] Hash(string password, byte[] salt) =>
         Rfc2898DeriveBytes.Pbkdf2(password, salt, 10_000, HashAlgorithmName.SHA256, 32);
@@ -385,9 +405,13 @@ public static class StubServer
         app.MapGet("/api/users/ui-id", (string userId) => s.UsersById.TryGetValue(userId, out var u)
             ? Results.Json(new { uiUserId = (100000 + u.Number).ToString() })
             : Results.Json(new { message = $"User {userId} not found." }, statusCode: 404));
-        app.MapPost("/api/account/web-ticket", (HttpContext ctx) => s.UserIdOf(ctx) is null
-            ? Results.Json(new { message = "Session expired: sign in again." }, statusCode: 401)
-            : Results.Json(new { ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) }));
+        app.MapPost("/api/account/web-ticket", (HttpContext ctx) =>
+        {
+            if (s.UserIdOf(ctx) is not { } userId) return Results.Json(new { message = "Session expired: sign in again." }, statusCode: 401);
+            var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+            s.Tickets[ticket] = userId; // the site's /lk pages show this user's account
+            return Results.Json(new { ticket });
+        });
 
         app.MapPost("/ephemeral/upload/{uuid}", async (HttpRequest req, string uuid) =>
         {
@@ -411,6 +435,61 @@ public static class StubServer
     }
 
     private const long KnowledgeMaxBytes = 10 * 1024 * 1024;
+
+    /// <summary>
+    /// The site's pages that the app opens on the backend's host (Const.SITE_SERVER_URI is the REST origin):
+    /// plain HTML computed from the request and the stand-in's state.
+    /// </summary>
+    private static void MapSite(WebApplication app, StubState s)
+    {
+        static string? E(string? text) => System.Net.WebUtility.HtmlEncode(text);
+        static IResult Page(string title, string body, int status = 200) => Results.Content(
+            $"<html><head><meta charset=\"utf-8\"><title>{E(title)}</title></head><body><h1>{E(title)}</h1>{body}</body></html>", "text/html; charset=utf-8", null, status);
+
+        // Sign up (LoginWindow): the same rule as /api/auth/register.
+        const string SignUp = "Sign up (backend stand-in)", SignUpForm = "<form method=\"post\" action=\"/register\"><p>E-mail <input name=\"email\" type=\"email\"></p>"
+            + "<p>Password <input name=\"password\" type=\"password\"></p><p><button>Sign up</button></p></form>";
+        app.MapGet("/register", () => Page(SignUp, SignUpForm));
+        app.MapPost("/register", async (HttpRequest req) =>
+        {
+            var form = await req.ReadFormAsync();
+            var (user, message) = Register(s, form["email"], form["password"]);
+            return user is null ? Page(SignUp, $"<p>{E(message)}</p>{SignUpForm}", 400) : Page(SignUp, $"<p>{E(user.Email)} is registered: sign in with it in the app.</p>");
+        });
+
+        // Personal account and knowledge base (AuthenticatedWebLinkService): the account of the ticket the app added.
+        StubUser? Holder(string? ticket) => ticket is not null && s.Tickets.TryGetValue(ticket, out var id) && s.UsersById.TryGetValue(id, out var u) ? u : null;
+        const string NoTicket = "<p>No valid sign-in ticket: open this page from the app, which adds one.</p>";
+        app.MapGet("/lk", (string? ticket) =>
+        {
+            if (Holder(ticket) is not { } user) return Page("Personal account", NoTicket, 401);
+            var subscriptions = s.Account(user.Id).Subscriptions.Select(x => $"{x.Type} until {x.EndMoscow:dd.MM.yyyy HH:mm} (Moscow time)").ToList();
+            return Page("Personal account (backend stand-in)",
+                $"<p>E-mail: {E(user.Email)}</p><p>Subscription: {E(subscriptions.Count == 0 ? "none" : string.Join(", ", subscriptions))}</p>");
+        });
+        app.MapGet("/lk/settings/knowledge", (string? ticket) =>
+        {
+            if (Holder(ticket) is not { } user) return Page("Knowledge base", NoTicket, 401);
+            var a = s.Account(user.Id);
+            string files;
+            lock (a.KnowledgeFiles)
+                files = string.Concat(a.KnowledgeFiles.Select(f => $"<li>{E(f.Name)} ({f.Data.Length} bytes)</li>"));
+            return Page("Knowledge base (backend stand-in)", $"<p>Account: {E(user.Email)}</p><ul>{(files.Length == 0 ? "<li>no files</li>" : files)}</ul>"
+                + $"<p>Remaining requests: {a.KnowledgeRequests}</p><form method=\"post\" enctype=\"multipart/form-data\" action=\"/api/knowledge/upload?userId={Uri.EscapeDataString(user.Id)}\">"
+                + "<input type=\"file\" name=\"file\"> <button>Upload</button></form>");
+        });
+
+        // Help (/instructions, the intro window's /{lang}/instructions) and Tutorials: Russian unless another language is asked for.
+        static bool Russian(string? lang) => string.IsNullOrEmpty(lang) || lang.StartsWith("ru", StringComparison.OrdinalIgnoreCase);
+        static IResult Instructions(string? lang) => Russian(lang)
+            ? Page("Инструкция", "<p>Страница заглушки бэкенда: она стоит на месте инструкции сайта к приложению.</p>")
+            : Page("Instructions", "<p>A page of the backend stand-in: it stands in for the site's instructions for the app.</p>");
+        app.MapGet("/instructions", (string? lang) => Instructions(lang));
+        app.MapGet("/{lang}/instructions", (string lang) => Instructions(lang));
+        app.MapGet("/tutorials", (string? lang) => Russian(lang)
+            ? Page("Видеоуроки", "<p>Страница заглушки бэкенда: она стоит на месте видеоуроков сайта по приложению.</p>")
+            : Page("Tutorials", "<p>A page of the backend stand-in: it stands in for the site's video tutorials on the app.</p>"));
+    }
 }
 
 /// <summary>
