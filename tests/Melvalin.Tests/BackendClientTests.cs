@@ -154,9 +154,8 @@ public sealed class BackendClientTests
             await WaitForAsync(() => Chat(window).Contains("sound-"), 200);
 
             Assert.True(AppState.SessionInProgress);
-            // The microphone's phrase and then the speaker's each get their own message.
-            Border[] Phrases() => window.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<Border>()
-                .Where(message => TestUi.TextOf(message).Contains("sound-")).ToArray();
+            // The microphone's phrase and then the speaker's each get their own message (the chat's only ones).
+            Border[] Phrases() => window.FindControl<StackPanel>("MessagesPanel")!.Children.OfType<Border>().ToArray();
             await WaitForAsync(() => Phrases().Length >= 2);
             Assert.Equal(2, Phrases().Length);
             // The candidate's and the interviewer's messages are told apart by their colours.

@@ -86,6 +86,33 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task AutoMode_AnswersAQuestionSpokenInTheSpeakerWavFromTheStart()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "spoken@test.dev");
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        System.Diagnostics.Process.Start("espeak-ng", ["-v", "en-us", "-s", "120", "-w", Path.Combine(devices, "speaker-1.wav"), "Why do you want this job"])!.WaitForExit();
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("AudioSourceType", nameof(AudioSourceType.SPEAKER)));
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => Chat(window).Contains(AnswerMark), 300);
+            // The phrase's words, heard by the recognizer, are the question the answer restates.
+            Assert.True(Chat(window).Contains("why do you want"), Chat(window));
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => !AppState.SessionInProgress, 100);
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task RecognizeNow_OnTheMultiLanguageModelEndsThePhraseAndAnswersIt()
     {
         await using var backend = await Backend.StartAsync();
@@ -129,12 +156,12 @@ public sealed class ListeningAnswerTests
             Click(window.FindControl<Button>("ToggleStartButton")!);
             await WaitForAsync(() => AppState.SessionInProgress, 100);
             await Task.Delay(1500);
-            // Nothing is sent while recording; stopping uploads the clip.
-            Assert.DoesNotContain("sound-", Chat(window));
+            // Nothing is sent while recording; stopping uploads the clip, whose tone the recognizer hears as "oh".
+            Assert.Equal("", Chat(window).Trim());
 
             Click(window.FindControl<Button>("ToggleStartButton")!);
             await WaitForAsync(() => Chat(window).Contains(AnswerMark), 200);
-            Assert.Matches(@"sound-\d+ms", Chat(window));
+            Assert.StartsWith("oh ", Chat(window));
             Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
             window.Close();
         }
