@@ -193,7 +193,7 @@ internal sealed class JsonConfigStore
     public bool? GetWindowTakesFocus() =>
         Get("WindowTakesFocus") is JsonValue value && value.TryGetValue(out bool flag) ? flag : null;
 
-    public bool GetAutoChangeStealthMouseCursor() => GetBool("AutoChangeStealthMouseCursor", true);
+    public bool GetAutoChangeStealthMouseCursor() => GetBool("AutoChangeMouseCursor", false);
 
     /// <summary>
     /// Frames per second of the cursor mirror, kept within 1..30 as the settings page allows.

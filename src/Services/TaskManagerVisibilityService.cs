@@ -15,7 +15,7 @@ internal static class TaskManagerVisibilityService
 
     public static void EnsureHelperStarted()
     {
-        if (!OperatingSystem.IsWindows() || _helper is { HasExited: false } || !File.Exists(HelperPath))
+        if (!OperatingSystem.IsWindows() || !AppState.Config.GetBool("HideInTaskManager", false) || _helper is { HasExited: false } || !File.Exists(HelperPath))
             return;
 
         try

@@ -62,7 +62,7 @@ public partial class SettingsWindow : ProtectedWindow
 			Width = 100,
 			HorizontalAlignment = HorizontalAlignment.Left
 		};
-		_sttPeriodTextBox.TextInput += DigitsOnlyTextInput;
+		_sttPeriodTextBox.AddHandler(global::Avalonia.Input.InputElement.TextInputEvent, DigitsOnlyTextInput, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
 		_sttPeriodPanel = new StackPanel
 		{
 			Margin = new Thickness(0, 0, 0, 10),
@@ -80,7 +80,7 @@ public partial class SettingsWindow : ProtectedWindow
 			Width = 100,
 			HorizontalAlignment = HorizontalAlignment.Left
 		};
-		_sttSilenceTextBox.TextInput += DigitsOnlyTextInput;
+		_sttSilenceTextBox.AddHandler(global::Avalonia.Input.InputElement.TextInputEvent, DigitsOnlyTextInput, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
 		_sttSilenceTextBox.TextChanged += (_, _) => ClampSilenceTextBox();
 		_sttSilencePanel = new StackPanel
 		{

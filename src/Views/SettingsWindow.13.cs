@@ -55,6 +55,7 @@ public partial class SettingsWindow : ProtectedWindow
             bool disabled = !enableCheckBox.IsChecked ?? false;
             TeleprompterManager.Disabled = disabled;
             SaveTeleprompterBool("TelePrompterEnabled", enableCheckBox.IsChecked ?? false);
+            settingsPanel.IsVisible = CheckBoxValue(enableCheckBox);
         };
 
         hideCodeCheckBox.IsCheckedChanged += (_, _) =>
@@ -69,8 +70,8 @@ public partial class SettingsWindow : ProtectedWindow
         initialPauseSlider.ValueChanged += (_, _) =>
             SaveTeleprompterInt("TelePrompterInitialPause", (int)Math.Round(initialPauseSlider.Value));
 
-        // Visibility is set once from the checkbox state at build time; the enable handler above
-        // does not toggle this panel.
+        // Visibility is set from the checkbox state at build time; the enable handler above
+        // keeps it in step on each change.
         settingsPanel.IsVisible = CheckBoxValue(enableCheckBox);
 
         WrapContentInFrame(panel);

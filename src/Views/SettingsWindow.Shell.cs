@@ -87,7 +87,7 @@ public partial class SettingsWindow
     private void CloseWithResult(bool result)
     {
         Result = result;
-        Close();
+        Close(result);
     }
 
     private void CancelAndClose() => CloseWithResult(false);
@@ -129,11 +129,9 @@ public partial class SettingsWindow
     {
         StackPanel panel = Section(Tr("nav_general"));
         AddCombo(panel, "Language", Tr("settings_language"), new[] { new Option("ru", "ru"), new Option("en", "en") }, TranslationManager.GetCurrentLanguageTag());
-        AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true);
-        AddCheckBox(panel, "ShowPopupHints", Tr("settings_show_popup_hints"), true);
+        ConfigureQuestionInputLineCheckBox(AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true));
         AddCheckBox(panel, "WindowTakesFocus", Tr("settings_window_takes_focus"), true);
-        AddCheckBox(panel, "TextChromePluginEnabled", Tr("settings_chrome_plugin"));
-        AddCheckBox(panel, "SessionHistoryEnabled", Tr("settings_session_history"), true);
+        AddCheckBox(panel, "SaveSessionHistory", Tr("settings_session_history"), true);
         return panel;
     }
 
@@ -144,7 +142,7 @@ public partial class SettingsWindow
     {
         StackPanel panel = Section(Tr("nav_stealth"));
         AddCheckBox(panel, "HideInTaskManager", Tr("settings_hide_in_task_manager"));
-        AddCheckBox(panel, "AutoChangeStealthMouseCursor", Tr("settings_mouse_cursor_protection"), true);
+        AddCheckBox(panel, "AutoChangeMouseCursor", Tr("settings_mouse_cursor_protection"));
         return panel;
     }
 
@@ -157,8 +155,9 @@ public partial class SettingsWindow
         panel.Children.Add(LabeledControl(Tr("settings_speaker"), _speakerCombo));
         _microphoneCombo = BoundAudioDeviceCombo("MicrophoneSource", "MicrophoneSourceName", NAudio.CoreAudioApi.DataFlow.Capture, string.Empty);
         panel.Children.Add(LabeledControl(Tr("settings_microphone"), _microphoneCombo));
-        _automaticAudioDeviceSelectionCheckBox = AddCheckBox(panel, "AutomaticAudioDeviceSelection", Tr("settings_automatic_audio_device"));
+        _automaticAudioDeviceSelectionCheckBox = AddCheckBox(panel, AudioDeviceSelectionService.EnabledConfigKey, Tr("settings_automatic_audio_device"), AudioDeviceSelectionService.DefaultEnabled);
         _speakerPriorityCheckBox = AddCheckBox(panel, "SpeakerPriorityWhenBothVoices", Tr("settings_speaker_priority"));
+        _audioSourceCombo.SelectionChanged += (_, _) => UpdateSpeakerPriorityVisibility();
         UpdateSpeakerPriorityVisibility();
         return panel;
     }
@@ -187,7 +186,7 @@ public partial class SettingsWindow
     {
         if (_speakerPriorityCheckBox is null || _audioSourceCombo is null)
             return;
-        _speakerPriorityCheckBox.IsVisible = string.Equals(_audioSourceCombo.SelectedItem as string, nameof(AudioSourceType.SPEAKER_AND_MICROPHONE), StringComparison.Ordinal);
+        _speakerPriorityCheckBox.IsVisible = string.Equals((_audioSourceCombo.SelectedItem as Option)?.Value, nameof(AudioSourceType.SPEAKER_AND_MICROPHONE), StringComparison.Ordinal);
     }
 
     private void OnAutomaticAudioDeviceSelected(AudioDeviceSelection selection) =>

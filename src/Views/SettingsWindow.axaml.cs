@@ -70,9 +70,10 @@ namespace Melvalin.Avalonia.Views
             // other settings.
             if (newUri != null) _config.SetString("ApiWithUserData", newUri);
             _config.Save();
-            // The saved config is published to AppState before the host and theme are applied from
-            // it.
+            // The saved config is published to AppState (and the runtime settings, whose language
+            // the texts follow) before the host and theme are applied from it.
             AppState.Config = _config;
+            AppState.ReloadRuntimeConfig(true);
             if (newUri != null)
                 ServerUriManager.SetCurrentHost(newUri, true);
             ApplicationThemeService.ApplyFromConfig(_config);

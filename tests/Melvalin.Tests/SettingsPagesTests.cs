@@ -49,6 +49,9 @@ public sealed class SettingsPagesTests
             .SelectMany(block => ((ILogical)block).GetLogicalParent()!.GetLogicalDescendants().OfType<T>()).First();
     }
 
+    private static CheckBox Check(Control page, string text) =>
+        page.GetLogicalDescendants().OfType<CheckBox>().Single(box => Equals(box.Content, text));
+
     private static void Pick(ComboBox combo, string shown) =>
         combo.SelectedItem = combo.Items.Cast<object>().Single(item => item.ToString() == shown);
 
@@ -167,6 +170,109 @@ public sealed class SettingsPagesTests
             Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
             Assert.Equal(20, main.CurrentChatFontSize);
             Assert.Equal(20, main.FindControl<TextBox>("QuestionInputTextBox")!.FontSize);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Ok_AppliesTheNewLanguageToTheOpenMainWindow()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-ok-language@test.dev");
+            var (main, settings) = await OpenAsync(("Language", "ru"));
+            Pick(Field<ComboBox>(Page(settings, "General"), Tr("settings_language")), "en");
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle(500);
+
+            Assert.Equal("Answer mode", main.FindControl<TextBlock>("RequestModeLabel")!.Text);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task GeneralAndAudioRows_WriteTheKeysTheProgramReads()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-keys@test.dev");
+            var (main, settings) = await OpenAsync();
+            Check(Page(settings, "General"), Tr("settings_session_history")).IsChecked = false;
+            Check(Page(settings, "Audio"), Tr("settings_automatic_audio_device")).IsChecked = false;
+            Click(settings.FindControl<Button>("OkButton")!);
+            await Settle();
+
+            var runtime = AppState.ReloadRuntimeConfig(true);
+            Assert.False(runtime.SaveSessionHistory);
+            Assert.False(runtime.AutomaticAudioDeviceSelectionEnabled);
+            // The stealth page (Windows) reads cursor protection under the key the main window reads.
+            foreach (var on in new[] { true, false })
+            {
+                var config = JsonConfigStore.Load();
+                config.SetBool(nameof(StartupVisualSettings.AutoChangeMouseCursor), on);
+                config.Save();
+                Assert.Equal(StartupVisualSettings.Load().AutoChangeMouseCursor, JsonConfigStore.Load().GetAutoChangeStealthMouseCursor());
+            }
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task PageRows_FollowWhatTheUserSets()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-rows@test.dev");
+            var (main, settings) = await OpenAsync(("AudioSourceType", "SPEAKER_AND_MICROPHONE"), ("SttModel", "MULTI_LANG"),
+                ("MULTILANG_MODEL_MODE", "BY_PERIOD"), ("TelePrompterEnabled", false), ("ShowAnswerModelSelectorOnMainForm", true));
+            // The input line stays while the main window's model picker needs it, and a message says why.
+            var inputLine = Check(Page(settings, "General"), Tr("settings_show_question_input"));
+            inputLine.IsChecked = false;
+            (await DialogOfAsync<MessageDialogWindow>(settings)).Close();
+            Assert.True(inputLine.IsChecked);
+
+            // The speaker priority row shows while both sources are recorded.
+            var audio = Page(settings, "Audio");
+            var priority = Check(audio, Tr("settings_speaker_priority"));
+            Assert.True(priority.IsVisible);
+            Pick(Field<ComboBox>(audio, Tr("settings_audio_source")), "SPEAKER");
+            Assert.False(priority.IsVisible);
+
+            // The period box refuses letters as they are typed.
+            var period = Field<TextBox>(Page(settings, "SttModel"), Tr("stt_period_label"));
+            await Settle();
+            period.Text = "";
+            period.Focus();
+            settings.KeyTextInput("5");
+            settings.KeyTextInput("x");
+            Assert.Equal("5", period.Text);
+
+            // Ticking the teleprompter shows its settings at once.
+            var teleprompter = Page(settings, "Teleprompter");
+            var show = teleprompter.GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("show_teleprompter")));
+            Assert.False(show.IsEffectivelyVisible);
+            var enable = Check(teleprompter, Tr("teleprompter_enable"));
+            enable.IsChecked = true;
+            Assert.True(show.IsEffectivelyVisible);
+            enable.IsChecked = false;
             main.Close();
         }
         finally
