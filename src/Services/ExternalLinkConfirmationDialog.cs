@@ -19,7 +19,7 @@ namespace Melvalin.Avalonia.Services
     /// </summary>
     internal static class ExternalLinkConfirmationDialog
     {
-        public static async Task<bool> ConfirmOpenAsync(Window? owner)
+        public static async Task<bool> ConfirmOpenAsync(Window? owner, string? message = null)
         {
             // This is captured by the handlers. Without an owner it is the only carrier of the
             // answer.
@@ -74,7 +74,7 @@ namespace Melvalin.Avalonia.Services
                 {
                     new TextBlock
                     {
-                        Text = T("Ссылка на статистику будет открыта в браузере."),
+                        Text = message ?? T("Ссылка на статистику будет открыта в браузере."),
                         TextWrapping = TextWrapping.Wrap,
                         Foreground = ApplicationThemeService.CreateBrush(palette.Foreground, "#000000")
                     },

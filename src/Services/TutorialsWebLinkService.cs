@@ -9,7 +9,7 @@ internal static class TutorialsWebLinkService
 {
     public static async Task OpenAsync(SettingsWindow owner, MainWindow? mainWindow)
     {
-        if (!await ExternalLinkConfirmationDialog.ConfirmOpenAsync(owner))
+        if (!await ExternalLinkConfirmationDialog.ConfirmOpenAsync(owner, ChatWindow.Localization.TranslationManager.GetUiTranslation("tutorials_open_browser_message")))
         {
             return;
         }
