@@ -46,6 +46,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
         layout.Children.Add(header);
         layout.Children.Add(_list);
         Content = layout;
+        TranslationManager.ApplyTranslations(this);
 
         // Resizing changes what a protected mirror of the main window must show.
         Resized += (_, _) =>

@@ -410,6 +410,7 @@ public partial class SettingsWindow : ProtectedWindow {
                 effortCombo,
                 actions));
 
+        ChatWindow.Localization.TranslationManager.ApplyTranslations(window);
         await window.ShowDialog(this);
     }
 

@@ -35,6 +35,7 @@ public partial class SettingsWindow
         _telegramApiClient = new TelegramApiClient();
         ApplicationThemeService.ApplyFromConfig(_config);
         BuildLayout();
+        TranslationManager.ApplyTranslations(this);
         SettingsLayoutGrid = this.FindControl<Grid>("SettingsLayoutGrid")!;
         NavPanel = this.FindControl<StackPanel>("NavPanel")!;
         SettingsContentGrid = this.FindControl<Grid>("SettingsContentGrid")!;
@@ -116,7 +117,15 @@ public partial class SettingsWindow
 
     private static bool CheckBoxValue(CheckBox checkBox) => checkBox.IsChecked == true;
 
-    private Control? CreatePanel(string tag) => _panelFactories.TryGetValue(tag, out var factory) ? factory() : null;
+    // A page is translated as it is built, as the windows are.
+    private Control? CreatePanel(string tag)
+    {
+        if (!_panelFactories.TryGetValue(tag, out var factory))
+            return null;
+        var panel = factory();
+        TranslationManager.ApplyTranslations(panel);
+        return panel;
+    }
 
     private Control ColorHeader() => SectionTitle(Tr("appearance_colors"), 14);
 
@@ -252,6 +261,7 @@ public partial class SettingsWindow
         };
         ok.Click += (_, _) => dialog.Close(input.Text?.Trim());
         cancel.Click += (_, _) => dialog.Close(null);
+        TranslationManager.ApplyTranslations(dialog);
         var text = await dialog.ShowDialog<string?>(this);
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }

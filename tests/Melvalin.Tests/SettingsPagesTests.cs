@@ -316,6 +316,32 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task EnglishUi_SettingsAndTheAiModelHotkeysDialogShowNoRussianOrKeys()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-english@test.dev");
+            var (main, settings) = await OpenAsync(("Language", "en"));
+            static void AssertTranslated(Window window) =>
+                Assert.DoesNotMatch(@"[\u0400-\u04FF]|\{[a-z_]+\}", window.Title + " " + TextOf(window));
+
+            Page(settings, "Balance");
+            await Settle();
+            AssertTranslated(settings);
+            Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("ui_ai_model_hotkeys"))));
+            await Settle(800);
+            AssertTranslated(settings.OwnedWindows.Single(window => window.IsVisible));
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Cancel_LosesTheChangedPagesButKeepsWhatThePagesSaveAtOnce()
     {
         var restore = TestUi.KeepConfig();
