@@ -283,6 +283,9 @@ public partial class SettingsWindow
     /// </summary>
     private async Task ConnectOrDisconnectTelegramAsync()
     {
+        // Connect needs a name; only Disconnect (the linked name, locked in the box) unlinks.
+        if (string.IsNullOrWhiteSpace(_telegramInputBox?.Text))
+            return;
         _telegramConnectButton.IsEnabled = false;
         try
         {

@@ -240,7 +240,8 @@ public sealed class SettingsPagesTests
         try
         {
             await using var backend = await Backend.StartAsync();
-            await SignUpAsync("settings-rows@test.dev");
+            var userId = await SignUpAsync("settings-rows@test.dev");
+            await new TelegramApiClient().SetTelegramAsync(userId, "@kept");
             var (main, settings) = await OpenAsync(("AudioSourceType", "SPEAKER_AND_MICROPHONE"), ("SttModel", "MULTI_LANG"),
                 ("MULTILANG_MODEL_MODE", "BY_PERIOD"), ("TelePrompterEnabled", false), ("ShowAnswerModelSelectorOnMainForm", true));
             // The input line stays while the main window's model picker needs it, and a message says why.
@@ -273,6 +274,17 @@ public sealed class SettingsPagesTests
             enable.IsChecked = true;
             Assert.True(show.IsEffectivelyVisible);
             enable.IsChecked = false;
+
+            // Connect with the name box emptied neither unlinks the linked name nor locks the button.
+            var telegram = Page(settings, "Telegram");
+            await Settle();
+            var nickname = Field<TextBox>(telegram, Tr("telegram_label"));
+            nickname.Text = "";
+            var connect = ((ILogical)nickname).GetLogicalParent()!.GetLogicalChildren().OfType<Button>().Single();
+            Click(connect);
+            await Settle();
+            Assert.Equal("@kept", (await new TelegramApiClient().GetTelegramAsync(userId)).Telegram);
+            Assert.True(connect.IsEnabled);
             main.Close();
         }
         finally
