@@ -136,8 +136,14 @@ public sealed class RecordingLibraryTests
         var paused = player.Progress.Position;
         await Task.Delay(700);
         Assert.Equal(paused, player.Progress.Position);
+        // Right while paused shows the frame five seconds on and stays paused.
+        var pausedFrame = Pixels();
+        library.KeyPressQwerty(PhysicalKey.ArrowRight, RawInputModifiers.None);
+        await UntilAsync(() => player.Progress.Position >= paused + TimeSpan.FromSeconds(4.9) && !Pixels().SequenceEqual(pausedFrame));
+        Assert.Equal(RecordingVideoPlaybackState.Paused, player.State);
+        var seeked = player.Progress.Position;
         library.KeyPressQwerty(PhysicalKey.Space, RawInputModifiers.None);
-        await UntilAsync(() => player.Progress.Position > paused);
+        await UntilAsync(() => player.Progress.Position > seeked);
 
         // Open folder hands the folder to the desktop's opener.
         var (bin, opened) = TestUi.RecordingOpener();
