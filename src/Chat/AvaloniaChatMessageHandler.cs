@@ -208,9 +208,10 @@ internal sealed class AvaloniaChatMessageHandler
                 AppState.TeleprompterInProgress = true;
             }
 
-            // Assistant text is never stored in this history here; non-assistant messages get
-            // their history index in Tag, and -1 means not stored. Tag is later used for history
-            // updates, deletion, question lookup and context-separator placement.
+            // Assistant text is not stored in this history here (AnswerProcessor adds the answer
+            // once it ends); non-assistant messages get their history index in Tag, and -1 means
+            // not stored. Tag is later used for history updates, deletion, question lookup and
+            // context-separator placement.
             int historyIndex = -1;
             if (chatRole != ChatRole.ASSISTANT && saveInHistory)
             {

@@ -358,6 +358,12 @@ internal sealed partial class AnswerProcessor : IDisposable
                 FlushPending(state);
                 _chatMessageHandler.ScrollToEnd();
             }).ConfigureAwait(false);
+            // The answer as it ended is kept in the chat history (its bubbles are not), so the saved
+            // session and the next request's context hold it; a rejected (NOQ) answer is not.
+            if (!automaticResponseRejected && finalFullText.Length > 0)
+            {
+                _chatMessageHandler.AddMessageToHistoryOnly(finalFullText.ToString(), ChatRole.ASSISTANT);
+            }
             await _sessionHistoryPersistenceService.SaveQuestionContextAsync(chatHistory, question, finalFullText.ToString()).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

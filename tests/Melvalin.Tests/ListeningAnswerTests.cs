@@ -86,6 +86,23 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task TypedQuestion_ItsAnswerIsKeptInTheSavedSession()
+    {
+        await using var backend = await Backend.StartAsync();
+        await Backend.SignUpAsync("kept@test.dev");
+        var restore = TestUi.KeepConfig();
+        var window = OpenMainWindow();
+        window.FindControl<TextBox>("QuestionInputTextBox")!.Text = "What is a spinlock?";
+        Click(window.FindControl<Button>("PrimaryActionButton")!);
+        await WaitForAsync(() => Chat(window).Contains(AnswerMark) && !AppState.AnswerProcessor!.IsProcessing, 200);
+
+        var saved = (await SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles())).Sessions.SelectMany(s => s.Session.Entries);
+        Assert.Contains(saved, entry => entry.Speaker == SessionHistorySpeaker.Ai && entry.Text!.Contains("What is a spinlock?"));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
     public async Task RecognizeNow_OnTheMultiLanguageModelEndsThePhraseAndAnswersIt()
     {
         await using var backend = await Backend.StartAsync();
