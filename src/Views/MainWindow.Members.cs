@@ -189,6 +189,7 @@ public partial class MainWindow
         var config = AppState.RuntimeConfig ?? AppState.ReloadRuntimeConfig(true);
         config.SetAnswerModes(recognizeMode, advisorMode);
         _templateProvider?.UpdateConfig(config);
+        _chatMessageHandler?.UpdateConfig(config);
         UpdateRequestModeButtons(recognizeMode == RecognizeMode.AUTO, advisorMode == AdvisorMode.AUTO);
     }
 

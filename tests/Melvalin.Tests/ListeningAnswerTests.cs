@@ -103,6 +103,28 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task AnswerModePopup_SwitchedAfterASessionStartReachesTheChat()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "modes@test.dev");
+        var restore = TestUi.KeepConfig();
+        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)));
+        var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
+            .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        // A session start reads the settings anew, as RecognizeService.StartAsync does.
+        AppState.ReloadRuntimeConfig(true);
+        Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
+        Assert.Equal(RecognizeMode.MANUAL, AppState.RuntimeConfig!.RecognizeMode);
+
+        chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
+        await WaitForAsync(() => Chat(window).Contains("deadlock"), 50);
+        await Task.Delay(1500);
+        Assert.DoesNotContain(AnswerMark, Chat(window));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
     public async Task RecognizeNow_OnTheMultiLanguageModelEndsThePhraseAndAnswersIt()
     {
         await using var backend = await Backend.StartAsync();
