@@ -114,7 +114,10 @@ public sealed class SttConnection(WebSocket ws, string userId, int silenceMs, st
 
     public async Task SendResultsAsync(IEnumerable<(bool Final, string Text, string? Source)> results)
     {
-        foreach (var (final, text, source) in results)
+        // The client drops a raw connection's result that starts with the last phrase of its
+        // source (FinalDuplicateFilter), which a growing partial would always be: a raw
+        // connection gets each phrase once, when it ends.
+        foreach (var (final, text, source) in results.Where(r => r.Final || sourcePcm))
         {
             var msg = new JsonObject { ["type"] = final ? "FINAL_REFINEMENT" : "PARTIAL", ["alternatives"] = new JsonArray(text) };
             if (source is not null) msg["source"] = source;

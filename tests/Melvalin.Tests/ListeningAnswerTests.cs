@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -122,6 +123,41 @@ public sealed class ListeningAnswerTests
         Assert.DoesNotContain(AnswerMark, Chat(window));
         window.Close();
         restore();
+    }
+
+    [AvaloniaFact]
+    public async Task OneSourceSession_ShowsEachFinishedPhraseWhole()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "onesource@test.dev");
+        // Each device says one phrase of two stretches of sound: 0.4 s, a 0.3 s pause, 0.4 s.
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        foreach (var name in new[] { "speaker-1.wav", "mic-1.wav" })
+        {
+            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
+            for (var n = 0; n < 16000 * 3; n++)
+                writer.WriteSample(n < 6400 || n >= 11200 && n < 17600 ? (float)(8000 * Math.Sin(n * 0.2) / 32768) : 0f);
+        }
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            foreach (var source in new[] { AudioSourceType.SPEAKER, AudioSourceType.MICROPHONE })
+            {
+                var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", source.ToString()));
+                Click(window.FindControl<Button>("ToggleStartButton")!);
+                await WaitForAsync(() => Regex.IsMatch(Chat(window), @"sound-\d+ms sound-\d+ms"), 100);
+                Assert.Matches(@"sound-\d+ms sound-\d+ms", Chat(window));
+                Click(window.FindControl<Button>("ToggleStartButton")!);
+                await WaitForAsync(() => !AppState.SessionInProgress, 100);
+                window.Close();
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
     }
 
     [AvaloniaFact]

@@ -243,11 +243,9 @@ public sealed class ServerStubTests : IAsyncLifetime
         }
         await b.SendAsync(Pcm((1000, false)), WebSocketMessageType.Binary, true, default);
         await a.SendAsync(Pcm((300, true), (200, false), (500, true), (900, false)), WebSocketMessageType.Binary, true, default);
-        string msg;
-        var partials = 0;
-        while (!(msg = await Receive(a)).Contains("FINAL_REFINEMENT"))
-            partials += msg.Contains("PARTIAL") ? 1 : 0;
-        Assert.True(partials > 0);
+        // A raw connection gets the phrase once, when it ends.
+        var msg = await Receive(a);
+        Assert.Contains("FINAL_REFINEMENT", msg);
         Assert.Equal("sound-300ms sound-500ms", (string)JsonNode.Parse(msg)!["alternatives"]![0]!);
 
         await b.SendAsync(Encoding.UTF8.GetBytes("{\"requestType\":\"FINISH_MANUAL_RECOGNIZE\",\"payload\":\"\"}"), WebSocketMessageType.Text, true, default);
