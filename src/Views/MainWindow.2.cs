@@ -80,7 +80,12 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
     private void HandleQuestionAsked(AskedQuestion question)
     {
-        UiSafe.Do(this, () => _askedQuestionsWindow?.AddQuestion(question));
+        UiSafe.Do(this, () =>
+        {
+            _askedQuestionsWindow?.AddQuestion(question);
+            AppState.AskedQuestionsCount++;
+            ShotLabelText.Text = UiText.AskedQuestionsSummary(_currentLanguage, AppState.AskedQuestionsCount);
+        });
     }
 
     private void ApplyAskedQuestionsWindowAppearance()
@@ -161,6 +166,8 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     private void ClearAskedQuestions()
     {
         _askedQuestionsWindow?.ClearQuestions();
+        AppState.AskedQuestionsCount = 0;
+        UiSafe.Do(ShotLabelText, () => ShotLabelText.Text = UiText.AskedQuestionsSummary(_currentLanguage, AppState.AskedQuestionsCount));
     }
 
     private void DisposeAskedQuestionsWindow()

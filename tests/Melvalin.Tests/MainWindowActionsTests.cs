@@ -96,6 +96,34 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public async Task QuestionsCount_CountsTheAskedQuestionsAndClearingTheChatResetsIt()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "count@test.dev");
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            var label = window.FindControl<TextBlock>("ShotLabelText")!;
+            // The count is the process's (AppState): an earlier test's questions are cleared first.
+            Click(window.FindControl<Button>("ClearChatButton")!);
+            for (var asked = 1; asked <= 2; asked++)
+            {
+                window.FindControl<TextBox>("QuestionInputTextBox")!.Text = $"What is lock number {asked}?";
+                Click(window.FindControl<Button>("PrimaryActionButton")!);
+                await UntilAsync(() => label.Text!.EndsWith($" {asked}") && !AppState.AnswerProcessor!.IsProcessing);
+            }
+
+            Click(window.FindControl<Button>("ClearChatButton")!);
+            Assert.EndsWith(" 0", label.Text);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public void WindowButtons_RestoreFillsTheWorkingAreaAndBackCloseClosesAndTopmostFollowsItsSetting()
     {
         var (window, restore) = Open(config => config.SetBool("IsTopMost", false));
