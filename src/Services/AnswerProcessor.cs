@@ -176,6 +176,15 @@ internal sealed partial class AnswerProcessor : IDisposable
         bool automaticRequest = false,
         int currentQuestionIndex = -1)
     {
+        // An answer asked for while multishot shots wait ends the mode and sends them with it, as a
+        // screenshot request.
+        var (hasShotBatch, shotBatchReviewCode) = AppState.ScreenShotService?.CompleteMultiShotModeForExternalRequest() ?? (false, false);
+        if (hasShotBatch)
+        {
+            screenShot = true;
+            reviewCode = shotBatchReviewCode;
+        }
+
         // Retries skip the concurrency limit and the active count, so a retry can run even when
         // both slots are taken and never changes IsProcessing.
         bool isNormalRequest = !retryQuestion;

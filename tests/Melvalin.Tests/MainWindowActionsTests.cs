@@ -124,6 +124,42 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public async Task Multishot_GetAnswerSendsTheQueuedShotsAsOneScreenshotRequest()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "batch@test.dev");
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            await window.LoadAccountStatusAsync();
+            var screenshot = window.FindControl<Button>("ScreenshotButton")!;
+            var point = screenshot.TranslatePoint(new Point(4, 4), window)!.Value;
+            window.MouseDown(point, MouseButton.Right);
+            window.MouseUp(point, MouseButton.Right);
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"), 50);
+            // Screen capture is Windows-only: the captured image is put in the queue as the capture does.
+            var service = AppState.ScreenShotService!;
+            var itemType = typeof(ScreenShotService).GetNestedType("PendingShotItem", System.Reflection.BindingFlags.NonPublic)!;
+            var item = Activator.CreateInstance(itemType)!;
+            itemType.GetProperty("ImageBytes")!.SetValue(item, Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            ((System.Collections.IList)typeof(ScreenShotService).GetField("_pendingShots", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .GetValue(service)!).Add(item);
+            Assert.True(service.HasPendingMultiShotRequest);
+
+            Click(window.FindControl<Button>("PrimaryActionButton")!);
+            await WaitForAsync(() => Chat(window).Contains("Screenshots:"), 100);
+            Assert.Contains("Screenshots: 1 image(s)", Chat(window));
+            Assert.False(service.IsMultiShotModeEnabled);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public void WindowButtons_RestoreFillsTheWorkingAreaAndBackCloseClosesAndTopmostFollowsItsSetting()
     {
         var (window, restore) = Open(config => config.SetBool("IsTopMost", false));
