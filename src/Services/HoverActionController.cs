@@ -43,6 +43,7 @@ internal sealed partial class HoverActionController
     private ButtonLayoutState? _countdownOriginalLayout;
     private HoverCountdownOverlay? _countdownOverlay;
     private DateTime _countdownStartedAt;
+    private Point? _disabledRestPoint;
 
     public HoverActionController(Window owner, Func<bool> isSessionInProgress)
     {
@@ -231,17 +232,27 @@ internal sealed partial class HoverActionController
 
     private void ButtonOnPointerEntered(object? sender, PointerEventArgs e)
     {
-        if (sender is Button button)
+        // The entry that Avalonia raises at the point where it took the pointer off a disabled
+        // button, once the button is enabled again, is the same rest and starts no new hover.
+        var sameRest = e.GetPosition(_owner) == _disabledRestPoint;
+        _disabledRestPoint = null;
+        if (sender is Button button && !sameRest)
         {
             _currentHoverStartedByVirtualCursor = false;
             BeginHover(button);
         }
     }
 
+    /// <summary>
+    /// Avalonia also raises this when it disables the hovered button under a resting pointer (a
+    /// shot disables the shot buttons while it runs); that point is kept so the entry it raises
+    /// when the button is enabled again gives no second click.
+    /// </summary>
     private void ButtonOnPointerExited(object? sender, PointerEventArgs e)
     {
         if (sender is Button button && ReferenceEquals(_currentButton, button))
         {
+            _disabledRestPoint = button.IsEnabled ? null : e.GetPosition(_owner);
             EndCurrentHover();
         }
     }

@@ -195,7 +195,7 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
-    public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnlyWhenItIsOn()
+    public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnceOnlyWhenItIsOn()
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithShotsAsync(backend, "hover@test.dev");
@@ -209,7 +209,9 @@ public sealed class MainWindowActionsTests
                 var paste = window.FindControl<Button>("PasteFromClipboardButton")!;
                 window.MouseMove(paste.TranslatePoint(new Point(paste.Bounds.Width / 2, paste.Bounds.Height / 2), window)!.Value);
                 await WaitForAsync(() => Chat(window).Contains("Text of the shot"), 30);
-                Assert.Equal(enabled, Chat(window).Contains("Text of the shot"));
+                // The shot disables the button and enables it again under the resting pointer: still one shot.
+                await WaitForAsync(() => { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); return false; }, enabled ? 45 : 0);
+                Assert.Equal(enabled ? 1 : 0, System.Text.RegularExpressions.Regex.Count(Chat(window), "Text of the shot"));
             }
             finally
             {
