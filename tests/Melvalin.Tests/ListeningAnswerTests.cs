@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -126,7 +125,7 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
-    public async Task OneSourceSession_ShowsEachFinishedPhraseWhole()
+    public async Task OneSourceSession_KeepsEachFinishedPhraseWhole()
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "onesource@test.dev");
@@ -145,9 +144,13 @@ public sealed class ListeningAnswerTests
             foreach (var source in new[] { AudioSourceType.SPEAKER, AudioSourceType.MICROPHONE })
             {
                 var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", source.ToString()));
+                var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
+                    .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+                List<ChatHistoryMessage> Phrases() => chat.GetLastChatHistory(20).Where(message => message.Role.IsUserSide()).ToList();
                 Click(window.FindControl<Button>("ToggleStartButton")!);
-                await WaitForAsync(() => Regex.IsMatch(Chat(window), @"sound-\d+ms sound-\d+ms"), 100);
-                Assert.Matches(@"sound-\d+ms sound-\d+ms", Chat(window));
+                await WaitForAsync(() => Phrases().Any(phrase => phrase.Content.Split(' ').Length == 2), 100);
+                // The phrase is kept once, with both of its words.
+                Assert.Equal(2, Assert.Single(Phrases()).Content.Split(' ').Length);
                 Click(window.FindControl<Button>("ToggleStartButton")!);
                 await WaitForAsync(() => !AppState.SessionInProgress, 100);
                 window.Close();
