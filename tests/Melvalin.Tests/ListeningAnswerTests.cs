@@ -152,7 +152,8 @@ public sealed class ListeningAnswerTests
                 // The phrase is kept once, with both of its words.
                 Assert.Equal(2, Assert.Single(Phrases()).Content.Split(' ').Length);
                 Click(window.FindControl<Button>("ToggleStartButton")!);
-                await WaitForAsync(() => !AppState.SessionInProgress, 100);
+                // The stop goes on after SessionInProgress drops (recognizer, saved session): its end is waited for.
+                await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
                 window.Close();
             }
         }
