@@ -176,6 +176,15 @@ internal sealed partial class AnswerProcessor : IDisposable
         bool automaticRequest = false,
         int currentQuestionIndex = -1)
     {
+        // An answer asked for while multishot shots wait ends the mode and sends them with it, as a
+        // screenshot request.
+        var (hasShotBatch, shotBatchReviewCode) = AppState.ScreenShotService?.CompleteMultiShotModeForExternalRequest() ?? (false, false);
+        if (hasShotBatch)
+        {
+            screenShot = true;
+            reviewCode = shotBatchReviewCode;
+        }
+
         // Retries skip the concurrency limit and the active count, so a retry can run even when
         // both slots are taken and never changes IsProcessing.
         bool isNormalRequest = !retryQuestion;
@@ -358,6 +367,12 @@ internal sealed partial class AnswerProcessor : IDisposable
                 FlushPending(state);
                 _chatMessageHandler.ScrollToEnd();
             }).ConfigureAwait(false);
+            // The answer as it ended is kept in the chat history (its bubbles are not), so the saved
+            // session and the next request's context hold it; a rejected (NOQ) answer is not.
+            if (!automaticResponseRejected && finalFullText.Length > 0)
+            {
+                _chatMessageHandler.AddMessageToHistoryOnly(finalFullText.ToString(), ChatRole.ASSISTANT);
+            }
             await _sessionHistoryPersistenceService.SaveQuestionContextAsync(chatHistory, question, finalFullText.ToString()).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

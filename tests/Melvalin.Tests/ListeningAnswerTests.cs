@@ -102,8 +102,87 @@ public sealed class ListeningAnswerTests
             // The phrase's words, heard by the recognizer, are the question the answer restates.
             Assert.True(Chat(window).Contains("why do you want"), Chat(window));
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress, 100);
+            await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
             window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TypedQuestion_ItsAnswerIsKeptInTheSavedSession()
+    {
+        await using var backend = await Backend.StartAsync();
+        await Backend.SignUpAsync("kept@test.dev");
+        var restore = TestUi.KeepConfig();
+        var window = OpenMainWindow();
+        window.FindControl<TextBox>("QuestionInputTextBox")!.Text = "What is a spinlock?";
+        Click(window.FindControl<Button>("PrimaryActionButton")!);
+        await WaitForAsync(() => Chat(window).Contains(AnswerMark) && !AppState.AnswerProcessor!.IsProcessing, 200);
+
+        var saved = (await SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles())).Sessions.SelectMany(s => s.Session.Entries);
+        Assert.Contains(saved, entry => entry.Speaker == SessionHistorySpeaker.Ai && entry.Text!.Contains("What is a spinlock?"));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task AnswerModePopup_SwitchedAfterASessionStartReachesTheChat()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "modes@test.dev");
+        var restore = TestUi.KeepConfig();
+        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)));
+        var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
+            .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        // A session start reads the settings anew, as RecognizeService.StartAsync does.
+        AppState.ReloadRuntimeConfig(true);
+        Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
+        Assert.Equal(RecognizeMode.MANUAL, AppState.RuntimeConfig!.RecognizeMode);
+
+        chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
+        await WaitForAsync(() => Chat(window).Contains("deadlock"), 50);
+        await Task.Delay(1500);
+        Assert.DoesNotContain(AnswerMark, Chat(window));
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
+    public async Task OneSourceSession_KeepsEachFinishedPhraseWhole()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "onesource@test.dev");
+        // Each device says one phrase of two stretches of sound: 0.4 s, a 0.3 s pause, 0.4 s.
+        var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
+        foreach (var name in new[] { "speaker-1.wav", "mic-1.wav" })
+        {
+            using var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1));
+            for (var n = 0; n < 16000 * 3; n++)
+                writer.WriteSample(n < 6400 || n >= 11200 && n < 17600 ? (float)(8000 * Math.Sin(n * 0.2) / 32768) : 0f);
+        }
+        Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            foreach (var source in new[] { AudioSourceType.SPEAKER, AudioSourceType.MICROPHONE })
+            {
+                var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", source.ToString()));
+                var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
+                    .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+                List<ChatHistoryMessage> Phrases() => chat.GetLastChatHistory(20).Where(message => message.Role.IsUserSide()).ToList();
+                Click(window.FindControl<Button>("ToggleStartButton")!);
+                await WaitForAsync(() => Phrases().Any(phrase => phrase.Content.Split(' ').Length == 2), 100);
+                // The phrase is kept once, with both of its words.
+                Assert.Equal(2, Assert.Single(Phrases()).Content.Split(' ').Length);
+                Click(window.FindControl<Button>("ToggleStartButton")!);
+                // The stop goes on after SessionInProgress drops (recognizer, saved session): its end is waited for.
+                await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
+                window.Close();
+            }
         }
         finally
         {

@@ -96,6 +96,70 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public async Task QuestionsCount_CountsTheAskedQuestionsAndClearingTheChatResetsIt()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "count@test.dev");
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            var label = window.FindControl<TextBlock>("ShotLabelText")!;
+            // The count is the process's (AppState): an earlier test's questions are cleared first.
+            Click(window.FindControl<Button>("ClearChatButton")!);
+            for (var asked = 1; asked <= 2; asked++)
+            {
+                window.FindControl<TextBox>("QuestionInputTextBox")!.Text = $"What is lock number {asked}?";
+                Click(window.FindControl<Button>("PrimaryActionButton")!);
+                await UntilAsync(() => label.Text!.EndsWith($" {asked}") && !AppState.AnswerProcessor!.IsProcessing);
+            }
+
+            Click(window.FindControl<Button>("ClearChatButton")!);
+            Assert.EndsWith(" 0", label.Text);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Multishot_GetAnswerSendsTheQueuedShotsAsOneScreenshotRequest()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithShotsAsync(backend, "batch@test.dev");
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            await window.LoadAccountStatusAsync();
+            var screenshot = window.FindControl<Button>("ScreenshotButton")!;
+            var point = screenshot.TranslatePoint(new Point(4, 4), window)!.Value;
+            window.MouseDown(point, MouseButton.Right);
+            window.MouseUp(point, MouseButton.Right);
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"), 50);
+            // Screen capture is Windows-only: the captured image is put in the queue as the capture does.
+            var service = AppState.ScreenShotService!;
+            var itemType = typeof(ScreenShotService).GetNestedType("PendingShotItem", System.Reflection.BindingFlags.NonPublic)!;
+            var item = Activator.CreateInstance(itemType)!;
+            itemType.GetProperty("ImageBytes")!.SetValue(item, Convert.FromBase64String(
+                "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNkYPhfDwAChwGA60e6kgAAAABJRU5ErkJggg=="));
+            ((System.Collections.IList)typeof(ScreenShotService).GetField("_pendingShots", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .GetValue(service)!).Add(item);
+            Assert.True(service.HasPendingMultiShotRequest);
+
+            Click(window.FindControl<Button>("PrimaryActionButton")!);
+            await WaitForAsync(() => Chat(window).Contains("Screenshots:"), 100);
+            Assert.Contains("Screenshots: 1 image(s)", Chat(window));
+            Assert.False(service.IsMultiShotModeEnabled);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public void WindowButtons_RestoreFillsTheWorkingAreaAndBackCloseClosesAndTopmostFollowsItsSetting()
     {
         var (window, restore) = Open(config => config.SetBool("IsTopMost", false));
@@ -131,7 +195,7 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
-    public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnlyWhenItIsOn()
+    public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnceOnlyWhenItIsOn()
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithShotsAsync(backend, "hover@test.dev");
@@ -145,7 +209,9 @@ public sealed class MainWindowActionsTests
                 var paste = window.FindControl<Button>("PasteFromClipboardButton")!;
                 window.MouseMove(paste.TranslatePoint(new Point(paste.Bounds.Width / 2, paste.Bounds.Height / 2), window)!.Value);
                 await WaitForAsync(() => Chat(window).Contains("Text of the shot"), 30);
-                Assert.Equal(enabled, Chat(window).Contains("Text of the shot"));
+                // The shot disables the button and enables it again under the resting pointer: still one shot.
+                await WaitForAsync(() => { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); return false; }, enabled ? 45 : 0);
+                Assert.Equal(enabled ? 1 : 0, System.Text.RegularExpressions.Regex.Count(Chat(window), "Text of the shot"));
             }
             finally
             {
