@@ -113,6 +113,34 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task TemplateTranslatingRecognizedText_ShowsEachPhrasesTranslationInTheChat()
+    {
+        await using var backend = await Backend.StartAsync();
+        await Backend.SignUpAsync("translate@test.dev");
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            var config = JsonConfigStore.Load();
+            config.SetList("Templates", new[] { new TemplateModel { Name = "Interview", RecognizedPhrasesTranslationLanguage = "Русский" } });
+            config.Save();
+            var window = OpenMainWindow(("SelectedAssistantTemplateIndex", "0"), ("RecognizeMode", nameof(RecognizeMode.MANUAL)));
+            var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
+                .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+
+            // A phrase that comes without the recognizer's own translation (no segment id) is translated by the backend.
+            chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
+            await WaitForAsync(() => Chat(window).Contains("(Русский) What is a mutex?"), 100);
+            Assert.True(Chat(window).Contains("(Русский) What is a mutex?"), Chat(window));
+            window.Close();
+        }
+        finally
+        {
+            // The unsynchronized template would be refused by the answers of later tests.
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task TypedQuestion_ItsAnswerIsKeptInTheSavedSession()
     {
         await using var backend = await Backend.StartAsync();
