@@ -1,11 +1,13 @@
+using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 
 namespace Melvalin.Avalonia.Services;
 
 /// <summary>
-/// Only existing .txt files go into the zip. Other paths are skipped, and each entry is named by
-/// file name alone.
+/// Existing .txt files go into the zip, each entry named by file name alone; the .json sessions
+/// that the program saves go in as text of the same form, one entry per day. Other paths are
+/// skipped.
 /// </summary>
 internal static class SessionHistoryArchiveBuilder
 {
@@ -48,6 +50,16 @@ internal static class SessionHistoryArchiveBuilder
                     leaveOpen: true);
                 await writer.WriteAsync(safeContent.AsMemory(), cancellationToken).ConfigureAwait(false);
                 await writer.FlushAsync(cancellationToken).ConfigureAwait(false);
+            }
+
+            var saved = await SessionHistoryReader.ReadAsync(
+                filePaths.Where(path => string.Equals(Path.GetExtension(path), ".json", StringComparison.OrdinalIgnoreCase)),
+                cancellationToken).ConfigureAwait(false);
+            foreach (var day in saved.Days)
+            {
+                var entry = zip.CreateEntry(day.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".txt", CompressionLevel.Fastest);
+                await using var writer = new StreamWriter(entry.Open(), new UTF8Encoding(false));
+                await writer.WriteAsync(SessionHistoryStatisticsTextBuilder.Build(day).AsMemory(), cancellationToken).ConfigureAwait(false);
             }
         }
 

@@ -56,7 +56,13 @@ namespace Melvalin.Avalonia.Services
 
         public static IEnumerable<string> FindSessionFiles(string? directory = null)
         {
-            var sessionDirectory = directory ?? Path.Combine(AppContext.BaseDirectory, "history");
+            // Without a directory: the sessions the program saves and the older text files it still reads.
+            if (directory is null)
+            {
+                return LocalSessionHistoryStore.FindFiles();
+            }
+
+            var sessionDirectory = directory;
             if (!Directory.Exists(sessionDirectory))
             {
                 return Array.Empty<string>();

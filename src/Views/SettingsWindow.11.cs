@@ -349,9 +349,13 @@ public partial class SettingsWindow : ProtectedWindow
         {
             await OpenSessionHistoryAsync();
         };
+        var sendButton = new Button { Width = 160, Height = 26, HorizontalAlignment = HorizontalAlignment.Left };
+        UiSafe.Do(sendButton, () => sendButton.Content = T("Отправить историю"));
+        sendButton.Click += async (_, _) => await SendSessionHistoryAsync();
         panel.Children.Add(Frame(
             SectionTitle("История"),
-            historyButton));
+            historyButton,
+            sendButton));
         return panel;
     }
 

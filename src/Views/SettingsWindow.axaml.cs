@@ -109,7 +109,7 @@ namespace Melvalin.Avalonia.Views
                 AddNavButton("Knowledge", "📖", "nav_knowledge");
             if (OperatingSystem.IsWindows())
                 AddNavButton("Stealth", "◉", "nav_stealth");
-            AddNavButton("ShareSessions", "💬", "nav_sessions", onClick: OpenSessionHistoryAsync);
+            AddNavButton("ShareSessions", "💬", "nav_sessions");
 
             string lastActiveUser = _config.GetString("LastLoginEmail", string.Empty);
             if (!string.IsNullOrWhiteSpace(lastActiveUser))

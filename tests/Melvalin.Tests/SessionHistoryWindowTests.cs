@@ -1,6 +1,8 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
+using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
@@ -60,6 +62,14 @@ public sealed class SessionHistoryWindowTests
         return probe() ?? throw new TimeoutException(typeof(T).Name);
     }
 
+    /// <summary>The button of the given (Russian) text on Settings' sessions page, which the user opens first.</summary>
+    private static Button SessionsPageButton(SettingsWindow settings, string russian)
+    {
+        Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => button.Tag is "ShareSessions"));
+        return ((Control)settings.FindControl<ContentControl>("ContentHost")!.Content!).GetLogicalDescendants().OfType<Button>()
+            .Single(button => Equals(button.Content, TranslationManager.TranslateUiText(russian)));
+    }
+
     /// <summary>Opens the history from Settings, as the user does, and selects the company.</summary>
     private static async Task<SessionHistoryWindow> OpenFromSettingsAsync(string company)
     {
@@ -67,7 +77,7 @@ public sealed class SessionHistoryWindowTests
         using var watch = Window.WindowOpenedEvent.AddClassHandler<SessionHistoryWindow>((window, _) => opened = window);
         var settings = new SettingsWindow();
         settings.Show();
-        Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => button.Tag is "ShareSessions"));
+        Click(SessionsPageButton(settings, "Открыть историю"));
         var history = await WaitForAsync(() => opened);
         history.Closed += (_, _) => settings.Close();
         Click(history.FindControl<StackPanel>("CompaniesPanel")!.Children.OfType<Button>().Single(button => button.Tag as string == company));
@@ -89,6 +99,33 @@ public sealed class SessionHistoryWindowTests
         Assert.Contains("Интервьюер", string.Join(" ", history.FindControl<StackPanel>("HistoryPanel")!
             .GetVisualDescendants().OfType<TextBlock>().Select(block => block.Text)));
         history.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Settings_SendsTheSavedHistoryAndHandsItsPageToTheOpener()
+    {
+        await using var backend = await Backend.StartAsync();
+        SaveSession("Hooli", "What is a closure?");
+        var (bin, opened) = RecordingOpener();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        var settings = new SettingsWindow();
+        settings.Show();
+        try
+        {
+            Click(SessionsPageButton(settings, "Отправить историю"));
+            await UntilAsync(() => File.Exists(opened), 50);
+
+            var page = File.ReadAllText(opened).Trim();
+            Assert.StartsWith(backend.Url + "/sessions/view2?uuid=", page);
+            // The page shows the sent sessions.
+            Assert.Contains("Интервьюер: What is a closure?", await backend.Http.GetStringAsync(page));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            settings.Close();
+        }
     }
 
     [AvaloniaFact]

@@ -409,7 +409,7 @@ public sealed class SettingsPagesTests
                 opened.Clear();
                 Click(entry);
                 await Settle(400);
-                // A page entry shows its own page; the others (history, tutorials, support,
+                // A page entry (the sessions page too) shows its own page; the others (tutorials, support,
                 // personal account) open a window.
                 if (entry.Classes.Contains("selected"))
                     Assert.True(pages.Add(content.Content!), (string)entry.Tag!);
