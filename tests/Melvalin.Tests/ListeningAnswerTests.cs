@@ -40,6 +40,16 @@ public sealed class ListeningAnswerTests
         return window;
     }
 
+    private static AvaloniaChatMessageHandler ChatOf(MainWindow window) => (AvaloniaChatMessageHandler)typeof(MainWindow)
+        .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+
+    /// <summary>Stops the session; the stop goes on after SessionInProgress drops (recognizer, saved session), so its end is waited for.</summary>
+    private static async Task StopSessionAsync(MainWindow window)
+    {
+        Click(window.FindControl<Button>("ToggleStartButton")!);
+        await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
+    }
+
     /// <summary>A WAV folder as the audio devices: the speaker's tone, then silence; a silent microphone.</summary>
     private static void UseAudioDevices(int toneSamples, int totalSamples)
     {
@@ -60,8 +70,7 @@ public sealed class ListeningAnswerTests
         await SignInWithBalanceAsync(backend, "auto@test.dev");
         var restore = TestUi.KeepConfig();
         var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)), ("SttModel", nameof(SttModel.MULTI_LANG_STREAM)), ("ChatDisplayDirection", "FROM_TOP"));
-        var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
-            .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        var chat = ChatOf(window);
 
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
         // The answer streams to its end (its code block comes last) before the remark is heard.
@@ -75,8 +84,7 @@ public sealed class ListeningAnswerTests
         window.Close();
 
         window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)));
-        chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
-            .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        chat = ChatOf(window);
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
         await WaitForAsync(() => Chat(window).Contains("deadlock"), 200);
         await Task.Delay(1500);
@@ -101,8 +109,7 @@ public sealed class ListeningAnswerTests
             await WaitForAsync(() => Chat(window).Contains(AnswerMark), 300);
             // The phrase's words, heard by the recognizer, are the question the answer restates.
             Assert.True(Chat(window).Contains("why do you want"), Chat(window));
-            Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
+            await StopSessionAsync(window);
             window.Close();
         }
         finally
@@ -124,8 +131,7 @@ public sealed class ListeningAnswerTests
             config.SetList("Templates", new[] { new TemplateModel { Name = "Interview", RecognizedPhrasesTranslationLanguage = "Русский" } });
             config.Save();
             var window = OpenMainWindow(("SelectedAssistantTemplateIndex", "0"), ("RecognizeMode", nameof(RecognizeMode.MANUAL)));
-            var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
-                .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+            var chat = ChatOf(window);
 
             // A phrase that comes without the recognizer's own translation (no segment id) is translated by the backend.
             chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a mutex?"] });
@@ -164,8 +170,7 @@ public sealed class ListeningAnswerTests
         await SignInWithBalanceAsync(backend, "modes@test.dev");
         var restore = TestUi.KeepConfig();
         var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)));
-        var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
-            .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+        var chat = ChatOf(window);
         // A session start reads the settings anew, as RecognizeService.StartAsync does.
         AppState.ReloadRuntimeConfig(true);
         Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
@@ -199,16 +204,13 @@ public sealed class ListeningAnswerTests
             foreach (var source in new[] { AudioSourceType.SPEAKER, AudioSourceType.MICROPHONE })
             {
                 var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", source.ToString()));
-                var chat = (AvaloniaChatMessageHandler)typeof(MainWindow)
-                    .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
+                var chat = ChatOf(window);
                 List<ChatHistoryMessage> Phrases() => chat.GetLastChatHistory(20).Where(message => message.Role.IsUserSide()).ToList();
                 Click(window.FindControl<Button>("ToggleStartButton")!);
                 await WaitForAsync(() => Phrases().Any(phrase => phrase.Content.Split(' ').Length == 2), 100);
                 // The phrase is kept once, with both of its words.
                 Assert.Equal(2, Assert.Single(Phrases()).Content.Split(' ').Length);
-                Click(window.FindControl<Button>("ToggleStartButton")!);
-                // The stop goes on after SessionInProgress drops (recognizer, saved session): its end is waited for.
-                await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
+                await StopSessionAsync(window);
                 window.Close();
             }
         }
@@ -238,8 +240,7 @@ public sealed class ListeningAnswerTests
             Click(window.FindControl<Button>("PrimaryActionButton")!);
             await WaitForAsync(() => Chat(window).Contains(AnswerMark), 200);
             Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
-            Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress, 100);
+            await StopSessionAsync(window);
             window.Close();
         }
         finally
