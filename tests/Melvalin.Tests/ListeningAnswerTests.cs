@@ -64,7 +64,7 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
-    public async Task AutoMode_AnswersTheInterviewersQuestionAndManualModeWaitsForTheButton()
+    public async Task AutoMode_AnswersTheInterviewersQuestionAndManualModeChosenInThePopupWaitsForTheButton()
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "auto@test.dev");
@@ -81,14 +81,17 @@ public sealed class ListeningAnswerTests
         await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && Chat(window, shownOnly: true).Contains("Thanks"), 50);
         await Task.Delay(500);
         Assert.Contains(AnswerMark, Chat(window, shownOnly: true));
-        window.Close();
 
-        window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)));
-        chat = ChatOf(window);
+        // MANUAL chosen in the header's popup after a session start, which reads the settings anew
+        // (RecognizeService.StartAsync), reaches the chat: the next question waits for the button.
+        AppState.ReloadRuntimeConfig(true);
+        Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
+        Assert.Equal(RecognizeMode.MANUAL, AppState.RuntimeConfig!.RecognizeMode);
+        var answers = Chat(window).Split(AnswerMark).Length;
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
         await WaitForAsync(() => Chat(window).Contains("deadlock"), 200);
         await Task.Delay(1500);
-        Assert.DoesNotContain(AnswerMark, Chat(window));
+        Assert.Equal(answers, Chat(window).Split(AnswerMark).Length);
         window.Close();
         restore();
     }
@@ -159,27 +162,6 @@ public sealed class ListeningAnswerTests
 
         var saved = (await SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles())).Sessions.SelectMany(s => s.Session.Entries);
         Assert.Contains(saved, entry => entry.Speaker == SessionHistorySpeaker.Ai && entry.Text!.Contains("What is a spinlock?"));
-        window.Close();
-        restore();
-    }
-
-    [AvaloniaFact]
-    public async Task AnswerModePopup_SwitchedAfterASessionStartReachesTheChat()
-    {
-        await using var backend = await Backend.StartAsync();
-        await SignInWithBalanceAsync(backend, "modes@test.dev");
-        var restore = TestUi.KeepConfig();
-        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.AUTO)));
-        var chat = ChatOf(window);
-        // A session start reads the settings anew, as RecognizeService.StartAsync does.
-        AppState.ReloadRuntimeConfig(true);
-        Click(window.FindControl<Button>("SpeakerRequestModePopupButton")!);
-        Assert.Equal(RecognizeMode.MANUAL, AppState.RuntimeConfig!.RecognizeMode);
-
-        chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["What is a deadlock?"] });
-        await WaitForAsync(() => Chat(window).Contains("deadlock"), 50);
-        await Task.Delay(1500);
-        Assert.DoesNotContain(AnswerMark, Chat(window));
         window.Close();
         restore();
     }
