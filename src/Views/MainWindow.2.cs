@@ -84,9 +84,12 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         {
             _askedQuestionsWindow?.AddQuestion(question);
             AppState.AskedQuestionsCount++;
-            ShotLabelText.Text = UiText.AskedQuestionsSummary(_currentLanguage, AppState.AskedQuestionsCount);
+            ShowAskedQuestionsCount();
         });
     }
+
+    private void ShowAskedQuestionsCount() =>
+        UiSafe.Do(ShotLabelText, () => ShotLabelText.Text = UiText.AskedQuestionsSummary(_currentLanguage, AppState.AskedQuestionsCount));
 
     private void ApplyAskedQuestionsWindowAppearance()
     {
@@ -167,7 +170,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     {
         _askedQuestionsWindow?.ClearQuestions();
         AppState.AskedQuestionsCount = 0;
-        UiSafe.Do(ShotLabelText, () => ShotLabelText.Text = UiText.AskedQuestionsSummary(_currentLanguage, AppState.AskedQuestionsCount));
+        ShowAskedQuestionsCount();
     }
 
     private void DisposeAskedQuestionsWindow()
