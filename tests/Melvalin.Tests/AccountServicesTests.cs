@@ -170,7 +170,7 @@ public sealed class AccountServicesTests
         Assert.False((await new UpdateCheckService().CheckForUpdatesAsync()).ShouldShow);
     }
 
-    [Fact]
+    [global::Avalonia.Headless.XUnit.AvaloniaFact]
     public async Task FirstStart_WithNoLanguageSavesTheDetectedOneForTheSignInAndTheMainWindow()
     {
         var restore = KeepConfig();

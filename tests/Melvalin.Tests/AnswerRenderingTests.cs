@@ -62,9 +62,12 @@ public sealed class AnswerRenderingTests
         // The stand-in's answer repeats the question, so the answer holds each kind of block.
         window.FindControl<TextBox>("QuestionInputTextBox")!.Text = Question;
         Click(window.FindControl<Button>("PrimaryActionButton")!);
-        await WaitForAsync(() => messages.GetVisualDescendants().OfType<UmlDiagramBlockView>().Any());
-        await Task.Delay(1000);
-        Dispatcher.UIThread.RunJobs();
+        // The answer streams in, and each block is drawn as its text arrives.
+        static bool Drawn(List<Visual> views) => views.Any(view => view is RaTeX.Avalonia.FormulaControl)
+            && views.OfType<FlowchartGraphView>().Any(view => view.HasRenderableDiagram)
+            && views.OfType<UmlDiagramBlockView>().Any(view => view.GetVisualDescendants().OfType<UmlDiagramCanvas>().Any(canvas => canvas.HasRenderableDiagram && canvas.IsEffectivelyVisible))
+            && views.OfType<CodeBlockView>().Any(view => view.RawText.Contains("counter++"));
+        await WaitForAsync(() => Drawn(messages.GetVisualDescendants().ToList()));
 
         var views = messages.GetVisualDescendants().ToList();
         Assert.Contains(views, view => view is RaTeX.Avalonia.FormulaControl);

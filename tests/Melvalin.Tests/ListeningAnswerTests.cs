@@ -160,8 +160,10 @@ public sealed class ListeningAnswerTests
         Click(window.FindControl<Button>("PrimaryActionButton")!);
         await WaitForAsync(() => Chat(window).Contains(AnswerMark) && !AppState.AnswerProcessor!.IsProcessing, 200);
 
-        var saved = (await SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles())).Sessions.SelectMany(s => s.Session.Entries);
-        Assert.Contains(saved, entry => entry.Speaker == SessionHistorySpeaker.Ai && entry.Text!.Contains("What is a spinlock?"));
+        // The session is saved after the answer ends, so the saved files are read until they hold it.
+        bool Saved() => SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles()).GetAwaiter().GetResult().Sessions
+            .SelectMany(s => s.Session.Entries).Any(entry => entry.Speaker == SessionHistorySpeaker.Ai && entry.Text!.Contains("What is a spinlock?"));
+        await UntilAsync(Saved);
         window.Close();
         restore();
     }
@@ -299,7 +301,7 @@ public sealed class ListeningAnswerTests
 
             microphones.SelectedIndex = 1;
             Click(settings.FindControl<Button>("OkButton")!);
-            await Task.Delay(300);
+            await UntilAsync(() => settings.Result is not null);
             Assert.Contains("mic-2", JsonConfigStore.Load().GetString("MicrophoneSourceName"));
         }
         finally

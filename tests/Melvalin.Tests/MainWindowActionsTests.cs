@@ -148,7 +148,7 @@ public sealed class MainWindowActionsTests
             Assert.True(service.HasPendingMultiShotRequest);
 
             Click(window.FindControl<Button>("PrimaryActionButton")!);
-            await WaitForAsync(() => Chat(window).Contains("Screenshots:"), 100);
+            await WaitForAsync(() => Chat(window).Contains("Screenshots: 1 image(s)"), 100);
             Assert.Contains("Screenshots: 1 image(s)", Chat(window));
             Assert.False(service.IsMultiShotModeEnabled);
         }
@@ -262,7 +262,7 @@ public sealed class MainWindowActionsTests
             Click(window.FindControl<Button>("HelpButton")!);
             await WaitForAsync(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any(), 20);
             Click(Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>()).FindControl<Button>("OkButton")!);
-            await WaitForAsync(() => File.Exists(opened), 50);
+            await WaitForAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
 
             Assert.StartsWith(backend.Url + "/instructions", File.ReadAllText(opened).Trim());
         }

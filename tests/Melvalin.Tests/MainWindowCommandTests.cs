@@ -100,7 +100,7 @@ public sealed class MainWindowCommandTests
             var clarification = window.FindControl<WrapPanel>("AnswerClarificationsPanel")!.Children.OfType<Button>().First();
             var prompt = (string)clarification.Tag!;
             Click(clarification);
-            await WaitForAsync(() => Answers(window) == 2 && !AppState.AnswerProcessor.IsProcessing);
+            await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Question: " + prompt) && !AppState.AnswerProcessor.IsProcessing);
 
             Assert.Contains("Question: " + prompt, Chat(window, shownOnly: true));
             Assert.Equal(2, Answers(window));
@@ -192,8 +192,9 @@ public sealed class MainWindowCommandTests
 
         await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
         Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-        await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Text of the shot"));
-        Assert.Contains("Text of the shot (27 characters): def add(a, b): return a + b", Chat(window, shownOnly: true));
+        const string shot = "Text of the shot (27 characters): def add(a, b): return a + b";
+        await WaitForAsync(() => Chat(window, shownOnly: true).Contains(shot));
+        Assert.Contains(shot, Chat(window, shownOnly: true));
 
         var screenshot = window.FindControl<Button>("ScreenshotButton")!;
         await WaitForAsync(() => screenshot.IsEnabled, 30);

@@ -114,7 +114,7 @@ public sealed class SessionHistoryWindowTests
         try
         {
             Click(SessionsPageButton(settings, "Отправить историю"));
-            await UntilAsync(() => File.Exists(opened), 50);
+            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
 
             var page = File.ReadAllText(opened).Trim();
             Assert.StartsWith(backend.Url + "/sessions/view2?uuid=", page);

@@ -20,19 +20,18 @@ public sealed class SettingsPagesTests
 {
     private static async Task<string> SignUpAsync(string email) => (await Backend.SignUpAsync(email)).UserId!;
 
-    private static async Task Settle(int milliseconds = 300)
-    {
-        Dispatcher.UIThread.RunJobs();
-        await Task.Delay(milliseconds);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     /// <summary>Opens Settings with the main window's settings button, as the user does.</summary>
-    private static async Task<SettingsWindow> OpenSettingsAsync(MainWindow main)
+    private static Task<SettingsWindow> OpenSettingsAsync(MainWindow main)
     {
         Click(main.FindControl<Button>("SettingsButton")!);
-        await Settle();
-        return main.OwnedWindows.OfType<SettingsWindow>().Single();
+        return DialogOfAsync<SettingsWindow>(main);
+    }
+
+    /// <summary>Clicks OK and waits for the window to close with its result (the settings are written before).</summary>
+    private static async Task OkAsync(SettingsWindow settings)
+    {
+        Click(settings.FindControl<Button>("OkButton")!);
+        await UntilAsync(() => settings.Result is not null);
     }
 
     private static Control Page(SettingsWindow settings, string tag)
@@ -97,8 +96,9 @@ public sealed class SettingsPagesTests
         Pick(Field<ComboBox>(Page(settings, "General"), Tr("settings_language")), "en");
 
         var models = Page(settings, "AiModels");
-        await Settle(800);
-        Pick(Field<ComboBox>(models, Ui("Модель:")), "O3_MINI");
+        var model = Field<ComboBox>(models, Ui("Модель:"));
+        await UntilAsync(() => model.Items.Cast<object>().Any(item => item.ToString() == "O3_MINI"));
+        Pick(model, "O3_MINI");
         Pick(Field<ComboBox>(models, Ui("Мышление:")), Tr("thinking_high"));
 
         var stt = Page(settings, "SttModel");
@@ -114,12 +114,13 @@ public sealed class SettingsPagesTests
 
         Field<TextBox>(Page(settings, "InterviewRecording"), Tr("interview_recording_output_folder")).Text = folder;
 
-        var telegram = Page(settings, "Telegram");
-        await Settle();
-        var nickname = Field<TextBox>(telegram, Tr("telegram_label"));
+        // The page loads the linked name (set by the test before) and the new one is linked when the button counts down.
+        var nickname = Field<TextBox>(Page(settings, "Telegram"), Tr("telegram_label"));
+        await UntilAsync(() => nickname.Text == "@before");
         nickname.Text = "@settings_nick";
-        Click(((ILogical)nickname).GetLogicalParent()!.GetLogicalChildren().OfType<Button>().Single());
-        await Settle();
+        var connect = ((ILogical)nickname).GetLogicalParent()!.GetLogicalChildren().OfType<Button>().Single();
+        Click(connect);
+        await UntilAsync(() => !Equals(connect.Content, Tr("telegram_connect")));
     }
 
     private static string SavedHotkey(JsonConfigStore config) =>
@@ -136,6 +137,7 @@ public sealed class SettingsPagesTests
         {
             await using var backend = await Backend.StartAsync();
             var userId = await SignUpAsync("settings-ok@test.dev");
+            await new TelegramApiClient().SetTelegramAsync(userId, "@before");
             var templates = JsonConfigStore.Load();
             templates.SetList("Templates", new[] { new TemplateModel { Name = "Interview", TranslationLanguage = "ru" } });
             templates.Save();
@@ -143,8 +145,7 @@ public sealed class SettingsPagesTests
             var folder = Path.Combine(Path.GetTempPath(), "melvalin-recordings-ok");
 
             await ChangePagesAsync(settings, folder);
-            Click(settings.FindControl<Button>("OkButton")!);
-            await Settle(500);
+            await OkAsync(settings);
 
             Assert.True(settings.Result);
             var saved = JsonConfigStore.Load();
@@ -167,9 +168,8 @@ public sealed class SettingsPagesTests
             Assert.Equal("@settings_nick", (await new TelegramApiClient().GetTelegramAsync(userId)).Telegram);
 
             // The main window takes the new theme and chat font size as soon as Settings closes.
-            Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
-            Assert.Equal(20, main.CurrentChatFontSize);
-            Assert.Equal(20, main.FindControl<TextBox>("QuestionInputTextBox")!.FontSize);
+            await UntilAsync(() => main.ActualThemeVariant == global::Avalonia.Styling.ThemeVariant.Dark && main.CurrentChatFontSize == 20
+                && main.FindControl<TextBox>("QuestionInputTextBox")!.FontSize == 20);
             main.Close();
         }
         finally
@@ -189,9 +189,8 @@ public sealed class SettingsPagesTests
             var (main, settings) = await OpenAsync(("Language", "ru"));
             Pick(Field<ComboBox>(Page(settings, "General"), Tr("settings_language")), "en");
             Click(settings.FindControl<Button>("OkButton")!);
-            await Settle(500);
 
-            Assert.Equal("Answer mode", main.FindControl<TextBlock>("RequestModeLabel")!.Text);
+            await UntilAsync(() => main.FindControl<TextBlock>("RequestModeLabel")!.Text == "Answer mode");
             main.Close();
         }
         finally
@@ -211,8 +210,7 @@ public sealed class SettingsPagesTests
             var (main, settings) = await OpenAsync();
             Check(Page(settings, "General"), Tr("settings_session_history")).IsChecked = false;
             Check(Page(settings, "Audio"), Tr("settings_automatic_audio_device")).IsChecked = false;
-            Click(settings.FindControl<Button>("OkButton")!);
-            await Settle();
+            await OkAsync(settings);
 
             var runtime = AppState.ReloadRuntimeConfig(true);
             Assert.False(runtime.SaveSessionHistory);
@@ -259,9 +257,8 @@ public sealed class SettingsPagesTests
 
             // The period box refuses letters as they are typed.
             var period = Field<TextBox>(Page(settings, "SttModel"), Tr("stt_period_label"));
-            await Settle();
             period.Text = "";
-            period.Focus();
+            await UntilAsync(() => period.Focus());
             settings.KeyTextInput("5");
             settings.KeyTextInput("x");
             Assert.Equal("5", period.Text);
@@ -276,13 +273,11 @@ public sealed class SettingsPagesTests
             enable.IsChecked = false;
 
             // Connect with the name box emptied neither unlinks the linked name nor locks the button.
-            var telegram = Page(settings, "Telegram");
-            await Settle();
-            var nickname = Field<TextBox>(telegram, Tr("telegram_label"));
+            var nickname = Field<TextBox>(Page(settings, "Telegram"), Tr("telegram_label"));
+            await UntilAsync(() => nickname.Text == "@kept");
             nickname.Text = "";
             var connect = ((ILogical)nickname).GetLogicalParent()!.GetLogicalChildren().OfType<Button>().Single();
             Click(connect);
-            await Settle();
             Assert.Equal("@kept", (await new TelegramApiClient().GetTelegramAsync(userId)).Telegram);
             Assert.True(connect.IsEnabled);
             main.Close();
@@ -305,19 +300,17 @@ public sealed class SettingsPagesTests
             var hotkeys = Page(settings, "Hotkeys");
             // A page row has read the hotkey list before the dialog opens.
             Click(hotkeys.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Горячие клавиши для ИИ моделей")));
-            await Settle(800);
-            var dialog = settings.OwnedWindows.Single(window => window.Title == Ui("Горячие клавиши для ИИ моделей"));
+            // The dialog shows once the models are loaded.
+            await UntilAsync(() => settings.OwnedWindows.Any(window => window.IsVisible && window.Title == Ui("Горячие клавиши для ИИ моделей")));
+            var dialog = settings.OwnedWindows.Single(window => window.IsVisible);
             var model = dialog.GetLogicalDescendants().OfType<ComboBox>().First();
             model.SelectedIndex = 0;
-            await Settle();
-            dialog.GetLogicalDescendants().OfType<TextBox>().First().Focus();
+            await UntilAsync(() => dialog.GetLogicalDescendants().OfType<TextBox>().First().Focus());
             dialog.KeyPress(Key.F8, RawInputModifiers.Control, PhysicalKey.F8, null);
             Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Добавить")));
             Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Закрыть")));
-            await Settle();
 
-            Click(settings.FindControl<Button>("OkButton")!);
-            await Settle();
+            await OkAsync(settings);
             Assert.Contains(JsonConfigStore.Load().GetHotkeyActions(), action => action.Gesture == "Ctrl+F8");
             main.Close();
         }
@@ -340,10 +333,11 @@ public sealed class SettingsPagesTests
                 Assert.DoesNotMatch(@"[\u0400-\u04FF]|\{[a-z_]+\}", window.Title + " " + TextOf(window));
 
             Page(settings, "Balance");
-            await Settle();
+            // The page's texts are checked once the balance has loaded.
+            await UntilAsync(() => !TextOf(settings).Contains(Ui("Загрузка баланса...")));
             AssertTranslated(settings);
             Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("ui_ai_model_hotkeys"))));
-            await Settle(800);
+            await UntilAsync(() => settings.OwnedWindows.Any(window => window.IsVisible));
             AssertTranslated(settings.OwnedWindows.Single(window => window.IsVisible));
             main.Close();
         }
@@ -360,12 +354,11 @@ public sealed class SettingsPagesTests
         try
         {
             await using var backend = await Backend.StartAsync();
-            await SignUpAsync("settings-cancel@test.dev");
+            await new TelegramApiClient().SetTelegramAsync(await SignUpAsync("settings-cancel@test.dev"), "@before");
             var (main, settings) = await OpenAsync(Before);
 
             await ChangePagesAsync(settings, Path.Combine(Path.GetTempPath(), "melvalin-recordings-cancel"));
             Click(settings.FindControl<Button>("CancelButton")!);
-            await Settle();
 
             Assert.False(settings.Result);
             var saved = JsonConfigStore.Load();
@@ -408,7 +401,7 @@ public sealed class SettingsPagesTests
             {
                 opened.Clear();
                 Click(entry);
-                await Settle(400);
+                await WaitForAsync(() => entry.Classes.Contains("selected") || opened.Count > 0);
                 // A page entry (the sessions page too) shows its own page; the others (tutorials, support,
                 // personal account) open a window.
                 if (entry.Classes.Contains("selected"))
@@ -417,16 +410,15 @@ public sealed class SettingsPagesTests
                     Assert.True(opened.Count > 0, (string)entry.Tag!);
                 foreach (var window in opened.Where(window => window.IsVisible))
                     window.Close();
-                await Settle(100);
+                Dispatcher.UIThread.RunJobs();
             }
 
             // The templates entry opens the template editor, and Settings closes after it.
             opened.Clear();
             Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "Templates")));
-            await Settle();
+            await UntilAsync(() => opened.OfType<AssistantTemplatesWindow>().Any());
             opened.OfType<AssistantTemplatesWindow>().Single().Close();
-            await Settle();
-            Assert.False(settings.IsVisible);
+            await UntilAsync(() => !settings.IsVisible);
             Assert.False(settings.Result);
             main.Close();
         }
@@ -452,10 +444,11 @@ public sealed class SettingsPagesTests
             Page(settings, "General");
 
             Click(settings.FindControl<Button>("OkButton")!);
-            await Settle();
+            var refusal = Ui("Заполните: ") + Tr("api_key").TrimEnd(':');
+            await WaitForAsync(() => settings.FindControl<TextBox>("UiUserIdTextBox")!.Text == refusal);
 
             Assert.Null(settings.Result);
-            Assert.Equal(Ui("Заполните: ") + Tr("api_key").TrimEnd(':'), settings.FindControl<TextBox>("UiUserIdTextBox")!.Text);
+            Assert.Equal(refusal, settings.FindControl<TextBox>("UiUserIdTextBox")!.Text);
             Assert.Same(models, settings.FindControl<ContentControl>("ContentHost")!.Content);
             Assert.False(JsonConfigStore.Load().GetBool("UseCustomApiKey", false));
             main.Close();
@@ -479,7 +472,8 @@ public sealed class SettingsPagesTests
             var (main, settings) = await OpenAsync();
 
             Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => Equals(button.Tag, "Logout")));
-            await Settle(500);
+            // The owner window closes last.
+            await WaitForAsync(() => !main.IsVisible);
 
             Assert.Null(UserInfoStore.LoadUserInfo());
             Assert.Equal("", AppState.UserId);
@@ -489,7 +483,7 @@ public sealed class SettingsPagesTests
             // finds no user and shows the sign-in window.
             opened.Clear();
             var signedIn = AuthStartupService.EnsureAuthenticatedAsync();
-            await Settle();
+            await WaitForAsync(() => opened.OfType<LoginWindow>().Any());
             opened.OfType<LoginWindow>().Single().Close();
             Assert.False(await signedIn);
         }
@@ -515,8 +509,7 @@ public sealed class SettingsPagesTests
             var protection = Page(settings, "Advisor");
             Pick(Field<ComboBox>(protection, Ui("Генерация ответов для фраз из динамика:")), Ui("Автоматически"));
             Pick(Field<ComboBox>(protection, Ui("Генерация ответов для фраз из микрофона:")), Ui("Автоматически"));
-            Click(settings.FindControl<Button>("OkButton")!);
-            await Settle();
+            await OkAsync(settings);
 
             Assert.True(settings.Result);
             var saved = JsonConfigStore.Load();

@@ -15,6 +15,9 @@ using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(Melvalin.Tests.TestAppBuilder))]
+// One headless application for all tests: rebuilding it for each test (Avalonia 12's default) races
+// with the last test's render loop and fails whichever test comes next.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 // The app keeps its settings, user and session in process-wide state, so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 

@@ -51,9 +51,8 @@ public sealed class WindowTests
         var window = new MainWindow();
         window.Show();
         Click(window.FindControl<Button>("ToggleAudioSourceButton")!);
-        await Task.Delay(300);
 
-        Assert.NotEqual(before, AppState.ReloadRuntimeConfig(true).AudioSourceType);
+        await UntilAsync(() => before != AppState.ReloadRuntimeConfig(true).AudioSourceType);
         window.Close();
     }
 }
