@@ -105,7 +105,7 @@ public sealed class SessionHistoryWindowTests
     public async Task Settings_SendsTheSavedHistoryAndHandsItsPageToTheOpener()
     {
         await using var backend = await Backend.StartAsync();
-        SaveSession("Hooli", "What is a closure?");
+        SaveSession("Oscorp", "What is a closure?");
         var (bin, opened) = RecordingOpener();
         var path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
