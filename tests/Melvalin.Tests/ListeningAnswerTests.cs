@@ -44,14 +44,14 @@ public sealed class ListeningAnswerTests
         .GetField("_chatMessageHandler", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(window)!;
 
     /// <summary>Stops the session; the stop goes on after SessionInProgress drops (recognizer, saved session), so its end is waited for.</summary>
-    private static async Task StopSessionAsync(MainWindow window)
+    internal static async Task StopSessionAsync(MainWindow window)
     {
         Click(window.FindControl<Button>("ToggleStartButton")!);
         await WaitForAsync(() => !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing && !AppState.AnswerProcessor!.IsProcessing, 100);
     }
 
     /// <summary>A WAV folder as the audio devices: the speaker's tone, then silence; a silent microphone.</summary>
-    private static void UseAudioDevices(int toneSamples, int totalSamples)
+    internal static void UseAudioDevices(int toneSamples, int totalSamples)
     {
         var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
         foreach (var (name, amplitude) in new[] { ("speaker-1.wav", 8000), ("mic-1.wav", 0) })

@@ -296,4 +296,38 @@ public sealed class MainWindowActionsTests
         window.Close();
         restore();
     }
+
+    [AvaloniaFact]
+    public async Task RecordingCounter_RunsInTheHeadersRecordingPanelAndGoesWithItWhenTheSessionStops()
+    {
+        await using var backend = await Backend.StartAsync();
+        await backend.GrantAsync((await Backend.SignUpAsync("counter@test.dev")).UserId!);
+        ListeningAnswerTests.UseAudioDevices(toneSamples: 0, totalSamples: 16000);
+        var (window, restore) = Open(config =>
+        {
+            TestEnvironment.ForgetAudioDevices(config);
+            config.SetString("SttModel", nameof(SttModel.MULTI_LANG));
+            config.SetString("AudioSourceType", nameof(AudioSourceType.SPEAKER));
+        });
+        try
+        {
+            var panel = window.FindControl<Border>("RecordingStatusPanel")!;
+            var counter = window.FindControl<TextBlock>("RecordingSecondsTextBlock")!;
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            // The counter counts the seconds (the stop waits past the start button's one-second debounce).
+            await UntilAsync(() => AppState.SessionInProgress && panel.IsVisible && counter.Text?.EndsWith("00:01") == true);
+            // The panel shown while recording holds the counter (not an empty box beside it).
+            Assert.Contains(counter.Text!, TextOf(panel));
+
+            await ListeningAnswerTests.StopSessionAsync(window);
+            await UntilAsync(() => !panel.IsVisible);
+            Assert.False(counter.IsEffectivelyVisible);
+        }
+        finally
+        {
+            window.Close();
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
 }
