@@ -17,6 +17,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
     private readonly Action<int> _questionSelected;
     private readonly AskedQuestionsListView _list = new();
     private bool _closingWithOwner;
+    private bool _mouseCursorProtectionEnabled;
 
     public AskedQuestionsWindow(
         MainWindow owner,
@@ -48,10 +49,10 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
         Content = layout;
         TranslationManager.ApplyTranslations(this);
 
-        // Resizing changes what a protected mirror of the main window must show.
+        // While cursor protection is on, the window is resized with hotkeys only, which the chat says.
         Resized += (_, _) =>
         {
-            if (IsVisible && owner.IsVisible)
+            if (_mouseCursorProtectionEnabled && IsVisible && owner.IsVisible)
                 showCursorPreservationResizeNotification();
         };
         Closing += (_, e) =>
@@ -119,6 +120,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
     /// </summary>
     public void SetProtectedInputMode(bool mouseCursorProtectionEnabled, bool virtualCursorEnabled)
     {
+        _mouseCursorProtectionEnabled = mouseCursorProtectionEnabled;
         Focusable = !(mouseCursorProtectionEnabled || virtualCursorEnabled);
     }
 

@@ -246,6 +246,9 @@ public sealed class MainWindowCommandTests
         Click(window.FindControl<Button>("AskedQuestionsToggleButton")!);
         var asked = Assert.Single(window.OwnedWindows.OfType<AskedQuestionsWindow>());
         Assert.True(asked.IsVisible);
+        // Showing the window resizes it; with cursor protection off the chat gets no hotkeys-only resize notice.
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(ChatWindow.Localization.TranslationManager.GetUiTranslation("cursor_preservation_resize_hotkeys_only"), Chat(window));
         var questions = asked.GetLogicalDescendants().OfType<Button>().Where(button => button.Tag is int).ToList();
         Assert.Equal(2, questions.Count);
         var mutex = Assert.Single(questions, button => button.GetLogicalDescendants().OfType<TextBlock>().Any(text => text.Text == "What is a mutex?"));
