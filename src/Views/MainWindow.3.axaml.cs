@@ -157,8 +157,8 @@ namespace Melvalin.Avalonia.Views
             MicrophoneRequestModeButton.IsEnabled = enabled;
             SpeakerRequestModePopupButton.IsEnabled = enabled;
             MicrophoneRequestModePopupButton.IsEnabled = enabled;
-            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(isSpeakerAutoMode);
-            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(isMicrophoneAutoMode);
+            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, isSpeakerAutoMode);
+            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, isMicrophoneAutoMode);
         }
 
         private bool IsEnabledInteractiveVisualUnderPoint(Visual visual, Point windowPoint)

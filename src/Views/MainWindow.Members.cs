@@ -197,15 +197,15 @@ public partial class MainWindow
     {
         UiSafe.Do(this, () =>
         {
-            SpeakerRequestModeText.Text = GetAnswerModePopupText(speakerAutoMode);
-            MicrophoneRequestModeText.Text = GetAnswerModePopupText(microphoneAutoMode);
-            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(speakerAutoMode);
-            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(microphoneAutoMode);
+            SpeakerRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
+            MicrophoneRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
+            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
+            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
         });
     }
 
-    private string GetAnswerModePopupText(bool autoMode) =>
-        UiText.Get(_currentLanguage, autoMode ? "answer_mode_auto" : "answer_mode_on_button");
+    private string GetAnswerModePopupText(AudioSourceType source, bool autoMode) =>
+        $"{AudioSourcePresentation.GetName(_currentLanguage, source)}: {UiText.Get(_currentLanguage, autoMode ? "answer_mode_auto" : "answer_mode_on_button")}";
 
     private void ApplyAnswerClarifications(RuntimeConfiguration config) => UiSafe.Do(this, () => RebuildAnswerClarificationButtons(config));
 
