@@ -442,17 +442,9 @@ public partial class MainWindow
         _screenShotService?.ProcessClipboardAsync(PasteFromClipboardButton) ?? Task.CompletedTask;
 
     /// <summary>
-    /// Opens the update dialog for the newest version the update check found.
+    /// Opens the update dialog for the versions the start-up check found, as the header's update button does.
     /// </summary>
-    private async Task StartUpdatePipelineAsync()
-    {
-        var result = await _updateCheckService.CheckForUpdatesAsync();
-        if (result is { ShouldShow: true, AvailableVersions.Count: > 0 })
-        {
-            var window = new UpdateInfoWindow(new UpdateResponseDto { NewVersionAvailable = true, AvailableVersions = result.AvailableVersions });
-            await OwnedDialogHelper.ShowDialogAsync<bool?>(window, this);
-        }
-    }
+    private Task StartUpdatePipelineAsync() => UpdateButtonOnClickAsync();
 
     private void RefreshChromeWebSocketService()
     {
