@@ -321,7 +321,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
                 items.Add(VelbedexMenuWindow.CreateMenuItem(control, fallback, fallbackIcon, () => menu.Complete(action), secondaryAction == null ? null : () => menu.Complete(secondaryAction)));
             }
 
-            addControl(QuestionInputAiModelButton, MenuText("Модель ИИ", "AI model"), OutlineIconKind.Brain, () => QuestionInputAiModelPopup.IsOpen = !QuestionInputAiModelPopup.IsOpen);
+            addControl(QuestionInputAiModelButton, MenuText("Модель ИИ", "AI model"), OutlineIconKind.Brain, () => QuestionInputAiModelButton_OnOnClick(QuestionInputAiModelButton, new RoutedEventArgs()));
             addControl(QuestionInputAiModelEffortComboBox, MenuText("Мышление", "Thinking"), OutlineIconKind.Sparkles, () => QuestionInputAiModelEffortComboBox.IsDropDownOpen = true);
             addControl(TemplateComboBox, MenuText("Промпт", "Prompt"), OutlineIconKind.Clipboard, () => TemplateComboBox.IsDropDownOpen = true);
             addControl(SessionNameButton, MenuText("Компания", "Company"), OutlineIconKind.Building, () => CompanyPromptEditor.Activate());
