@@ -197,15 +197,15 @@ public partial class MainWindow
     {
         UiSafe.Do(this, () =>
         {
-            SpeakerRequestModeText.Text = GetAnswerModePopupText(speakerAutoMode);
-            MicrophoneRequestModeText.Text = GetAnswerModePopupText(microphoneAutoMode);
-            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(speakerAutoMode);
-            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(microphoneAutoMode);
+            SpeakerRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
+            MicrophoneRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
+            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
+            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
         });
     }
 
-    private string GetAnswerModePopupText(bool autoMode) =>
-        UiText.Get(_currentLanguage, autoMode ? "answer_mode_auto" : "answer_mode_on_button");
+    private string GetAnswerModePopupText(AudioSourceType source, bool autoMode) =>
+        $"{AudioSourcePresentation.GetName(_currentLanguage, source)}: {UiText.Get(_currentLanguage, autoMode ? "answer_mode_auto" : "answer_mode_on_button")}";
 
     private void ApplyAnswerClarifications(RuntimeConfiguration config) => UiSafe.Do(this, () => RebuildAnswerClarificationButtons(config));
 
@@ -442,17 +442,9 @@ public partial class MainWindow
         _screenShotService?.ProcessClipboardAsync(PasteFromClipboardButton) ?? Task.CompletedTask;
 
     /// <summary>
-    /// Opens the update dialog for the newest version the update check found.
+    /// Opens the update dialog for the versions the start-up check found, as the header's update button does.
     /// </summary>
-    private async Task StartUpdatePipelineAsync()
-    {
-        var result = await _updateCheckService.CheckForUpdatesAsync();
-        if (result is { ShouldShow: true, AvailableVersions.Count: > 0 })
-        {
-            var window = new UpdateInfoWindow(new UpdateResponseDto { NewVersionAvailable = true, AvailableVersions = result.AvailableVersions });
-            await OwnedDialogHelper.ShowDialogAsync<bool?>(window, this);
-        }
-    }
+    private Task StartUpdatePipelineAsync() => UpdateButtonOnClickAsync();
 
     private void RefreshChromeWebSocketService()
     {
