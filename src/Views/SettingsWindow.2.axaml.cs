@@ -331,9 +331,10 @@ public partial class SettingsWindow : ProtectedWindow
 
         // A window closed without OK or Cancel counts as cancelled.
         Result ??= false;
-        // Live focus changes made while the window was open are rolled back unless the settings
-        // were saved.
+        // Live focus and theme changes made while the window was open are rolled back unless the
+        // settings were saved.
         RollbackWindowTakesFocusLiveChangeIfCanceled();
+        RollbackThemeLiveChangeIfCanceled();
         StopKnowledgeStatusTimer();
         DisposeStealthIconPreview();
         RestoreExternalPageWindows();

@@ -220,6 +220,19 @@ public partial class SettingsWindow
             (Owner as MainWindow)?.ApplyWindowTakesFocusSetting(_initialWindowTakesFocus);
     }
 
+    /// <summary>
+    /// The Appearance page applies a picked theme to the whole app at once; without OK the app goes
+    /// back to the saved settings' theme and colours, and the main window repaints its surfaces.
+    /// </summary>
+    private void RollbackThemeLiveChangeIfCanceled()
+    {
+        if (Result == true || _config.GetString("Theme", _initialTheme) == _initialTheme)
+            return;
+        JsonConfigStore saved = JsonConfigStore.Load();
+        ApplicationThemeService.ApplyFromConfig(saved);
+        MainChromeColorsChanged?.Invoke(saved);
+    }
+
     private void DisposeStealthIconPreview()
     {
         _stealthIconPreviewBitmap?.Dispose();

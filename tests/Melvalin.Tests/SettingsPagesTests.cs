@@ -381,6 +381,16 @@ public sealed class SettingsPagesTests
             Assert.Equal(20, saved.GetInt("FontSize", 0));
             Assert.Equal(0.8, saved.GetDouble("WindowOpacity", 0), 3);
             Assert.Equal(120, saved.GetInt("TelePrompterScrollSpeed", 0));
+
+            // The Dark theme that the page applies to the app at once is undone by Cancel, also when no
+            // other look setting was saved: the main window's text is the saved Light theme's again.
+            settings = await OpenSettingsAsync(main);
+            Pick(Field<ComboBox>(Page(settings, "Appearance"), Ui("Тема")), Tr("theme_dark"));
+            Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await UntilAsync(() => main.ActualThemeVariant == global::Avalonia.Styling.ThemeVariant.Light);
+            Assert.Equal(global::Avalonia.Media.Color.Parse(ApplicationThemeService.GetPalette("Light").Foreground),
+                ((global::Avalonia.Media.ISolidColorBrush)main.FindControl<TextBlock>("SessionNameButtonText")!.Foreground!).Color);
             main.Close();
         }
         finally
