@@ -46,7 +46,7 @@ public partial class SettingsWindow
         {
             var emptyText = new TextBlock { Margin = new Thickness(0, 6, 0, 0) };
             emptyText.Classes.Add("hint-text");
-            UiSafe.Do(emptyText, () => emptyText.Text = "Нет назначенных горячих клавиш");
+            UiSafe.Do(emptyText, () => emptyText.Text = T("Нет назначенных горячих клавиш"));
             rows.Children.Add(emptyText);
             return;
         }
@@ -67,14 +67,14 @@ public partial class SettingsWindow
             Margin = new Thickness(0, 0, 0, 4)
         };
         var modelText = new TextBlock { FontWeight = FontWeight.Bold };
-        UiSafe.Do(modelText, () => modelText.Text = "Модель");
+        UiSafe.Do(modelText, () => modelText.Text = T("Модель"));
         grid.Children.Add(modelText);
         var hotkeyText = new TextBlock
         {
             FontWeight = FontWeight.Bold,
             TextAlignment = TextAlignment.Center
         };
-        UiSafe.Do(hotkeyText, () => hotkeyText.Text = "Горячая клавиша");
+        UiSafe.Do(hotkeyText, () => hotkeyText.Text = T("Горячая клавиша"));
         // The effort title goes in column 1 and the hotkey title in column 2. This matches the
         // data rows, where effort also comes before the hotkey.
         var effortText = new TextBlock
@@ -82,7 +82,7 @@ public partial class SettingsWindow
             FontWeight = FontWeight.Bold,
             TextAlignment = TextAlignment.Center
         };
-        UiSafe.Do(effortText, () => effortText.Text = "Мышление");
+        UiSafe.Do(effortText, () => effortText.Text = T("Мышление"));
         Grid.SetColumn(effortText, 1);
         grid.Children.Add(effortText);
         Grid.SetColumn(hotkeyText, 2);
@@ -273,7 +273,7 @@ public partial class SettingsWindow
             .ToList();
         return options.Count > 0
             ? options
-            : [new Option(NoAiModelEffortValue, "Нет выбора")];
+            : [new Option(NoAiModelEffortValue, T("Нет выбора"))];
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public partial class SettingsWindow
 
     private static string FormatAiModelHotkeyEffort(string effort)
     {
-        return string.IsNullOrWhiteSpace(effort) ? "Нет выбора" : EffortDisplayName(effort);
+        return string.IsNullOrWhiteSpace(effort) ? T("Нет выбора") : EffortDisplayName(effort);
     }
 
     /// <summary>
@@ -379,7 +379,7 @@ public partial class SettingsWindow
     {
         UiSafe.Do(statusText, () =>
         {
-            statusText.Text = message;
+            statusText.Text = T(message);
             statusText.Foreground = ApplicationThemeService.CreateBrush(
                 isError ? "#EF4444" : "#22C55E",
                 "#000000");

@@ -344,7 +344,20 @@ public sealed class SettingsPagesTests
             AssertTranslated(settings);
             Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("ui_ai_model_hotkeys"))));
             await Settle(800);
-            AssertTranslated(settings.OwnedWindows.Single(window => window.IsVisible));
+            var dialog = settings.OwnedWindows.Single(window => window.IsVisible);
+            AssertTranslated(dialog);
+
+            // The rows and the status that Add and Remove rebuild are in English too.
+            dialog.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
+            dialog.GetLogicalDescendants().OfType<TextBox>().First().Focus();
+            dialog.KeyPress(Key.F8, RawInputModifiers.Control, PhysicalKey.F8, null);
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Ui("Добавить"))));
+            bool HasRow() => dialog.GetLogicalDescendants().OfType<Button>().Any(button => button.Content is global::Avalonia.Controls.Shapes.Path);
+            await UntilAsync(HasRow);
+            AssertTranslated(dialog);
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content is global::Avalonia.Controls.Shapes.Path));
+            await UntilAsync(() => !HasRow());
+            AssertTranslated(dialog);
             main.Close();
         }
         finally
@@ -454,7 +467,7 @@ public sealed class SettingsPagesTests
         {
             await using var backend = await Backend.StartAsync();
             await SignUpAsync("settings-custom-api@test.dev");
-            var (main, settings) = await OpenAsync(("UseCustomApiKey", false), ("CustomApiKey", ""));
+            var (main, settings) = await OpenAsync(("Language", "en"), ("UseCustomApiKey", false), ("CustomApiKey", ""));
             var models = Page(settings, "AiModels");
             models.GetLogicalDescendants().OfType<CheckBox>()
                 .Single(box => Equals(box.Content, Ui("Использовать собственный API ключ для ответов и шотов"))).IsChecked = true;
@@ -465,7 +478,8 @@ public sealed class SettingsPagesTests
             await Settle();
 
             Assert.Null(settings.Result);
-            Assert.Equal(Ui("Заполните: ") + Tr("api_key").TrimEnd(':'), settings.FindControl<TextBox>("UiUserIdTextBox")!.Text);
+            // The prefix is the English one and keeps its space before the field names.
+            Assert.Equal(Tr("ui_fill_in") + " " + Tr("api_key").TrimEnd(':'), settings.FindControl<TextBox>("UiUserIdTextBox")!.Text);
             Assert.Same(models, settings.FindControl<ContentControl>("ContentHost")!.Content);
             Assert.False(JsonConfigStore.Load().GetBool("UseCustomApiKey", false));
             main.Close();

@@ -448,12 +448,13 @@ public static class TranslationManager
         }
 
         // Tried in order: the exact text, then the form with line breaks escaped as "\n", then the
-        // trimmed text.
+        // trimmed text. The files hold values trimmed, so the text's own leading and trailing white
+        // space (the space after a prefix such as "Заполните: ") is put back around the translation.
         if (_referenceValueToKey.TryGetValue(text, out var key) ||
             _referenceValueToKey.TryGetValue(NormalizeForLookup(text), out key) ||
             _referenceValueToKey.TryGetValue(text.Trim(), out key))
         {
-            return GetTranslation(key);
+            return text[..(text.Length - text.TrimStart().Length)] + GetTranslation(key) + text[text.TrimEnd().Length..];
         }
 
         return text;
