@@ -338,7 +338,20 @@ public sealed class SettingsPagesTests
             AssertTranslated(settings);
             Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("ui_ai_model_hotkeys"))));
             await UntilAsync(() => settings.OwnedWindows.Any(window => window.IsVisible));
-            AssertTranslated(settings.OwnedWindows.Single(window => window.IsVisible));
+            var dialog = settings.OwnedWindows.Single(window => window.IsVisible);
+            AssertTranslated(dialog);
+
+            // The rows and the status that Add and Remove rebuild are in English too.
+            dialog.GetLogicalDescendants().OfType<ComboBox>().First().SelectedIndex = 0;
+            await UntilAsync(() => dialog.GetLogicalDescendants().OfType<TextBox>().First().Focus());
+            dialog.KeyPress(Key.F8, RawInputModifiers.Control, PhysicalKey.F8, null);
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Ui("Добавить"))));
+            bool HasRow() => dialog.GetLogicalDescendants().OfType<Button>().Any(button => button.Content is global::Avalonia.Controls.Shapes.Path);
+            await UntilAsync(HasRow);
+            AssertTranslated(dialog);
+            Click(dialog.GetLogicalDescendants().OfType<Button>().Single(button => button.Content is global::Avalonia.Controls.Shapes.Path));
+            await UntilAsync(() => !HasRow());
+            AssertTranslated(dialog);
             main.Close();
         }
         finally
@@ -374,6 +387,16 @@ public sealed class SettingsPagesTests
             Assert.Equal(20, saved.GetInt("FontSize", 0));
             Assert.Equal(0.8, saved.GetDouble("WindowOpacity", 0), 3);
             Assert.Equal(120, saved.GetInt("TelePrompterScrollSpeed", 0));
+
+            // The Dark theme that the page applies to the app at once is undone by Cancel, also when no
+            // other look setting was saved: the main window's text is the saved Light theme's again.
+            settings = await OpenSettingsAsync(main);
+            Pick(Field<ComboBox>(Page(settings, "Appearance"), Ui("Тема")), Tr("theme_dark"));
+            Assert.Equal(global::Avalonia.Styling.ThemeVariant.Dark, main.ActualThemeVariant);
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await UntilAsync(() => main.ActualThemeVariant == global::Avalonia.Styling.ThemeVariant.Light);
+            Assert.Equal(global::Avalonia.Media.Color.Parse(ApplicationThemeService.GetPalette("Light").Foreground),
+                ((global::Avalonia.Media.ISolidColorBrush)main.FindControl<TextBlock>("SessionNameButtonText")!.Foreground!).Color);
             main.Close();
         }
         finally
@@ -436,7 +459,7 @@ public sealed class SettingsPagesTests
         {
             await using var backend = await Backend.StartAsync();
             await SignUpAsync("settings-custom-api@test.dev");
-            var (main, settings) = await OpenAsync(("UseCustomApiKey", false), ("CustomApiKey", ""));
+            var (main, settings) = await OpenAsync(("Language", "en"), ("UseCustomApiKey", false), ("CustomApiKey", ""));
             var models = Page(settings, "AiModels");
             models.GetLogicalDescendants().OfType<CheckBox>()
                 .Single(box => Equals(box.Content, Ui("Использовать собственный API ключ для ответов и шотов"))).IsChecked = true;
@@ -444,7 +467,8 @@ public sealed class SettingsPagesTests
             Page(settings, "General");
 
             Click(settings.FindControl<Button>("OkButton")!);
-            var refusal = Ui("Заполните: ") + Tr("api_key").TrimEnd(':');
+            // The prefix is the English one and keeps its space before the field names.
+            var refusal = Tr("ui_fill_in") + " " + Tr("api_key").TrimEnd(':');
             await WaitForAsync(() => settings.FindControl<TextBox>("UiUserIdTextBox")!.Text == refusal);
 
             Assert.Null(settings.Result);
