@@ -399,6 +399,8 @@ public static class StubServer
             var message = (string?)body["message"] ?? "";
             if (message.Length is 0 or > 10_000) return Results.Json(new { message = "A report holds 1 to 10000 characters." }, statusCode: 400);
             s.Reports.Enqueue(((string?)body["userId"] ?? "", message));
+            var lines = message.Split('\n');
+            Console.WriteLine($"[problem-report] user {(string?)body["userId"]}, {lines.Length} line(s):\n  " + string.Join("\n  ", lines.Select(l => l.TrimEnd())));
             return Results.Json(new { success = true, id = s.Reports.Count });
         });
         app.MapGet("/api/client-versions", (string? version) =>
