@@ -1,6 +1,9 @@
 // Stand-in for the Melvalin product's backend: the AI answer service is not rebuilt, so every answer
 // here is computed from the request (question, model, template, images, files), never a fixed reply.
 // It also computes the session-history statistics from the posted text.
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -37,16 +40,50 @@ public static partial class Answers
         });
     }
 
-    /// <summary>A template description computed from the uploaded CV's name, kind and size.</summary>
+    /// <summary>A template description computed from the uploaded CV's own text: a PDF's through Debian's pdftotext
+    /// (poppler-utils), a DOCX's document part, a text file as it is. A CV with no text is refused in the language asked.</summary>
     private static async Task<IResult> CvAnswerAsync(HttpRequest req, string extraPart)
     {
         var form = req.HasFormContentType ? await req.ReadFormAsync() : null;
         var file = form?.Files.GetFile("file");
         if (file is null) return Results.Json(new { message = "A multipart part named 'file' is required." }, statusCode: 400);
-        var head = new byte[4];
-        await using (var st = file.OpenReadStream()) _ = await st.ReadAsync(head);
-        var kind = head[0] == '%' && head[1] == 'P' ? "PDF" : head[0] == 'P' && head[1] == 'K' ? "DOCX" : "text";
-        return Results.Json(new { answerText = $"Interview template for the candidate of the CV **{file.FileName}** ({kind}, {file.Length} bytes); {extraPart}: `{form![extraPart]}`." });
+        using var ms = new MemoryStream();
+        await file.CopyToAsync(ms);
+        var bytes = ms.ToArray();
+        var kind = bytes is [(byte)'%', (byte)'P', ..] ? "PDF" : bytes is [(byte)'P', (byte)'K', ..] ? "DOCX" : "text";
+        var text = kind == "PDF" ? await PdfTextAsync(bytes) : kind == "DOCX" ? DocxText(bytes) : Encoding.UTF8.GetString(bytes);
+        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0)
+            return Results.Json(new { message = form!["language"] == "ru" ? $"В файле резюме «{file.FileName}» нет текста." : $"The CV file «{file.FileName}» holds no text." }, statusCode: 400);
+        return Results.Json(new { answerText = $"Interview template for the candidate of the CV **{file.FileName}** ({kind}, {words.Length} words); {extraPart}: `{form![extraPart]}`.\n\n"
+            + $"The CV reads: \"{string.Join(" ", words.Take(60))}{(words.Length > 60 ? " …" : "")}\"" });
+    }
+
+    /// <summary>The text of a PDF, as Debian's pdftotext reads it (empty when it reads none).</summary>
+    private static async Task<string> PdfTextAsync(byte[] pdf)
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            await File.WriteAllBytesAsync(path, pdf);
+            using var tool = Process.Start(new ProcessStartInfo("pdftotext", ["-q", path, "-"]) { RedirectStandardOutput = true })!;
+            var text = await tool.StandardOutput.ReadToEndAsync();
+            await tool.WaitForExitAsync();
+            return text;
+        }
+        finally { File.Delete(path); }
+    }
+
+    /// <summary>The text runs (w:t) of a DOCX's word/document.xml.</summary>
+    private static string DocxText(byte[] docx)
+    {
+        try
+        {
+            using var zip = new ZipArchive(new MemoryStream(docx));
+            using var reader = new StreamReader(zip.GetEntry("word/document.xml")?.Open() ?? Stream.Null);
+            return string.Join(" ", Regex.Matches(reader.ReadToEnd(), "<w:t(?: [^>]*)?>([^<]*)</w:t>").Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)));
+        }
+        catch (InvalidDataException) { return ""; }
     }
 
     private static async Task StreamJsonRequestAsync(HttpContext ctx, StubState s)

@@ -1,11 +1,14 @@
 using Avalonia.Controls;
+using System.Reflection;
 using Avalonia.Headless.XUnit;
+using Avalonia.Platform.Storage;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Models;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Melvalin.Avalonia.Views;
+using SkiaSharp;
 using Xunit;
 
 using static Melvalin.Tests.TestUi;
@@ -81,18 +84,54 @@ public sealed class TemplateEditorTests
         editor.Close();
     }
 
-    [Fact]
-    public async Task CvSummary_FillsTheDescriptionFromTheUploadedFileAndAnOversizedFileIsRefused()
+    [AvaloniaFact]
+    public async Task CvSummary_FillsTheDescriptionFromTheCvsTextAndAnEmptyOrOversizedFileIsRefusedWithItsMessage()
     {
         await using var backend = await Backend.StartAsync();
         await SignInAsync("cv@test.dev");
-        var api = new AssistantTemplateApiService();
+        var editor = new TemplateEditorWindow(null, new AssistantTemplateSyncService());
+        editor.Show();
+        var folder = Directory.CreateTempSubdirectory().FullName;
 
-        var summary = await api.GenerateDescriptionFromCvAsync("cv.pdf", new MemoryStream("%PDF-1.4 candidate"u8.ToArray()), "en", CancellationToken.None);
-        Assert.Contains("cv.pdf", summary);
-        Assert.Contains("PDF", summary);
+        await GenerateFromCvAsync(editor, folder, "cv.pdf", Pdf("Kotlin engineer: Kafka streams and PostgreSQL"));
+        await UntilAsync(() => editor.DescriptionTextBox.Text?.Contains("Kafka streams") == true);
+        Assert.Contains("Kotlin engineer", editor.DescriptionTextBox.Text);
 
-        await Assert.ThrowsAsync<InvalidDataException>(() =>
-            api.GenerateDescriptionFromCvAsync("big.pdf", new MemoryStream(new byte[6 * 1024 * 1024]), "en", CancellationToken.None));
+        // The client leaves the empty file to the server, whose refusal the editor shows.
+        await GenerateFromCvAsync(editor, folder, "empty.txt", []);
+        await UntilAsync(() => editor.ErrorBorder.IsVisible);
+        Assert.Contains("empty.txt", editor.ErrorText.Text);
+        Assert.Contains("Kafka streams", editor.DescriptionTextBox.Text);
+
+        await GenerateFromCvAsync(editor, folder, "big.pdf", new byte[6 * 1024 * 1024]);
+        await UntilAsync(() => editor.ErrorText.Text == TranslationManager.GetUiTranslation("templates_cv_file_too_large"));
+        editor.Close();
+        Directory.Delete(folder, true);
+    }
+
+    /// <summary>Writes the file, takes it as the editor's picker does, then clicks Generate.</summary>
+    private static async Task GenerateFromCvAsync(TemplateEditorWindow editor, string folder, string name, byte[] bytes)
+    {
+        var path = Path.Combine(folder, name);
+        await File.WriteAllBytesAsync(path, bytes);
+        var file = await editor.StorageProvider.TryGetFileFromPathAsync(path);
+        Assert.NotNull(file);
+        foreach (var field in new[] { "_selectedCvFile", "_selectedCvStorageFile" })
+            typeof(TemplateEditorWindow).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(editor, file);
+        Click(editor.GenerateCvDescriptionButton);
+    }
+
+    /// <summary>A one-page PDF of the text, drawn with SkiaSharp's PDF document.</summary>
+    private static byte[] Pdf(string text)
+    {
+        using var stream = new MemoryStream();
+        using (var document = SKDocument.CreatePdf(stream))
+        {
+            using var font = new SKFont(SKTypeface.Default, 12);
+            using var paint = new SKPaint();
+            document.BeginPage(400, 100).DrawText(text, 10, 50, font, paint);
+            document.EndPage();
+        }
+        return stream.ToArray();
     }
 }
