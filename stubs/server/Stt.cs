@@ -1,7 +1,8 @@
 // Stand-in for the Melvalin product's backend: its speech recognition is not rebuilt. The stand-in
 // measures the received 16 kHz 16-bit mono PCM: partial results name each stretch of sound above a
 // level with its length ("sound-340ms"), and when a phrase ends after a pause its audio goes to
-// Debian's pocketsphinx (packages pocketsphinx, pocketsphinx-en-us) for the phrase's words.
+// Debian's pocketsphinx (packages pocketsphinx, pocketsphinx-en-us) for the phrase's words. A VELBEDEX
+// connection of the MULTI_LANG_STREAM model is told "Принимаю аудио..." when it is ready, as the service does.
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
@@ -239,6 +240,10 @@ public static class Stt
             var conn = new SttConnection(ws, userId, config.SilenceMs, config.Translation, sourcePcm);
             await conn.SendAsync(Confirmation(sourcePcm, config.Translation is not null));
             s.SttConnections[id] = conn;
+            // The service's start-up notice: a VELBEDEX client of the streaming model shows no recognition text
+            // until it arrives (its RecognitionSessionInitialization); no other connection gets it.
+            if (ctx.Request.Query["domain"] == "VELBEDEX" && langMode == "MULTI_LANG_STREAM")
+                await conn.SendAsync(new JsonObject { ["type"] = "PARTIAL", ["alternatives"] = new JsonArray("Принимаю аудио...") }.ToJsonString());
             while (true)
             {
                 var (kind, data) = await ReceiveAsync(ws, ctx.RequestAborted);
