@@ -63,6 +63,8 @@ public partial class MainWindow
         Activated += MainWindow_OnActivated;
         PositionChanged += MainWindow_OnPositionChanged;
         SizeChanged += MainWindow_OnSizeChanged;
+        _windowSizeSaveTimer.Tick += WindowSizeSaveTimerOnTick;
+        _windowPositionSaveTimer.Tick += WindowPositionSaveTimerOnTick;
         KeyDown += MainWindowOnKeyDown;
         HeaderBar.PointerPressed += (_, e) =>
         {

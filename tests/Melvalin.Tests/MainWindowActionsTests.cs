@@ -195,6 +195,30 @@ public sealed class MainWindowActionsTests
     }
 
     [AvaloniaFact]
+    public async Task WindowBounds_AMovedAndResizedWindowOpensThereNextTime()
+    {
+        var (window, restore) = Open(_ => { });
+        try
+        {
+            window.Position = new PixelPoint(120, 80);
+            window.Width = 700;
+            bool Saved() => JsonConfigStore.Load() is var saved && saved.GetDouble("WindowLeft", -1) == 120 && saved.GetDouble("WindowWidth", 0) == 700;
+            await UntilAsync(Saved);
+            window.Close();
+
+            window = new MainWindow();
+            window.Show();
+            Assert.Equal(new PixelPoint(120, 80), window.Position);
+            Assert.Equal(700, window.Width);
+        }
+        finally
+        {
+            window.Close();
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task HoverShot_RestingOnThePasteButtonSendsTheClipboardShotOnceOnlyWhenItIsOn()
     {
         await using var backend = await Backend.StartAsync();
