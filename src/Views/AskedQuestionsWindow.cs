@@ -58,7 +58,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
         Closing += (_, e) =>
         {
             // Closing by the user only hides the window; it closes for real with its owner.
-            if (!_closingWithOwner)
+            if (!_closingWithOwner && e.CloseReason != WindowCloseReason.OwnerWindowClosing)
             {
                 e.Cancel = true;
                 hideByUser();

@@ -224,6 +224,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         Closed += (_, _) =>
         {
             _trainingHighlightAnimator.Dispose();
+            DisposeAskedQuestionsWindow();
         };
         _windowBoundsMaximizer = new WindowBoundsMaximizer(this);
         _popupHintController = new PopupHintController();

@@ -258,7 +258,10 @@ public sealed class MainWindowCommandTests
         Click(mutex);
         Assert.Contains("mutex", Chat(window, shownOnly: true));
         Assert.DoesNotContain("semaphore", Chat(window, shownOnly: true));
+        // The list, which the user's close only hides, closes with the main window.
         window.Close();
+        Assert.False(window.IsVisible);
+        Assert.False(asked.IsVisible);
         restore();
     }
 
