@@ -225,6 +225,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         {
             _trainingHighlightAnimator.Dispose();
             DisposeAskedQuestionsWindow();
+            _recognizeService?.Dispose();
         };
         _windowBoundsMaximizer = new WindowBoundsMaximizer(this);
         _popupHintController = new PopupHintController();
