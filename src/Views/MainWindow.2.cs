@@ -226,6 +226,9 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             _trainingHighlightAnimator.Dispose();
             DisposeAskedQuestionsWindow();
             _recognizeService?.Dispose();
+            // A bounds save still pending when the window closes would write settings after it is gone.
+            _windowSizeSaveTimer.Stop();
+            _windowPositionSaveTimer.Stop();
         };
         _windowBoundsMaximizer = new WindowBoundsMaximizer(this);
         _popupHintController = new PopupHintController();
