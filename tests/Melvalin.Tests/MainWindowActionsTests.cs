@@ -338,8 +338,9 @@ public sealed class MainWindowActionsTests
             var panel = window.FindControl<Border>("RecordingStatusPanel")!;
             var counter = window.FindControl<TextBlock>("RecordingSecondsTextBlock")!;
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            // The counter counts the seconds (the stop waits past the start button's one-second debounce).
-            await UntilAsync(() => AppState.SessionInProgress && panel.IsVisible && counter.Text?.EndsWith("00:01") == true);
+            // The counter counts the seconds (the stop waits past the start button's one-second debounce); a late
+            // tick may go from 00:00 straight to 00:02.
+            await UntilAsync(() => AppState.SessionInProgress && panel.IsVisible && System.Text.RegularExpressions.Regex.IsMatch(counter.Text ?? "", @"00:(0[1-9]|[1-5]\d)$"));
             // The panel shown while recording holds the counter (not an empty box beside it).
             Assert.Contains(counter.Text!, TextOf(panel));
 
