@@ -141,6 +141,7 @@ public sealed class BackendClientTests
         }
         File.Delete(Path.Combine(devices, "spoken.wav"));
         Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", devices);
+        var restore = KeepConfig();
         try
         {
             var config = JsonConfigStore.Load();
@@ -172,6 +173,7 @@ public sealed class BackendClientTests
         finally
         {
             Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
         }
     }
 }

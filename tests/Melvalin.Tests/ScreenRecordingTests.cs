@@ -38,6 +38,9 @@ public sealed class ScreenRecordingTests
             using (var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1)))
                 writer.Write(new byte[32000], 0, 32000);
         var output = Directory.CreateTempSubdirectory("melvalin-recordings").FullName;
+        // Put back in the file and in AppState.Config, whose later saves would otherwise bring the
+        // auto-start template back into other tests' sessions.
+        var restore = KeepConfig();
         var config = JsonConfigStore.Load();
         config.SetString("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE));
         TestEnvironment.ForgetAudioDevices(config);
@@ -76,8 +79,7 @@ public sealed class ScreenRecordingTests
         {
             Environment.SetEnvironmentVariable("DISPLAY", previousDisplay);
             Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
-            config.SetList("InterviewRecordingTemplates", Array.Empty<InterviewRecordingTemplateModel>());
-            config.Save();
+            restore();
             // SIGTERM, so Xvfb removes its lock file and socket.
             Process.Start("kill", xvfb.Id.ToString())!.WaitForExit();
             xvfb.WaitForExit();
