@@ -112,16 +112,19 @@ internal static class TestUi
 
     /// <summary>
     /// Polls the condition every delay, running the UI thread's queued jobs in between, until it
-    /// holds or the tries run out; returns whether it holds.
+    /// holds or the tries run out; returns whether it held. It is asked once per pass: a condition
+    /// such as a video picture read back from its bitmap may answer otherwise when asked again.
     /// </summary>
     internal static async Task<bool> WaitForAsync(Func<bool> condition, int tries = 100, int delayMs = 100)
     {
-        for (var waited = 0; waited < tries && !condition(); waited++)
+        for (var waited = 0; !condition(); waited++)
         {
+            if (waited == tries)
+                return false;
             await Task.Delay(delayMs);
             Dispatcher.UIThread.RunJobs();
         }
-        return condition();
+        return true;
     }
 
     /// <summary>As WaitForAsync, and the condition must then hold.</summary>
