@@ -157,7 +157,7 @@ public sealed class AccountServicesTests
         AppState.ReloadRuntimeConfig(true);
         var window = new MainWindow();
         window.Show();
-        await UntilAsync(() => Chat(window).Contains("99.1.0"), 50);
+        await UntilAsync(() => Chat(window).Contains("99.1.0"));
         Assert.Contains("Faster answers", Chat(window));
         // The update button shows and opens the update dialog for the announced version.
         var update = window.FindControl<Button>("UpdateButton")!;
