@@ -50,7 +50,7 @@ public sealed class AccountServicesTests
         Assert.Contains(TranslationManager.TranslateUiText("Не удалось применить купон."), TextOf(refusal));
         refusal.Close();
 
-        await UntilAsync(() => PageControls<TextBlock>(settings).Any(block => block.Text == TranslationManager.TranslateUiText("Купон не применен")), 50);
+        await UntilAsync(() => PageControls<TextBlock>(settings).Any(block => block.Text == TranslationManager.TranslateUiText("Купон не применен")));
         await SubscriptionService.RefreshSubscriptionsAsync(userId);
         Assert.False(SubscriptionService.IsSubscriptionExists(userId, SubscriptionType.COMPLEX));
         Assert.False(await BalanceService.Instance.CanStartSession(userId));
@@ -91,7 +91,7 @@ public sealed class AccountServicesTests
         {
             var settings = OpenSettingsOn("Telegram");
             var name = PageControls<TextBox>(settings).Single();
-            await UntilAsync(() => name.Text == linked, 50); // the page has loaded the account's link
+            await UntilAsync(() => name.Text == linked); // the page has loaded the account's link
             return (settings, name, PageControls<Button>(settings).Single(button => button.Width == 160));
         }
         var cooldown = TranslationManager.FormatUi("telegram_connect_retry", 30);
@@ -100,7 +100,7 @@ public sealed class AccountServicesTests
         var (settings, name, button) = await OpenPageShowingAsync("@old_name");
         name.Text = "@melva_user";
         Click(button);
-        await UntilAsync(() => (string?)button.Content == cooldown, 50);
+        await UntilAsync(() => (string?)button.Content == cooldown);
         Assert.False(button.IsEnabled); // another link waits for the cooldown
         Assert.Equal(("@melva_user", false), await Linked());
         settings.Close();
@@ -109,15 +109,15 @@ public sealed class AccountServicesTests
         (settings, _, button) = await OpenPageShowingAsync("@melva_user");
         Assert.Equal(TranslationManager.GetUiTranslation("telegram_connect"), button.Content);
         Click(button);
-        await UntilAsync(() => (string?)button.Content == cooldown, 50);
+        await UntilAsync(() => (string?)button.Content == cooldown);
         Assert.Equal(("@melva_user", false), await Linked());
         settings.Close();
 
         (await backend.Http.PostAsync($"{backend.Url}/test/telegram/{userId}", null)).EnsureSuccessStatusCode();
         (settings, _, button) = await OpenPageShowingAsync("@melva_user");
-        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_disconnect"), 50);
+        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_disconnect"));
         Click(button);
-        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_connect"), 50);
+        await UntilAsync(() => (string?)button.Content == TranslationManager.GetUiTranslation("telegram_connect"));
         Assert.Equal(("", false), await Linked());
         settings.Close();
     }
@@ -139,7 +139,7 @@ public sealed class AccountServicesTests
 
         report.FindControl<TextBox>("ReportTextBox")!.Text = "  The answer stops after the first line.  ";
         Click(report.FindControl<Button>("SendButton")!);
-        await UntilAsync(() => !report.IsVisible, 50);
+        await UntilAsync(() => !report.IsVisible);
         Assert.Equal((userId, "The answer stops after the first line."), Assert.Single(stored));
         settings.Close();
     }
@@ -163,7 +163,7 @@ public sealed class AccountServicesTests
         var update = window.FindControl<Button>("UpdateButton")!;
         Assert.True(update.IsEffectivelyVisible);
         Click(update);
-        await UntilAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().Any(), 50);
+        await UntilAsync(() => window.OwnedWindows.OfType<UpdateInfoWindow>().Any());
         window.OwnedWindows.OfType<UpdateInfoWindow>().Single().Close();
         window.Close();
 

@@ -54,12 +54,12 @@ public sealed class AccountStartTests
 
         email.Text = "nobody@test.dev";
         Click(send);
-        await UntilAsync(() => dialog.FindControl<Border>("ErrorBorder")!.IsVisible, 50);
+        await UntilAsync(() => dialog.FindControl<Border>("ErrorBorder")!.IsVisible);
         Assert.Equal("No account is registered for nobody@test.dev.", dialog.FindControl<TextBlock>("ErrorText")!.Text);
 
         email.Text = " forgot@test.dev ";
         Click(send);
-        await UntilAsync(() => dialog.FindControl<Border>("SuccessBorder")!.IsVisible, 50);
+        await UntilAsync(() => dialog.FindControl<Border>("SuccessBorder")!.IsVisible);
         Assert.Equal("A password reset link was sent to forgot@test.dev.", dialog.FindControl<TextBlock>("SuccessText")!.Text);
         Assert.False(send.IsEnabled); // the form locks after a sent link
         dialog.Close();
@@ -96,10 +96,10 @@ public sealed class AccountStartTests
         var offer = await DialogOfAsync<MessageDialogWindow>(window);
         Assert.Contains("Restore access for 3 days?", TextOf(offer));
         Click(offer.FindControl<Button>("OkButton")!);
-        await UntilAsync(() => !offer.IsVisible, 50);
+        await UntilAsync(() => !offer.IsVisible);
 
         // The main window shows the restored subscription with its new end date.
-        await UntilAsync(() => status.Text == $"{Tr("account_status_active")}: {DateTime.Now.AddDays(3):dd MMMM yyyy}", 50);
+        await UntilAsync(() => status.Text == $"{Tr("account_status_active")}: {DateTime.Now.AddDays(3):dd MMMM yyyy}");
 
         // The next sign-in finds an active subscription and offers nothing.
         Assert.Equal(StartupLoginResult.Continue, await LoginTelemetryService.SendStartupLoginAsync(window));
@@ -145,7 +145,7 @@ public sealed class AccountStartTests
             var settings = new SettingsWindow();
             settings.Show();
             Click(settings.FindControl<StackPanel>("NavPanel")!.Children.OfType<Button>().Single(button => (string?)button.Tag == "PersonalAccount"));
-            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
+            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0);
 
             var language = Uri.EscapeDataString(AppState.Config.GetString("Language", "ru"));
             Assert.Matches($"^{System.Text.RegularExpressions.Regex.Escape($"{backend.Url}/lk?server={Uri.EscapeDataString(backend.Url)}&lang={language}&ticket=")}[0-9A-F]{{32}}$",
@@ -184,12 +184,12 @@ public sealed class AccountStartTests
             Field<TextBox>("Модель:").Text = "gpt-4o-mini";
             Field<TextBox>("Объем контекста (сообщения):").Text = "10";
             Click(settings.FindControl<Button>("OkButton")!);
-            await UntilAsync(() => settings.Result == true, 50);
+            await UntilAsync(() => settings.Result == true);
             Assert.Equal(CustomApiExecutionMode.ViaServer, AppState.ReloadRuntimeConfig(true).CustomApiExecutionMode);
 
             main.FindControl<TextBox>("QuestionInputTextBox")!.Text = "What is a mutex?";
             Click(main.FindControl<Button>("PrimaryActionButton")!);
-            await UntilAsync(() => Chat(main).Contains("gpt-4o-mini"), 50);
+            await UntilAsync(() => Chat(main).Contains("gpt-4o-mini"));
             Assert.Contains("OpenAI with the user's key …9876", Chat(main));
             Assert.Contains("What is a mutex?", Chat(main));
             main.Close();

@@ -82,7 +82,7 @@ public sealed class AnswerRenderingTests
         var point = answer.TranslatePoint(new Point(5, 5), window)!.Value;
         window.MouseDown(point, MouseButton.Right);
         window.MouseUp(point, MouseButton.Right);
-        await WaitForAsync(() => window.FindControl<Control>("ClipboardToast")!.IsVisible, 20);
+        await WaitForAsync(() => window.FindControl<Control>("ClipboardToast")!.IsVisible);
         var copied = await window.Clipboard!.TryGetTextAsync();
         Assert.True(copied?.Contains("counter++") == true, copied);
         Assert.True(window.FindControl<Control>("ClipboardToast")!.IsVisible);

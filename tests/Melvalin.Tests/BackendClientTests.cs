@@ -166,7 +166,7 @@ public sealed class BackendClientTests
             await Task.Delay(300);
             Assert.Equal(Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE, AppState.ReloadRuntimeConfig(true).AudioSourceType);
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress, 50);
+            await WaitForAsync(() => !AppState.SessionInProgress);
             Assert.False(AppState.SessionInProgress);
             window.Close();
         }

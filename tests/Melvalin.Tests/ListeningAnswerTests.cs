@@ -78,7 +78,7 @@ public sealed class ListeningAnswerTests
         Assert.True(Chat(window).Contains(AnswerMark), Chat(window));
         // A remark that is no question gets no answer, and the last answer stays shown.
         chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = ["Thanks, good."] });
-        await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && Chat(window, shownOnly: true).Contains("Thanks"), 50);
+        await WaitForAsync(() => !AppState.AnswerProcessor!.IsProcessing && Chat(window, shownOnly: true).Contains("Thanks"));
         await Task.Delay(500);
         Assert.Contains(AnswerMark, Chat(window, shownOnly: true));
 
@@ -317,7 +317,7 @@ public sealed class ListeningAnswerTests
         var window = OpenMainWindow(("AudioSourceType", nameof(AudioSourceType.SPEAKER_AND_MICROPHONE)));
         // Read in the language the window took from the settings.
         var warning = ChatWindow.Localization.TranslationManager.GetUiTranslation("error_voice_recognition");
-        await WaitForAsync(() => Chat(window).Contains(warning), 50);
+        await WaitForAsync(() => Chat(window).Contains(warning));
         Assert.Contains(warning, Chat(window));
         window.Close();
 

@@ -69,22 +69,22 @@ public sealed class MainWindowActionsTests
         {
             await window.LoadAccountStatusAsync();
             var codeReview = window.FindControl<Button>("CodeReviewButton")!;
-            await WaitForAsync(() => codeReview.IsEnabled, 50);
+            await WaitForAsync(() => codeReview.IsEnabled);
 
             Click(codeReview);
-            await WaitForAsync(() => Chat(window).Contains("Windows"), 50);
+            await WaitForAsync(() => Chat(window).Contains("Windows"));
             Assert.Contains("Ошибка обработки шота: Скриншоты поддерживаются только на Windows.", Chat(window));
 
             var point = codeReview.TranslatePoint(new Point(4, 4), window)!.Value;
             window.MouseDown(point, MouseButton.Right);
             window.MouseUp(point, MouseButton.Right);
-            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"), 50);
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"));
             Assert.Contains("Включен режим мультишотов в одном запросе", Chat(window));
 
             // A clipboard text shot is not queued: the multishot guard takes only screen images, and nothing is sent.
             await window.Clipboard!.SetTextAsync("def add(a, b): return a + b");
             Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-            await WaitForAsync(() => Chat(window).Contains("только изображения"), 50);
+            await WaitForAsync(() => Chat(window).Contains("только изображения"));
             Assert.Contains("В режиме мультишотов можно добавлять только изображения.", Chat(window));
             Assert.DoesNotContain("Text of the shot", Chat(window));
         }
@@ -136,7 +136,7 @@ public sealed class MainWindowActionsTests
             var point = screenshot.TranslatePoint(new Point(4, 4), window)!.Value;
             window.MouseDown(point, MouseButton.Right);
             window.MouseUp(point, MouseButton.Right);
-            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"), 50);
+            await WaitForAsync(() => Chat(window).Contains("Включен режим мультишотов"));
             // Screen capture is Windows-only: the captured image is put in the queue as the capture does.
             var service = AppState.ScreenShotService!;
             var itemType = typeof(ScreenShotService).GetNestedType("PendingShotItem", System.Reflection.BindingFlags.NonPublic)!;
@@ -232,7 +232,7 @@ public sealed class MainWindowActionsTests
                 await window.Clipboard!.SetTextAsync("SELECT 1 FROM dual");
                 var paste = window.FindControl<Button>("PasteFromClipboardButton")!;
                 window.MouseMove(paste.TranslatePoint(new Point(paste.Bounds.Width / 2, paste.Bounds.Height / 2), window)!.Value);
-                await WaitForAsync(() => Chat(window).Contains("Text of the shot"), 30);
+                await WaitForAsync(() => Chat(window).Contains("Text of the shot"));
                 // The shot disables the button and enables it again under the resting pointer: still one shot.
                 await WaitForAsync(() => { AvaloniaHeadlessPlatform.ForceRenderTimerTick(); return false; }, enabled ? 45 : 0);
                 Assert.Equal(enabled ? 1 : 0, System.Text.RegularExpressions.Regex.Count(Chat(window), "Text of the shot"));
@@ -284,9 +284,9 @@ public sealed class MainWindowActionsTests
         {
             Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
             Click(window.FindControl<Button>("HelpButton")!);
-            await WaitForAsync(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any(), 20);
+            await WaitForAsync(() => window.OwnedWindows.OfType<MessageDialogWindow>().Any());
             Click(Assert.Single(window.OwnedWindows.OfType<MessageDialogWindow>()).FindControl<Button>("OkButton")!);
-            await WaitForAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
+            await WaitForAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0);
 
             Assert.StartsWith(backend.Url + "/instructions", File.ReadAllText(opened).Trim());
         }

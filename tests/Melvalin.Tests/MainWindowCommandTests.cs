@@ -146,12 +146,12 @@ public sealed class MainWindowCommandTests
     {
         var (window, restore) = Open(("ShowSessionNameButton", true));
         Click(window.FindControl<Button>("SessionNameButton")!);
-        await WaitForAsync(() => window.OwnedWindows.OfType<SessionNameWindow>().Any(), 20);
+        await WaitForAsync(() => window.OwnedWindows.OfType<SessionNameWindow>().Any());
         var dialog = Assert.Single(window.OwnedWindows.OfType<SessionNameWindow>());
 
         dialog.FindControl<TextBox>("SessionNameTextBox")!.Text = "Acme backend interview";
         Click(dialog.FindControl<Button>("OkButton")!);
-        await WaitForAsync(() => !dialog.IsVisible, 20);
+        await WaitForAsync(() => !dialog.IsVisible);
 
         Assert.Equal("Acme backend interview", SessionNameService.CurrentName);
         Assert.Contains("Acme backend interview", window.FindControl<TextBlock>("SessionNameButtonText")!.Text);
@@ -197,18 +197,18 @@ public sealed class MainWindowCommandTests
         Assert.Contains(shot, Chat(window, shownOnly: true));
 
         var screenshot = window.FindControl<Button>("ScreenshotButton")!;
-        await WaitForAsync(() => screenshot.IsEnabled, 30);
+        await WaitForAsync(() => screenshot.IsEnabled);
 
         // The paste reads text only: an image alone on the clipboard gets the code's "clipboard empty" message, no request.
         using (var image = new WriteableBitmap(new PixelSize(64, 48), new Vector(96, 96)))
             await window.Clipboard!.SetBitmapAsync(image);
         Click(window.FindControl<Button>("PasteFromClipboardButton")!);
-        await WaitForAsync(() => screenshot.IsEnabled && Chat(window, shownOnly: true).Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty")), 30);
+        await WaitForAsync(() => screenshot.IsEnabled && Chat(window, shownOnly: true).Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty")));
         Assert.Contains(ChatWindow.Localization.TranslationManager.GetTranslation("clipboard_empty"), Chat(window, shownOnly: true));
         Assert.Equal(1, Answers(window));
 
         Click(screenshot);
-        await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Windows"), 30);
+        await WaitForAsync(() => Chat(window, shownOnly: true).Contains("Windows"));
         Assert.Contains("Скриншоты поддерживаются только на Windows.", Chat(window, shownOnly: true));
         window.Close();
         restore();

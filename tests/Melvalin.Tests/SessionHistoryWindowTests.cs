@@ -114,7 +114,7 @@ public sealed class SessionHistoryWindowTests
         try
         {
             Click(SessionsPageButton(settings, "Отправить историю"));
-            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0, 50);
+            await UntilAsync(() => File.Exists(opened) && File.ReadAllText(opened).Trim().Length > 0);
 
             var page = File.ReadAllText(opened).Trim();
             Assert.StartsWith(backend.Url + "/sessions/view2?uuid=", page);
@@ -139,7 +139,7 @@ public sealed class SessionHistoryWindowTests
         Click(history.FindControl<Button>("DeleteHistoryButton")!);
         Click((await WaitForAsync(() => confirmation)).FindControl<Button>("OkButton")!);
         var list = history.FindControl<SessionHistorySessionListView>("SessionListView")!;
-        await TestUi.WaitForAsync(() => list.ItemCount == 0, 50);
+        await TestUi.WaitForAsync(() => list.ItemCount == 0);
 
         Assert.Equal(0, list.ItemCount);
         Assert.Empty(LocalSessionHistoryStore.FindFiles());

@@ -34,7 +34,7 @@ public sealed class TemplateEditorTests
         editor.NameTextBox.Text = "System design";
         editor.DescriptionTextBox.Text = "Distributed systems interview";
         Click(editor.SaveButton);
-        await WaitForAsync(() => editor.ServerSnapshot != null, 50);
+        await WaitForAsync(() => editor.ServerSnapshot != null);
         Assert.NotNull(editor.ResultTemplate?.Id);
 
         var snapshot = await new AssistantTemplateSyncService().SynchronizeAsync();
@@ -63,7 +63,7 @@ public sealed class TemplateEditorTests
 
         editor.AnswerTypeComboBox.SelectedItem = editor.AnswerTypeComboBox.Items[1];
         Click(editor.SaveButton);
-        await WaitForAsync(() => editor.ServerSnapshot != null, 50);
+        await WaitForAsync(() => editor.ServerSnapshot != null);
 
         var template = editor.ResultTemplate!;
         Assert.Equal(TemplateQuestionAnswerMode.LAST_QUESTION, template.QuestionAnswerMode);

@@ -133,7 +133,7 @@ internal static class TestUi
     /// <summary>The dialog of the type that the owner shows, once it is visible.</summary>
     internal static async Task<T> DialogOfAsync<T>(Window owner) where T : Window
     {
-        await UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(window => window.IsVisible), 50);
+        await UntilAsync(() => owner.OwnedWindows.OfType<T>().Any(window => window.IsVisible));
         return owner.OwnedWindows.OfType<T>().First(window => window.IsVisible);
     }
 
