@@ -166,8 +166,7 @@ public sealed class BackendClientTests
             await Task.Delay(300);
             Assert.Equal(Melvalin.Avalonia.Models.AudioSourceType.SPEAKER_AND_MICROPHONE, AppState.ReloadRuntimeConfig(true).AudioSourceType);
             Click(window.FindControl<Button>("ToggleStartButton")!);
-            await WaitForAsync(() => !AppState.SessionInProgress);
-            Assert.False(AppState.SessionInProgress);
+            await UntilAsync(() => !AppState.SessionInProgress);
             window.Close();
         }
         finally

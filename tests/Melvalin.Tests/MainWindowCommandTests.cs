@@ -70,8 +70,7 @@ public sealed class MainWindowCommandTests
 
         Click(button);
         var popup = window.FindControl<Popup>("QuestionInputAiModelPopup")!;
-        await WaitForAsync(() => popup.IsOpen);
-        Assert.True(popup.IsOpen);
+        await UntilAsync(() => popup.IsOpen);
         var models = window.FindControl<Grid>("QuestionInputAiModelGroupsPanel")!.GetLogicalDescendants().OfType<Button>()
             .Where(model => model.Classes.Contains("answer-model-choice")).ToList();
         Assert.Equal(4, models.Count);
