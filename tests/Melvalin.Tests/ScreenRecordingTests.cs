@@ -29,14 +29,15 @@ public sealed class ScreenRecordingTests
     }
 
     [global::Avalonia.Headless.XUnit.AvaloniaFact]
-    public async Task InterviewRecording_StartsWithTheSessionAndSavesTheCompanysMp4WhenItStops()
+    public async Task InterviewRecording_StartsWithTheSessionAndSavesTheCompanysMp4WithItsSoundWhenItStops()
     {
         await using var backend = await Backend.StartAsync();
         await backend.GrantAsync((await Backend.SignUpAsync("recording@test.dev")).UserId!);
         var devices = Directory.CreateTempSubdirectory("melvalin-devices").FullName;
-        foreach (var name in new[] { "speaker-1.wav", "mic-1.wav" })
+        // Ten seconds of a tone each, longer than the recording, so the sound has bits to fill.
+        foreach (var (name, hz) in new[] { ("speaker-1.wav", 440), ("mic-1.wav", 660) })
             using (var writer = new WaveFileWriter(Path.Combine(devices, name), new WaveFormat(16000, 16, 1)))
-                writer.Write(new byte[32000], 0, 32000);
+                writer.WriteSamples(Enumerable.Range(0, 160000).Select(i => 0.3f * MathF.Sin(2 * MathF.PI * hz * i / 16000)).ToArray(), 0, 160000);
         var output = Directory.CreateTempSubdirectory("melvalin-recordings").FullName;
         // Put back in the file and in AppState.Config, whose later saves would otherwise bring the
         // auto-start template back into other tests' sessions.
@@ -46,7 +47,7 @@ public sealed class ScreenRecordingTests
         TestEnvironment.ForgetAudioDevices(config);
         config.SetList("InterviewRecordingTemplates", new[]
         {
-            new InterviewRecordingTemplateModel { Name = "Interview", AutoStartRecording = true, FrameRate = 10, OutputDirectory = output }
+            new InterviewRecordingTemplateModel { Name = "Interview", AutoStartRecording = true, FrameRate = 10, AudioBitrateKbps = 64, OutputDirectory = output }
         });
         config.Save();
         AppState.ReloadRuntimeConfig(true);
@@ -74,6 +75,14 @@ public sealed class ScreenRecordingTests
             var recording = new FileInfo(Assert.Single(Directory.GetFiles(output)));
             Assert.Matches(@"^Acme_\d{2}_\d{2}_\d{4}_\d{2}_\d{2}_\d{2}\.mp4$", recording.Name);
             Assert.True(recording.Length > 0);
+            // The speakers and microphone are mixed into one AAC stream at the template's bitrate.
+            var ffprobe = new ProcessStartInfo("ffprobe") { RedirectStandardOutput = true };
+            foreach (var argument in new[] { "-v", "error", "-select_streams", "a", "-show_entries", "stream=codec_name,bit_rate", "-of", "csv=p=0", recording.FullName })
+                ffprobe.ArgumentList.Add(argument);
+            using var probe = Process.Start(ffprobe)!;
+            var audio = (await probe.StandardOutput.ReadToEndAsync()).Trim().Split(',');
+            Assert.Equal("aac", audio[0]);
+            Assert.InRange(int.Parse(audio[1]), 48000, 80000);
         }
         finally
         {
