@@ -191,6 +191,7 @@ public partial class SettingsWindow : ProtectedWindow {
             actions,
             assignedRows,
             statusText);
+        RefreshAiModelHotkeyRows(assignedRows, actions, modelCombo, statusText);
 
         TextBlock modelLabel =
             new() {

@@ -321,6 +321,34 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task AiModelHotkeysDialog_ListsTheSavedHotkeysWhenItOpens()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-model-hotkeys-saved@test.dev");
+            var config = JsonConfigStore.Load();
+            config.SetHotkeyActions([
+                new HotkeyActionConfig { Id = AiModelHotkeyActions.CreateActionId("GPT_4_1"), Category = AiModelHotkeyActions.Category, Gesture = "Ctrl+F6" },
+                new HotkeyActionConfig { Id = AiModelHotkeyActions.CreateActionId("O3_MINI"), Category = AiModelHotkeyActions.Category, Gesture = "Ctrl+F7" }]);
+            config.Save();
+            var (main, settings) = await OpenAsync();
+            Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Горячие клавиши для ИИ моделей")));
+            await UntilAsync(() => settings.OwnedWindows.Any(window => window.IsVisible));
+
+            var shown = settings.OwnedWindows.Single(window => window.IsVisible).GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
+            Assert.Contains("Ctrl+F6", shown);
+            Assert.Contains("Ctrl+F7", shown);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task EnglishUi_SettingsAndTheAiModelHotkeysDialogShowNoRussianOrKeys()
     {
         var restore = TestUi.KeepConfig();
