@@ -188,10 +188,9 @@ internal sealed class JsonConfigStore
     }
 
     /// <summary>
-    /// Null until the user has chosen; the visual settings then use their own default.
+    /// Off until the user turns it on, as the main window's visual settings read it.
     /// </summary>
-    public bool? GetWindowTakesFocus() =>
-        Get("WindowTakesFocus") is JsonValue value && value.TryGetValue(out bool flag) ? flag : null;
+    public bool GetWindowTakesFocus() => GetBool("WindowTakesFocus", false);
 
     public bool GetAutoChangeStealthMouseCursor() => GetBool("AutoChangeMouseCursor", false);
 

@@ -20,6 +20,7 @@ namespace Melvalin.Avalonia.Views;
 public partial class SettingsWindow
 {
     private readonly Dictionary<string, Button> _navButtons = new();
+    private readonly Dictionary<string, Control> _namedPageControls = new();
     private Button _knowledgeUploadButton = null!;
     private Button _telegramConnectButton = null!;
     private Button _buyMultilangButton = null!;
@@ -28,7 +29,7 @@ public partial class SettingsWindow
     {
         _config = JsonConfigStore.Load();
         _initialTheme = _config.GetString("Theme", ApplicationThemeService.LightTheme);
-        _initialWindowTakesFocus = _config.GetWindowTakesFocus() ?? true;
+        _initialWindowTakesFocus = _config.GetWindowTakesFocus();
         _initialHideInTaskManager = _config.GetBool("HideInTaskManager", false);
         _paymentApiService = new PaymentApiService();
         _knowledgeApiService = new KnowledgeApiService();
@@ -117,6 +118,23 @@ public partial class SettingsWindow
 
     private static bool CheckBoxValue(CheckBox checkBox) => checkBox.IsChecked == true;
 
+    /// <summary>
+    /// Names a page control that first-commit code finds by name once its page is built; the
+    /// window's name scope, which BuildLayout seals, takes no names after the shell's.
+    /// </summary>
+    private T Named<T>(string name, T control) where T : Control
+    {
+        control.Name = name;
+        _namedPageControls[name] = control;
+        return control;
+    }
+
+    /// <summary>
+    /// The window's lookups by name (this.FindControl): a page control named by Named, else the shell's.
+    /// </summary>
+    private T? FindControl<T>(string name) where T : Control =>
+        _namedPageControls.TryGetValue(name, out var control) ? control as T : ControlExtensions.FindControl<T>(this, name);
+
     // A page is translated as it is built, as the windows are.
     private Control? CreatePanel(string tag)
     {
@@ -139,9 +157,26 @@ public partial class SettingsWindow
         StackPanel panel = Section(Tr("nav_general"));
         AddCombo(panel, "Language", Tr("settings_language"), new[] { new Option("ru", "ru"), new Option("en", "en") }, TranslationManager.GetCurrentLanguageTag());
         ConfigureQuestionInputLineCheckBox(AddCheckBox(panel, "ShowQuestionInputLine", Tr("settings_show_question_input"), true));
-        AddCheckBox(panel, "WindowTakesFocus", Tr("settings_window_takes_focus"), true);
+        panel.Children.Add(BuildWindowTakesFocusRow());
+        InitializeWindowTakesFocusSetting();
         AddCheckBox(panel, "SaveSessionHistory", Tr("settings_session_history"), true);
         return panel;
+    }
+
+    /// <summary>
+    /// The focus check box, its info button and the popup with the info text: the controls
+    /// InitializeWindowTakesFocusSetting finds, which applies a change at once (Cancel rolls it back).
+    /// </summary>
+    private Control BuildWindowTakesFocusRow()
+    {
+        var info = new TextBlock { MaxWidth = 360, TextWrapping = TextWrapping.Wrap };
+        ApplyWindowTakesFocusInfoText(info);
+        var infoButton = Named("WindowTakesFocusInfoButton", new Button { Content = "?", Padding = new Thickness(7, 0), Margin = new Thickness(6, 0, 0, 5) });
+        var popup = new Popup { PlacementTarget = infoButton, Child = new Border { Padding = new Thickness(10), BorderThickness = new Thickness(1), Child = info } };
+        popup.Child.Bind(Border.BackgroundProperty, this.GetResourceObservable("AppCardBackgroundBrush"));
+        popup.Child.Bind(Border.BorderBrushProperty, this.GetResourceObservable("SettingsBorderBrush"));
+        var checkBox = new CheckBox { Content = Tr("settings_window_takes_focus"), Margin = new Thickness(0, 0, 0, VelbedexThemeService.IsEnabled ? 3 : 5) };
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { Named("WindowTakesFocusCheckBox", checkBox), infoButton, Named("WindowTakesFocusPopup", popup) } };
     }
 
     /// <summary>

@@ -232,6 +232,28 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task WindowTakesFocus_TheMainWindowTakesItAtOnceAndCancelUndoesIt()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-window-focus@test.dev");
+            var (main, settings) = await OpenAsync(("WindowTakesFocus", false));
+            Check(Page(settings, "General"), Tr("settings_window_takes_focus")).IsChecked = true;
+            await UntilAsync(() => !main.AskedQuestionsShouldPreventActivation);
+
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await UntilAsync(() => main.AskedQuestionsShouldPreventActivation);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task PageRows_FollowWhatTheUserSets()
     {
         var restore = TestUi.KeepConfig();
