@@ -102,6 +102,7 @@ public partial class SettingsWindow : ProtectedWindow {
         // Syncs the panel with the loaded checkbox state, because the change handler did not fire
         // for the initial assignment.
         UpdateMouseCursorPanel();
+        _saveActions.Add(SaveMouseCursorProtectionFps);
 
         // The text is written with the invariant culture so that it parses back the same way in
         // SaveMouseCursorProtectionFps.

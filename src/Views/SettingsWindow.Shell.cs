@@ -186,7 +186,13 @@ public partial class SettingsWindow
     {
         StackPanel panel = Section(Tr("nav_stealth"));
         AddCheckBox(panel, "HideInTaskManager", Tr("settings_hide_in_task_manager"));
-        AddCheckBox(panel, "AutoChangeMouseCursor", Tr("settings_mouse_cursor_protection"));
+        Named("AutoChangeMouseCursorCheckBox", AddCheckBox(panel, "AutoChangeMouseCursor", Tr("settings_mouse_cursor_protection")));
+        var fps = Named("MouseCursorProtectionFpsTextBox", new TextBox { Width = 60 });
+        panel.Children.Add(Named("MouseCursorProtectionPanel", new StackPanel { Children = { LabeledControl(Tr("settings_mouse_cursor_protection_fps"), fps) } }));
+        InitializeMouseCursorProtectionSetting();
+        var disableInvisibility = new Button { Content = Tr("settings_disable_invisibility"), Margin = new Thickness(0, 6, 0, 0) };
+        disableInvisibility.Click += DisableInvisibilityButton_Click;
+        panel.Children.Add(disableInvisibility);
         return panel;
     }
 
