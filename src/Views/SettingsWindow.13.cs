@@ -65,6 +65,10 @@ public partial class SettingsWindow : ProtectedWindow
         // the slider produces.
         fontSizeSlider.ValueChanged += (_, _) => SaveTeleprompterInt("TelePrompterFontSize", (int)fontSizeSlider.Value);
         speedSlider.ValueChanged += (_, _) => SaveTeleprompterInt("TelePrompterScrollSpeed", (int)speedSlider.Value);
+        // The open teleprompter (the preview) takes the three values at once.
+        opacitySlider.ValueChanged += (_, _) => TeleprompterManager.UpdateOpacity(opacitySlider.Value);
+        fontSizeSlider.ValueChanged += (_, _) => TeleprompterManager.UpdateFontSize((int)fontSizeSlider.Value);
+        speedSlider.ValueChanged += (_, _) => TeleprompterManager.UpdateScrollSpeed((int)speedSlider.Value);
         // The pause slider moves in 0.5 steps but is stored as an int, so values are rounded: 2.5
         // becomes 2 and 3.5 becomes 4 under banker's rounding.
         initialPauseSlider.ValueChanged += (_, _) =>
