@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Models;
@@ -158,21 +159,23 @@ internal partial class TemplateEditorWindow
     private static Panel CreateAudioLanguagesItemsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
 
     /// <summary>
-    /// A chip with the language and a button that removes it.
+    /// A chip with the language and a button that removes it; the editor's styles draw both.
     /// </summary>
     private Control CreateAudioLanguageItem(object? item, INameScope nameScope)
     {
         var language = item as string ?? string.Empty;
-        var remove = new Button { Content = "✕", Padding = new Thickness(4, 0), Margin = new Thickness(4, 0, 0, 0) };
+        var closePath = new global::Avalonia.Controls.Shapes.Path
+        {
+            IsHitTestVisible = false,
+            Data = Geometry.Parse("M19,6.41L17.59,5L12,10.59L6.41,5L5,6.41L10.59,12L5,17.59L6.41,19L12,13.41L17.59,19L19,17.59L13.41,12L19,6.41Z"),
+            Classes = { "chip-close-path" }
+        };
+        var remove = new Button { Content = closePath, Classes = { "chip-remove" } };
         remove.Click += (_, _) => _audioLanguages.Remove(language);
         return new Border
         {
-            Margin = new Thickness(0, 0, 6, 6),
-            Padding = new Thickness(6, 2),
-            CornerRadius = new CornerRadius(10),
-            BorderThickness = new Thickness(1),
-            BorderBrush = ApplicationThemeService.CreateBrush(ApplicationThemeService.GetPalette().ButtonBorder),
-            Child = new StackPanel { Orientation = Orientation.Horizontal, Children = { new TextBlock { Text = language }, remove } }
+            Classes = { "language-chip" },
+            Child = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Children = { new TextBlock { Text = language, VerticalAlignment = VerticalAlignment.Center }, remove } }
         };
     }
 }
