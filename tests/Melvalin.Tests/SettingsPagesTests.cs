@@ -232,6 +232,28 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task WindowTakesFocus_TheMainWindowTakesItAtOnceAndCancelUndoesIt()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-window-focus@test.dev");
+            var (main, settings) = await OpenAsync(("WindowTakesFocus", false));
+            Check(Page(settings, "General"), Tr("settings_window_takes_focus")).IsChecked = true;
+            await UntilAsync(() => !main.AskedQuestionsShouldPreventActivation);
+
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await UntilAsync(() => main.AskedQuestionsShouldPreventActivation);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task PageRows_FollowWhatTheUserSets()
     {
         var restore = TestUi.KeepConfig();
@@ -312,6 +334,34 @@ public sealed class SettingsPagesTests
 
             await OkAsync(settings);
             Assert.Contains(JsonConfigStore.Load().GetHotkeyActions(), action => action.Gesture == "Ctrl+F8");
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AiModelHotkeysDialog_ListsTheSavedHotkeysWhenItOpens()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-model-hotkeys-saved@test.dev");
+            var config = JsonConfigStore.Load();
+            config.SetHotkeyActions([
+                new HotkeyActionConfig { Id = AiModelHotkeyActions.CreateActionId("GPT_4_1"), Category = AiModelHotkeyActions.Category, Gesture = "Ctrl+F6" },
+                new HotkeyActionConfig { Id = AiModelHotkeyActions.CreateActionId("O3_MINI"), Category = AiModelHotkeyActions.Category, Gesture = "Ctrl+F7" }]);
+            config.Save();
+            var (main, settings) = await OpenAsync();
+            Click(Page(settings, "Hotkeys").GetLogicalDescendants().OfType<Button>().Single(button => button.Content as string == Ui("Горячие клавиши для ИИ моделей")));
+            await UntilAsync(() => settings.OwnedWindows.Any(window => window.IsVisible));
+
+            var shown = settings.OwnedWindows.Single(window => window.IsVisible).GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
+            Assert.Contains("Ctrl+F6", shown);
+            Assert.Contains("Ctrl+F7", shown);
             main.Close();
         }
         finally
