@@ -60,6 +60,7 @@ public partial class MainWindow
     private void WireWindowControls()
     {
         Opened += MainWindow_OnOpened;
+        Closing += MainWindow_OnClosing;
         Activated += MainWindow_OnActivated;
         PositionChanged += MainWindow_OnPositionChanged;
         SizeChanged += MainWindow_OnSizeChanged;

@@ -40,6 +40,30 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         Close();
     }
 
+    private void MainWindow_OnClosing(object? sender, WindowClosingEventArgs e)
+    {
+        // A close with no session running goes through; otherwise it waits for the session's stop
+        // (its history saved, its billing ended) and the window closes when the stop has finished.
+        if (_closingAfterStop || !AppState.SessionInProgress && !_closingStopInProgress)
+            return;
+
+        e.Cancel = true;
+        if (_closingStopInProgress)
+            return;
+
+        _closingStopInProgress = true;
+        LogHelper.Log("[MainWindow] Close waits for the session to stop");
+        SafeTask.FireAndForget(async () =>
+        {
+            await _sessionController!.StopAsync(true, "Остановка сессии при закрытии окна");
+            UiSafe.Do(this, () =>
+            {
+                _closingAfterStop = true;
+                Close();
+            });
+        }, "MainWindow.StopSessionBeforeClose");
+    }
+
     private void OnRestoreClick(object? sender, RoutedEventArgs e)
     {
         LogHelper.Log($"[UserAction] Main restore/maximize clicked. expanded={_windowBoundsMaximizer.IsExpanded}");

@@ -206,6 +206,36 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task ClosingTheWindowDuringASession_StopsTheSessionAndSavesItBeforeTheWindowCloses()
+    {
+        await using var backend = await Backend.StartAsync();
+        await SignInWithBalanceAsync(backend, "close@test.dev");
+        UseAudioDevices(toneSamples: 9600, totalSamples: 16000 * 3);
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", nameof(AudioSourceType.SPEAKER)));
+            var closed = false;
+            window.Closed += (_, _) => closed = true;
+            Click(window.FindControl<Button>("ToggleStartButton")!);
+            await WaitForAsync(() => ChatOf(window).GetLastChatHistory(20).Any(message => message.Role.IsUserSide()), 100);
+            var start = LocalSessionHistoryStore.FormatTimestamp(AppState.SessionStartedAt);
+
+            window.Close();
+            // The close stops the session, which saves it with its phrase, and then goes through.
+            bool Saved() => SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles()).GetAwaiter().GetResult().Sessions
+                .Any(saved => saved.Session.Start == start);
+            await UntilAsync(() => closed && Saved());
+            Assert.False(AppState.SessionInProgress);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("MELVALIN_AUDIO_DEVICES", null);
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task RecognizeNow_OnTheMultiLanguageModelEndsThePhraseAndAnswersIt()
     {
         await using var backend = await Backend.StartAsync();
