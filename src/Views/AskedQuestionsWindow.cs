@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Threading;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Services;
 
@@ -63,8 +64,10 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
                 e.Cancel = true;
                 hideByUser();
             }
+            // A shown window saves its bounds while it has them; a hidden one saved them when hidden.
+            else if (IsVisible)
+                SaveBounds();
         };
-        Closed += (_, _) => SaveBounds();
     }
 
     public void AddQuestion(AskedQuestion question) => _list.AddQuestion(question, selected => _questionSelected(selected.HistoryIndex));
@@ -102,7 +105,11 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
             }
         }
 
+        var size = new Size(Width, Height);
         Show(_owner);
+        // Shown again on X11, the window reports its size less its drawn border (18 px each show);
+        // the size it had is put back once that report has come.
+        Dispatcher.UIThread.Post(() => (Width, Height) = (size.Width, size.Height), DispatcherPriority.Background);
     }
 
     public void HideForOwner()

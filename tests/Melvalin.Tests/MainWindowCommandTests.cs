@@ -265,6 +265,34 @@ public sealed class MainWindowCommandTests
     }
 
     [AvaloniaFact]
+    public void AskedQuestionsWindow_KeepsItsSizeWhenHiddenAndShownAgainAndSavesItsBoundsWithItsOwnersClose()
+    {
+        var (window, restore) = Open(("ShowAskedQuestionsWindow", false));
+        var toggle = window.FindControl<Button>("AskedQuestionsToggleButton")!;
+        Click(toggle);
+        var asked = Assert.Single(window.OwnedWindows.OfType<AskedQuestionsWindow>());
+        asked.Width = 320;
+        asked.Height = 450;
+        var platformResized = typeof(global::Avalonia.Platform.ITopLevelImpl).GetProperty("Resized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!;
+        for (var shows = 0; shows < 3; shows++)
+        {
+            Click(toggle);
+            Click(toggle);
+            // As X11 does, the platform reports the window shown again 18 px smaller (its drawn border).
+            ((Action<Size, WindowResizeReason>)platformResized.GetValue(asked.PlatformImpl)!)(new Size(302, 432), WindowResizeReason.Unspecified);
+            Dispatcher.UIThread.RunJobs();
+        }
+        Assert.Equal(new Size(320, 450), asked.ClientSize);
+
+        asked.Position = new PixelPoint(700, 100);
+        window.Close();
+        var config = JsonConfigStore.Load();
+        Assert.Equal((320, 450, 700, 100), (config.GetInt("AskedQuestionsWindowWidth", 0), config.GetInt("AskedQuestionsWindowHeight", 0),
+            config.GetInt("AskedQuestionsWindowLeft", 0), config.GetInt("AskedQuestionsWindowTop", 0)));
+        restore();
+    }
+
+    [AvaloniaFact]
     public void WindowChrome_TransparencySliderFadesTheSurfaceAndResizeButtonTogglesResizing()
     {
         var (window, restore) = Open(("WindowOpacity", 1.0));
