@@ -230,7 +230,7 @@ internal sealed class ScreenShotService : IMultiShotRequestState
                 return;
             }
 
-            _owner.UpdateShotButtonsEnable(false);
+            _owner.ApplyShotButtonsEnabled(false);
             _owner.HideResizeHint();
             if (button != null)
             {
@@ -303,7 +303,7 @@ internal sealed class ScreenShotService : IMultiShotRequestState
                 UiSafe.Do(button, () => button.Content = originalContent);
             }
 
-            _owner.UpdateShotButtonsEnable(_owner.HasEnoughShotsForRequest());
+            _owner.ApplyShotButtonsEnabled(_owner.HasEnoughShotsForRequest());
             RestoreShotInputState();
         }
     }

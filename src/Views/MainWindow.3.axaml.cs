@@ -163,16 +163,16 @@ namespace Melvalin.Avalonia.Views
 
         private bool IsEnabledInteractiveVisualUnderPoint(Visual visual, Point windowPoint)
         {
-            // Only enabled, effectively visible input elements count; a disabled control under the
+            // Only effectively enabled and visible input elements count; a disabled control under the
             // pointer does not block window dragging.
-            if (IsVisualUnderPoint(visual, windowPoint) && visual is InputElement inputElement && inputElement.IsEnabled && visual.IsEffectivelyVisible)
+            if (IsVisualUnderPoint(visual, windowPoint) && visual is InputElement inputElement && inputElement.IsEffectivelyEnabled && visual.IsEffectivelyVisible)
             {
                 return IsInteractiveVisualForWindowDrag(visual);
             }
             return false;
         }
 
-        private void ApplyShotButtonsEnabled(bool enable)
+        internal void ApplyShotButtonsEnabled(bool enable)
         {
             if (_screenshotButton != null)
             {

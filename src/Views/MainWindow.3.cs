@@ -65,7 +65,7 @@ namespace Melvalin.Avalonia.Views
             SidebarPanel.IsVisible = !miniInterface;
             RequestModeLabel.IsVisible = false;
             RequestModeButtonHost.IsVisible = false;
-            UpdateRequestModeButtons(string.Equals(settings.RecognizeMode, "AUTO", StringComparison.OrdinalIgnoreCase),
+            ApplyRequestModeIndicators(string.Equals(settings.RecognizeMode, "AUTO", StringComparison.OrdinalIgnoreCase),
                                      string.Equals(settings.AdvisorMode, "AUTO", StringComparison.OrdinalIgnoreCase));
         }
 

@@ -566,6 +566,8 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         QuestionInputAiModelStatisticsButton.Click += (_, _) =>
             SafeTask.FireAndForget(OpenAiModelStatisticsAsync, "MainWindow.OpenAiModelStatisticsAsync");
         QuestionInputAiModelEffortComboBox.SelectionChanged += (_, _) => SelectAnswerModelEffort();
+        WireActionButtonHint(QuestionInputAiModelButton, GetAiModelHintText, PlacementMode.Top, 0, -4);
+        WireActionButtonHint(QuestionInputAiModelEffortComboBox, GetThinkingLevelHintText, PlacementMode.Top, 0, -4);
         _answerModelPickerWired = true;
     }
 

@@ -480,7 +480,7 @@ namespace Melvalin.Avalonia.Views
             {
                 ShotBalanceText.Text = _currentShotBalance.ToString(CultureInfo.InvariantCulture);
                 ShotBalanceText.IsVisible = _shotBalanceLimited;
-                UpdateShotButtonsEnable(!_shotBalanceLimited || _currentShotBalance > 0);
+                ApplyShotButtonsEnabled(!_shotBalanceLimited || _currentShotBalance > 0);
             });
         }
 

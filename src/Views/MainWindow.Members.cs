@@ -78,10 +78,10 @@ public partial class MainWindow
         MiniToggleAudioSourceButton.Click += MiniToggleAudioSourceButton_OnOnClick;
         WireAnswerModeHeaderButton(AnswerModeHeaderButton);
         WireAnswerModeHeaderButton(MiniAnswerModeHeaderButton);
-        AskedQuestionsToggleButton.Click += OnHeaderToggleAskedQuestionsClick;
-        MiniAskedQuestionsToggleButton.Click += OnHeaderToggleAskedQuestionsClick;
-        ShowHistoryButton.Click += ShowHistoryButton_Click;
-        MiniShowHistoryButton.Click += ShowHistoryButton_Click;
+        WireAskedQuestionsToggleButton(AskedQuestionsToggleButton);
+        WireAskedQuestionsToggleButton(MiniAskedQuestionsToggleButton);
+        AttachHistoryButtonHandlers(ShowHistoryButton);
+        AttachHistoryButtonHandlers(MiniShowHistoryButton);
         UpdateButton.Click += UpdateButton_OnOnClick;
         MiniUpdateButton.Click += UpdateButtonHeader_OnOnClick;
         SettingsButton.Click += SettingsButton_OnOnClick;
@@ -100,6 +100,8 @@ public partial class MainWindow
         ScrollToBottomButton.Click += ScrollChatToBottomButton_OnOnClick;
         AnswerHistoryBackButton.Click += PreviousAnswerButton_OnOnClick;
         AnswerHistoryForwardButton.Click += NextAnswerButton_OnOnClick;
+        WireActionButtonHint(AnswerHistoryBackButton, GetPreviousAnswerHintText, PlacementMode.Top, 0, -4);
+        WireActionButtonHint(AnswerHistoryForwardButton, GetNextAnswerHintText, PlacementMode.Top, 0, -4);
         AnswerHistoryLatestButton.Click += ReturnLatestAnswerButton_OnOnClick;
         PrimaryActionButton.Click += PrimaryActionButton_OnOnClick;
         KnowledgeActionButton.Click += KnowledgeActionButton_OnOnClick;
@@ -193,18 +195,7 @@ public partial class MainWindow
         config.SetAnswerModes(recognizeMode, advisorMode);
         _templateProvider?.UpdateConfig(config);
         _chatMessageHandler?.UpdateConfig(config);
-        UpdateRequestModeButtons(recognizeMode == RecognizeMode.AUTO, advisorMode == AdvisorMode.AUTO);
-    }
-
-    private void UpdateRequestModeButtons(bool speakerAutoMode, bool microphoneAutoMode)
-    {
-        UiSafe.Do(this, () =>
-        {
-            SpeakerRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
-            MicrophoneRequestModeText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
-            SpeakerRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.SPEAKER, speakerAutoMode);
-            MicrophoneRequestModePopupText.Text = GetAnswerModePopupText(AudioSourceType.MICROPHONE, microphoneAutoMode);
-        });
+        ApplyRequestModeIndicators(recognizeMode == RecognizeMode.AUTO, advisorMode == AdvisorMode.AUTO);
     }
 
     private string GetAnswerModePopupText(AudioSourceType source, bool autoMode) =>
@@ -400,18 +391,6 @@ public partial class MainWindow
         ShowHiddenChatHistory();
     }
 
-    internal void UpdateShotButtonsEnable(bool enable)
-    {
-        UiSafe.Do(this, () =>
-        {
-            foreach (var button in new Button?[] { _screenshotButton, _codeReviewButton, _pasteFromClipboardButton, _miniScreenshotButton, _miniCodeReviewButton, _miniPasteFromClipboardButton })
-            {
-                if (button != null)
-                    button.IsEnabled = enable;
-            }
-        });
-    }
-
     private void ResetShotActionState()
     {
         AppState.ScreenShotBySelection = false;
@@ -566,8 +545,8 @@ public partial class MainWindow
         || visual.FindAncestorOfType<TextBox>() != null;
 
     private bool IsProtectedWindowDragPoint(Point windowPoint) =>
-        IsVisualUnderPoint(HeaderBar, windowPoint) && !HeaderBar.GetVisualDescendants().OfType<Control>()
-            .Any(control => IsInteractiveVisualForWindowDrag(control) && IsVisualUnderPoint(control, windowPoint));
+        IsVisualUnderPoint(HeaderBar, windowPoint) && !HeaderBar.GetVisualDescendants()
+            .Any(visual => IsEnabledInteractiveVisualUnderPoint(visual, windowPoint));
 
     private bool IsCursorPreservationModeActive() => _mouseCursorProtectionEnabled;
 
