@@ -42,9 +42,11 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
     private void MainWindow_OnClosing(object? sender, WindowClosingEventArgs e)
     {
-        // A close with no session running goes through; otherwise it waits for the session's stop
-        // (its history saved, its billing ended) and the window closes when the stop has finished.
-        if (_closingAfterStop || !AppState.SessionInProgress && !_closingStopInProgress)
+        // A close with no session, stop or recording running goes through; otherwise it waits for
+        // the session's stop (its history saved, its billing ended) and the recording's, and the
+        // window closes when both have finished.
+        if (_closingAfterStop || !AppState.SessionInProgress && !AppState.SessionHistoryFinalizing
+            && _screenRecordingService is not { IsRecording: true } && !_closingStopInProgress)
             return;
 
         e.Cancel = true;
@@ -52,10 +54,15 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
             return;
 
         _closingStopInProgress = true;
-        LogHelper.Log("[MainWindow] Close waits for the session to stop");
+        LogHelper.Log("[MainWindow] Close waits for the session and recording to stop");
         SafeTask.FireAndForget(async () =>
         {
             await _sessionController!.StopAsync(true, "Остановка сессии при закрытии окна");
+            // A stop the user started before the close is waited for as well.
+            while (AppState.SessionHistoryFinalizing)
+                await System.Threading.Tasks.Task.Delay(50);
+            if (_screenRecordingService is { IsRecording: true } recording)
+                await recording.StopAsync(reportErrors: false);
             UiSafe.Do(this, () =>
             {
                 _closingAfterStop = true;

@@ -205,8 +205,10 @@ public sealed class ListeningAnswerTests
         }
     }
 
-    [AvaloniaFact]
-    public async Task ClosingTheWindowDuringASession_StopsTheSessionAndSavesItBeforeTheWindowCloses()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task ClosingTheWindowDuringASession_StopsTheSessionAndSavesItBeforeTheWindowCloses(bool stoppedFirst)
     {
         await using var backend = await Backend.StartAsync();
         await SignInWithBalanceAsync(backend, "close@test.dev");
@@ -215,17 +217,20 @@ public sealed class ListeningAnswerTests
         try
         {
             var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)), ("AudioSourceType", nameof(AudioSourceType.SPEAKER)));
-            var closed = false;
-            window.Closed += (_, _) => closed = true;
             Click(window.FindControl<Button>("ToggleStartButton")!);
             await WaitForAsync(() => ChatOf(window).GetLastChatHistory(20).Any(message => message.Role.IsUserSide()), 100);
             var start = LocalSessionHistoryStore.FormatTimestamp(AppState.SessionStartedAt);
+            bool? closedSaved = null;
+            window.Closed += (_, _) => closedSaved = SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles()).GetAwaiter().GetResult()
+                .Sessions.Any(saved => saved.Session.Start == start);
 
+            // The close stops the session, or waits for the user's stop, which saves it with its
+            // phrase; the window closes only then.
+            if (stoppedFirst)
+                Click(window.FindControl<Button>("ToggleStartButton")!);
             window.Close();
-            // The close stops the session, which saves it with its phrase, and then goes through.
-            bool Saved() => SessionHistoryReader.ReadAsync(LocalSessionHistoryStore.FindFiles()).GetAwaiter().GetResult().Sessions
-                .Any(saved => saved.Session.Start == start);
-            await UntilAsync(() => closed && Saved());
+            await UntilAsync(() => closedSaved != null);
+            Assert.True(closedSaved);
             Assert.False(AppState.SessionInProgress);
         }
         finally

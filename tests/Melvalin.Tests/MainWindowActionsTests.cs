@@ -36,13 +36,14 @@ public sealed class MainWindowActionsTests
         {
             config.SetString("AiModel", "GPT_4_1");
             config.SetHotkeyActions([new HotkeyActionConfig(AiModelHotkeyActions.CreateActionId("CLAUDE_SONNET_4"),
-                AiModelHotkeyActions.Category, AiModelHotkeyActions.CreateDisplayName("CLAUDE_SONNET_4"), "Ctrl+M")]);
+                AiModelHotkeyActions.Category, AiModelHotkeyActions.CreateDisplayName("CLAUDE_SONNET_4"), "Ctrl+Alt+2")]);
         });
         try
         {
             window.StartDeferredStartupServices();
             Dispatcher.UIThread.RunJobs();
-            window.KeyPress(Key.M, RawInputModifiers.Control, PhysicalKey.M, "m");
+            // A digit is written "2", as the hotkey box writes it.
+            window.KeyPress(Key.D2, RawInputModifiers.Control | RawInputModifiers.Alt, PhysicalKey.Digit2, "2");
             Assert.Equal("CLAUDE_SONNET_4", AppState.RuntimeConfig!.AiModel);
             Assert.Equal("CLAUDE_SONNET_4", JsonConfigStore.Load().GetString("AiModel", ""));
 
