@@ -9,6 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -273,12 +274,14 @@ public partial class SettingsWindow : ProtectedWindow {
             e.Handled = true;
         };
 
-        // Dragging is limited to clicks outside buttons and text boxes. The hotkey text box
-        // records mouse buttons as gestures, and a drag started there would swallow that click.
+        // Dragging is limited to clicks outside buttons, text boxes and drop-downs. The hotkey text
+        // box records mouse buttons as gestures, and a drop-down opens on the release, so a drag
+        // started there would swallow that click.
         window.PointerPressed += (_, e) => {
             if (e.GetCurrentPoint(window).Properties.IsLeftButtonPressed &&
                 e.Source is not Button &&
-                e.Source is not TextBox) {
+                e.Source is not TextBox &&
+                (e.Source as ILogical)?.FindLogicalAncestorOfType<ComboBox>(true) is null) {
                 window.BeginMoveDrag(e);
             }
         };

@@ -148,7 +148,7 @@ public partial class SettingsWindow
     private Control ColorHeader() => SectionTitle(Tr("appearance_colors"), 14);
 
     private static Control BuildHeaderIconTemplate(Button button, INameScope nameScope) =>
-        new global::Avalonia.Controls.Presenters.ContentPresenter { [!global::Avalonia.Controls.Presenters.ContentPresenter.ContentProperty] = button[!ContentControl.ContentProperty] };
+        HeaderIconBorderTemplate.Build(button)!.Result;
 
     // ----- Pages that had no builder -----
 

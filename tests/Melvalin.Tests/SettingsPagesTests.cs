@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -362,6 +363,35 @@ public sealed class SettingsPagesTests
             var shown = settings.OwnedWindows.Single(window => window.IsVisible).GetLogicalDescendants().OfType<TextBlock>().Select(block => block.Text).ToList();
             Assert.Contains("Ctrl+F6", shown);
             Assert.Contains("Ctrl+F7", shown);
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task RecordingTemplates_TheDeleteGlyphButtonTakesAMouseClick()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-recording-delete@test.dev");
+            var config = JsonConfigStore.Load();
+            config.SetList("InterviewRecordingTemplates", new[] { InterviewRecordingTemplateModel.CreateDefault("First"), InterviewRecordingTemplateModel.CreateDefault("Second") });
+            config.Save();
+            var (main, settings) = await OpenAsync();
+            var delete = Page(settings, "InterviewRecording").GetLogicalDescendants().OfType<Button>().Single(button => (button.Content as TextBlock)?.Text == "🗑");
+            var templates = ((ILogical)delete).GetLogicalParent()!.GetLogicalChildren().OfType<ComboBox>().Single();
+            Assert.Equal(2, templates.ItemCount);
+
+            // A press and release on the glyph, as the mouse gives them, deletes the selected template.
+            var point = delete.TranslatePoint(new Point(9, 9), settings)!.Value;
+            settings.MouseDown(point, MouseButton.Left);
+            settings.MouseUp(point, MouseButton.Left);
+            Assert.Equal(1, templates.ItemCount);
             main.Close();
         }
         finally
