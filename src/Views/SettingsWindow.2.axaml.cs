@@ -335,6 +335,10 @@ public partial class SettingsWindow : ProtectedWindow
         // settings were saved.
         RollbackWindowTakesFocusLiveChangeIfCanceled();
         RollbackThemeLiveChangeIfCanceled();
+        // The teleprompter preview's mode ends with the window: later answers hide on an outside
+        // click and don't loop.
+        TeleprompterManager.SetCloseOnOutsideClick(true);
+        TeleprompterManager.SetRepeatMode(false);
         StopKnowledgeStatusTimer();
         DisposeStealthIconPreview();
         RestoreExternalPageWindows();

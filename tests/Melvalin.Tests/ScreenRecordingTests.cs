@@ -63,6 +63,9 @@ public sealed class ScreenRecordingTests
             var start = window.FindControl<Button>("ToggleStartButton")!;
             Click(start);
             await WaitForAsync(() => Directory.EnumerateFiles(output).Any());
+            // The red dot shows while it records.
+            var indicator = window.FindControl<StackPanel>("ScreenRecordingIndicatorPanel")!;
+            await UntilAsync(() => indicator.IsVisible);
             await Task.Delay(1500);
             Click(start);
             // The program says in the chat when the recording is saved.
@@ -70,6 +73,7 @@ public sealed class ScreenRecordingTests
             bool Saved() => window.FindControl<StackPanel>("MessagesPanel")!.GetVisualDescendants()
                 .OfType<TextBlock>().Any(block => Equals(block.Tag, saved));
             await UntilAsync(Saved, 200);
+            await UntilAsync(() => !indicator.IsVisible);
             window.Close();
 
             var recording = new FileInfo(Assert.Single(Directory.GetFiles(output)));

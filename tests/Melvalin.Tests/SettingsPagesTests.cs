@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
 using Melvalin.Avalonia.Models;
@@ -396,6 +397,46 @@ public sealed class SettingsPagesTests
         }
         finally
         {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task TeleprompterPreview_HidesOnAnOutsideClickOnceSettingsClose()
+    {
+        var restore = TestUi.KeepConfig();
+        Window? preview = null;
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-teleprompter@test.dev");
+            var (main, settings) = await OpenAsync();
+            var teleprompter = Page(settings, "Teleprompter");
+            var enable = Check(teleprompter, Tr("teleprompter_enable"));
+            enable.IsChecked = true;
+            Click(teleprompter.GetLogicalDescendants().OfType<Button>().Single(button => Equals(button.Content, Tr("show_teleprompter"))));
+            var window = typeof(TeleprompterManager).GetField("_window", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+            await UntilAsync(() => (preview = window.GetValue(null) as Window) is { IsVisible: true });
+            enable.IsChecked = false;
+            Click(settings.FindControl<Button>("CancelButton")!);
+            await UntilAsync(() => settings.Result is not null);
+
+            // At the end of the text the preview no longer starts again from the top.
+            var scroll = preview!.GetVisualDescendants().OfType<ScrollViewer>().Single();
+            scroll.Offset = new Vector(0, 1);
+            var reachedEnd = preview.GetType().GetField("ReachedEnd", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+            ((Action)reachedEnd.GetValue(preview)!)();
+            Assert.Equal(1, scroll.Offset.Y);
+
+            // A click outside the preview: the platform reports that it lost the focus.
+            var deactivated = typeof(global::Avalonia.Platform.IWindowBaseImpl).GetProperty("Deactivated", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!;
+            ((Action)deactivated.GetValue(preview.PlatformImpl)!)();
+            await UntilAsync(() => !preview.IsVisible);
+            main.Close();
+        }
+        finally
+        {
+            preview?.Close();
             restore();
         }
     }
