@@ -19,6 +19,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
     private readonly AskedQuestionsListView _list = new();
     private bool _closingWithOwner;
     private bool _mouseCursorProtectionEnabled;
+    private Size? _sizeToPutBack;
 
     public AskedQuestionsWindow(
         MainWindow owner,
@@ -55,6 +56,16 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
         {
             if (_mouseCursorProtectionEnabled && IsVisible && owner.IsVisible)
                 showCursorPreservationResizeNotification();
+        };
+        // Shown again on X11, the window reports its size less its drawn border (18 px each show) once it
+        // is mapped; the size it had when hidden is put back after that report.
+        Resized += (_, e) =>
+        {
+            if (_sizeToPutBack is { } size && e.Reason == WindowResizeReason.Unspecified && e.ClientSize != size)
+            {
+                _sizeToPutBack = null;
+                Dispatcher.UIThread.Post(() => (Width, Height) = (size.Width, size.Height), DispatcherPriority.Background);
+            }
         };
         Closing += (_, e) =>
         {
@@ -105,11 +116,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
             }
         }
 
-        var size = new Size(Width, Height);
         Show(_owner);
-        // Shown again on X11, the window reports its size less its drawn border (18 px each show);
-        // the size it had is put back once that report has come.
-        Dispatcher.UIThread.Post(() => (Width, Height) = (size.Width, size.Height), DispatcherPriority.Background);
     }
 
     public void HideForOwner()
@@ -118,6 +125,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
             return;
 
         SaveBounds();
+        _sizeToPutBack = new Size(Width, Height);
         Hide();
     }
 
