@@ -18,7 +18,6 @@ internal static class TeleprompterManager
     private static TeleprompterWindow? _window;
     private static bool _closeOnOutsideClick = true;
     private static bool _repeat;
-    private static Size? _sizeToPutBack;
 
     /// <summary>
     /// While disabled, answers do not open the teleprompter.
@@ -98,22 +97,13 @@ internal static class TeleprompterManager
             window.Position = new PixelPoint((int)config.TelePrompterWindowLeft, (int)config.TelePrompterWindowTop);
         }
 
+        var sizeKeeper = new HiddenWindowSizeKeeper(window);
         window.Deactivated += (_, _) =>
         {
             if (_closeOnOutsideClick)
             {
-                _sizeToPutBack = new Size(window.Width, window.Height);
+                sizeKeeper.Hiding();
                 window.Hide();
-            }
-        };
-        // Shown again on X11, the window reports its size less its drawn border (18 px each show) once it
-        // is mapped; the size it had when hidden is put back after that report.
-        window.Resized += (_, e) =>
-        {
-            if (_sizeToPutBack is { } size && e.Reason == WindowResizeReason.Unspecified && e.ClientSize != size)
-            {
-                _sizeToPutBack = null;
-                Dispatcher.UIThread.Post(() => (window.Width, window.Height) = (size.Width, size.Height), DispatcherPriority.Background);
             }
         };
         window.ReachedEnd += () =>

@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 using ChatWindow.Localization;
 using Melvalin.Avalonia.Services;
 
@@ -19,7 +18,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
     private readonly AskedQuestionsListView _list = new();
     private bool _closingWithOwner;
     private bool _mouseCursorProtectionEnabled;
-    private Size? _sizeToPutBack;
+    private readonly HiddenWindowSizeKeeper _sizeKeeper;
 
     public AskedQuestionsWindow(
         MainWindow owner,
@@ -57,16 +56,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
             if (_mouseCursorProtectionEnabled && IsVisible && owner.IsVisible)
                 showCursorPreservationResizeNotification();
         };
-        // Shown again on X11, the window reports its size less its drawn border (18 px each show) once it
-        // is mapped; the size it had when hidden is put back after that report.
-        Resized += (_, e) =>
-        {
-            if (_sizeToPutBack is { } size && e.Reason == WindowResizeReason.Unspecified && e.ClientSize != size)
-            {
-                _sizeToPutBack = null;
-                Dispatcher.UIThread.Post(() => (Width, Height) = (size.Width, size.Height), DispatcherPriority.Background);
-            }
-        };
+        _sizeKeeper = new HiddenWindowSizeKeeper(this);
         Closing += (_, e) =>
         {
             // Closing by the user only hides the window; it closes for real with its owner.
@@ -125,7 +115,7 @@ internal sealed class AskedQuestionsWindow : ProtectedWindow
             return;
 
         SaveBounds();
-        _sizeToPutBack = new Size(Width, Height);
+        _sizeKeeper.Hiding();
         Hide();
     }
 
