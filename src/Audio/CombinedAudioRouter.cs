@@ -322,7 +322,7 @@ internal sealed class CombinedAudioRouter
                 // The microphone preroll must not reclaim frames the speaker
                 // path already committed. A speaker onset legitimately rewrites
                 // its own two-frame VAD rollback, including any overlap frame.
-                if (source != 0 || !frame.Speech[0])
+                if (source == 0 || !frame.Speech[0])
                     for (var sample = (int)(pending - frameStart); sample < frameEnd - frameStart; sample++)
                     if (frame.Present[source][sample] && frame.Selected[sample] != source)
                     {
