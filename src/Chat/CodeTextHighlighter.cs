@@ -76,9 +76,10 @@ internal static class CodeTextHighlighter
                 if (relativeStart > position)
                     AddRun(inlines, lineText[position..relativeStart], palette.Text);
 
-                if (relativeEnd > relativeStart)
+                var emitStart = Math.Max(relativeStart, position);
+                if (relativeEnd > emitStart)
                 {
-                    var run = new Run(lineText[relativeStart..relativeEnd])
+                    var run = new Run(lineText[emitStart..relativeEnd])
                     {
                         Foreground = palette.GetForeground(section.Color.Name)
                     };
