@@ -33,16 +33,16 @@ internal static class FinalDuplicateFilter
         
         lastMessage = lastMessage.Trim();
         
-        // Previous texts shorter than 3 chars are not used, so a short word does not suppress
-        // every final that starts with it.
+        // Previous texts shorter than 3 chars are not used, so a short word said again is not
+        // suppressed.
         if (lastMessage.Length < 3)
         {
             return false;
         }
         
         // Only a prefix match with the earlier final is dropped; a new final that extends it with
-        // more text is also dropped.
-        if (!finalText.StartsWith(lastMessage, StringComparison.OrdinalIgnoreCase))
+        // more text is kept.
+        if (!lastMessage.StartsWith(finalText, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

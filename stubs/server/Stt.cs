@@ -141,8 +141,8 @@ public sealed class SttConnection(WebSocket ws, string userId, int silenceMs, st
 
     public async Task SendResultsAsync(IEnumerable<(bool Final, string Text, string? Source)> results)
     {
-        // The client drops a raw connection's result that starts with the last phrase of its
-        // source (FinalDuplicateFilter), which a growing partial would always be: a raw
+        // The client drops a raw connection's result that the last phrase of its source starts
+        // with (FinalDuplicateFilter), which a final repeating its partial would be: a raw
         // connection gets each phrase once, when it ends.
         foreach (var (final, text, source) in results.Where(r => r.Final || sourcePcm))
         {

@@ -123,6 +123,23 @@ public sealed class ListeningAnswerTests
     }
 
     [AvaloniaFact]
+    public async Task SpeakerFinals_ARepeatOfTheLastIsDroppedAndOneThatGoesOnIsKept()
+    {
+        var restore = TestUi.KeepConfig();
+        var window = OpenMainWindow(("RecognizeMode", nameof(RecognizeMode.MANUAL)));
+        var chat = ChatOf(window);
+        List<string> Phrases() => chat.GetLastChatHistory(20).Where(message => message.Role.IsUserSide()).Select(message => message.Content).ToList();
+
+        // A final that repeats the last one and goes on is new text; the same final again, whole or in part, is not.
+        foreach (var text in new[] { "Tell me about threads.", "Tell me about threads. And processes?", "Tell me about threads. And processes?", "Tell me about threads.", "Thanks." })
+            chat.HandleSpeechRecognizeFinal(new SpeechRecognizeResultMessage { Source = AudioSourceType.SPEAKER, Type = "final", Alternatives = [text] });
+        await WaitForAsync(() => Phrases().Contains("Thanks."));
+        Assert.Equal(["Tell me about threads.", "Tell me about threads. And processes?", "Thanks."], Phrases());
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
     public async Task TemplateTranslatingRecognizedText_ShowsEachPhrasesTranslationInTheChat()
     {
         await using var backend = await Backend.StartAsync();
