@@ -69,6 +69,7 @@ internal sealed partial class FlowchartDiagramRenderer(double scale, Vector offs
         }
 
         LayoutClusters(model, clusters, nodeClusterIds);
+        LayoutSubgraphs(model);
         return CalculateDiagramSize(model);
     }
 
