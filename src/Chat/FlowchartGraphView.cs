@@ -584,7 +584,7 @@ internal sealed class FlowchartGraphView : Border, IDiagramPanZoomView, IDiagram
                 continue;
             }
 
-            var bounds = new Rect(topLeft.Value, child.Bounds.Size);
+            var bounds = new Rect(topLeft.Value, child.Bounds.Size * _scale);
             if (bounds.Contains(point))
             {
                 return child;
