@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CSharpMath.Avalonia;
 using LiveMarkdown.Avalonia;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Melvalin.Avalonia.Chat;
@@ -52,6 +53,13 @@ internal sealed class MarkdownChatMessageView : Border
     /// </summary>
     private static readonly Regex ComplexInlineMathRegex = new(
         @"\\(frac|sqrt|sum|int|lim|begin|matrix|cases)\b",
+        RegexOptions.Compiled);
+
+    /// <summary>
+    /// Matches a fenced code block, or an unclosed one running to the end of the text.
+    /// </summary>
+    private static readonly Regex FencedCodeBlockRegex = new(
+        @"(?ms)^[ \t]*(?<fence>`{3,}|~{3,}).*?(?:^[ \t]*\k<fence>[ \t]*\r?$|\z)",
         RegexOptions.Compiled);
 
     private readonly ObservableStringBuilder _markdownBuilder = new();
@@ -756,8 +764,24 @@ internal sealed class MarkdownChatMessageView : Border
             return string.Empty;
         }
 
+        // Fenced code is copied as written; only the text around it is normalized.
+        var builder = new StringBuilder(text.Length);
+        var last = 0;
+        foreach (Match match in FencedCodeBlockRegex.Matches(text))
+        {
+            builder.Append(NormalizeMathDelimitersOutsideCode(text[last..match.Index]));
+            builder.Append(match.Value);
+            last = match.Index + match.Length;
+        }
+
+        builder.Append(NormalizeMathDelimitersOutsideCode(text[last..]));
+        return builder.ToString();
+    }
+
+    private static string NormalizeMathDelimitersOutsideCode(string text)
+    {
         // Display brackets are converted before inline parentheses, and bare bracket blocks last.
-        // Escaped delimiters that no pattern consumed are then reduced to plain brackets.
+        // Escaped parentheses that no pattern consumed are then reduced to plain parentheses.
         var normalized = EscapedDisplayMathRegex.Replace(
             text,
             match => "\n$$\n" + match.Groups["content"].Value.Trim() + "\n$$\n");
@@ -791,9 +815,7 @@ internal sealed class MarkdownChatMessageView : Border
     {
         return text
             .Replace(@"\(", "(", StringComparison.Ordinal)
-            .Replace(@"\)", ")", StringComparison.Ordinal)
-            .Replace(@"\[", "[", StringComparison.Ordinal)
-            .Replace(@"\]", "]", StringComparison.Ordinal);
+            .Replace(@"\)", ")", StringComparison.Ordinal);
     }
 
     private static bool ShouldPromoteInlineMathToBlock(string content)
