@@ -17,11 +17,11 @@ internal static class MermaidFlowchartParser
     /// <summary>
     /// Alternation order matters: fixed operators are tried before the labelled forms, and the lazy
     /// left group stops at the first operator found, so "A --&gt; B --&gt; C" yields left "A" and
-    /// right "B --&gt; C", and only the first link of a chain is recorded.
+    /// right "B --&gt; C", and the right side is then read as the next link of the chain.
     /// </summary>
     private static readonly Regex EdgeRegex = new(
         @"^(?<left>.+?)\s*(?:" +
-        @"(?<operator><-->|<---|<--|-.->|-.-|-->|---|==>|===|--o|--x|o--|x--)" +
+        @"(?<operator><-->|<---|<--|-.->|-.-|-->|---|==>|===|--o|--x|(?<=\s)o--|(?<=\s)x--)" +
         @"|--\s*(?<dash>.*?)\s*-->" +
         @"|-\.\s*(?<dot>.*?)\s*\.->" +
         @"|==\s*(?<thick>.*?)\s*==>)" +
@@ -124,8 +124,7 @@ internal static class MermaidFlowchartParser
 
         ApplyStyles(nodes, subgraphs, classDefs, directStyles, classAssignments);
         model.FlowchartNodes.AddRange(nodes.Values.OrderBy(node => node.Order));
-        // Edges are dropped when either end never became a node, for example when the right side
-        // of a chained link such as "B --> C" failed node parsing.
+        // Edges are dropped when either end never became a node.
         model.FlowchartEdges.RemoveAll(edge => !nodes.ContainsKey(edge.From) || !nodes.ContainsKey(edge.To));
         // Duplicates are only removed after dangling edges are dropped, so the key set covers
         // surviving edges only; walking backwards keeps the first occurrence of each edge.
@@ -261,7 +260,10 @@ internal static class MermaidFlowchartParser
             .Where(reference => reference is not null)
             .Cast<NodeReference>()
             .ToList();
-        var rightReferences = SplitNodeList(edgeStatement.Right)
+        EdgeStatement chained = default;
+        var isChain = SplitNodeList(edgeStatement.Right).Any(spec => !TryParseNodeReference(spec, out _))
+                      && TryParseEdgeStatement(edgeStatement.Right, out chained);
+        var rightReferences = SplitNodeList(isChain ? chained.Left : edgeStatement.Right)
             .Select(spec => TryParseNodeReference(spec, out var reference) ? reference : null)
             .Where(reference => reference is not null)
             .Cast<NodeReference>()
@@ -284,6 +286,9 @@ internal static class MermaidFlowchartParser
                 });
             }
         }
+
+        if (isChain)
+            AddEdges(model, nodes, subgraphs, subgraphStack, chained, ref nodeOrder);
     }
 
     private static FlowchartNode GetOrCreateNode(
