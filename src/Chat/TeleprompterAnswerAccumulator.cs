@@ -33,9 +33,16 @@ internal sealed class TeleprompterAnswerAccumulator
         }
 
         var currentText = _currentAnswerText.ToString();
-        // Ordinal search finds the first match, so identical text earlier from another message
-        // would be replaced instead.
-        var indexOfSegment = currentText.IndexOf(oldSegment, StringComparison.Ordinal);
+        var segmentStart = 0;
+        foreach (var pair in _answerSegments)
+        {
+            if (pair.Key == messageBorder)
+                break;
+            segmentStart += pair.Value.Length + 2;
+        }
+        // Ordinal search starts at this message's position, so identical text earlier from another
+        // message is skipped.
+        var indexOfSegment = currentText.IndexOf(oldSegment, segmentStart, StringComparison.Ordinal);
 
         // Example: "A\n\nB" with segment "B" updated to "BC" becomes "A\n\nBC".
         _currentAnswerText.Clear();

@@ -1,6 +1,9 @@
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using ChatWindow.Localization;
 using Melvalin.Avalonia;
+using Melvalin.Avalonia.Chat;
 using Melvalin.Avalonia.Rest;
 using Melvalin.Avalonia.Services;
 using Xunit;
@@ -44,6 +47,16 @@ public sealed class CoreTests
         var russian = TranslationManager.GetUiTranslation("login");
         Assert.NotEqual("login", english);
         Assert.NotEqual(english, russian);
+    }
+
+    [AvaloniaFact]
+    public void TeleprompterText_UpdatesTheGrownMessageEvenWhenAnEarlierOneHoldsItsOldText()
+    {
+        var accumulator = new TeleprompterAnswerAccumulator();
+        Border answer = new(), code = new();
+        accumulator.UpdateCurrentAnswerTextForTeleprompter(answer, "Take the lock");
+        accumulator.UpdateCurrentAnswerTextForTeleprompter(code, "lock");
+        Assert.Equal("Take the lock\n\nlock (x) { }", accumulator.UpdateCurrentAnswerTextForTeleprompter(code, "lock (x) { }"));
     }
 
     [Theory]
