@@ -103,21 +103,30 @@ namespace Melvalin.Avalonia.Chat
             var hasClassSyntax = false;
             var hasSequenceSyntax = false;
             var hasFlowchartSyntax = false;
+            var hasClassOnlySyntax = false;
+            var hasSequenceOnlySyntax = false;
             foreach (var line in lines)
             {
-                if (ClassDeclarationRegex.IsMatch(line)
+                var isClassLine = ClassDeclarationRegex.IsMatch(line)
                     || MermaidClassDeclarationRegex.IsMatch(line)
                     || MermaidMemberRegex.IsMatch(line)
-                    || TryParseRelation(line, out _))
+                    || TryParseRelation(line, out _);
+                var isSequenceLine = ParticipantRegex.IsMatch(line)
+                    || SequenceMessageRegex.IsMatch(line)
+                    || NoteRegex.IsMatch(line);
+
+                if (isClassLine)
                 {
                     hasClassSyntax = true;
+                    if (!isSequenceLine)
+                        hasClassOnlySyntax = true;
                 }
 
-                if (ParticipantRegex.IsMatch(line)
-                    || SequenceMessageRegex.IsMatch(line)
-                    || NoteRegex.IsMatch(line))
+                if (isSequenceLine)
                 {
                     hasSequenceSyntax = true;
+                    if (!isClassLine)
+                        hasSequenceOnlySyntax = true;
                 }
 
                 if (MermaidFlowchartParser.LooksLikeFlowchartLine(line))
@@ -135,9 +144,12 @@ namespace Melvalin.Avalonia.Chat
                 return UmlDiagramKind.Flowchart;
             }
 
-            // Class syntax takes precedence over sequence syntax when both are seen, since "A -->
-            // B" matches both message and relation patterns.
+            // Lines such as "A --> B" match both message and relation patterns; they decide
+            // nothing when unambiguous lines of only one kind are present, and otherwise class
+            // syntax takes precedence.
             if (hasSequenceSyntax && !hasClassSyntax)
+                return UmlDiagramKind.Sequence;
+            if (hasSequenceOnlySyntax && !hasClassOnlySyntax)
                 return UmlDiagramKind.Sequence;
             if (hasClassSyntax)
                 return UmlDiagramKind.Class;
