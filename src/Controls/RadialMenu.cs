@@ -214,7 +214,7 @@ internal static class RadialMenuGeometry
 	{
 		// Chord width of the slice at radius 0.41 * diameter, less 2 px, capped at 112. Example:
 		// diameter 400, 8 items gives 400 * 0.82 * sin(22.5°) - 2 ≈ 123.5, so 112.
-		double tangentWidth = diameter * 0.82 * Math.Sin(Math.PI / count) - 2;
+		double tangentWidth = diameter * 0.82 * Math.Sin(Math.Min(Math.PI / count, Math.PI / 2)) - 2;
 		return Math.Min(112, tangentWidth);
 	}
 
