@@ -27,7 +27,7 @@ public partial class StartupSttModelSelector : UserControl
         InitializeControls();
         // Subscribed after InitializeControls so the initial assignment of the silence text does
         // not pass through clamping.
-        SilenceTextBox.TextChanged += (_, _) => ClampSilenceTextBox();
+        SilenceTextBox.LostFocus += (_, _) => ClampSilenceTextBox();
     }
 
     private void ApplyTexts()
@@ -155,8 +155,8 @@ public partial class StartupSttModelSelector : UserControl
     }
 
     /// <summary>
-    /// Resets any value typed below 500 to "500" on each text change and moves the caret to the
-    /// end. Text that does not parse, including empty, is left alone so the field can be cleared
+    /// Resets any value typed below 500 to "500" when the field loses focus and moves the caret to
+    /// the end. Text that does not parse, including empty, is left alone so the field can be cleared
     /// and retyped.
     /// </summary>
     private void ClampSilenceTextBox()
