@@ -405,6 +405,8 @@ namespace Melvalin.Avalonia.Recognize
 
             var buffer = new byte[4096];
             var builder = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
+            var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
 
             while (true)
             {
@@ -423,9 +425,10 @@ namespace Melvalin.Avalonia.Recognize
                     return string.Empty;
                 }
 
-                // Fragments are joined as decoded text; a multi-byte UTF-8 character split across
-                // two 4096-byte reads would decode incorrectly.
-                builder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                // Fragments are decoded with one stateful decoder, so a multi-byte UTF-8 character
+                // split across two 4096-byte reads is joined correctly.
+                var charCount = decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                builder.Append(chars, 0, charCount);
                 if (result.EndOfMessage)
                     break;
             }
