@@ -69,11 +69,14 @@ internal static class AiModelsCache
             }
 
             // LoadAsync may finish synchronously and run its finally block first. Assigning
-            // afterwards would then leave a completed task in LoadTasks. That stale entry is
-            // harmless only because Snapshots is checked first, and a failed load with no snapshot
-            // would keep returning Empty.
+            // afterwards would then leave a completed task in LoadTasks, so only a task that is
+            // still running is stored.
             loadTask = LoadAsync(key);
-            LoadTasks[key] = loadTask;
+            if (!loadTask.IsCompleted)
+            {
+                LoadTasks[key] = loadTask;
+            }
+
             return loadTask;
         }
     }
@@ -101,6 +104,13 @@ internal static class AiModelsCache
             var catalog = await ApiService
                 .GetAnswerModelsAsync(key.UserId, key.Language)
                 .ConfigureAwait(false);
+            // The API service returns an empty list for any failure, so an empty catalog is not
+            // stored and the next call retries.
+            if (catalog.Count == 0)
+            {
+                return AiModelsSnapshot.Empty;
+            }
+
             var snapshot = AiModelsSnapshot.FromCatalog(catalog);
 
             lock (SyncRoot)
