@@ -769,13 +769,16 @@ internal sealed partial class AnswerProcessor : IDisposable
 
     private void FlushPending(AnswerState state)
     {
-        // A trailing run of backticks at the end of the stream was never resolved, so it is kept
-        // as literal characters.
+        // A trailing run of backticks at the end of the stream is kept as literal characters,
+        // unless three or more of them close an open code block.
         if (state.BacktickRun > 0)
         {
-            for (int i = 0; i < state.BacktickRun; i++)
+            if (!(state.CurrentKind == SegmentKind.Code && state.BacktickRun >= 3))
             {
-                AppendCharToCurrent(state, '`');
+                for (int i = 0; i < state.BacktickRun; i++)
+                {
+                    AppendCharToCurrent(state, '`');
+                }
             }
             state.BacktickRun = 0;
         }
