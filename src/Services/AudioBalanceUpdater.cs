@@ -22,6 +22,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
     private bool _disposed;
     private readonly object _stateLock = new();
     private bool _colonVisible = true;
+    private bool _fetchFailed;
 
     /// <summary>Вызывается когда баланс уходит ниже нуля во время сессии</summary>
     public event Action? OnZeroBalance;
@@ -47,6 +48,12 @@ internal sealed class AudioBalanceUpdater : IDisposable
         // The first fetch happens before the timers exist, so the label shows real numbers before
         // the first blink.
         await RefreshBalanceFromServerAsync().ConfigureAwait(false);
+
+        lock (_stateLock)
+        {
+            if (_disposed || !_running)
+                return;
+        }
 
         _refreshTimer = new Timer(async _ => await RefreshBalanceFromServerAsync().ConfigureAwait(false), null,
             TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(1));
@@ -83,6 +90,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
                 // parts, since integer division rounds toward zero.
                 _lastHours = balanceSeconds / 3600;
                 _lastMinutes = (balanceSeconds % 3600) / 60;
+                _fetchFailed = false;
             }
 
             UpdateBlinkingBalanceDisplay();
@@ -91,6 +99,10 @@ internal sealed class AudioBalanceUpdater : IDisposable
         {
             // Any failure, network or parsing, replaces the clock with the error text. The cached
             // hours and minutes keep their last values.
+            lock (_stateLock)
+            {
+                _fetchFailed = true;
+            }
             TryUpdatePlainText(AudioBalanceTextFormatter.FormatError());
         }
     }
@@ -154,7 +166,7 @@ internal sealed class AudioBalanceUpdater : IDisposable
         {
             // Once StopAsync clears _running, late timer callbacks draw nothing and cannot
             // overwrite the plain text.
-            if (!_running)
+            if (!_running || _fetchFailed)
                 return;
             hours = _lastHours;
             minutes = _lastMinutes;
