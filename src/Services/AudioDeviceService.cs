@@ -94,9 +94,9 @@ internal static class AudioDeviceService
                 return allowDefaultDevice ? GetDefaultDevice(enumerator, dataFlow) : null;
 
             var devices = enumerator.EnumerateAudioEndPoints(dataFlow, DeviceState.Active).ToList();
-            // At least one value is non-blank here, but the other may still be null. The `!` does
-            // not stop Trim from being called on a null value.
-            return FindDevice(devices, configuredDeviceId!.Trim(), configuredDeviceName!.Trim());
+            // At least one value is non-blank here, but the other may still be null. A null ID is
+            // treated as empty and a null name stays null.
+            return FindDevice(devices, (configuredDeviceId ?? string.Empty).Trim(), configuredDeviceName?.Trim());
         }
         catch (Exception ex)
         {
@@ -114,9 +114,9 @@ internal static class AudioDeviceService
             string.IsNullOrWhiteSpace(configuredDeviceName))
             return devices.FirstOrDefault(d => d.IsDefault);
 
-        // Only one of the two values is known to be non-blank, so Trim may still be called on a
-        // null ID here.
-        var normalizedId = configuredDeviceId!.Trim();
+        // Only one of the two values is known to be non-blank, so a null ID is treated as empty
+        // here.
+        var normalizedId = (configuredDeviceId ?? string.Empty).Trim();
         var byId = devices.FirstOrDefault(d => string.Equals(d.Id, normalizedId, StringComparison.OrdinalIgnoreCase));
         if (byId != null)
             return byId;
