@@ -289,7 +289,28 @@ internal sealed class SessionController
         }
         catch (System.Exception err)
         {
-            AppState.SessionInProgress = false;
+            // SessionInProgress is set only after the recognizer reported a successful start, so
+            // a failure after that point stops the running recognizer. The flag drops under the
+            // stop lock first, as in StopAsync, so a concurrent stop does not stop it again.
+            bool recognizerStarted;
+            lock (_stopLock)
+            {
+                recognizerStarted = AppState.SessionInProgress;
+                AppState.SessionInProgress = false;
+            }
+
+            if (recognizerStarted && _recognizeService is { } startedService)
+            {
+                try
+                {
+                    await startedService.StopAsync(false).ConfigureAwait(false);
+                }
+                catch (System.Exception stopErr)
+                {
+                    LogHelper.Log("Stop recognition after failed start failed: " + stopErr);
+                }
+            }
+
             AppState.SessionHistoryEnabled = false;
             // Billing is ended only if this start got far enough to open a billing session; the
             // flag is set just before StartSessionAsync, so a failure in that call also triggers
