@@ -31,10 +31,10 @@ public partial class SessionHistoryExportWindow : ProtectedWindow
     private readonly SessionHistorySessionReference[] _sessions;
 
     /// <summary>
-    /// Holds company keys from SessionHistoryExportContent.CompanyKey, compared case-sensitively
-    /// here while grouping uses OrdinalIgnoreCase.
+    /// Holds company keys from SessionHistoryExportContent.CompanyKey, compared with
+    /// OrdinalIgnoreCase here, as grouping does.
     /// </summary>
-    private readonly HashSet<string> _excludedCompanies = [];
+    private readonly HashSet<string> _excludedCompanies = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Sessions the user unticked; cleared whenever the period changes, so exclusions never carry
