@@ -543,6 +543,12 @@ public partial class SettingsWindow : ProtectedWindow
 
             if (response?.Files == null || response.Files.Count == 0)
             {
+                RenderDeferredKnowledgeFiles();
+                if (_knowledgeFilesPanel.Children.Count > 0)
+                {
+                    return;
+                }
+
                 var emptyText = new TextBlock
                 {
                     Text = Tr("knowledge_files_empty"),
@@ -551,8 +557,7 @@ public partial class SettingsWindow : ProtectedWindow
                     Margin = new Thickness(0, 5)
                 };
                 _knowledgeFilesPanel.Children.Add(emptyText);
-                // This early return skips RenderDeferredKnowledgeFiles, so deferred files show
-                // only when the server list has entries.
+                // The empty text is shown only when no deferred files were rendered either.
                 return;
             }
 
