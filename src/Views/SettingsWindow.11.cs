@@ -40,6 +40,7 @@ public partial class SettingsWindow : ProtectedWindow
         if (serverStatusResponse?.Success == true && string.Equals(serverStatusResponse.Status, "IN_PROGRESS", StringComparison.OrdinalIgnoreCase))
         {
             _knowledgeUploadInProgress = true;
+            StartKnowledgeStatusTimer();
             SetKnowledgeStatus(Tr("knowledge_upload_in_progress_block"), Brushes.DarkRed);
             UpdateKnowledgeUploadButtonState();
             await ShowMessageAsync(Tr("knowledge_upload_in_progress_block_title"), Tr("knowledge_upload_in_progress_block_details"));
