@@ -81,7 +81,7 @@ public partial class SettingsWindow : ProtectedWindow
 			HorizontalAlignment = HorizontalAlignment.Left
 		};
 		_sttSilenceTextBox.AddHandler(global::Avalonia.Input.InputElement.TextInputEvent, DigitsOnlyTextInput, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-		_sttSilenceTextBox.TextChanged += (_, _) => ClampSilenceTextBox();
+		_sttSilenceTextBox.LostFocus += (_, _) => ClampSilenceTextBox();
 		_sttSilencePanel = new StackPanel
 		{
 			Margin = new Thickness(0, 0, 0, 10),
@@ -283,7 +283,7 @@ public partial class SettingsWindow : ProtectedWindow
 	}
 
 	/// <summary>
-	/// Raises a parsed value below 500 to "500" as the user types. Text that does not parse is left
+	/// Raises a parsed value below 500 to "500" when the box loses focus. Text that does not parse is left
 	/// as is, so an empty box can be saved and then falls back to the stored value.
 	/// </summary>
 	private void ClampSilenceTextBox()
