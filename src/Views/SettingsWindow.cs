@@ -395,6 +395,13 @@ public partial class SettingsWindow : ProtectedWindow
 				return;
 			}
 
+			// The box still shows the recorded mouse gesture, so there is nothing new to commit.
+			if (!string.IsNullOrEmpty(draftAction.MouseGesture)
+				&& string.Equals(gesture, draftAction.MouseGesture, StringComparison.Ordinal))
+			{
+				return;
+			}
+
 			draftAction.Id = currentActionId();
 			draftAction.Gesture = gesture;
 			draftAction.MouseGesture = string.Empty;
