@@ -36,8 +36,7 @@ public partial class SettingsWindow : ProtectedWindow
         rows.Children.Add(ModifierProtectionHotkeyHeader());
         foreach (var binding in ModifierProtectionHotkeys)
         {
-            var action = GetOrAddModifierProtectionHotkeyAction(binding, actions);
-            rows.Children.Add(EditableHotkeyRow(action, actions));
+            rows.Children.Add(EditableModifierProtectionHotkeyRow(binding, actions));
         }
     }
 
