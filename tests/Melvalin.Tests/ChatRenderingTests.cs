@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using Avalonia.Headless.XUnit;
 using Melvalin.Avalonia.Chat;
@@ -38,5 +40,43 @@ public sealed class ChatRenderingTests
         string From(AvaloniaGraphControl.Connection c) => ((FlowchartGraphEdge)c.DataContext!).From;
         var fromA = connections.Single(c => From(c) == "A").Brush;
         Assert.All(connections.Where(c => From(c) == "B"), c => Assert.NotEqual(fromA, c.Brush));
+    }
+
+    [Fact]
+    public void MermaidFlowchart_KeepsEveryLinkOfAChainAndIdsEndingInOBeforeAnArrow()
+    {
+        var model = UmlDiagramParser.Parse("""
+            graph TD
+              Start --> Check --> Done
+              Todo-->Start
+            """, "mermaid");
+
+        Assert.Equal(new[] { "Start", "Check", "Done", "Todo" }, model.FlowchartNodes.Select(n => n.Id));
+        Assert.Equal(
+            new[] { "Start>Check", "Check>Done", "Todo>Start" },
+            model.FlowchartEdges.Select(e => e.From + ">" + e.To));
+    }
+
+    [Fact]
+    public void PlantUmlSequence_WithADashedReply_IsDrawnAsASequence()
+    {
+        var model = UmlDiagramParser.Parse("""
+            @startuml
+            Alice -> Bob: Hello
+            Bob --> Alice: Hi
+            @enduml
+            """, "plantuml");
+
+        Assert.Equal(UmlDiagramKind.Sequence, model.Kind);
+        Assert.Equal(2, model.SequenceSteps.Count);
+    }
+
+    [AvaloniaFact]
+    public void CodeBlock_ShowsAMarkerInsideACommentOnce()
+    {
+        var view = new CodeBlockView("```csharp\n// TODO: check\n```", "csharp", 12, 0);
+
+        var code = view.GetLogicalDescendants().OfType<SelectableTextBlock>().Single();
+        Assert.Equal("// TODO: check", string.Concat(code.Inlines!.OfType<Run>().Select(run => run.Text)));
     }
 }
