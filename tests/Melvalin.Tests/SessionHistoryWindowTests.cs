@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
 using ChatWindow.Localization;
@@ -144,6 +145,35 @@ public sealed class SessionHistoryWindowTests
         Assert.Equal(0, list.ItemCount);
         Assert.Empty(LocalSessionHistoryStore.FindFiles());
         Assert.False(history.FindControl<Button>("DeleteHistoryButton")!.IsEnabled);
+        history.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Export_ACompanyUntickedInTheDialogLeavesOutItsSessionsOfEveryLetterCase()
+    {
+        SaveSession("Massive Dynamic", "What is a spinlock?");
+        SaveSession("MASSIVE DYNAMIC", "What is a semaphore?");
+        SaveSession("Gringotts", "What is a read-write lock?");
+        var history = await OpenFromSettingsAsync("Gringotts");
+        Click(history.FindControl<Button>("ExportHistoryButton")!);
+        var export = await DialogOfAsync<SessionHistoryExportWindow>(history);
+        var next = export.FindControl<Button>("ContinueButton")!;
+
+        Click(next);
+        export.FindControl<Panel>("CompanyOptionsPanel")!.Children.OfType<CheckBox>()
+            .Single(option => option.GetLogicalDescendants().OfType<TextBlock>()
+                .Any(label => string.Equals(label.Text, "Massive Dynamic", StringComparison.OrdinalIgnoreCase)))
+            .IsChecked = false;
+        Click(next);
+        export.FindControl<ComboBox>("FormatPicker")!.SelectedIndex = (int)SessionHistoryExportFormat.Clipboard;
+        Click(next);
+        await UntilAsync(() => export.FindControl<TextBlock>("StatusText")!.IsVisible);
+
+        var copied = await export.Clipboard!.TryGetTextAsync();
+        Assert.Contains("What is a read-write lock?", copied);
+        Assert.DoesNotContain("What is a spinlock?", copied);
+        Assert.DoesNotContain("What is a semaphore?", copied);
+        export.Close();
         history.Close();
     }
 
