@@ -84,6 +84,24 @@ public sealed class MainWindowCommandTests
     }
 
     [AvaloniaFact]
+    public async Task ModelPopup_ModelsThatFailedToLoadWhileTheServerWasDownAreLoadedOnceItIsBack()
+    {
+        var language = AppState.ReloadRuntimeConfig(true).Language;
+        await using (var stopped = await Backend.StartAsync())
+            await SignInAsync(stopped, "model-retry@test.dev");
+        Assert.Empty((await AiModelsCache.EnsureLoadedAsync(AppState.UserId, language)).AnswerModels);
+
+        await using var backend = await Backend.StartAsync();
+        var (window, restore) = Open(("AiModel", "GPT_4_1"), ("AiModelEffort", ""));
+        var button = window.FindControl<Button>("QuestionInputAiModelButton")!;
+        await WaitForAsync(() => button.IsEnabled);
+
+        Assert.True(button.IsEnabled);
+        window.Close();
+        restore();
+    }
+
+    [AvaloniaFact]
     public async Task ClarificationButton_AsksItsPromptAboutTheLastAnswer()
     {
         await using var backend = await Backend.StartAsync();
