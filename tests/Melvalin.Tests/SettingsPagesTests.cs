@@ -313,6 +313,39 @@ public sealed class SettingsPagesTests
     }
 
     [AvaloniaFact]
+    public async Task SttSilence_TakesAValueTypedDigitByDigitAndRaisesOneBelow500WhenTheBoxIsLeft()
+    {
+        var restore = TestUi.KeepConfig();
+        try
+        {
+            await using var backend = await Backend.StartAsync();
+            await SignUpAsync("settings-stt-silence@test.dev");
+            var (main, settings) = await OpenAsync(("SttModel", "MULTI_LANG"), ("MULTILANG_MODEL_MODE", "BY_SILENCE"));
+            var stt = Page(settings, "SttModel");
+            var silence = Field<TextBox>(stt, Tr("stt_silence_label"));
+            silence.Text = "";
+            await UntilAsync(() => silence.Focus());
+            settings.KeyTextInput("3");
+            Field<ComboBox>(stt, Tr("stt_mode_label")).Focus();
+            await UntilAsync(() => silence.Text == "500");
+
+            silence.Text = "";
+            await UntilAsync(() => silence.Focus());
+            settings.KeyTextInput("8");
+            settings.KeyTextInput("0");
+            settings.KeyTextInput("0");
+            Assert.Equal("800", silence.Text);
+            await OkAsync(settings);
+            Assert.Equal(800, JsonConfigStore.Load().GetInt("MULTILANG_MODEL_SILENCE_MSEC", 0));
+            main.Close();
+        }
+        finally
+        {
+            restore();
+        }
+    }
+
+    [AvaloniaFact]
     public async Task AiModelHotkeysDialog_AHotkeyItAddsSurvivesTheWindowsOk()
     {
         var restore = TestUi.KeepConfig();
