@@ -21,9 +21,9 @@ namespace Melvalin.Avalonia.Views;
 
 public partial class SettingsWindow : ProtectedWindow
 {
-    private sealed partial class sc {
+    private sealed partial class KnowledgeFilesUpdater {
         public KnowledgeFilesResponse? response;
-        public SettingsWindow dxf;
+        public SettingsWindow owner;
 
         /// <summary>
         /// Rebuilds the knowledge-file list from the last server response. A null or failed
@@ -37,7 +37,7 @@ public partial class SettingsWindow : ProtectedWindow
                 return;
             }
 
-            dxf._knowledgeFilesPanel.Children.Clear();
+            owner._knowledgeFilesPanel.Children.Clear();
             // The usage line is shown only when something is stored. An empty list with zero total
             // hides it rather than showing "0 of N".
             if (response.TotalSizeBytes > 0 || response.Files.Count > 0)
@@ -49,17 +49,17 @@ public partial class SettingsWindow : ProtectedWindow
                     : 0d;
                 // Invariant culture keeps the decimal point as a dot regardless of the user's
                 // locale, so "30.0" never becomes "30,0" inside the localized template.
-                dxf._knowledgeTotalSizeText.Text = Tf(
+                owner._knowledgeTotalSizeText.Text = Tf(
                     "knowledge_used_size",
                     FormatMegabytes(response.TotalSizeBytes),
                     FormatMegabytes(response.MaxSizeBytes),
                     usagePercent.ToString("F1", CultureInfo.InvariantCulture));
-                dxf._knowledgeTotalSizeText.IsVisible = true;
+                owner._knowledgeTotalSizeText.IsVisible = true;
             }
             else
             {
-                dxf._knowledgeTotalSizeText.Text = string.Empty;
-                dxf._knowledgeTotalSizeText.IsVisible = false;
+                owner._knowledgeTotalSizeText.Text = string.Empty;
+                owner._knowledgeTotalSizeText.IsVisible = false;
             }
 
             foreach (KnowledgeFileInfo file in response.Files)
@@ -104,7 +104,7 @@ public partial class SettingsWindow : ProtectedWindow
                 };
                 // The lambda captures this iteration's file, so each button deletes its own row's
                 // Id even though all rows share one handler shape.
-                btnDelete.Click += async (_, _) => await dxf.DeleteKnowledgeFileAsync(file.Id);
+                btnDelete.Click += async (_, _) => await owner.DeleteKnowledgeFileAsync(file.Id);
                 Grid.SetColumn(btnDelete, 2);
                 fileGrid.Children.Add(btnDelete);
 
@@ -117,7 +117,7 @@ public partial class SettingsWindow : ProtectedWindow
                     Child = fileGrid
                 };
 
-                dxf._knowledgeFilesPanel.Children.Add(border);
+                owner._knowledgeFilesPanel.Children.Add(border);
             }
         }
     }
@@ -555,7 +555,7 @@ public partial class SettingsWindow : ProtectedWindow
         internal bool ApplyVisibility() => owner._unsupportedShotModelWarningText.IsVisible = isVisible;
     }
 
-    private sealed partial class uq {
+    private sealed partial class AiModelHotkeyRowUpdater {
         public TextBlock modelText;
         public AiModelHotkeyRow row;
         public TextBlock effortText;
