@@ -194,7 +194,7 @@ internal sealed class CombinedAudioRouter
                 start, nowSample, readyA, readyB, frame.Count[0], frame.Count[1],
                 frame.Probability[0], frame.Probability[1], frame.Speech[0], frame.Speech[1],
                 frame.Active[0], frame.Active[1], startedA, startedB,
-                (selected != None ? (AudioSourceType?)(selected == 0 ? AudioSourceType.SPEAKER : AudioSourceType.MICROPHONE) : null),
+                (selected != None ? (selected == 0 ? AudioSourceType.SPEAKER : AudioSourceType.MICROPHONE) : null),
                 _lastForwardedSource,
                 _speakerUntil, _microphoneUntil, _forwardedUntil, PreRollSelectedSamples,
                 ReplayedSamples, LateSamples, OverlapSamples));

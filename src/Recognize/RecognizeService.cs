@@ -673,7 +673,7 @@ namespace Melvalin.Avalonia.Recognize
                 StopPrimaryCaptureManagerSafely();
             }
 
-            StartPrimaryCaptureManager(config, useOverride ? targetSource : (AudioSourceType?)null);
+            StartPrimaryCaptureManager(config, useOverride ? targetSource : null);
         }
 
         private void StopSecondaryPipeline()

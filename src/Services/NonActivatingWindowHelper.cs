@@ -79,6 +79,6 @@ internal static class NonActivatingWindowHelper
     private static long GetExStyle(Window window)
     {
         var handle = window.TryGetPlatformHandle()?.Handle ?? 0;
-        return handle == 0 ? 0 : (long)GetWindowLongPtr(handle, GwlExStyle);
+        return handle == 0 ? 0 : GetWindowLongPtr(handle, GwlExStyle);
     }
 }

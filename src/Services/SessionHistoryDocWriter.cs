@@ -109,8 +109,8 @@ internal sealed class SessionHistoryDocPictures
         for (var index = 0; index < runs.size(); index++)
         {
             var run = (CHPX)runs.get(index);
-            var start = ((PropertyNode)run).getStart();
-            var end = ((PropertyNode)run).getEnd();
+            var start = run.getStart();
+            var end = run.getEnd();
             while (next < boundaries.Length && boundaries[next] < end)
             {
                 var boundary = boundaries[next++];
@@ -136,34 +136,34 @@ internal sealed class SessionHistoryDocPictures
     {
         var shape = new EscherSpRecord();
         shape.setRecordId(EscherSpRecord.RECORD_ID);
-        shape.setShapeType((short)75);
-        shape.setVersion((short)0x2);
+        shape.setShapeType(75);
+        shape.setVersion(0x2);
         shape.setShapeId(shapeId);
         shape.setFlags(0xA00);
         var options = new EscherOptRecord();
         options.setRecordId(EscherOptRecord.RECORD_ID);
-        options.setVersion((short)0x3);
+        options.setVersion(0x3);
         options.addEscherProperty(new EscherSimpleProperty(
             EscherPropertyTypes.BLIP__BLIPTODISPLAY, false, true, 1));
         var container = new EscherContainerRecord();
         container.setRecordId(EscherContainerRecord.SP_CONTAINER);
-        container.setOptions(unchecked((short)0xF));
+        container.setOptions(0xF);
         container.addChildRecord(shape);
         container.addChildRecord(options);
         var blip = new EscherBitmapBlip();
         blip.setRecordId(EscherBitmapBlip.RECORD_ID_PNG);
-        blip.setOptions(unchecked((short)(0x6E00)));
+        blip.setOptions(0x6E00);
         blip.setUID(MD5.HashData(image.Png));
-        blip.setMarker((byte)255);
+        blip.setMarker(255);
         blip.setPictureData(image.Png);
         var bse = new EscherBSERecord();
         bse.setRecordId(EscherBSERecord.RECORD_ID);
         // Instance 6 with version 2 in the low nibble.
-        bse.setOptions((short)(0x10 * 6 + 2));
-        bse.setBlipTypeWin32((byte)6);
-        bse.setBlipTypeMacOS((byte)6);
+        bse.setOptions(0x10 * 6 + 2);
+        bse.setBlipTypeWin32(6);
+        bse.setBlipTypeMacOS(6);
         bse.setUid(blip.getUID());
-        bse.setTag(unchecked((short)255));
+        bse.setTag(255);
         bse.setSize(blip.getRecordSize());
         bse.setRef(1);
         bse.setBlipRecord(blip);
