@@ -454,8 +454,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
         ApplyServerConfigFromGlobal();
         // ApplySettings runs again whenever settings are refreshed. This flag makes sure the input
         // box handlers are attached only once, so refreshing does not fire them twice.
-        var listenerInstalled = _questionCounterWired;
-        if (!listenerInstalled)
+        if (!_questionCounterWired)
         {
             QuestionInputTextBox.TextChanged += QuestionInputTextBoxOnTextChanged;
             QuestionInputTextBox.DoubleTapped += QuestionInputTextBoxOnDoubleTapped;

@@ -174,8 +174,7 @@ internal sealed class SessionHistoryRichContentView : StackPanel
 
     private static string ResolveLanguage(SessionHistoryContentSegment segment)
     {
-        var normalized = CodeBlockParser.NormalizeLanguage(segment.Language, null);
-        return normalized;
+        return CodeBlockParser.NormalizeLanguage(segment.Language, null);
     }
 
     /// <summary>

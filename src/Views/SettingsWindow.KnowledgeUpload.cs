@@ -39,8 +39,7 @@ public partial class SettingsWindow : ProtectedWindow
     private async void OnUploadFileClick(object? sender, RoutedEventArgs e)
     {
         // Returns early when the precondition check rejects an upload, before any picker is shown.
-        bool uploadResult = await CanUploadKnowledgeFileAsync();
-        if (!uploadResult) return;
+        if (!await CanUploadKnowledgeFileAsync()) return;
         TopLevel? topLevel = TopLevel.GetTopLevel(this);
         if (topLevel is null)
             return;
