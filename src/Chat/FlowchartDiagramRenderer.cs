@@ -616,10 +616,10 @@ internal sealed partial class FlowchartDiagramRenderer(double scale, Vector offs
                 continue;
             }
 
-            var left = members.Min(node => node.X) - 30;
+            var left = members.Min(node => node.X) - SubgraphPaddingX;
             var top = members.Min(node => node.Y) - SubgraphPaddingTop;
-            var right = members.Max(node => node.X + node.Width) + 30;
-            var bottom = members.Max(node => node.Y + node.Height) + 30;
+            var right = members.Max(node => node.X + node.Width) + SubgraphPaddingX;
+            var bottom = members.Max(node => node.Y + node.Height) + SubgraphPaddingBottom;
             subgraph.X = Math.Max(6, left);
             subgraph.Y = Math.Max(6, top);
             subgraph.Width = Math.Max(120, right - subgraph.X);

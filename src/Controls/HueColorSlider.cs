@@ -102,7 +102,7 @@ public sealed class HueColorSlider : Control
 		context.DrawEllipse(null, SelectionInnerPen, point, 5d, 5d);
 		context.DrawRectangle(HueBrush, null, hueRect, 6d, 6d);
 		double thumbX = hueRect.X + Hue / 360d * hueRect.Width;
-		Rect thumbRect = new Rect(thumbX - 4d, hueRect.Center.Y - 9d, 8d, 18d);
+		Rect thumbRect = new Rect(thumbX - 4d, hueRect.Center.Y - 9d, ThumbWidth, ThumbHeight);
 		context.DrawRectangle(new SolidColorBrush(SelectedColor), HueThumbPen, thumbRect, 4d, 4d);
 	}
 	protected override void OnPointerPressed(PointerPressedEventArgs e)
@@ -206,10 +206,10 @@ public sealed class HueColorSlider : Control
 	{
 		// Worked example: for bounds 200×100, the hue track starts at y=81 and both rects are 186
 		// wide. The palette is 81−12−7 = 62 tall, starting at y=7.
-		double hueTop = base.Bounds.Height - 7.0 - 12.0;
+		double hueTop = base.Bounds.Height - Inset - TrackHeight;
 		double width = base.Bounds.Width - 14.0;
-		Rect paletteRect = new Rect(7d, 7d, width, hueTop - 12.0 - 7.0);
-		Rect hueRect = new Rect(7d, hueTop, width, 12d);
+		Rect paletteRect = new Rect(Inset, Inset, width, hueTop - TrackGap - Inset);
+		Rect hueRect = new Rect(Inset, hueTop, width, TrackHeight);
 		return (paletteRect: paletteRect, hueRect: hueRect);
 	}
 	private void UpdateColor(Point pointer)

@@ -133,7 +133,7 @@ internal sealed class CombinedSttPipeline : IDisposable
                 if (!_stop.IsCancellationRequested)
                     _sendQueueLagMonitor.WarnCaptureProcessingLag($"capture queue is unavailable; source={packet.Source}");
             }
-            else if (queuedPackets >= 128)
+            else if (queuedPackets >= CapturedAudioPacketQueue.WarningPacketCount)
                 WarnCaptureProcessingLag(packet, ageSamples, queuedPackets);
         }
     }

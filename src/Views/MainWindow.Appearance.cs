@@ -625,7 +625,7 @@ namespace Melvalin.Avalonia.Views
         {
             return Math.Ceiling(Math.Max(
                 QuestionInputMinControlHeight,
-                CalculateQuestionInputLineHeight(fontSize) + 8d + 2d));
+                CalculateQuestionInputLineHeight(fontSize) + QuestionInputVerticalPadding + QuestionInputBorderHeight));
         }
 
         private static double CalculateQuestionInputLineHeight(int fontSize)

@@ -184,7 +184,7 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
     }
 
     private double _mainSurfaceOpacity = 1.0;
-    private int _questionMaxLength = 100;
+    private int _questionMaxLength = DefaultQuestionMaxLength;
     private IReadOnlyList<AnswerModelComboOption> _answerModelOptions = Array.Empty<AnswerModelComboOption>();
     private readonly DispatcherTimer _windowSizeSaveTimer = new DispatcherTimer { Interval = WindowSizeSaveDelay };
 
