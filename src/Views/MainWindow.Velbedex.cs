@@ -136,7 +136,7 @@ public partial class MainWindow
         VelbedexToolbarControls.HorizontalAlignment = HorizontalAlignment.Left;
         VelbedexToolbarControls.Spacing = 6;
         QuestionInputAiModelButton.Width = 136;
-        QuestionInputAiModelEffortComboBox.Width = HotkeyMinWindowSize;
+        QuestionInputAiModelEffortComboBox.Width = 100;
         TemplateComboBox.Width = 124;
         foreach (var toolbarControl in new TemplatedControl[]
                  {
@@ -254,7 +254,7 @@ public partial class MainWindow
 
         var compactHeader = width < 480
             || height < 360;
-        HeaderBar.Height = compactHeader ? VkHome : 44;
+        HeaderBar.Height = compactHeader ? 36 : 44;
         VelbedexPrimaryHeaderGrid.Margin = new(6, 0, 6, 0);
         UpdateVelbedexToolbarVisibility(height);
         ContentPanel.Margin = new(0);
