@@ -15,7 +15,6 @@ using Melvalin.Avalonia.Controls;
 using Melvalin.Avalonia.Services;
 using System.Collections.Specialized;
 using Button = Avalonia.Controls.Button;
-using AvalonLogHelper = Melvalin.Avalonia.Services.LogHelper;
 
 namespace Melvalin.Avalonia.Views;
 
@@ -23,12 +22,12 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 {
     private void ResizeButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Resize button clicked");
+        LogHelper.Log("[UserAction] Resize button clicked");
         HandleResizeButtonClick();
     }
     private void MainWindow_OnOpened(object? sender, EventArgs e)
     {
-        AvalonLogHelper.Log("[MainWindow] Window opened");
+        LogHelper.Log("[MainWindow] Window opened");
 
         // Posted at Loaded priority so the style is logged after the protection set up during
         // opening has been applied.
@@ -128,13 +127,13 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
     private void ToggleStartButton_OnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Toggle start button clicked");
+        LogHelper.Log("[UserAction] Toggle start button clicked");
         _sessionController?.HandleToggleStart(ToggleStartButton, e);
     }
 
     private void MiniToggleStartButton_OnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Mini toggle start button clicked");
+        LogHelper.Log("[UserAction] Mini toggle start button clicked");
         _sessionController?.HandleToggleStart(MiniToggleStartButton, e);
     }
     private void RecognizeModeButton_OnOnClick(object? sender, RoutedEventArgs e)
@@ -183,13 +182,13 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
     private async void TrainingButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Training button clicked");
+        LogHelper.Log("[UserAction] Training button clicked");
         await RunTrainingFromSidebarAsync();
     }
 
     private async void HelpButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Help button clicked");
+        LogHelper.Log("[UserAction] Help button clicked");
         await OpenHelpFromSidebarAsync();
     }
 
@@ -229,27 +228,27 @@ public partial class MainWindow : ProtectedWindow, IModalDialogCursorProtectionO
 
     private void ScrollChatToBottomButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Scroll chat to bottom clicked");
+        LogHelper.Log("[UserAction] Scroll chat to bottom clicked");
         _chatMessageHandler?.ScrollToEnd();
     }
 
     private async void ToggleAudioSourceButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Toggle audio source clicked");
+        LogHelper.Log("[UserAction] Toggle audio source clicked");
         if (_audioSourceToggleController != null)
             await _audioSourceToggleController.HandleClickAsync();
     }
 
     private async void MiniToggleAudioSourceButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Mini toggle audio source clicked");
+        LogHelper.Log("[UserAction] Mini toggle audio source clicked");
         if (_audioSourceToggleController != null)
             await _audioSourceToggleController.HandleClickAsync();
     }
 
     private void NotesTabButton_OnOnClick(object? sender, RoutedEventArgs e)
     {
-        AvalonLogHelper.Log("[UserAction] Header tab switch clicked");
+        LogHelper.Log("[UserAction] Header tab switch clicked");
         SwitchToNotesTab();
     }
 
