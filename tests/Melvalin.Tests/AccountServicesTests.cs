@@ -42,7 +42,7 @@ public sealed class AccountServicesTests
         (await backend.Http.PostAsJsonAsync($"{backend.Url}/test/billing/{userId}", new { paysByCoupon = true })).EnsureSuccessStatusCode();
         var settings = OpenSettingsOn("Balance");
 
-        Click(PageControls<Button>(settings).First(button => (string?)button.Content == "Приобрести"));
+        Click(PageControls<Button>(settings).First(button => (string?)button.Content == TranslationManager.TranslateUiText("Приобрести")));
         var prompt = await DialogOfAsync<Window>(settings);
         prompt.GetVisualDescendants().OfType<TextBox>().Single().Text = "  SPRING50 ";
         Click(prompt.GetVisualDescendants().OfType<Button>().Single(button => button.IsDefault));
