@@ -291,13 +291,12 @@ public sealed class MainWindowCommandTests
         var asked = Assert.Single(window.OwnedWindows.OfType<AskedQuestionsWindow>());
         asked.Width = 320;
         asked.Height = 450;
-        var platformResized = typeof(global::Avalonia.Platform.ITopLevelImpl).GetProperty("Resized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!;
         for (var shows = 0; shows < 3; shows++)
         {
             Click(toggle);
             Click(toggle);
             // As X11 does, the platform reports the window shown again 18 px smaller (its drawn border).
-            ((Action<Size, WindowResizeReason>)platformResized.GetValue(asked.PlatformImpl)!)(new Size(302, 432), WindowResizeReason.Unspecified);
+            ReportPlatformResize(asked, new Size(302, 432));
             Dispatcher.UIThread.RunJobs();
         }
         Assert.Equal(new Size(320, 450), asked.ClientSize);

@@ -469,14 +469,13 @@ public sealed class SettingsPagesTests
             // Answers show it again; as X11 does, the platform reports it 18 px smaller each time (its drawn border).
             TeleprompterManager.Disabled = false;
             var size = preview.ClientSize;
-            var platformResized = typeof(global::Avalonia.Platform.ITopLevelImpl).GetProperty("Resized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!;
             for (var shows = 0; shows < 3; shows++)
             {
                 // The headless platform reports the hidden window's focus loss in a job of its own.
                 Dispatcher.UIThread.RunJobs();
                 TeleprompterManager.UpdateText("Answer", clear: true, start: true, instant: false);
                 await UntilAsync(() => preview.IsVisible);
-                ((Action<Size, WindowResizeReason>)platformResized.GetValue(preview.PlatformImpl)!)(size - new Size(18, 18), WindowResizeReason.Unspecified);
+                ReportPlatformResize(preview, size - new Size(18, 18));
                 Dispatcher.UIThread.RunJobs();
                 ((Action)deactivated.GetValue(preview.PlatformImpl)!)();
                 await UntilAsync(() => !preview.IsVisible);

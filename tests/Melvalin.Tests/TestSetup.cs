@@ -130,6 +130,12 @@ internal static class TestUi
     /// <summary>As WaitForAsync, and the condition must then hold.</summary>
     internal static async Task UntilAsync(Func<bool> condition, int tries = 100) => Assert.True(await WaitForAsync(condition, tries));
 
+    /// <summary>The window's platform reports the client size, as the X server does once a window shown again is mapped.</summary>
+    internal static void ReportPlatformResize(Window window, Size clientSize) =>
+        ((Action<Size, WindowResizeReason>)typeof(global::Avalonia.Platform.ITopLevelImpl)
+            .GetProperty("Resized", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)!
+            .GetValue(window.PlatformImpl)!)(clientSize, WindowResizeReason.Unspecified);
+
     /// <summary>The dialog of the type that the owner shows, once it is visible.</summary>
     internal static async Task<T> DialogOfAsync<T>(Window owner) where T : Window
     {
