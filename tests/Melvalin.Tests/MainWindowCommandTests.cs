@@ -94,9 +94,7 @@ public sealed class MainWindowCommandTests
         await using var backend = await Backend.StartAsync();
         var (window, restore) = Open(("AiModel", "GPT_4_1"), ("AiModelEffort", ""));
         var button = window.FindControl<Button>("QuestionInputAiModelButton")!;
-        await WaitForAsync(() => button.IsEnabled);
-
-        Assert.True(button.IsEnabled);
+        await UntilAsync(() => button.IsEnabled);
         window.Close();
         restore();
     }
